@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using InstrumentStudio.Core.Aviation;
 using InstrumentStudio.Core.Panel;
-using InstrumentStudio.Core.Rendering;
 using InstrumentStudio.Core.Scripting;
 using InstrumentStudio.Core.VELTEVIKApi;
 

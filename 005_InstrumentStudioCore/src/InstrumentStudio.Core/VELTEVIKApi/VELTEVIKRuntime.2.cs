@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Sockets;
-using InstrumentStudio.Core.Plugins;
 using InstrumentStudio.Core.Scripting;
 using SkiaSharp;
 

@@ -1,6 +1,4 @@
 using System.Globalization;
-using InstrumentStudio.Core.Hardware.SharedCockpit;
-using InstrumentStudio.Core.Rendering;
 using InstrumentStudio.Core.Scripting;
 
 namespace InstrumentStudio.Core.VELTEVIKApi;

@@ -1,7 +1,7 @@
 using InstrumentStudio.Core.Hardware;
 using InstrumentStudio.Core.Scripting;
 using SkiaSharp;
-using Live = InstrumentStudio.Core.Hardware.NicheLive;
+using NicheLive = InstrumentStudio.Core.Live;
 
 namespace InstrumentStudio.Core.VELTEVIKApi;
 

@@ -1,5 +1,4 @@
 using InstrumentStudio.Core.Aviation;
-using InstrumentStudio.Core.Graph;
 using InstrumentStudio.Core.Scripting;
 
 namespace InstrumentStudio.Core.VELTEVIKApi;

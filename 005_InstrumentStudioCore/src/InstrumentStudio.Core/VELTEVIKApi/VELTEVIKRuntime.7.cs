@@ -3,7 +3,6 @@ using System.Text.Json;
 using KeraLua;
 using InstrumentStudio.Core.Charts;
 using InstrumentStudio.Core.Hardware;
-using InstrumentStudio.Core.Mount;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Scripting;
 using Table = InstrumentStudio.Core.Scripting.Table;

@@ -1,9 +1,7 @@
 using System.Globalization;
 using InstrumentStudio.Core.Charts;
 using InstrumentStudio.Core.Panel;
-using InstrumentStudio.Core.XPlane;
 using InstrumentStudio.Core.Scripting;
-using InstrumentStudio.Core.Studio;
 using KeraLua;
 using SkiaSharp;
 

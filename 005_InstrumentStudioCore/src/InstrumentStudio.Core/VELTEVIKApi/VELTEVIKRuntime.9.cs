@@ -1,8 +1,6 @@
 using System.Text.Json;
 using SkiaSharp;
 using Markdig;
-using InstrumentStudio.Core.Navigraph;
-using InstrumentStudio.Core.Updates;
 using InstrumentStudio.Core.Scripting;
 
 namespace InstrumentStudio.Core.VELTEVIKApi;

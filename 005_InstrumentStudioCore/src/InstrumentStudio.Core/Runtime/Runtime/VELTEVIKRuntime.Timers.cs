@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.IO;
-using InstrumentStudio.Core.Flight;
-using InstrumentStudio.Core.Logging;
-using InstrumentStudio.Core.Messaging;
 using InstrumentStudio.Core.Scripting;
 using SkiaSharp;
 

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using InstrumentStudio.Core.Aviation;
-using InstrumentStudio.Core.Cdu;
 using InstrumentStudio.Core.Hardware;
-using InstrumentStudio.Core.Scenery;
 using InstrumentStudio.Core.Scripting;
 using SkiaSharp;
 
