@@ -209,7 +209,7 @@ public static class PopoutCaptureHub
             var kind = CaptureSource.Resolve(windows, layer, out var candidate, out var score);
             var why = CaptureSource.ScoreLine(layer, windows);
 
-            if (kind == WindowBindKind.Match && candidate != null)
+            if (kind == WindowBindKind.Unique && candidate != null)
             {
                 CaptureSource.NoteOthers(layer, windows);
                 var alreadyLive = slot.Read().Status == "live" && layer.LiveHandle == candidate.Handle;
