@@ -1,4 +1,4 @@
-using Live;
+using static InstrumentStudio.Core.Live;
 
 namespace InstrumentStudio.Core;
 

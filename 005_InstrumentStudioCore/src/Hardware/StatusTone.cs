@@ -1,0 +1,9 @@
+namespace InstrumentStudio.Core.Hardware;
+
+/// The tone of a status line.
+public enum StatusTone
+{
+    Neutral,
+    Warning,
+    Error,
+}
