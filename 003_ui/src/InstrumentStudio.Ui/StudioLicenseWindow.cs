@@ -60,11 +60,11 @@ public static class StudioLicenseWindow
         {
             var t = StudioLicense.Current();
             var saved = StudioLicense.Load();
-            tier.Text = "This computer: " + StudioLicense.TierName(t) + ((saved != null && t >= StudioTier.Creator) ? " (" + saved.Email + ")" : "");
+            tier.Text = "This computer: " + StudioLicense.TierName(t) + ((saved != null && t >= StudioTier.Builder) ? " (" + saved.Email + ")" : "");
             desc.Text = StudioLicense.Describe(t);
             signIn.IsVisible = t < StudioTier.Publisher;
             free.IsVisible = saved != null;
-            buyCreator.IsVisible = t < StudioTier.Creator;
+            buyCreator.IsVisible = t < StudioTier.Builder;
             buyPublisher.IsVisible = t < StudioTier.Publisher;
         }
 

@@ -93,11 +93,11 @@ public static class SetupFlowWindow
         next.Click += (_, _) =>
         {
             if (!flow.TryNext(out var why)) { problem.Text = why ?? ""; return; }
-            if (flow.Outcome != SetupOutcome.Continue) dlg.Close();
+            if (flow.Outcome != SetupOutcome.Unanswered) dlg.Close();
         };
         dlg.Closed += (_, _) =>
         {
-            if (flow.Outcome == SetupOutcome.Continue) flow.Cancel();
+            if (flow.Outcome == SetupOutcome.Unanswered) flow.Cancel();
             flow.Changed -= Fill;
         };
         Fill();

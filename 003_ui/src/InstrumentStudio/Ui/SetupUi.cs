@@ -28,9 +28,9 @@ public static class SetupUi
 
         await shown;
 
-        var notice = await Send(wizard.Submission, wizard.Outcome == SetupOutcome.Applied);
+        var notice = await Send(wizard.Submission, wizard.Outcome == SetupOutcome.Finished);
         return new Result(wizard.Outcome,
-            wizard.Outcome == SetupOutcome.Applied ? wizard.ValuesToWrite : new Dictionary<string, string>(),
+            wizard.Outcome == SetupOutcome.Finished ? wizard.ValuesToWrite : new Dictionary<string, string>(),
             notice);
     }
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;
 
@@ -28,16 +29,16 @@ public sealed class SourceStyle : IValueConverter
 
 	public static IBrush? BrushFor(CatalogSource s) => s switch
 	{
-		CatalogSource.SealedAircraft => Gold,
-		CatalogSource.Package => Blue,
+		CatalogSource.Sealed => Gold,
+		CatalogSource.Packed => Blue,
 		CatalogSource.Folder => Grey,
 		_ => null,
 	};
 
 	public static Geometry? IconFor(CatalogSource s) => s switch
 	{
-		CatalogSource.SealedAircraft => Lock,
-		CatalogSource.Package => Package,
+		CatalogSource.Sealed => Lock,
+		CatalogSource.Packed => Package,
 		CatalogSource.Folder => Folder,
 		_ => null,
 	};
@@ -45,8 +46,8 @@ public sealed class SourceStyle : IValueConverter
 	/// <summary>The tooltip for an item of this source.</summary>
 	public static string? TipFor(CatalogSource s) => s switch
 	{
-		CatalogSource.SealedAircraft => "Packaged and protected package (.sisx)",
-		CatalogSource.Package => "Packed instrument (.siff / .zip)",
+		CatalogSource.Sealed => "Packaged and protected package (.sisx)",
+		CatalogSource.Packed => "Packed instrument (.siff / .zip)",
 		CatalogSource.Folder => "Instrument folder",
 		_ => "In the store",
 	};
@@ -58,7 +59,7 @@ public sealed class SourceStyle : IValueConverter
 		if (value is CatalogItem item)
 		{
 			var state = SealedAccess.StateFor(item);
-			if (state != LockState.Open && parameter is "icon" or "tip")
+			if (state != LockState.None && parameter is "icon" or "tip")
 				return parameter switch
 				{
 					"icon" => state == LockState.Unlocked ? OpenLock : Lock,

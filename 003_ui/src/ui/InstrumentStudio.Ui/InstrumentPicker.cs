@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 
 namespace InstrumentStudio.Ui;
@@ -153,8 +154,8 @@ public class InstrumentPicker : UserControl
         };
         filter.Source = Find<ComboBox>("TypeFilter").SelectedIndex switch
         {
-            1 => CatalogSource.Sisi,
-            2 => CatalogSource.Package,
+            1 => CatalogSource.Sealed,
+            2 => CatalogSource.Packed,
             3 => CatalogSource.Folder,
             _ => null,
         };

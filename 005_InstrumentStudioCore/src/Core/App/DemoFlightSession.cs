@@ -15,7 +15,7 @@ public sealed class DemoFlightSession
 
     private DateTime? _startedUtc;
 
-    public static bool IsLimited(StudioTier tier) => tier <= StudioTier.Free;
+    public static bool IsLimited(StudioTier tier) => tier <= StudioTier.Basic;
 
     public void Start(StudioTier tier, DateTime? utcNow = null)
     {

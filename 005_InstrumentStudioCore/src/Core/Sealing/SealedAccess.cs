@@ -1,4 +1,4 @@
-using InstrumentStudio.Core.Panel;
+using InstrumentStudio.Core.Library;
 
 namespace InstrumentStudio.Core.Sealing;
 

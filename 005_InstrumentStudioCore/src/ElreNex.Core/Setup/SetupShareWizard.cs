@@ -154,7 +154,7 @@ public sealed class SetupShareWizard : ISetupFlow
     public bool TryNext(out string? problem)
     {
         problem = null;
-        if (Outcome != SetupOutcome.Pending) return false;
+        if (Outcome != SetupOutcome.Unanswered) return false;
         switch (Steps()[_index])
         {
             case Step.Empty:
@@ -206,7 +206,7 @@ public sealed class SetupShareWizard : ISetupFlow
 
     public void Back()
     {
-        if (Outcome != SetupOutcome.Pending || _index <= 0) return;
+        if (Outcome != SetupOutcome.Unanswered || _index <= 0) return;
         _index--;
         Changed?.Invoke();
     }
@@ -214,7 +214,7 @@ public sealed class SetupShareWizard : ISetupFlow
     /// <summary>Send nothing. The settings this computer already had are untouched.</summary>
     public void Cancel()
     {
-        if (Outcome != SetupOutcome.Pending) return;
+        if (Outcome != SetupOutcome.Unanswered) return;
         Outcome = SetupOutcome.Cancelled;
         Submission = null;
         Changed?.Invoke();
@@ -222,14 +222,14 @@ public sealed class SetupShareWizard : ISetupFlow
 
     public void Select(string id)
     {
-        if (Outcome != SetupOutcome.Pending) return;
+        if (Outcome != SetupOutcome.Unanswered) return;
         if (Steps()[_index] == Step.Maker) _made = id;
         Changed?.Invoke();
     }
 
     public void SetText(string? text)
     {
-        if (Outcome != SetupOutcome.Pending) return;
+        if (Outcome != SetupOutcome.Unanswered) return;
         switch (Steps()[_index])
         {
             case Step.Sim: _sim = text ?? ""; break;

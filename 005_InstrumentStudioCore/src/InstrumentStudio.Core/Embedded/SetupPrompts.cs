@@ -277,8 +277,3 @@ public sealed class MdDoc
         }
     }
 }
-
-/// <summary>
-/// A block of a parsed help text.
-/// </summary>
-public abstract record MdBlock;

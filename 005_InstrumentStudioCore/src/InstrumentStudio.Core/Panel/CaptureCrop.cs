@@ -70,7 +70,7 @@ public static class CaptureCrop
 /// playing are open to every tier.</summary>
 public static class CaptureEntitlement
 {
-    public static bool CanSave(StudioTier tier) => tier >= StudioTier.Standard;
+    public static bool CanSave(StudioTier tier) => tier >= StudioTier.Builder;
     public static bool CanPlace(StudioTier tier) => true;
     public static bool CanCapture(StudioTier tier) => true;
     public static bool CanPlay(StudioTier tier) => true;

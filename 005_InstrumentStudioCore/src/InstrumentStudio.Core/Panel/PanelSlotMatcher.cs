@@ -1,4 +1,5 @@
 using System.IO;
+using InstrumentStudio.Core.Library;
 
 namespace InstrumentStudio.Core.Panel;
 

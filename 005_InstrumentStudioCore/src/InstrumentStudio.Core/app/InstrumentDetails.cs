@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using InstrumentStudio.Core.Panel;
+using InstrumentStudio.Core.Library;
 
 namespace InstrumentStudio.Core.App;
 

@@ -16,6 +16,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.FlightPlans;
 using InstrumentStudio.Core.Publishing;
@@ -375,7 +376,7 @@ public partial class MainWindow : Window
         // its source file, so the wizard can offer Configure…
         var wizard = await SetupUi.ShowWizard(
             this, item.Uuid, item.Name, SettingsFor(item), item.Author);
-        if (wizard.Outcome == SetupOutcome.Saved && wizard.Values.Count > 0)
+        if (wizard.Outcome == SetupOutcome.Finished && wizard.Values.Count > 0)
         {
             // The values go to the open copy when the instrument is open,
             // else to its folder's settings file, keyed by the setup UUID.

@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using InstrumentStudio.Core;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;
 using InstrumentStudio.Ui;
@@ -267,7 +268,7 @@ public partial class MainWindow
             OpenFromLibrary(path);
         };
         bool isFolder = path != null && Directory.Exists(path) && File.Exists(Path.Combine(path, "logic.lua"));
-        bool packed = item.Source != CatalogSource.Panel && InstrumentUnpacker.CanUnpack(path);
+        bool packed = item.Source != CatalogSource.Sealed && InstrumentUnpacker.CanUnpack(path);
         var vscodeItem = new MenuItem { Header = "Open in VS Code", IsEnabled = isFolder || packed };
         ToolTip.SetTip(vscodeItem, isFolder ? "Opens the instrument folder in VS Code (no debugger)"
             : packed ? "Packed instrument: unpacks it to your Instruments folder first, then opens that folder in VS Code"

@@ -15,6 +15,7 @@ using Avalonia.Threading;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Live;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Samples;
 using InstrumentStudio.Core.Setup;
@@ -94,7 +95,7 @@ public partial class PanelsView
                     var dlg = new SampleUpdateWindow(changed, installer.BackupRoot);
                     await dlg.ShowDialog(host);
                     foreach (var c in changed)   // a change the draftsman didn't decide on is kept
-                        try { installer.Apply(c, dlg.Choices.TryGetValue(c, out var d) ? d : SampleChoice.Keep); }
+                        try { installer.Apply(c, dlg.Choices.TryGetValue(c, out var d) ? d : SampleChoice.NotNow); }
                         catch (Exception ex) { StatusText.Text = $"Sample {c.Item.Name}: {ex.Message}"; }
                 }
             }
@@ -232,7 +233,7 @@ public partial class PanelsView
             .Select(p => new InstrumentStudio.Core.Setup.InstrumentSetting(p.Name, p.Description))
             .ToList();
         var r = await SetupUi.ShowWizard(host, inst.Uuid, name, declared, AuthorOf(inst.Uuid));
-        if (r.Outcome == InstrumentStudio.Core.Setup.SetupOutcome.Applied) ApplySetupValues(inst, r.Values);
+        if (r.Outcome == InstrumentStudio.Core.Setup.SetupOutcome.Finished) ApplySetupValues(inst, r.Values);
         if (!string.IsNullOrWhiteSpace(r.Notice)) StatusText.Text = r.Notice;
     }
 
@@ -252,13 +253,13 @@ public partial class PanelsView
         var host = HostWindow;
         if (host is null || string.IsNullOrWhiteSpace(item.Uuid)) return;
         var r = await SetupUi.ShowWizard(host, item.Uuid, item.Name, SettingsForLibrary(item), item.Author);
-        if (r.Outcome == InstrumentStudio.Core.Setup.SetupOutcome.Applied && r.Values.Count > 0)
+        if (r.Outcome == InstrumentStudio.Core.Setup.SetupOutcome.Finished && r.Values.Count > 0)
         {
             var path = item.LocalPath;
             if (path is not null) SetupListSource.WriteProps(path, item.Uuid, r.Values);
         }
         if (!string.IsNullOrWhiteSpace(r.Notice)) StatusText.Text = r.Notice;
-        else if (r.Outcome == InstrumentStudio.Core.Setup.SetupOutcome.Applied && r.Values.Count > 0)
+        else if (r.Outcome == InstrumentStudio.Core.Setup.SetupOutcome.Finished && r.Values.Count > 0)
             StatusText.Text = $"Settings saved for {item.Name}.";
     }
 

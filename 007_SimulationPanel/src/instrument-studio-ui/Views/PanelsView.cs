@@ -18,6 +18,7 @@ using SkiaSharp;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Aviation;
 using static InstrumentStudio.Core.Aviation.DataWizard;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Ui;
 using Avalonia.Interactivity;

@@ -157,7 +157,7 @@ public static class StoreProducts
 
     /// <summary>Write a panel's catalog fields from the match (no-op when unmatched).
     /// A product not for sale reads as coming soon, with its price cleared.</summary>
-    public static void Apply(Panel.CatalogItem item)
+    public static void Apply(Library.CatalogItem item)
     {
         Product? product = Match(item.Name, item.Uuid, item.LocalPath) ?? Match(item.Type, null, null);
         if (product is null) return;

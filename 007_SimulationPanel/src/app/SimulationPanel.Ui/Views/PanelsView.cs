@@ -15,6 +15,7 @@ using Avalonia.Media.Imaging;
 using SkiaSharp;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;
 using SimulationPanel.Desktop.Licensing;

@@ -17,6 +17,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using SimulationPanel.Desktop.ViewModels;
 using InstrumentStudio.Core;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Ui;
 using SkiaSharp;

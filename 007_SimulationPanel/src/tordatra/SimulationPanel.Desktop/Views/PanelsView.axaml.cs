@@ -20,6 +20,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.LuaInstrumentHost;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using Sim = InstrumentStudio.Core.Simulation;
 using SimPanel = InstrumentStudio.Core.Panel;

@@ -10,7 +10,7 @@ using Avalonia.VisualTree;
 using InstrumentStudio.Core.Aviation;
 using InstrumentStudio.Core.Panel;
 using static InstrumentStudio.Core.Aviation.DataWizard;
-using CatalogItem = InstrumentStudio.Core.Panel.CatalogItem;
+using CatalogItem = InstrumentStudio.Core.Library.CatalogItem;
 using SimulationPanel.Desktop.ViewModels;
 
 namespace SimulationPanel.Desktop.Views;

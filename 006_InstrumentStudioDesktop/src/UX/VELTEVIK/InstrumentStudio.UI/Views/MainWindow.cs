@@ -3,6 +3,7 @@ using System.Linq;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Live;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;
 using InstrumentStudio.Desktop.ViewModels;

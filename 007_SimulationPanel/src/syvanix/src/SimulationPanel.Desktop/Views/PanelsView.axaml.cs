@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Sources;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Spatial;
 using InstrumentStudio.Core.Sealing;

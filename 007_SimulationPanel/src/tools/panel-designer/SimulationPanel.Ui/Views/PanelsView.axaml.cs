@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using InstrumentStudio.Core;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using SimulationPanel.Desktop.Services;
 
