@@ -1,5 +1,5 @@
 using System.IO;
-using InstrumentStudio.Core.Aviation.DataWizard;
+using static InstrumentStudio.Core.Aviation.DataWizard;
 
 namespace InstrumentStudio.Core.Panel;
 
