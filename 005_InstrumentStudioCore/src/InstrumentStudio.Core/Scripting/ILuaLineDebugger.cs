@@ -4,15 +4,14 @@ using KeraLua;
 namespace InstrumentStudio.Core.Scripting
 {
     /// <summary>
-    /// A line-stepping debugger attached to a <see cref="Script"/>: while it wants lines, the script's hook
-    /// reports every line run in a registered chunk.
+    /// A debugger driven by the Lua line hook. While <see cref="WantsLines"/> is true the script calls
+    /// <see cref="OnLine"/> before each line of a file chunk runs, on the thread running the script.
     /// </summary>
     public interface ILuaLineDebugger
     {
-        /// <summary>True while the debugger needs the line hook (breakpoints set, or stepping).</summary>
         bool WantsLines { get; }
 
-        /// <summary>A line is about to run: the running state, its debug record, the chunk name and the line.</summary>
+        /// <summary><paramref name="l"/> is the running Lua thread, <paramref name="ar"/> the hook's activation record.</summary>
         void OnLine(Script script, Lua l, IntPtr ar, string chunk, int line);
     }
 }

@@ -1,9 +1,12 @@
+using System;
+using System.Linq;
+using System.Text;
+
 namespace InstrumentStudio.Core.Scripting
 {
     /// <summary>
-    /// One chunk registered with a script: its name (the file it was read from, else the chunk name) and
-    /// that file's lines, read on first use. Lines[0] is a header, so Lines[n] is line n; null when the
-    /// chunk has no file.
+    /// A source registered with a <see cref="Script"/>: its name (the file it was read from, or the chunk
+    /// name when it has no file) and its text by line.
     /// </summary>
     public sealed class SourceCode
     {
@@ -19,19 +22,25 @@ namespace InstrumentStudio.Core.Scripting
 
         public string Name { get; }
 
+        /// <summary>
+        /// The source's lines, read from its file on first use: <c>Lines[n]</c> is line n, and
+        /// <c>Lines[0]</c> a comment naming the chunk. Null when there is no file to read.
+        /// </summary>
         public string[]? Lines
         {
             get
             {
                 if (_read) return _lines;
                 _read = true;
-                if (InstrumentFs.Exists(Name))
+                try
                 {
-                    var text = InstrumentFs.ReadAllText(Name);
-                    _lines = new[] { "-- chunk " + _chunk }
-                        .Concat(text.Split('\n').Select(l => l.TrimEnd('\r')))
-                        .ToArray();
+                    if (!string.IsNullOrEmpty(Name) && InstrumentFs.Exists(Name))
+                    {
+                        var text = Encoding.UTF8.GetString(InstrumentFs.ReadAllBytes(Name));
+                        _lines = text.Split('\n').Select(l => l.TrimEnd('\r')).Prepend("-- " + _chunk).ToArray();
+                    }
                 }
+                catch (Exception) { _lines = null; }
                 return _lines;
             }
         }

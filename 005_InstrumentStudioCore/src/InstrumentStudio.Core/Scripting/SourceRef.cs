@@ -1,15 +1,9 @@
 namespace InstrumentStudio.Core.Scripting
 {
-    /// <summary>
-    /// A place in a registered source: the index of its <see cref="SourceCode"/> in the owning script and the line.
-    /// </summary>
+    /// <summary>A position in a script source: the source's index in <see cref="Script.GetSourceCode"/> and its line.</summary>
     public sealed class SourceRef
     {
-        public SourceRef(int sourceIdx, int fromLine)
-        {
-            SourceIdx = sourceIdx;
-            FromLine = fromLine;
-        }
+        public SourceRef(int sourceIdx, int fromLine) { SourceIdx = sourceIdx; FromLine = fromLine; }
 
         public int SourceIdx { get; }
         public int FromLine { get; }
