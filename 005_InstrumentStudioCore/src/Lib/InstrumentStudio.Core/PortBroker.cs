@@ -31,7 +31,7 @@ public static class PortBroker
     {
         if (string.IsNullOrWhiteSpace(port))
             return null;
-        var asked = HoldOverride?.Invoke(port) ?? Hardware.HoldPortForFlash(port);
+        var asked = HoldOverride?.Invoke(port) ?? Live.Hardware.HoldPortForFlash(port);
         return asked ? new Lease(port) : null;
     }
 
@@ -41,7 +41,7 @@ public static class PortBroker
     /// </summary>
     public static bool HoldForFlash(string port)
     {
-        return HoldOverride?.Invoke(port) ?? Hardware.HoldPortForFlash(port);
+        return HoldOverride?.Invoke(port) ?? Live.Hardware.HoldPortForFlash(port);
     }
 
     /// <summary>Tell the broker the port is back under whatever the owner wants it to be.</summary>
@@ -51,7 +51,7 @@ public static class PortBroker
             return;
         var back = ReleaseOverride;
         if (back != null) { back(port); return; }
-        Hardware.ReturnPort(port);
+        Live.Hardware.ReturnPort(port);
     }
 
     /// <summary>True when some owner other than the flasher has the port.</summary>
