@@ -256,6 +256,12 @@ public static class MsfsRoute
         public string Ident = "";
     }
 
+    /// <summary>The plan sources besides 0 (none) and 1 (the avionics plan): 2 is the EFB's planned route.</summary>
+    public static class PlanSource
+    {
+        public const int Efb = 2;
+    }
+
     /// <summary>One assembled plan: the waypoints, dest (-1 when unknown) and the plan's source (0 none).</summary>
     public sealed class Plan
     {

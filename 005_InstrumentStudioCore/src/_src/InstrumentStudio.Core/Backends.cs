@@ -528,6 +528,64 @@ public sealed partial class XPlanePluginBus : SimBus, IDisposable
 
     private void Send(string line) { lock (_gate) _outbox.Enqueue(line); }
 
+    /// <summary>Write everything queued while the socket is open; a failed write drops the
+    ///                       connection, and the subscriptions are replayed on the next one.</summary>
+    private void Flush()
+    {
+        NetworkStream? stream = _stream;
+        if (stream is null || !IsOpen) return;
+        var batch = new StringBuilder();
+        int lines = 0;
+        lock (_gate)
+            while (_outbox.Count > 0) { batch.Append(_outbox.Dequeue()).Append('\n'); lines++; }
+        if (lines == 0) return;
+        try
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(batch.ToString());
+            stream.Write(bytes, 0, bytes.Length);
+            _sent += lines;
+        }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException)
+        {
+            Log($"write failed: {ex.Message}");
+            lock (_gate) { _connectPending = false; Drop(); }
+            _retryAt = DateTimeOffset.UtcNow.AddSeconds(2);
+        }
+    }
+
+    /// <summary>The reading thread: bytes from the open socket go through the wire reader, which
+    ///                       hands text lines to <see cref="IngestLine"/> and video frames to
+    ///                       <see cref="VideoFrame"/>. A closed or failed socket is dropped.</summary>
+    private void ReaderLoop()
+    {
+        _wire.Line = IngestLine;
+        _wire.Frame = RaiseVideoFrame;
+        var buffer = new byte[64 * 1024];
+        while (!_stop)
+        {
+            NetworkStream? stream = _stream;
+            if (stream is null || !IsOpen) { Thread.Sleep(20); continue; }
+            try
+            {
+                int n = stream.Read(buffer, 0, buffer.Length);
+                if (n <= 0)
+                {
+                    Log("X-Plane closed the connection");
+                    lock (_gate) if (ReferenceEquals(stream, _stream)) Drop();
+                    continue;
+                }
+                _recv += n;
+                _wire.Feed(buffer, 0, n);
+            }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException or InvalidOperationException)
+            {
+                if (_stop) break;
+                Log($"read failed: {ex.Message}");
+                lock (_gate) if (ReferenceEquals(stream, _stream)) Drop();
+            }
+        }
+    }
+
     /// <summary>Bytes are not lines: a read may end mid-line, so the unfinished tail waits in
     ///                       _pending and only complete lines go to <see cref="IngestLine"/>.</summary>
     private void Ingest(string chunk)
