@@ -418,7 +418,7 @@ public sealed class SampleInstaller
                     throw new InvalidOperationException(
                         "Replace is not available for " + item.Name + ". Choose Keep both or Not now.");
                 var installedVersion = InstalledVersion(item, change.InstalledPath);
-                if (SampleVersions.Order(installedVersion, item.Version) == SampleVersionOrder.ShippedOlder)
+                if (SampleVersions.Order(installedVersion, item.Version) == SampleVersionOrder.InstalledNewer)
                     throw new InvalidOperationException(
                         "The installed copy of " + item.Name + " is version " + installedVersion +
                         ", newer than shipped version " + item.Version + ". It was not replaced.");

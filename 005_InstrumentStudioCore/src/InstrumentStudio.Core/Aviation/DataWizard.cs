@@ -331,6 +331,15 @@ public static partial class DataWizard
         Full,
     }
 
+    /// <summary>How many of the paid lines have their seat in use on this computer.</summary>
+    public static UseFill UseCoverage(IReadOnlyList<PackLine> lines, string root = null)
+    {
+        var paid = lines.Where(l => l.NeedsSeat).ToList();
+        var seats = ProductSeats.Load(root);
+        var used = paid.Count(l => seats.Contains(l.Kind));
+        return used == 0 ? UseFill.Empty : used < paid.Count ? UseFill.Partial : UseFill.Full;
+    }
+
     public static readonly string[] StepNames = ["Buy subscription", "Use on this computer", "Download data", "Ready"];
 
     /// <summary>Pages shown under the use-on-this-computer step.</summary>

@@ -101,7 +101,7 @@ public static class MarkdownDescription
                 break;
             case HtmlBlock:
                 // Markup is shown as text rather than interpreted.
-                yield return new MdParagraph(new[] { (MdInline)new MdText(block.Lines.ToString()) });
+                yield return new MdParagraph(new[] { (MdInline)new MdText(((LeafBlock)block).Lines.ToString()) });
                 break;
             case LeafBlock leaf when leaf.Inline != null:
                 yield return new MdParagraph(ReadInlines(leaf.Inline));

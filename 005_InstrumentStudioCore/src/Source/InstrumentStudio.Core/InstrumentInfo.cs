@@ -37,4 +37,8 @@ public sealed class InstrumentInfo
 
     /// Navigation flag, falling back to DataCycle when DataNav is not set.
     public bool? NavFlag => DataNav ?? DataCycle;
+
+    /// True when the package declares any of its data needs itself.
+    public bool HasDataDeclaration =>
+        DataNav.HasValue || DataCycle.HasValue || DataMap.HasValue || DataObstacles.HasValue || DataTerrain.HasValue;
 }

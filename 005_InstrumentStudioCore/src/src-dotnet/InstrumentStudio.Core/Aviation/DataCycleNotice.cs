@@ -57,6 +57,10 @@ public static partial class DataCycleNotice
     public static string NextLine(string cycle, string when) =>
         "Cycle " + cycle + " takes effect on " + when + ".";
 
+    /// <summary>A canonical cycle id: the FAA schedule's YYNN form, naming a cycle that exists.</summary>
+    public static bool IsCycleId(string? cycle)
+        => !string.IsNullOrWhiteSpace(cycle) && FaaCycles.FromId(cycle.Trim()) is not null;
+
     /// <summary>
     /// Both cycles, in their dot form — published above what is installed, compared in an
     /// order that never parses a number: the canonical dot ids run in one fixed direction,
