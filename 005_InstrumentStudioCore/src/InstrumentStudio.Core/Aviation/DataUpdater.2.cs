@@ -196,10 +196,10 @@ public static class DataUpdater
                     File.Delete(part);
                     return new DataUpdateResult(DataUpdateState.Failed, active, latest.cycle, "The download was damaged. Try again.");
                 }
-                SealedDataFile.ReadVerified(part, publicKey); // signature + format
+                SealedDataFile.ReadVerified(part, publicKey, false); // signature + format
                 File.Move(part, dest, overwrite: true);
             }
-            h = SealedDataFile.ReadVerified(dest, publicKey);
+            h = SealedDataFile.ReadVerified(dest, publicKey, true);
             if (!IdEq(h.instrument, latest.instrument) || h.cycle != latest.cycle)
                 return new DataUpdateResult(DataUpdateState.Failed, active, latest.cycle, "The downloaded pack is for a different product or cycle.");
         }
@@ -351,10 +351,10 @@ public static class DataUpdater
                     File.Delete(part);
                     return new DataUpdateResult(DataUpdateState.Failed, null, MapCycle, "The download was damaged. Try again.");
                 }
-                SealedDataFile.ReadVerified(part, publicKey); // signature + format
+                SealedDataFile.ReadVerified(part, publicKey, false); // signature + format
                 File.Move(part, dest, overwrite: true);
             }
-            h = SealedDataFile.ReadVerified(dest, publicKey);
+            h = SealedDataFile.ReadVerified(dest, publicKey, true);
             if (!IdEq(h.instrument, entry.instrument) || h.cycle != MapCycle)
                 return new DataUpdateResult(DataUpdateState.Failed, null, MapCycle, "The downloaded map pack is for a different product.");
         }

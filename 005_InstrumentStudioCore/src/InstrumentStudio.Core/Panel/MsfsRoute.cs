@@ -256,6 +256,12 @@ public static class MsfsRoute
         public string Ident = "";
     }
 
+    /// <summary>Values of <see cref="Plan.Source"/> beyond 0 (none): a plan that has fixes is 1, whichever reader gave it.</summary>
+    public static class PlanSource
+    {
+        public const int Efb = 1;
+    }
+
     /// <summary>One assembled plan: the waypoints, dest (-1 when unknown) and the plan's source (0 none).</summary>
     public sealed class Plan
     {
