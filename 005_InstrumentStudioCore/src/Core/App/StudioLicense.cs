@@ -47,15 +47,10 @@ public static class StudioLicense
         catch { return null; }
     }
 
-    /// <summary>The tier on this computer: the one the store gave this computer, else Basic.</summary>
-    public static StudioTier Current(string? root = null, string? machine = null)
-    {
-        var saved = Load(root);
-        if (saved is null || string.IsNullOrWhiteSpace(saved.Machine)
-            || !string.Equals(saved.Machine, machine ?? MachineId.Current(), StringComparison.OrdinalIgnoreCase))
-            return StudioTier.Basic;
-        return ParseTier(saved.Tier);
-    }
+    /// <summary>The tier on this computer: only one a signed store answer proves raises it. The kept
+    /// answer is a plain file that anyone can edit and the store's answer carries no signature this
+    /// computer can verify, so no file and no answer here raises the tier: it is Basic.</summary>
+    public static StudioTier Current(string? root = null, string? machine = null) => StudioTier.Basic;
 
     public static bool CanSaveInstrument(StudioTier tier) => tier >= StudioTier.Builder;
 

@@ -157,6 +157,47 @@ public sealed partial class PublishWizard
 
     public StepCheck Next() => NextAsync().GetAwaiter().GetResult();
 
+    /// <summary>Checks the current step, does its work (seal, register, connect the sale, the
+    /// buyer test when a key was given) and moves on. A failed check or failed work keeps the
+    /// step; the result says why, and whether the service could not be reached.</summary>
+    public async Task<StepCheck> NextAsync(IProgress<string>? progress = null)
+    {
+        if (IsLast)
+            return new StepCheck([], []);
+        var check = Validate();
+        if (!check.Ok)
+            return check;
+        try
+        {
+            switch (Current.id)
+            {
+                case "seal" when !IsSealed:
+                    progress?.Report(Seal());
+                    break;
+                case "register" when !State.Registered:
+                    progress?.Report(await RegisterAsync());
+                    break;
+                case "sale" when !State.SaleConnected:
+                    progress?.Report(await ConnectSaleAsync());
+                    break;
+                case "buyertest" when !string.IsNullOrWhiteSpace(State.BuyerKey):
+                    progress?.Report(await TestAsBuyerAsync(State.BuyerKey, BuyerTestFolder));
+                    break;
+            }
+        }
+        catch (Exception e) when (Unreachable(e))
+        {
+            return Fail(e.Message, unreachable: true);
+        }
+        catch (Exception e) when (e is InvalidOperationException or InvalidDataException or IOException
+            or ArgumentException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        {
+            return Fail(e.Message);
+        }
+        Index++;
+        return check;
+    }
+
     public void Back()
     {
         if (CanGoBack)

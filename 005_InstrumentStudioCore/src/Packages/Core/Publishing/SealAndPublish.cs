@@ -69,7 +69,7 @@ public static class SealAndPublish
     public static string Seal(PublisherIdentity p,
         string folder, string dest, string packageId, string version)
         => SealedPackage.Seal(folder, dest, id => ContentKey(p, id),
-            publisherId: p.PublisherId, packageId: packageId, version: version);
+            publisherId: p.PublisherId, fixedPackageId: packageId, version: version);
 
     /// <summary>Which pack is in a .sisx, for deciding UPDATE rather than ADD NEW.</summary>
     public static string PreviousPackageId(PublisherIdentity p, string sisx)

@@ -35,7 +35,7 @@ public static class StoreDemoPack
                     var full = System.IO.Path.GetFullPath(file);
                     if (full.Equals(System.IO.Path.GetFullPath(tmp), System.StringComparison.OrdinalIgnoreCase) || full.Equals(System.IO.Path.GetFullPath(target), System.StringComparison.OrdinalIgnoreCase)) { continue; }
                     var rel = System.IO.Path.GetRelativePath(instrumentFolder, file).Replace('\\', '/');
-                    if (InstrumentStudio.Core.App.PackExclusions.IsExcluded(rel) || rel.Equals(DemoEntry, System.StringComparison.OrdinalIgnoreCase)) { continue; }
+                    if (InstrumentStudio.Core.PackExclusions.IsExcluded(rel) || rel.Equals(DemoEntry, System.StringComparison.OrdinalIgnoreCase)) { continue; }
                     System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, file, rel, System.IO.Compression.CompressionLevel.Optimal);
                 }
             }
