@@ -141,8 +141,8 @@ public sealed class CydStreamer : IDisposable
         CydFit fit;
         lock (_gate) fit = _fit;
         var p = fit.ToNormal(sx, sy);
-        if (f[1] == "down" && p is { } pp) { _touchDown = true; _pointer(pp.x, pp.y, true); }
-        else if (f[1] == "up" && _touchDown) { _touchDown = false; var up = p ?? (0.5, 0.5); _pointer(up.x, up.y, false); }
+        if (f[1] == "down" && p is { } pp) { _touchDown = true; _pointer(pp.X, pp.Y, true); }
+        else if (f[1] == "up" && _touchDown) { _touchDown = false; var up = p ?? (0.5, 0.5); _pointer(up.X, up.Y, false); }
     }
 
     private void Negotiate()
