@@ -180,7 +180,7 @@ internal sealed class EncoderDxgi : IDisposable
         var desc = Texture(width, height, _bind, ResourceUsage.Default, 0);
         var staging = Texture(width, height, 0, ResourceUsage.Staging, CpuAccessFlags.Write);
         using var upload = _device.CreateTexture2D(staging);
-        var mapped = _context.Map(upload, 0, MapMode.Write, MapFlags.None);
+        var mapped = _context.Map(upload, 0, MapMode.Write, Vortice.Direct3D11.MapFlags.None);
         try
         {
             if (!_loggedMap)
@@ -213,7 +213,7 @@ internal sealed class EncoderDxgi : IDisposable
         var output = _pool[_lastSlot];
         try
         {
-            var mapped = _context.Map(_staging!, 0, MapMode.Write, MapFlags.None);
+            var mapped = _context.Map(_staging!, 0, MapMode.Write, Vortice.Direct3D11.MapFlags.None);
             try { CopyNv12(nv12, width, height, mapped); }
             finally { _context.Unmap(_staging!, 0); }
             _context.CopyResource(output.Texture, _staging!);
