@@ -326,6 +326,43 @@ public sealed partial class VELTEVIKRuntime
         return DynValue.Nil;
     }
 
+    /// <summary>sim_write_set(id, value): write a value through a sim_write declaration to the
+    /// active side, the declared scale undone and any override applied.</summary>
+    DynValue SimWriteSet(CallbackArguments args)
+    {
+        var id = Str(args, 0, "");
+        if (!_simWrites.TryGetValue(id, out var w))
+        { _host.Log.Add("sim_write_set: unknown id " + id); return DynValue.False; }
+        var value = args.Count > 1 ? args[1] : DynValue.Nil;
+        var active = SimActive();
+        if (active == "xpl" || (active == "none" && w.Xpl != null))
+        {
+            if (w.Xpl is not { Name: { } dref } x) return DynValue.False;
+            if (NumOf(ScaleSim(w.Scale, "xpl", value.ToObject()!, true)) is not { } n) return DynValue.False;
+            var v = (double)OverrideValue(w.Override, n);
+            if (_host.Bus is XPlanePluginBus xp)
+                xp.Set(dref, string.IsNullOrWhiteSpace(x.Type) ? "FLOAT" : x.Type, v, x.Index > 0 ? x.Index - 1 : 0);
+            else _host.Bus.Write(dref, v);
+            LogCmd("WRITE", dref);
+            return DynValue.True;
+        }
+        if (w.FsName == null) return DynValue.False;
+        if (NumOf(ScaleSim(w.Scale, "fs", value.ToObject()!, true)) is not { } f) return DynValue.False;
+        var val = (double)OverrideValue(w.Override, f);
+        switch (w.FsKind)
+        {
+            case "b": _host.Bus.Write(w.FsName, val); Live.Sim.SetInput(w.FsName, val); break;
+            case "l": _host.Bus.Write(w.FsName, val); Live.Sim.SetLocal(w.FsName, val); break;
+            case "k":
+                if (SimConnectLink.IsHtml(w.FsName)) Live.Sim.Html(w.FsName, val);
+                else Live.Sim.Transmit(w.FsName, MsfsKeyEvent.Data(val));
+                break;
+            default: _host.Bus.Write(w.FsName, val); Live.Sim.Set(w.FsName, w.FsUnit, val); break;
+        }
+        LogCmd("WRITE", w.FsName);
+        return DynValue.True;
+    }
+
     /// <summary>Which bound actions will not reach the display, and why.
     /// Each row carries kind = action | bind | write.</summary>
     DynValue SimBindingStatus()

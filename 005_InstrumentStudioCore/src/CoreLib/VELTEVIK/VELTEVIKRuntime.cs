@@ -168,7 +168,7 @@ namespace InstrumentStudio.Core.VELTEVIKApi
             {
                 var line = string.Join("\t", Enumerable.Range(0, a.Count).Select(i => a[i].ToPrintString()));
                 _host.Log.Add(line);
-                InstrumentStudio.Core.VELTEVIKApi.LuaDebugHub.Output(line);   // live listener (IS2.exe --lua-listen)
+                InstrumentStudio.Core.LuaDebugHub.Output(line);   // live listener (IS2.exe --lua-listen)
                 Console.WriteLine("[lua] " + line);
                 return DynValue.Nil;
             });
@@ -313,6 +313,19 @@ namespace InstrumentStudio.Core.VELTEVIKApi
                     script.Globals["MAP_STATE_SHEETS"] = JsonToLua(script, sheets);
             }
             catch { }
+        }
+
+        // A lib/ file from the data cycle beside the instrument first, then the instrument's own.
+        string? FindLibFile(string name)
+        {
+            var dataRoot = _host.DataRoot;
+            var rootPath = _host.Info.RootPath;
+            return new[]
+            {
+                dataRoot == null ? null : Path.Combine(dataRoot, "lib", name),
+                dataRoot == null ? null : Path.Combine(dataRoot, "payload", "lib", name),
+                string.IsNullOrWhiteSpace(rootPath) ? null : Path.Combine(rootPath, "lib", name),
+            }.FirstOrDefault(p => p != null && InstrumentFs.Exists(p));
         }
 
         void LoadNavData(Script script)

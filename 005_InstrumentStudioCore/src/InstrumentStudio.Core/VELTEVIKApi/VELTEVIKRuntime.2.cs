@@ -14,7 +14,7 @@ public sealed partial class VELTEVIKRuntime
 {
     public bool Isolated { get; set; }
     private Dictionary<string, object?> Vars => Isolated ? _isoVars : SiVars;
-    private List<(string[] Names, System.Action Cb)> Subs => Isolated ? _isoSubs : SiSubs;
+    private List<(string[] Names, System.Action Deliver)> Subs => Isolated ? _isoSubs : SiSubs;
 
     private DynValue HwChrAdd(CallbackArguments args)
     {
@@ -33,7 +33,7 @@ public sealed partial class VELTEVIKRuntime
     private static void HwChrText(HwNode n, int display, int line, string text)
     {
         if (n.BusId == 0) return;
-        var board = n.Pin.Length > 0 ? HardwareBus.SplitPin(n.Pin).board : null;
+        var board = n.Pin.Length > 0 ? HardwareBus.SplitPin(n.Pin).Board : null;
         Live.Hardware.Declare($"CHR {n.BusId} TXT {display} {line}", board,
             $"CHR {n.BusId} TXT {display} {line} {HardwareBus.Escape(text)}");
     }
@@ -41,7 +41,7 @@ public sealed partial class VELTEVIKRuntime
     private static void HwChrBrightness(HwNode n, int display, double brightness)
     {
         if (n.BusId == 0) return;
-        var board = n.Pin.Length > 0 ? HardwareBus.SplitPin(n.Pin).board : null;
+        var board = n.Pin.Length > 0 ? HardwareBus.SplitPin(n.Pin).Board : null;
         var hw = (int)Math.Round(Math.Clamp(brightness, 0, 1) * 15);
         Live.Hardware.Declare($"CHR {n.BusId} BRT {display}", board,
             $"CHR {n.BusId} BRT {display} {hw}");
@@ -64,7 +64,7 @@ public sealed partial class VELTEVIKRuntime
 
     /// <summary>The carrier board segment of a node's pin(s).</summary>
     private static string? HwBoard(HwNode n) =>
-        n.Pin.Length > 0 ? HardwareBus.SplitPin(n.Pin).board : null;
+        n.Pin.Length > 0 ? HardwareBus.SplitPin(n.Pin).Board : null;
 
     private static void HwStepperCalibrate(HwNode n, double position)
     {

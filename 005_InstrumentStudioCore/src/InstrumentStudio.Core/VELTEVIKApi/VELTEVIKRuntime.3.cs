@@ -195,7 +195,7 @@ public sealed partial class VELTEVIKRuntime
                 case "shut_down":
                     return LogCmd("SHUTDOWN", Str(args, 0));
                 case "timer_start":
-                    return StartTimer(args, repeating: true);
+                    return StartTimer(args, repeat: true);
                 case "timer_stop":
                     return StopTimer(args);
                 case "timer_running":

@@ -729,7 +729,7 @@ public sealed partial class VELTEVIKRuntime
 
     /// <summary>Run a widget callback with a copy of its arguments, recording
     /// the arguments it ran with against the callback.</summary>
-    private void SubCall(DynValue cb, DynValue[] values)
+    private void SubCall(DynValue cb, params DynValue[] values)
     {
         object key = CbKey(cb);
         if (key is not null)

@@ -71,7 +71,7 @@ public sealed partial class VELTEVIKRuntime
         object? val = args.Count > 1 ? args[1].ToObject() : null;
         Vars[name] = val;
         foreach (var s in Subs.ToArray())
-            if (s.names.Contains(name, StringComparer.OrdinalIgnoreCase)) s.deliver();
+            if (s.Names.Contains(name, StringComparer.OrdinalIgnoreCase)) s.Deliver();
         return DynValue.Nil;
     }
 

@@ -22,6 +22,7 @@ public sealed partial class VELTEVIKRuntime
         public Dictionary<string, bool> PinOn { get; } = new(StringComparer.OrdinalIgnoreCase);
         public int BusId, Steps;
         public double Value, Acceleration = 1, Frequency;
+        public int? Position;
         public DateTime LastTick = DateTime.MinValue;
         public DynValue Pressed, Released;
         public Action<double>? Drive;

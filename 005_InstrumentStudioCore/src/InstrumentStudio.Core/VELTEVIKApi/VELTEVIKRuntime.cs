@@ -180,6 +180,8 @@ public sealed partial class VELTEVIKRuntime
         }
         Live.Video.Attach(id, node, key, _host.Bus as XPlanePluginBus, crop, report);
     }
+    private void Log(string message) { _host.Log.Add(message); LuaDebugHub.Output(message); }
+    private static string Quote(string s) => "\"" + s + "\"";
 
     // ------------------------------------------------ property bags
     private int BagAdd(string kind, CallbackArguments args)
@@ -264,7 +266,7 @@ public sealed partial class VELTEVIKRuntime
 
         foreach (var key in node.Pins)
         {
-            Live.Hardware.Bind(id, key, (value, _) => { node.Value = value; FireSwitchIfChanged(node); });
+            Live.Hardware.Bind(id, key, (value, _) => { node.Value = value; node.PinOn[key] = value > 0.5; FireSwitchIfChanged(node); });
             Live.Hardware.Query(key);
         }
         return Num(id);
@@ -289,6 +291,16 @@ public sealed partial class VELTEVIKRuntime
             }
         }
         return last == null ? 0 : null;
+    }
+
+    /// <summary>Calls the switch's callback with its position when the position moved.</summary>
+    private void FireSwitchIfChanged(HwNode node)
+    {
+        var closed = node.Pins.Count > 1 ? node.Pins.Select(p => node.PinOn.TryGetValue(p, out var on) && on).ToList() : null;
+        var position = SwitchPosition(closed, node.Value, node.Position);
+        if (position == null || position == node.Position) return;
+        node.Position = position;
+        if (IsCb(node.Pressed)) SafeCall(node.Pressed, Num(position.Value));
     }
 
     private DynValue HwDialAdd(CallbackArguments args)

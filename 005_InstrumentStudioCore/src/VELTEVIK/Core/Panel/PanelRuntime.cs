@@ -175,7 +175,7 @@ public sealed class PanelRuntime : IDisposable
         var info = PackageLoader.ReadInfo(root);
         inst.NativeWidth = info.PrefWidth;
         inst.NativeHeight = info.PrefHeight;
-        var host = new LuaInstrumentHost(info, _bus, audioLog: null) { PumpsSharedSim = _pumpSharedSim };
+        var host = new LuaInstrumentHost(info, _bus, datarefSidecar: null) { PumpsSharedSim = _pumpSharedSim };
         try
         {
             host.UsePanelProperties(inst.Properties);
@@ -247,7 +247,7 @@ public sealed class PanelRuntime : IDisposable
             timer?.Mark("unpack + seal check: " + info.Type);
             p.NativeWidth = info.PrefWidth;
             p.NativeHeight = info.PrefHeight;
-            var host = new LuaInstrumentHost(info, _bus, audioLog: null) { PumpsSharedSim = pumpSharedSim };
+            var host = new LuaInstrumentHost(info, _bus, datarefSidecar: null) { PumpsSharedSim = pumpSharedSim };
             try
             {
                 host.UsePanelProperties(p.Properties);
@@ -724,7 +724,7 @@ public sealed class PanelRuntime : IDisposable
         {
             var info = PackageLoader.ReadInfo(PackageLoader.OpenOrExplain(old.Placement.PackagePath));
             var clean = new Dictionary<string, string>(properties);
-            fresh = new LuaInstrumentHost(info, _bus, audioLog: null);
+            fresh = new LuaInstrumentHost(info, _bus, datarefSidecar: null);
             fresh.UsePanelProperties(clean);
             fresh.TextScale = PanelTextScale.Effective(old.Placement.TextScale);
             fresh.Api.PanelId = Document.Uuid;

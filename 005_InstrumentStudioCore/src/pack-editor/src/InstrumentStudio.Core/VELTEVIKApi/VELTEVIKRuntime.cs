@@ -426,7 +426,7 @@ public sealed partial class VELTEVIKRuntime
                             SafeCall(cb, DynValue.Nil);
                             return DynValue.Nil;
                         }
-                        var (at, line) = CallingLocation(path, strict: true);
+                        var (at, line) = CallingLocation(path, quoted: true);
                         string msg = $"WARN - {at}:{line}: Static data file '{path}' not " +
                                      "found in resource folder";
                         _host.Log.Add(msg);
@@ -615,7 +615,7 @@ public sealed partial class VELTEVIKRuntime
         void Apply(SceneNode n)
         {
             // settled rotation snaps; an animation glides to it
-            if (anchorGiven) { n.RotatePivotX = ax; n.RotatePivotY = ay; }
+            if (anchorGiven) { n.AnchorX = ax; n.AnchorY = ay; }
             if (anim.Animate) { n.RotateAnim = anim.Settings; n.TargetRotation = deg; }
             else { n.TargetRotation = float.NaN; n.Rotation = deg; }
         }
