@@ -14,7 +14,7 @@ public sealed partial class VELTEVIKRuntime
 {
     public bool Isolated { get; set; }
     private Dictionary<string, object?> Vars => Isolated ? _isoVars : SiVars;
-    private List<(string[] Names, System.Action Cb)> Subs => Isolated ? _isoSubs : SiSubs;
+    private List<(string[] Names, System.Action Deliver)> Subs => Isolated ? _isoSubs : SiSubs;
 
     private DynValue HwChrAdd(CallbackArguments args)
     {
