@@ -1,0 +1,29 @@
+using InstrumentStudio.Core;
+using SkiaSharp;
+
+namespace InstrumentStudio.Tests;
+
+public class InstrumentRuntimeTests
+{
+    [Fact]
+    public void LogicLuaDrawsOnItsCanvasAndKeepsItsGlobals()
+    {
+        using var temp = new TempFolder();
+        var root = TempFolder.Instrument(temp, "gauge", """
+            drawn = 0
+            local c = canvas_add(0, 0, 100, 100, function()
+              drawn = drawn + 1
+              _rect(0, 0, 100, 100)
+              _fill("#ff0000")
+            end)
+            """);
+        using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), new SimBus());
+        host.Load();
+
+        using SKBitmap picture = host.Scene.Render();
+        var pixel = picture.GetPixel(50, 50);
+        Assert.Equal((byte)255, pixel.Red);
+        Assert.Equal((byte)0, pixel.Green);
+        Assert.True(host.Script.Globals.Get("drawn").Number >= 1);
+    }
+}
