@@ -252,7 +252,7 @@ namespace Veltevik.Stream
                     if (!tokenOk)
                     {
                         var cooldown = "";
-                        attemptOk = prompt is not null && prompt.Matches(pair, DateTime.UtcNow, ref cooldown);
+                        attemptOk = prompt is not null && prompt.Matches(pair, DateTime.UtcNow, out cooldown);
                         if (!attemptOk)
                         {
                             var resuming = !tokenOk && !attemptOk && ResumeMatches(pair, peer);
@@ -382,7 +382,7 @@ namespace Veltevik.Stream
             var tap = encoder is MediaFoundationH264Encoder mf ? " input=" + mf.InputPath : "";
             var endpoint = id.DeviceUrl.Length > 0 ? " url=" + id.DeviceUrl : "";
             var nok = encoder.KeyframeControlStatus < 0 ? " [no ICodecAPI keyframe control]" : "";
-            return $"{kind} vendor={EncoderFallback.Vendor(id.Name)} name={id.Name} backend={id.Backend}{tap}{endpoint}{nok}";
+            return $"{kind} vendor={InstrumentStudio.Core.PanelStream.EncoderFallback.Vendor(id.Name)} name={id.Name} backend={id.Backend}{tap}{endpoint}{nok}";
         }
 
         void EncodeLoop(TaskCompletionSource<string?> ready)

@@ -39,7 +39,7 @@ public sealed class LatestFrame<T> where T : class
         }
     }
 
-    public bool TryTake(out T frame)
+    public bool TryTake(ref T? frame)
     {
         lock (_gate)
         {
