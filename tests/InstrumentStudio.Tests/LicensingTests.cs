@@ -329,4 +329,80 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.Null(ChildSeat.Load(child.Path));
         Assert.False(ChildSeat.IsLive(child.Path));
     }
+
+    /// <summary>A publisher-key file for "acme" on this test machine, signed by the test root.</summary>
+    static string PublisherFile(TempFolder temp, byte[] signer, string token = "sispub_test")
+    {
+        var path = Path.Combine(temp.Path, "publisher-key.sislic");
+        SealedLicense.Save(SealedLicense.IssuePublisherKey(signer, "pub@example.com", "acme",
+            RandomNumberGenerator.GetBytes(32), [Machine], token), path);
+        return path;
+    }
+
+    PublishWizard Wizard(TempFolder temp, byte[] root) => new(WizardText.Load(), new PublishState { ServiceUrl = LicenseServer })
+    {
+        Machine = Machine, RootPublicKey = root,
+        Pending = new PendingPublish(Path.Combine(temp.Path, "pending-publish.json")),
+        PacksFolder = Path.Combine(temp.Path, "packs"),
+    };
+
+    // Jobs 40/41: Package & protect and publish: sealing works, the store stand-in refuses to register,
+    // the pack is left for later and a later session resumes at Register without sealing again.
+    [Fact]
+    public async Task PublishingSealsTheStoreRefusesToRegisterAndFinishingLaterResumes()
+    {
+        using var temp = new TempFolder();
+        var root = TestRoot();
+        var licence = PublisherFile(temp, root.Private);
+        var w = Wizard(temp, root.Public);
+        w.LoadPublisher(licence);
+        await w.NextAsync();
+        w.LoadInstrument(TempFolder.Instrument(temp, "gauge", "needle = 5\n"));
+        await w.NextAsync();
+        await w.NextAsync();
+        var sealedStep = await w.NextAsync();
+
+        var register = await w.NextAsync();
+        w.FinishLater();
+        var later = Wizard(temp, root.Public);
+        var resumed = later.Resume(later.Pending.Open().Single());
+
+        Assert.True(sealedStep.Ok, string.Join(" ", sealedStep.Errors));
+        Assert.Equal("acme.gauge", SealedPackage.Read(w.State.SealedPath!).Header.packageId);
+        Assert.Equal("needle = 5\n", System.Text.Encoding.UTF8.GetString(
+            SealedOpen.Decrypt(w.State.SealedPath!, licence, Machine, root.Public)["logic.lua"]));
+        Assert.False(register.Ok);
+        Assert.False(register.Unreachable);
+        Assert.Equal("This licence server has no certificate to give.", register.Errors.Single());
+        Assert.False(w.State.Registered);
+        Assert.Null(resumed);
+        Assert.Equal("register", later.Current.id);
+        Assert.Equal(w.State.SealedPath, later.State.SealedPath);
+    }
+
+    // Job 40: a publisher file the trust root did not sign, an output inside the instrument, and a
+    // pack of another publisher are refused.
+    [Fact]
+    public void PublishingRefusesAForgedPublisherFileAndBadPlaces()
+    {
+        using var temp = new TempFolder();
+        var root = TestRoot();
+        var forged = Wizard(temp, root.Public);
+        forged.LoadPublisher(PublisherFile(temp, TestRoot().Private));
+        var w = Wizard(temp, root.Public);
+        w.LoadPublisher(PublisherFile(temp, root.Private));
+        var folder = TempFolder.Instrument(temp, "gauge", "x = 1\n");
+        w.LoadInstrument(folder);
+        w.SetOutputPath(Path.Combine(folder, "gauge.sisx"));
+        using var other = new TempFolder();
+        var (othersPack, _, _) = Sealed(other);
+
+        Assert.Null(forged.State.Publisher);
+        Assert.False(forged.Validate("welcome").Ok);
+        Assert.False(w.Validate("seal").Ok);
+        Assert.Throws<InvalidOperationException>(() => w.Seal());
+        Assert.False(File.Exists(Path.Combine(folder, "gauge.sisx")));
+        Assert.NotNull(w.UsePrevious(othersPack));
+        Assert.False(w.State.IsUpdate);
+    }
 }

@@ -167,6 +167,7 @@ public sealed partial class PublishWizard
         var check = Validate();
         if (!check.Ok)
             return check;
+        progress ??= new Progress<string>(); // progress?.Report(Seal()) would skip the work itself
         try
         {
             switch (Current.id)
