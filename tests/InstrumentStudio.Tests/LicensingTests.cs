@@ -222,19 +222,40 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.True(File.Exists(licence));
     }
 
-    // Job 44: Demo Flight lasts 15 minutes on Basic, the only tier this computer can be on.
+    // Job 44: Demo Flight: a sealed pack nobody bought runs its demo on a panel for 15 minutes, then stops.
     [Fact]
-    public void DemoFlightEndsAfterFifteenMinutesOnTheBasicTier()
+    public void DemoFlightOfAnUnboughtPackEndsAfterFifteenMinutes()
     {
-        var tier = StudioLicense.Current();
-        var start = new DateTime(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-        var session = new DemoFlightSession();
-        session.Start(tier, start);
+        using var temp = new TempFolder();
+        var folder = TempFolder.Instrument(temp, "gauge", "x = 1\n");
+        StoreDemoPack.WriteFullInstrumentDemo(folder);
+        var sisx = Path.Combine(temp.Path, "gauge.sisx");
+        var packageId = SealedPackage.Seal(folder, sisx, _ => RandomNumberGenerator.GetBytes(32));
+        var now = new DateTime(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var doc = new InstrumentStudio.Core.Panel.PanelDocument();
+        doc.Instruments.Add(new InstrumentStudio.Core.Panel.PanelInstrument { PackagePath = sisx, Width = 100, Height = 100 });
+        string? ended = null;
+        try
+        {
+            using var panel = new InstrumentStudio.Core.Panel.PanelRuntime(doc, new InstrumentStudio.Core.SimBus(), clock: () => now);
+            panel.DemoFlightEnded += m => ended = m;
+            int demos = panel.DemoCount;
+            now = now.AddMinutes(14);
+            panel.Pump();
+            var afterFourteen = (panel.DemoCount, ended);
+            now = now.AddMinutes(1);
+            panel.Pump();
 
-        Assert.False(session.HasExpired(tier, start.AddMinutes(14.9)));
-        Assert.True(session.HasExpired(tier, start.AddMinutes(15)));
-        Assert.Equal(TimeSpan.Zero, session.Remaining(tier, start.AddHours(1)));
-        Assert.False(DemoFlightSession.IsLimited(StudioTier.Builder));
+            Assert.Equal(1, demos);
+            Assert.Equal((1, (string?)null), afterFourteen);
+            Assert.Equal(0, panel.DemoCount);
+            Assert.Equal(DemoFlightLimit.EndedNotice, ended);
+        }
+        finally
+        {
+            foreach (var d in Directory.Exists(StoreDemoPack.DemoRoot) ? Directory.GetDirectories(StoreDemoPack.DemoRoot, packageId + "-*") : [])
+                Directory.Delete(d, true);
+        }
     }
 
     // Job 42: Studio tier sign-in against the store stand-in: refused, nothing kept, the tier stays Basic.
