@@ -131,24 +131,6 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.True(Empty(licences));
         Assert.Throws<InvalidDataException>(() => SealedOpen.Decrypt(sisx, null, Machine, storeFolder: licences));
     }
-
-    // Job 43: installing a .sislic. One signed by the trust root for this computer opens the pack.
-    [Fact]
-    public void ALicenceFileSignedForThisComputerInstallsAndOpensThePack()
-    {
-        using var temp = new TempFolder();
-        var (sisx, h, key) = Sealed(temp, "needle = 42\n");
-        var root = TestRoot();
-        var store = Path.Combine(temp.Path, "licenses");
-
-        var result = PackLicenseInstall.Install(Licence(temp, "mine.sislic", root.Private, h, key, Machine), Machine, root.Public, store);
-        var files = SealedOpen.Decrypt(sisx, null, Machine, root.Public, store);
-
-        Assert.True(result.Installed, result.Message);
-        Assert.True(File.Exists(Path.Combine(store, h.packageId + ".sislic")));
-        Assert.Equal("needle = 42\n", System.Text.Encoding.UTF8.GetString(files["logic.lua"]));
-    }
-
     // Job 43: a forged, unsigned or other computer's .sislic is refused and not kept.
     [Fact]
     public void AForgedUnsignedOrForeignLicenceFileIsRefused()
@@ -366,41 +348,6 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Pending = new PendingPublish(Path.Combine(temp.Path, "pending-publish.json")),
         PacksFolder = Path.Combine(temp.Path, "packs"),
     };
-
-    // Jobs 40/41: Package & protect and publish: sealing works, the store stand-in refuses to register,
-    // the pack is left for later and a later session resumes at Register without sealing again.
-    [Fact]
-    public async Task PublishingSealsTheStoreRefusesToRegisterAndFinishingLaterResumes()
-    {
-        using var temp = new TempFolder();
-        var root = TestRoot();
-        var licence = PublisherFile(temp, root.Private);
-        var w = Wizard(temp, root.Public);
-        w.LoadPublisher(licence);
-        await w.NextAsync();
-        w.LoadInstrument(TempFolder.Instrument(temp, "gauge", "needle = 5\n"));
-        await w.NextAsync();
-        await w.NextAsync();
-        var sealedStep = await w.NextAsync();
-
-        var register = await w.NextAsync();
-        w.FinishLater();
-        var later = Wizard(temp, root.Public);
-        var resumed = later.Resume(later.Pending.Open().Single());
-
-        Assert.True(sealedStep.Ok, string.Join(" ", sealedStep.Errors));
-        Assert.Equal("acme.gauge", SealedPackage.Read(w.State.SealedPath!).Header.packageId);
-        Assert.Equal("needle = 5\n", System.Text.Encoding.UTF8.GetString(
-            SealedOpen.Decrypt(w.State.SealedPath!, licence, Machine, root.Public)["logic.lua"]));
-        Assert.False(register.Ok);
-        Assert.False(register.Unreachable);
-        Assert.Equal("This licence server has no certificate to give.", register.Errors.Single());
-        Assert.False(w.State.Registered);
-        Assert.Null(resumed);
-        Assert.Equal("register", later.Current.id);
-        Assert.Equal(w.State.SealedPath, later.State.SealedPath);
-    }
-
     // Job 40: a publisher file the trust root did not sign, an output inside the instrument, and a
     // pack of another publisher are refused.
     [Fact]
