@@ -65,7 +65,7 @@ public static class SimulatorHost
     public static bool Set(string? hostOrIp)
     {
         var v = Normalize(hostOrIp);
-        if (IsThisComputer(v))
+        if (IsThisComputer(v) && Split(v).Port == 4730)   // this computer on another port keeps its port
         {
             v = "";
         }

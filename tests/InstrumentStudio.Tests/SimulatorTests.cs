@@ -1,0 +1,158 @@
+using InstrumentStudio.Core;
+using InstrumentStudio.Core.App;
+using InstrumentStudio.Core.Panel;
+
+namespace InstrumentStudio.Tests;
+
+/// <summary>Tests that change VeltevikSettings.FileOverride run one at a time.</summary>
+[CollectionDefinition("settings", DisableParallelization = true)]
+public class SettingsCollection { }
+
+[Collection("settings")]
+public class SimulatorTests
+{
+    const string Ias = "sim/cockpit2/gauges/indicators/airspeed_kts_pilot";
+
+    [Fact]
+    public void TheLiveLinkReadsSetsAndCommandsXPlaneAtTheSavedSimulatorComputer()
+    {
+        using var temp = new TempFolder();
+        VeltevikSettings.FileOverride = Path.Combine(temp.Path, "settings.json");
+        try
+        {
+            int port = StandIn.FreePort();
+            using var xplane = new StandIn("stubs/xplane/xplane_standin.py", "--port", port.ToString(),
+                "--bind", "127.0.0.1", "--icao", "C172", "--set", Ias + "=95");
+            SimulatorHost.Set("127.0.0.1:" + port);
+            using var bus = new XPlanePluginBus(null, 4730);   // as the main window builds it: follows the setting
+
+            object? ias = null, icao = null;
+            int flaps = 0;
+            bus.SubscribeRemote(Ias, "float", v => ias = v);
+            bus.SubscribeRemote("sim/aircraft/view/acf_ICAO", "byte[40]", v => icao = v);   // as AircraftWatcher reads it
+            bus.WatchCommand("sim/flight_controls/flaps_down", _ => flaps++);
+
+            Assert.True(StandIn.Until(() => ias is 95.0 && icao is not null, step: bus.Pump), $"ias={ias} icao={icao}");
+            Assert.Equal("C172", icao as string);
+            Assert.Equal(port, bus.Port);
+
+            bus.Set(Ias, "float", 120.0);
+            bus.CommandOnce("sim/flight_controls/flaps_down");
+            Assert.True(StandIn.Until(() => ias is 120.0 && flaps == 1, step: bus.Pump), $"ias={ias} flaps={flaps}");
+        }
+        finally { VeltevikSettings.FileOverride = null; }
+    }
+
+    [Theory]
+    [InlineData("", "127.0.0.1", 4730)]
+    [InlineData("sim-pc:4740", "sim-pc", 4740)]
+    [InlineData("http://sim-pc/", "sim-pc", 4730)]
+    [InlineData("[::1]:4741", "::1", 4741)]
+    [InlineData("fe80::1", "fe80::1", 4730)]
+    [InlineData("sim-pc:99999", "sim-pc:99999", 4730)]
+    public void TheSimulatorComputerSettingSplitsIntoHostAndPort(string saved, string host, int port)
+        => Assert.Equal((host, port), SimulatorHost.Split(saved));
+
+    [Fact]
+    public void AnUnknownDatarefReadsZeroAndByteArraysArriveAsBytes()
+    {
+        using var bus = new XPlanePluginBus("127.0.0.1", 1);   // nothing listens: lines are fed by hand
+        object? missing = null, bytes = null;
+        int a = bus.SubscribeRaw("sim/nothing/here", "int[3]", v => missing = v);
+        int b = bus.SubscribeRaw("sim/some/bytes", "byte[4]", v => bytes = v);
+        bus.Receive($"ERR unknown dataref {a} sim/nothing/here");
+        bus.Receive($"VAL {b} B 4142");
+        bus.Apply();
+
+        Assert.Equal(new int[3], missing);
+        Assert.Equal(new[] { 0x41, 0x42 }, bytes);
+    }
+
+    [Fact]
+    public void OnlyTheNewestValueOfADatarefIsDeliveredInOnePass()
+    {
+        using var bus = new XPlanePluginBus("127.0.0.1", 1);
+        var seen = new List<object?>();
+        int id = bus.SubscribeRaw(Ias, "float", seen.Add);
+        bus.Receive($"VAL {id} F 80");
+        bus.Receive($"VAL {id} F 81.5");
+        bus.Apply();
+
+        Assert.Equal(new object?[] { 81.5 }, seen);
+    }
+
+    [Fact]
+    public void MockFlightValuesReachTheInstrumentsSubscribedDataref()
+    {
+        using var temp = new TempFolder();
+        var root = TempFolder.Instrument(temp, "asi", $$"""
+            ias = -1
+            xpl_dataref_subscribe("{{Ias}}", "FLOAT", function(v) ias = v end)
+            """);
+        var bus = new SimBus();
+        using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), bus);
+        host.Load();
+        var mock = new MockFlight { Clock = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc) };
+        mock["ias"] = 140;
+
+        mock.Publish(bus.Write);   // the Mock Flight tab's write when the override is off
+        host.Api.PumpTimers();     // the engine's worker pass delivers to Lua
+
+        Assert.Equal(140, host.Script.Globals.Get("ias").Number);
+        Assert.Equal(140 * 0.514444, bus.Read("sim/flightmodel/position/true_airspeed"), 6);
+    }
+
+    [Fact]
+    public void WhileOverriddenTheSimulatorNoLongerMovesTheValue()
+    {
+        var bus = new SimBus();
+        var mock = new MockFlight();
+        mock["ias"] = 140;
+        mock.Publish(bus.WriteOverride);
+
+        bus.Write(Ias, 60.0);
+        Assert.Equal(140, bus.Read(Ias));
+        bus.ClearOverrides();
+        bus.Write(Ias, 60.0);
+        Assert.Equal(60, bus.Read(Ias));
+    }
+
+    [Fact]
+    public void MockFlightFansOutHeadingEngineArraysAndTheGpsFailure()
+    {
+        var values = new Dictionary<string, object>();
+        var mock = new MockFlight { GpsFailed = true, MagVarAuto = false };
+        mock["hdg"] = 10;
+        mock["magvar"] = 15;   // east variation: magnetic = true - 15
+        mock.Publish((k, v) => values[k] = v);
+
+        Assert.Equal(10.0, values["sim/flightmodel/position/true_psi"]);
+        Assert.Equal(355.0, values["sim/flightmodel/position/mag_psi"]);
+        Assert.Equal(8, ((double[])values["sim/cockpit2/engine/indicators/engine_speed_rpm"]).Length);
+        Assert.Equal(6, values["sim/operation/failures/rel_gps"]);
+        var egt = (double[])values["sim/cockpit2/engine/indicators/EGT_CYL_deg_C"];
+        Assert.Equal((1350 - 15 - 32) * 5 / 9.0, egt[0], 6);
+        Assert.Equal((1350 - 32) * 5 / 9.0, egt[7], 6);   // past the offsets: the average
+    }
+
+    [Fact]
+    public void TheNiceKnobIsOnUntilSwitchedOffAndAnInstanceOverrideWins()
+    {
+        using var temp = new TempFolder();
+        var saved = NiceKnobSetting.FilePath;
+        NiceKnobSetting.FilePath = Path.Combine(temp.Path, "NiceKnob.json");
+        try
+        {
+            const string uuid = "6f1c2d3e-0000-4000-8000-000000000003";
+            Assert.True(NiceKnobSetting.Get(uuid));
+            NiceKnobSetting.Set(uuid, false);
+            Assert.False(NiceKnobSetting.Get(uuid.ToUpperInvariant()));
+            Assert.True(NiceKnobSetting.Effective(uuid, true));
+            NiceKnobSetting.Set(uuid, true);
+            Assert.DoesNotContain(uuid, File.ReadAllText(NiceKnobSetting.FilePath));
+            File.WriteAllText(NiceKnobSetting.FilePath, "{ damaged");
+            Assert.True(NiceKnobSetting.Get(uuid));
+        }
+        finally { NiceKnobSetting.FilePath = saved; }
+    }
+}
