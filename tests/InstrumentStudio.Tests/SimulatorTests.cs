@@ -156,3 +156,74 @@ public class SimulatorTests
         finally { NiceKnobSetting.FilePath = saved; }
     }
 }
+
+public class AircraftPanelTests
+{
+    static readonly LoadedAircraft Skyhawk = new("X-Plane", "Cessna 172 SP", "C172", "",
+        "Aircraft/Laminar Research/Cessna 172 SP/Cessna_172SP.acf");
+
+    static (string, PanelDocument) Panel(TempFolder temp, string name, string? autoSelect, params PanelMatch[] rules)
+    {
+        var path = Path.Combine(temp.Path, name + ".sispanel");
+        PanelDocumentIO.Save(path, new PanelDocument { Name = name, AutoSelect = autoSelect, Match = rules.ToList() });
+        return (path, PanelDocumentIO.Load(path));   // read back as the panel list reads it
+    }
+
+    [Fact]
+    public void TheMostSpecificPanelIsSuggestedForTheLoadedAircraft()
+    {
+        using var temp = new TempFolder();
+        var any = Panel(temp, "Any single", null, new PanelMatch { Sim = "*", Aircraft = ["C1*"] });
+        var skyhawk = Panel(temp, "Skyhawk", "switch", new PanelMatch { Sim = "X-Plane", Aircraft = ["Cessna_172SP"] });
+        var msfs = Panel(temp, "MSFS only", null, new PanelMatch { Sim = "MSFS 2024", Aircraft = ["*"] });
+
+        var pick = PanelSuggest.Pick(Skyhawk, [any, msfs, skyhawk]);
+
+        Assert.NotNull(pick);
+        Assert.Equal(skyhawk.Item1, pick.Path);
+        Assert.Equal(PanelAutoMode.Switch, pick.Mode);
+        Assert.Equal("Cessna 172 SP is loaded. The panel “Skyhawk” is set up for it.", pick.Message);
+    }
+
+    [Fact]
+    public void NoSuggestionForAPanelOffAlreadyOpenOrWhenTheOpenDocumentMatches()
+    {
+        using var temp = new TempFolder();
+        var off = Panel(temp, "Off", "off", new PanelMatch { Sim = "xpl", Aircraft = ["C172"] });
+        var on = Panel(temp, "On", null, new PanelMatch { Sim = "xpl" });
+
+        Assert.Null(PanelSuggest.Pick(Skyhawk, [off]));
+        Assert.Null(PanelSuggest.Pick(Skyhawk, [on], currentPath: on.Item1));
+        Assert.Null(PanelSuggest.Pick(Skyhawk, [on], current: on.Item2));
+        Assert.Equal(PanelAutoMode.Suggest, PanelSuggest.Pick(Skyhawk, [on])!.Mode);
+    }
+
+    [Theory]
+    [InlineData("c17?", "C172", true)]
+    [InlineData("*172*", "Cessna 172 SP", true)]
+    [InlineData("C17", "C172", false)]
+    [InlineData("*", "", false)]
+    [InlineData("a*b*c", "aXbYbZc", true)]
+    [InlineData("a*b", "aXbY", false)]
+    public void AircraftPatternsMatchTheWholeTextIgnoringCase(string pattern, string text, bool hit)
+        => Assert.Equal(hit, AircraftMatch.Glob(pattern, text));
+
+    [Theory]
+    [InlineData("fs", "MSFS 2024", true)]
+    [InlineData("fs2020", "MSFS", true)]
+    [InlineData("fs2020", "MSFS 2024", false)]
+    [InlineData("xpl", "MSFS 2024", false)]
+    public void ARuleForMsfsTakesEitherEdition(string ruleSim, string loadedSim, bool hit)
+    {
+        var doc = new PanelDocument { Match = [new PanelMatch { Sim = ruleSim }] };
+        Assert.Equal(hit, AircraftMatch.PanelMatches(doc, Skyhawk with { Sim = loadedSim }));
+    }
+
+    [Fact]
+    public void ALegacyRuleMatchesAnyOfItsGlobsOnTheCodeOrTheName()
+    {
+        Assert.True(AircraftMatch.LegacyRule(" PA28 , c17* ", "C172", ""));
+        Assert.True(AircraftMatch.LegacyRule("*Skyhawk*", "", "Cessna Skyhawk"));
+        Assert.False(AircraftMatch.LegacyRule("", "C172", "Cessna"));
+    }
+}
