@@ -19,7 +19,9 @@ public sealed class StandIn : IDisposable
         Process = Process.Start(info)!;
         Process.ErrorDataReceived += (_, _) => { };
         Process.BeginErrorReadLine();
-        FirstLine = Process.StandardOutput.ReadLine() ?? "";
+        var first = Process.StandardOutput.ReadLineAsync();
+        if (!first.Wait(10000)) { Dispose(); throw new TimeoutException(script + " said nothing"); }
+        FirstLine = first.Result ?? "";
         // Keep draining its output so it never blocks on a full pipe.
         var output = Process.StandardOutput;
         new Thread(() => { try { while (output.ReadLine() is not null) { } } catch (IOException) { } catch (ObjectDisposedException) { } })
