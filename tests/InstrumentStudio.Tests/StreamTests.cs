@@ -37,4 +37,17 @@ public class StreamTests
         }
         finally { StreamLaunch.Started?.Dispose(); }
     }
+
+    [Fact]
+    public void APeerFailsCleanlyAndTheExitPathStillCompletes()
+    {
+        var refused = Assert.Throws<InvalidOperationException>(() => new WebRtcPeer(offerer: true));
+        bool stopped = false;
+
+        WebRtcPeer.FinishProcess(() => stopped = true);
+
+        Assert.Contains("could not create a peer connection", refused.Message);
+        Assert.True(stopped);
+        Assert.Equal(0, WebRtcPeer.OpenCount);
+    }
 }
