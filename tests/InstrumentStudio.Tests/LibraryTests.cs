@@ -2,6 +2,7 @@ using System.IO.Compression;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Library;
+using InstrumentStudio.Core.Samples;
 
 namespace InstrumentStudio.Tests;
 
@@ -290,5 +291,39 @@ public class LibraryTests
         var noLogic = Zip(temp, "nologic.zip", ("info.xml", Info(NewId, "N")));
         Assert.Throws<InvalidDataException>(() => InstrumentUnpacker.Unpack(InstrumentUnpacker.Inspect(noLogic, library, []), false));
         Assert.Empty(Directory.GetFileSystemEntries(library));
+    }
+
+    // Job 59: the first-run screen's choice becomes the library's install folder and is shown once.
+    [Fact]
+    public void FirstRunRecordsTheChosenFolderInTheSharedLibraryAndIsNotShownAgain()
+    {
+        using var temp = new TempFolder();
+        SharedLibrary.SharedPathOverride = Path.Combine(temp.Path, "cfg", "library-folders.json");
+        SharedLibrary.StudioSettingsOverride = Path.Combine(temp.Path, "cfg", "none.json");
+        SharedLibrary.PanelLibraryOverride = Path.Combine(temp.Path, "cfg", "none2.json");
+        FirstRun.RecordPathOverride = Path.Combine(temp.Path, "local", "first-run.json");
+        try
+        {
+            string? NoEnv(string _) => null;
+            Assert.True(FirstRun.ShouldShow(NoEnv));
+            SharedLibrary.Save(new SharedLibrary.Data { Folders = [Path.Combine(temp.Path, "old")] });
+
+            var chosen = Path.Combine(temp.Path, "My Instruments");
+            FirstRun.Complete(chosen, installSamples: false);
+
+            Assert.False(FirstRun.ShouldShow(NoEnv));
+            Assert.True(FirstRun.ShouldShow(v => v == FirstRun.ForceVariable ? "1" : null));
+            Assert.True(Directory.Exists(chosen));
+            var library = SharedLibrary.Load();
+            Assert.Equal(chosen, library.InstallFolder);
+            Assert.Equal([chosen, Path.Combine(temp.Path, "old")], library.Folders);
+            Assert.False(FirstRun.SamplesEnabled());
+            Assert.True(FirstRun.PremiumEnabled());
+        }
+        finally
+        {
+            SharedLibrary.SharedPathOverride = SharedLibrary.StudioSettingsOverride = SharedLibrary.PanelLibraryOverride = null;
+            FirstRun.RecordPathOverride = null;
+        }
     }
 }

@@ -1,4 +1,3 @@
-using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Samples;
 
