@@ -11,7 +11,7 @@ using IO = System.IO;
 using Ports = System.IO.Ports;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Hardware;
-using InstrumentStudio.Core.Live;
+using static InstrumentStudio.Core.Live;
 using Threading = System.Threading;
 
 namespace InstrumentStudio.Ui;

@@ -17,7 +17,7 @@ namespace InstrumentStudio.Ui;
 /// <summary>
 /// The instrument list with its author / price / kind filters, plus the shared menu entries for an item.
 /// </summary>
-public class InstrumentPicker : UserControl
+public partial class InstrumentPicker : UserControl
 {
     public InstrumentPicker()
     {

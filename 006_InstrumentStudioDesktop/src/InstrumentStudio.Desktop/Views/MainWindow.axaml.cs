@@ -22,7 +22,7 @@ using InstrumentStudio.Core.FlightPlans;
 using InstrumentStudio.Core.Publishing;
 using InstrumentStudio.Core.Sealing;
 using InstrumentStudio.Core.Setup;
-using InstrumentStudio.Stream;
+using Veltevik.Stream;
 using InstrumentStudio.Ui;
 using InstrumentStudio.BleHost;
 

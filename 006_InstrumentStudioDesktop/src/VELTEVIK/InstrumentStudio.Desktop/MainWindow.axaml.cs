@@ -30,7 +30,7 @@ using InstrumentStudio.Desktop.ViewModels;
 using InstrumentStudio.Ui;
 using SimulationPanel.Desktop;
 using SimulationPanel.Desktop.Views;
-using InstrumentStudio.Stream;
+using Veltevik.Stream;
 
 namespace InstrumentStudio.Desktop.Views;
 

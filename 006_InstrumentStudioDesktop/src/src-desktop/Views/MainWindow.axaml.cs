@@ -20,10 +20,8 @@ using InstrumentStudio.Core.FlightPlans;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Scripting;
 using InstrumentStudio.Core.Sealing;
-using InstrumentStudio.Core.Validate;
 using InstrumentStudio.Desktop.ViewModels;
 using InstrumentStudio.Desktop.Views;
-using SimulationPanel.Ui;
 using InstrumentStudio.Ui;
 
 namespace InstrumentStudio.Desktop.Views;

@@ -12,10 +12,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Aviation;
-using InstrumentStudio.Core.Bundles;
-using InstrumentStudio.Core.Data;
 using InstrumentStudio.Core.Hardware;
-using InstrumentStudio.Core.Instruments;
 using InstrumentStudio.Ui;
 
 namespace InstrumentStudio.Desktop.Views;
@@ -185,6 +182,7 @@ public partial class MainWindow : Window
         });
     }
 
+#if false
     // Runs the data check or download for an instrument. A check that isn't
     // manual runs in the background and stays quiet except for real updates.
     private async Task CheckDataAsync(string uuid, bool manual)
@@ -278,4 +276,5 @@ public partial class MainWindow : Window
         // nothing came down; otherwise the background check stays silent.
         if (updated || manual) StatusText.Text = text;
     }
+#endif
 }

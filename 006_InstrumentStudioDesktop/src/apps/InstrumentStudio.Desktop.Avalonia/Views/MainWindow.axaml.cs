@@ -12,18 +12,11 @@ using Avalonia.Threading;
 using System.CodeDom.Compiler;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
-using InstrumentStudio.Core.Current;
-using InstrumentStudio.Core.Gns;
-using InstrumentStudio.Core.History;
 using InstrumentStudio.Core.Sealing;
-using InstrumentStudio.Core.Training;
 using InstrumentStudio.Desktop.ViewModels;
 using InstrumentStudio.Ui;
-using InstrumentStudio.Ui.Xaml;
 using SimulationPanel.Desktop.Views;
-using InstrumentStudio.Core.Catalogs;
 using InstrumentStudio.Core.Library;
-using InstrumentStudio.Core.Openers;
 
 namespace InstrumentStudio.Desktop.Views;
 
@@ -344,9 +337,6 @@ public partial class MainWindow : Window
     internal global::Avalonia.Controls.TextBlock DataCycleBannerText;
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
     internal global::Avalonia.Controls.TextBlock StatusText;
-    private readonly Dictionary<AdvancedFeature, bool> _featureChecked = new Dictionary<AdvancedFeature, bool>();
-    private readonly Dictionary<AdvancedFeature, MenuItem> _featureItems = new Dictionary<AdvancedFeature, MenuItem>();
-    private readonly MainViewModel _vm;
 
     private async Task ActivateWithCodeFromMenu()
     {

@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
-using InstrumentStudio.Core.Live;
+using static InstrumentStudio.Core.Live;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;

@@ -9,7 +9,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Avalonia.Threading;
 using InstrumentStudio.Core.Hardware;
-using InstrumentStudio.Core.Live;
+using static InstrumentStudio.Core.Live;
 
 namespace InstrumentStudio.Desktop.Views;
 
