@@ -564,6 +564,43 @@ public partial class MainWindow : Window
         EnsureLibraryWatch();
     }
 
+    // A row click always opens.
+    private void OpenSelectedLibraryItem()
+    {
+        if (Picker.List.SelectedItem is CatalogItem { LocalPath: { } p })
+            OpenFromLibrary(p);
+    }
+
+    /// <summary>
+    /// Puts the notice in the status line and shows it in a small modal
+    /// "Map data required" box with a single Close button.
+    /// </summary>
+    private async void ShowMapDataRequired(string notice)
+    {
+        StatusText.Text = notice;
+
+        var close = new Button
+        {
+            Content = "Close",
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Margin = new Thickness(0, 16, 0, 0),
+        };
+        var panel = new StackPanel { Margin = new Thickness(20) };
+        panel.Children.Add(new TextBlock { Text = notice, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(close);
+
+        var box = new Window
+        {
+            Title = "Map data required",
+            Width = 480,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = panel,
+        };
+        close.Click += (_, _) => box.Close();
+        await box.ShowDialog(this);
+    }
+
     private async void ScanLibrary()
     {
         var roots = LibraryRoots.All();

@@ -8,6 +8,7 @@ using System.Threading;
 using Avalonia.Media.Imaging;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
+using InstrumentStudio.Core.FlightPlans;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.VELTEVIKApi;
 using InstrumentStudio.Licensing;
