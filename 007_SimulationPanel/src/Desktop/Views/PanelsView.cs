@@ -14,7 +14,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
-using InstrumentStudio.Core.Live;
+using static InstrumentStudio.Core.Live;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Samples;

@@ -10,8 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using InstrumentStudio.Core;
-using InstrumentStudio.Core.Catalog;
-using InstrumentStudio.Core.Instruments;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Ui;
 
@@ -339,80 +337,6 @@ public partial class PanelsView : UserControl
     // --- Find panels ---
 
     private async void OnFindPanels(object? sender, RoutedEventArgs e) => await FindPanelsAsync();
-
-    /// <summary>Only copies/moves through this in-app dialog. Returns copies added, or -1 if the dialog was cancelled.</summary>
-    public async System.Threading.Tasks.Task<int> FindPanelsAsync()
-    {
-        var folder = InstrumentStudio.Core.App.PanelsFolder.Current();
-        var progress = new ProgressDialog { Title = "Find panels", Message = "Scanning your computer for panel files…" };
-        progress.Show();
-        List<FoundPanel> found;
-        try
-        {
-            found = await System.Threading.Tasks.Task.Run(() => PanelFileFinder.Find());
-        }
-        finally
-        {
-            progress.Close();
-        }
-        if (found.Count == 0)
-        {
-            await MessageBox.ShowAsync("Find panels", "No panel files found outside " + folder + ".", HostWindow);
-            return 0;
-        }
-        // Already in Panels or in an Archive folder -> unticked; everything else ticked
-        // (but nothing happens until you pick Copy or Move, which run the ticked boxes only).
-        var result = await AskFoundPanelsAsync(found, folder);
-        if (result is null || result.Value.Panels.Count == 0)
-        {
-            return result is not null ? 0 : -1;
-        }
-        var (picked, move) = result.Value;
-        var copied = 0;
-        var failed = new List<string>();
-        foreach (var f in picked)
-        {
-            try
-            {
-                // Same-name, already in the Panels folder -> don't silently
-                // add a "(2)" next to it — show both, let the user decide.
-                var name = StudioGuard.SafeFileName(f.Name);
-                var in_panels = new FileInfo(Path.Combine(folder, name + ".json"));
-                if (!PathEqIgnoringCase(Path.GetDirectoryName(f.Path)!, folder) && in_panels.Exists
-                    && !string.Equals(File.ReadAllText(in_panels.FullName), File.ReadAllText(f.Path), StringComparison.Ordinal))
-                {
-                    var decision = move ? ShowMoveCollisionDialog(name, folder) : ShowCollisionDialog(name, folder);
-                    if (decision.Cancelled)
-                    {
-                        break;      // leave this one (and the rest) untouched
-                    }
-                    if (decision.Rename is not null)
-                    {
-                        name = decision.Rename;
-                    }
-                }
-                if (move)
-                {
-                    PanelFileFinder.Move(f.Path, folder, name);
-                }
-                else
-                {
-                    PanelFileFinder.Copy(f.Path, folder, name);
-                }
-                copied++;
-            }
-            catch (System.Exception ex)
-            {
-                failed.Add(Path.GetFileNameWithoutExtension(f.Path) + " — " + ex.Message);
-            }
-        }
-        RefreshPanelList();
-        if (failed.Count > 0)
-        {
-            await MessageBox.ShowAsync("Find panels", (move ? "Moved " : "Copied ") + copied + " of " + picked.Count + " panel" + (picked.Count == 1 ? "" : "s") + ".\n\nCouldn't " + (move ? "move" : "copy") + ":\n" + string.Join("\n", failed), HostWindow);
-        }
-        return copied;
-    }
 
     /// <summary>Show FindPanelsAsync's checklist and return the picks + chosen action (copy/move). Null when cancelled.</summary>
     private async System.Threading.Tasks.Task<(IReadOnlyList<FoundPanel> Panels, bool Move)?> AskFoundPanelsAsync(List<FoundPanel> found, string folder)

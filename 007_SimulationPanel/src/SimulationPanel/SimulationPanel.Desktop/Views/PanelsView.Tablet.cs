@@ -16,8 +16,6 @@ using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;
 using InstrumentStudio.Ui;
-using SimulationPanel.Desktop.Licensing;
-using SimulationPanel.Desktop.Services;
 using View = Avalonia.Controls.Control;
 
 namespace SimulationPanel.Desktop.Views;

@@ -18,7 +18,6 @@ using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Sealing;
-using SimulationPanel.Desktop.Licensing;
 
 namespace SimulationPanel.Desktop.Views;
 

@@ -14,10 +14,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using InstrumentStudio.Core;
-using InstrumentStudio.Core.Connection;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
-using InstrumentStudio.Core.Runtime;
 using InstrumentStudio.Ui;
 using SimulationPanel.Desktop.ViewModels;
 

@@ -11,8 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using InstrumentStudio.Core.Instrument;
-using InstrumentStudio.Core.Json;
 using static InstrumentStudio.Core.LuaInstrumentHost;
 using InstrumentStudio.Core.Panel;
 namespace SimulationPanel.Desktop.Views;

@@ -12,7 +12,6 @@ using Avalonia.Threading;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
-using SimulationPanel.Desktop.Services;
 
 namespace SimulationPanel.Desktop.Views;
 
