@@ -1,0 +1,141 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using InstrumentStudio.Core;
+using InstrumentStudio.Core.Panel;
+using SkiaSharp;
+
+namespace SimulationPanel.Desktop.Views;
+
+/// <summary>A running panel: one window that pumps a <see cref="PanelRuntime"/> and shows what it composes.</summary>
+public sealed class PanelRunWindow : Window
+{
+    /// <summary>Every open panel window.</summary>
+    public static class Panels
+    {
+        private static readonly List<PanelRunWindow> Open = [];
+
+        public static IReadOnlyList<PanelRunWindow> All => Open.ToList();
+
+        internal static void Add(PanelRunWindow w) => Open.Add(w);
+
+        internal static void Remove(PanelRunWindow w) => Open.Remove(w);
+    }
+
+    /// <summary>The panel window most recently opened or activated; null when none is open.</summary>
+    public static PanelRunWindow? Running { get; private set; }
+
+    /// <summary>The one simulator bus the open panels share; null while no panel is open.</summary>
+    public static XPlanePluginBus? Live { get; private set; }
+
+    /// <summary>Raised once a panel's instruments are loaded and it is ready for values.</summary>
+    public static event Action? InstrumentsReady;
+
+    private static int _liveUsers;
+
+    private readonly PanelMockFeed _mockFeed = new();
+    private readonly Image _image = new() { Stretch = Avalonia.Media.Stretch.Uniform };
+    private readonly DispatcherTimer _timer;
+    private Action<PanelRuntime.Pick?>? _pick;
+
+    public PanelRuntime Runtime { get; }
+
+    /// <summary>Where the panel was loaded from, if from a file.</summary>
+    public string? SavePath { get; set; }
+
+    /// <summary>True while a pick on the panel waits for a click.</summary>
+    public bool Picking => _pick != null;
+
+    public PanelRunWindow(PanelDocument doc, PanelDocument? live = null)
+    {
+        Live ??= new XPlanePluginBus();
+        _liveUsers++;
+        Runtime = new PanelRuntime(doc, Live) { LiveDocument = live };
+        Title = string.IsNullOrWhiteSpace(doc.Name) ? "Panel" : doc.Name;
+        Width = Math.Max(doc.Display.Width, 100);
+        Height = Math.Max(doc.Display.Height, 100);
+        Content = _image;
+        Panels.Add(this);
+        Running = this;
+        Activated += (_, _) => Running = this;
+        _image.PointerPressed += OnPressed;
+        _image.PointerReleased += (_, e) => { var p = ToPanel(e.GetPosition(_image)); Runtime.Pointer(p.X, p.Y, false); };
+        _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(1000.0 / Math.Max(Runtime.FastestHz, 1)), DispatcherPriority.Render, (_, _) => Render());
+        Opened += (_, _) => { _timer.Start(); InstrumentsReady?.Invoke(); };
+        Closed += (_, _) =>
+        {
+            _timer.Stop();
+            Panels.Remove(this);
+            if (Running == this) Running = Panels.All.LastOrDefault();
+            Runtime.Dispose();
+            _mockFeed.Dispose();
+            if (--_liveUsers == 0) { Live?.Dispose(); Live = null; }
+        };
+    }
+
+    public IReadOnlyList<InstrumentStudio.Core.VELTEVIKApi.VELTEVIKRuntime.HwInput>? HwInputs(string instanceId) =>
+        Runtime.HwInputs(instanceId);
+
+    public void SetRefreshHz(string instanceId, int? hz) => Runtime.SetRefreshHz(instanceId, hz);
+
+    /// <summary>The next click on the panel names the control under it (null when there is none).</summary>
+    public void BeginPick(Action<PanelRuntime.Pick?> picked) => _pick = picked;
+
+    public void CancelPick() => _pick = null;
+
+    public void FeedMock(IReadOnlyList<KeyValuePair<string, object>> batch)
+    {
+        if (_mockFeed.Offer(batch!)) Dispatcher.UIThread.Post(() => _mockFeed.Drain(Runtime.Bus));
+    }
+
+    public void ClearMock()
+    {
+        if (_mockFeed.OfferClear()) Dispatcher.UIThread.Post(() => _mockFeed.Drain(Runtime.Bus));
+    }
+
+    private Point ToPanel(Point p)
+    {
+        var w = Math.Max(Runtime.Document.Display.Width, 1);
+        var h = Math.Max(Runtime.Document.Display.Height, 1);
+        var s = Math.Min(_image.Bounds.Width / w, _image.Bounds.Height / h);
+        if (s <= 0) return p;
+        var ox = (_image.Bounds.Width - w * s) / 2;
+        var oy = (_image.Bounds.Height - h * s) / 2;
+        return new Point((p.X - ox) / s, (p.Y - oy) / s);
+    }
+
+    private void OnPressed(object? sender, PointerPressedEventArgs e)
+    {
+        var p = ToPanel(e.GetPosition(_image));
+        if (_pick is { } done)
+        {
+            _pick = null;
+            done(Runtime.PickAt(p.X, p.Y));
+            return;
+        }
+        Runtime.Pointer(p.X, p.Y, true);
+    }
+
+    private void Render()
+    {
+        Runtime.Pump();
+        if (!Runtime.TakeChanged() && _image.Source != null) return;
+        using var frame = Runtime.Compose(Math.Max(Runtime.Document.Display.Width, 1), Math.Max(Runtime.Document.Display.Height, 1));
+        var bmp = new WriteableBitmap(new PixelSize(frame.Width, frame.Height), new Vector(96, 96),
+            PixelFormat.Bgra8888, AlphaFormat.Premul);
+        using (var fb = bmp.Lock())
+        using (var converted = frame.Copy(SKColorType.Bgra8888))
+        {
+            unsafe
+            {
+                Buffer.MemoryCopy((void*)converted.GetPixels(), (void*)fb.Address,
+                    (long)fb.RowBytes * frame.Height, (long)converted.RowBytes * frame.Height);
+            }
+        }
+        (_image.Source as IDisposable)?.Dispose();
+        _image.Source = bmp;
+    }
+}
