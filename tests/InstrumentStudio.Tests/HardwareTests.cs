@@ -3,7 +3,7 @@ using InstrumentStudio.Core.Hardware;
 
 namespace InstrumentStudio.Tests;
 
-[Collection("settings")]   // VELTEVIK_HW_PORT is process-wide
+[Collection("process-wide")]   // VELTEVIK_HW_PORT is process-wide
 public class HardwareTests
 {
     [Fact]

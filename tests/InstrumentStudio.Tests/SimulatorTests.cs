@@ -4,11 +4,7 @@ using InstrumentStudio.Core.Panel;
 
 namespace InstrumentStudio.Tests;
 
-/// <summary>Tests that change VeltevikSettings.FileOverride run one at a time.</summary>
-[CollectionDefinition("settings", DisableParallelization = true)]
-public class SettingsCollection { }
-
-[Collection("settings")]
+[Collection("process-wide")]
 public class SimulatorTests
 {
     const string Ias = "sim/cockpit2/gauges/indicators/airspeed_kts_pilot";
