@@ -19,8 +19,12 @@ public class PackageTests
             Assert.NotNull(zip.GetEntry("payload.bin"));
         }
         var root = PackageLoader.Open(sisx);
-        Assert.Equal(logic, File.ReadAllText(Path.Combine(root, "logic.lua")));
-        Assert.Equal("closed", PackageLoader.ReadInfo(root).Type);
+        try
+        {
+            Assert.Equal(logic, File.ReadAllText(Path.Combine(root, "logic.lua")));
+            Assert.Equal("closed", PackageLoader.ReadInfo(root).Type);
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]
