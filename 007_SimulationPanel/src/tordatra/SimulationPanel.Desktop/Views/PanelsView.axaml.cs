@@ -27,6 +27,7 @@ using SkiaSharp;
 using SimulationPanel.Desktop.ViewModels;
 using InstrumentStudio.Ui;
 using PanelStream = InstrumentStudio.Core.PanelStream;
+using Path = System.IO.Path;
 
 #nullable enable
 
@@ -145,6 +146,43 @@ public partial class PanelsView : UserControl
     DateTime? _wakeStarted;
     string? _wakeName;
     bool _wakeAnswered;
+
+    public PanelsView()
+    {
+        InitializeComponent();
+        _simTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _simTimer.Tick += OnSimTimerTick;
+        _pairing = new PanelStream.PairingLaunch();
+        SetupPicker();
+        SetupDescription();
+        SetupLibraryDrag();
+        SetupLibraryFileDrop();
+        SetupPanelListMenu();
+        SetupAircraftSuggest();
+        ScaleSlider.AddHandler(PointerReleasedEvent, OnScaleSliderSettled, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, true);
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (_hostWindow != null || TopLevel.GetTopLevel(this) is not Window host) return;
+            _hostWindow = host;
+            host.Closed += OnClosed;
+            if (host.IsVisible) Opened();
+            else host.Opened += (_, _) => Opened();
+        };
+    }
+
+    /// <summary>The window this view is shown in, for dialogs it owns.</summary>
+    Window? HostWindow => _hostWindow ?? TopLevel.GetTopLevel(this) as Window;
+
+    /// <summary>The screens of the window this view is shown in.</summary>
+    Avalonia.Platform.Screens Screens => (TopLevel.GetTopLevel(this) ?? throw new InvalidOperationException("No window")).Screens!;
+
+    void Opened()
+    {
+        if (_opened) return;
+        _opened = true;
+        _simTimer.Start();
+        OnOpened(_hostWindow, EventArgs.Empty);
+    }
 
     public static string DefaultPanelPath(string root)
     {
