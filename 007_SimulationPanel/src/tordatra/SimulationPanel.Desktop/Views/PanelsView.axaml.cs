@@ -174,7 +174,7 @@ public partial class PanelsView : UserControl
     Window? HostWindow => _hostWindow ?? TopLevel.GetTopLevel(this) as Window;
 
     /// <summary>The screens of the window this view is shown in.</summary>
-    Avalonia.Platform.Screens Screens => (TopLevel.GetTopLevel(this) ?? throw new InvalidOperationException("No window")).Screens!;
+    Avalonia.Controls.Screens Screens => (TopLevel.GetTopLevel(this) ?? throw new InvalidOperationException("No window")).Screens!;
 
     void Opened()
     {

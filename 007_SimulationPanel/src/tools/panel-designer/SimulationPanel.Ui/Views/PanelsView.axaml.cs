@@ -222,6 +222,80 @@ public partial class PanelsView : UserControl
             {
                 await FirewallNoticeOnceAsync();
             }
+
+            // One rule row: the sim, the aircraft globs, and a Remove button.
+            void Asg(string sim, string aircraft)
+            {
+                ComboBox simBox = new() { ItemsSource = simNames, SelectedItem = simNames.Contains(sim) ? sim : "Any", Width = 120 };
+                TextBox box = new() { Text = aircraft, Watermark = "C172, *Baron*, Asobo_C172SP* or * for any" };
+                ToolTip.SetTip(box, "Each entry is matched against the ICAO code, the aircraft title, the .acf/.cfg path and its file or folder name. * stands for any characters, ? for one. Case does not matter. Separate several with commas.");
+                Button remove = new() { Content = "Remove" };
+                Grid grid = new() { ColumnDefinitions = new ColumnDefinitions("Auto,6,*,6,Auto") };
+                Grid.SetColumn(box, 2);
+                Grid.SetColumn(remove, 4);
+                grid.Children.Add(simBox);
+                grid.Children.Add(box);
+                grid.Children.Add(remove);
+                var entry = (simBox, box, (Control)grid);
+                remove.Click += (_, _) =>
+                {
+                    list.Remove(entry);
+                    rows.Children.Remove(grid);
+                    empty.IsVisible = list.Count == 0;
+                };
+                list.Add(entry);
+                rows.Children.Add(grid);
+                empty.IsVisible = list.Count == 0;
+            }
+
+            // The aircraft loaded now in each connected sim, as the sim's name and the text a rule matches.
+            List<(string SimTitle, string Title)> ConnectedAircraft()
+            {
+                // MSFS reports only when it is opened, so that is added here on top of
+                // whatever the watcher has recorded.
+                var loaded = watcher.Loaded().ToList();
+                if (!loaded.Any(n => n.Sim.StartsWith("MSFS", StringComparison.Ordinal))
+                    && InstrumentStudio.Core.Live.Sim.IsOpen
+                    && InstrumentStudio.Core.Live.Sim.AircraftPath.Length > 0)
+                {
+                    loaded.Add(new AutoLaunchSims.Loaded(
+                        InstrumentStudio.Core.Live.Sim.SimProduct.Length > 0
+                            ? InstrumentStudio.Core.Live.Sim.SimProduct : "MSFS",
+                        "",
+                        InstrumentStudio.Core.Live.Sim.AircraftPath));
+                }
+                return loaded.Select(n => (n.Sim, n.Sim == "X-Plane"
+                    ? (n.Icao.Length > 0 ? n.Icao : n.Name)
+                    : AutoLaunchSims.MsfsMatchText(n.Name))).ToList();
+            }
+
+            // What is loaded now, shown under the rules.
+            void Live()
+            {
+                var now = ConnectedAircraft();
+                current.Text = now.Count == 0
+                    ? (InstrumentStudio.Core.Live.Sim.IsOpen ? "MSFS connected; waiting for it to report the aircraft." : "No sim connected.")
+                    : "Loaded now: " + string.Join("; ", now.Select(n => n.SimTitle + " " + n.Title));
+            }
+
+            // A dialog button: records its answer and closes the dialog.
+            Button Btn(string text, string answer, bool isDefault)
+            {
+                Button button = new()
+                {
+                    Content = text,
+                    IsDefault = isDefault,
+                    IsCancel = !isDefault,
+                    MinWidth = 90,
+                    HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center
+                };
+                button.Click += (_, _) =>
+                {
+                    result = answer;
+                    dialog.Close();
+                };
+                return button;
+            }
         }
     }
 
@@ -232,7 +306,7 @@ public partial class PanelsView : UserControl
             return;
         }
 
-        global::Avalonia.Input.Platform.IClipboard? clip = Clipboard;
+        global::Avalonia.Input.Platform.IClipboard? clip = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clip is not null)
         {
             await clip.SetTextAsync(localPath);
