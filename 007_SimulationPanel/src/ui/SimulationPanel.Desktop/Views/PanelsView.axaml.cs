@@ -8,6 +8,7 @@ using Avalonia;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using InstrumentStudio.Core.App;
+using App = InstrumentStudio.Core.App;
 using System;
 using System.Collections.Generic;
 using System.IO;

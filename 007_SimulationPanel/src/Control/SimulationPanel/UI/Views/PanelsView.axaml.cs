@@ -135,8 +135,8 @@ public partial class PanelsView : UserControl
         {
             var inst = _vm.Document.Instruments.FirstOrDefault(i => i.InstanceId == pair.Key);
             if (inst == null) continue;
-            inst.X = _boxX + (pair.Value.X - _boxX) * scale;
-            inst.Y = _boxY + (pair.Value.Y - _boxY) * scale;
+            inst.X = _boxX + (pair.Value.L - _boxX) * scale;
+            inst.Y = _boxY + (pair.Value.T - _boxY) * scale;
             inst.Width = Math.Max(40, pair.Value.W * scale);
             inst.Height = Math.Max(40, pair.Value.H * scale);
         }

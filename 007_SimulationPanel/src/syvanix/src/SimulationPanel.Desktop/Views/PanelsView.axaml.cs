@@ -41,11 +41,11 @@ public partial class PanelsView : UserControl
             },
         };
         ToolTip.SetTip(pathItem, item.LocalPath != null ? folder : "Not installed yet");
-        pathItem.Click += OnCopyFolderLocation;
+        pathItem.Click += OnCatalogCopy;
 
         bool installed = item.LocalPath != null;
         var copyItem = new MenuItem { Header = "Copy folder location", IsEnabled = installed };
-        copyItem.Click += OnCopyFolderLocation;
+        copyItem.Click += OnCatalogCopy;
 
         var dataItem = new MenuItem { Header = "Set up aviation data…", IsEnabled = !string.IsNullOrWhiteSpace(item.Uuid) };
         ToolTip.SetTip(dataItem, "Step-by-step: buy aviation data, use your aviation data on this computer, then download. Opens on the next step to do.");
@@ -134,7 +134,7 @@ public partial class PanelsView : UserControl
         if (UnlockedOnThisComputer(item.LocalPath))
         {
             MenuItem removeItem = NewRemoveItem(item);
-            removeItem.Click += OnRemoveLicense;
+            removeItem.Click += RemoveLicensedAsync;
             menu.Items.Insert(2, removeItem);
         }
 
