@@ -295,7 +295,7 @@ public partial class PanelsView : UserControl
                 if (layer == null || layer.Locked || layer.Parked
                     || pos.X < layer.X || pos.Y < layer.Y
                     || pos.X >= layer.X + layer.Width || pos.Y >= layer.Y + layer.Height) continue;
-                _ = HandleCapturePress(layer, e);
+                _ = OnCaptureTilePressedAsync(e, layer);
                 return true;
             }
 
