@@ -406,4 +406,30 @@ public partial class PanelsView : UserControl
     }
     /// Names a test root vs a published one in the title and the launch window.
     public static string DevTag => TrustRoot.IsDev ? "  [DEV: test root]" : "";
+
+    /// The window this view sits in: the owner of its dialogs.
+    private Window? HostWindow => _hostWindow ??= TopLevel.GetTopLevel(this) as Window;
+
+    /// The screens of the window this view sits in, or of the main window while it sits in none.
+    private ScreenSet Screens => new((TopLevel.GetTopLevel(this)
+        ?? (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow)
+        ?.Screens?.All ?? []);
+
+    private sealed record ScreenSet(IReadOnlyList<Avalonia.Platform.Screen> All);
+
+    /// The hardware tray: what the panel has handy to host, its instruments and devices, with the
+    /// NICE knob first while NICE is on.
+    private void RefreshHardwareTray()
+    {
+        if (_hwTray is null) return;
+        var list = new StackPanel { Spacing = 4 };
+        foreach (var item in PanelTray.Shown(_vm.Document, _shownNice.Item1, _shownNice.Item2))
+        {
+            var row = new StackPanel();
+            row.Children.Add(new TextBlock { Text = item.Name, FontWeight = Avalonia.Media.FontWeight.SemiBold });
+            row.Children.Add(new TextBlock { Text = item.Subtitle, FontSize = 11 });
+            list.Children.Add(row);
+        }
+        _hwTray.Content = list;
+    }
 }
