@@ -18,6 +18,24 @@ public static class TabletStreams
 
     public static void RaiseHostReady() => HostReady?.Invoke();
 
+    /// <summary>A stream is running and its picture has not reached a device yet.</summary>
+    public static bool Pending => Current is { Running: true, PictureFlowing: false };
+
+    /// <summary>The addresses of the devices asked to show the picture.</summary>
+    public static HashSet<string> PoweredOn { get; } = new(StringComparer.Ordinal);
+
+    /// <summary>A sighting of a device on the network: a reported screen and an address other than this computer's loopback.</summary>
+    public static bool IsRealDevice(ViewerSight sight) =>
+        sight.UsableWidth > 0 && sight.UsableHeight > 0
+        && System.Net.IPAddress.TryParse(ViewerDiscovery.Canonical(sight.Address), out var ip)
+        && !System.Net.IPAddress.IsLoopback(ip);
+
+    /// <summary>The sighting is a device the panel already has as a tablet, by viewer id or address.</summary>
+    public static bool SightingAlreadyAdded(IEnumerable<TabletTarget>? tablets, ViewerSight sight) =>
+        tablets != null && tablets.Any(t =>
+            (sight.Id.Length > 0 && string.Equals(t.ViewerId, sight.Id, StringComparison.Ordinal))
+            || (sight.Address.Length > 0 && ViewerDiscovery.Canonical(t.Address) == ViewerDiscovery.Canonical(sight.Address)));
+
     /// <summary>A fresh secret for one stream run, compared by the host to what a viewer presents.</summary>
     public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 }
