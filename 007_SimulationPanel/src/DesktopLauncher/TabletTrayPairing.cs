@@ -308,7 +308,7 @@ public static class TabletTrayPairing
 
             if (canSave)
             {
-                if (keepAt is null) keepAt = TabletPanelChoice.Save(doc, keepLayout: true, PanelsFolder.Current());
+                if (keepAt is null) keepAt = TabletPanelChoice.Save(doc, canSave, PanelsFolder.Current());
                 else PanelDocumentIO.Save(keepAt, doc);   // a saved panel keeps layout, aim, and window size
             }
             if (keepAt is not null) TabletPanelMemory.Remember(request.ViewerId, keepAt);

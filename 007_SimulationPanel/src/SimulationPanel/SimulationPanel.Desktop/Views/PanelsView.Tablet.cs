@@ -39,15 +39,13 @@ public partial class PanelsView
         var snapTablets = _vm.Document.Tablets.Select(CloneTablet).ToList();
         string? snapId = _vm.Document.ActiveTabletId;
         var snapPlacement = _vm.Document.Display.Placement;
-        int snapW = _vm.Document.Display.Width, snapH = _vm.Document.Display.Height;
+        int? snapW = _vm.Document.Display.Width, snapH = _vm.Document.Display.Height;
 
         var rows = new StackPanel { Spacing = 8 };
         TextBlock? empty = null;
         _finder = new ViewerDiscovery(9741);
 
         var status = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        _finder.OnViewer += OnViewerDiscovered;
-        _finder.OnGone += OnViewerGone;
 
         var manual = new TextBox { Watermark = "Device address if multicast is blocked" };
         string sizeMode = "max-resolution"; string? sizeFor = null; bool sizeSetting = false;
@@ -68,8 +66,6 @@ public partial class PanelsView
             CanResize = true, WindowStartupLocation = WindowStartupLocation.CenterOwner,
         };
         AbovePanels.Prepare(dialog);
-        var find = new Button { Content = "Search" };
-        find.Click += async (_, _) => { find.IsEnabled = false; await RefreshAddressesAsync(); RefreshFindState(); };
 
         var manualRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
             Children = { new TextBlock { Text = "Direct address", VerticalAlignment = VerticalAlignment.Center }, manual } };
@@ -83,6 +79,8 @@ public partial class PanelsView
         var back = new Button { Content = "Back", IsVisible = false };
         var apply = new Button { Content = "Connect", IsVisible = false, HorizontalAlignment = HorizontalAlignment.Right };
         var cancel = new Button { Content = "Cancel" };
+        var find = new Button { Content = "Search" };
+        find.Click += async (_, _) => { find.IsEnabled = false; await RefreshAddressesAsync(); RefreshFindState(); };
 
         int page = 0;
         bool connectAfter = false;
@@ -93,9 +91,9 @@ public partial class PanelsView
             // A device that is not the live picture cannot be chosen. Ask for
             // the change, bring the picture up, and stay on this screen. The
             // user picks again once the device shows the picture.
-            TabletTarget? chosen = _chosenRow;
+            TabletTarget? chosen = ChosenTarget;
             if (chosen == null && _chosenSight != null)
-                chosen = _vm.Document.Tablets.FirstOrDefault(t => t.ViewerId == _chosenSight.ViewerId);
+                chosen = _vm.Document.Tablets.FirstOrDefault(t => t.ViewerId == _chosenSight.Id);
             if (TabletStreams.Pending && SelectionNeedsPicture(chosen, _chosenSight))
             {
                 _chosenSight = null; _chosenRow = null; _chosenInk = null;
@@ -107,27 +105,27 @@ public partial class PanelsView
             }
             page = 1;
             apply.IsVisible = true; back.IsVisible = true; next.IsVisible = false;
-            sizeChoice.IsVisible = _chosenSight != null || (_chosenRow != null && LooksReal(_chosenRow));
-            step.Text = _chosenRow != null
-                ? $"Review \"{_chosenRow.Name}\". Connect keeps the choice and closes this window."
+            sizeChoice.IsVisible = _chosenSight != null || (ChosenTarget != null && LooksReal(ChosenTarget));
+            step.Text = ChosenTarget != null
+                ? $"Review \"{ChosenTarget.Name}\". Connect keeps the choice and closes this window."
                 : "Review the device. Cancel discards the choice.";
         };
         back.Click += (_, _) => { if (page != 1) return; page = 0; ResetWizard(); };
         apply.Click += async (_, _) =>
         {
             // Remember the picture size on the device and restart its stream.
-            if (_chosenSight != null || (_chosenRow != null && LooksReal(_chosenRow)))
+            if (_chosenSight != null || (ChosenTarget != null && LooksReal(ChosenTarget)))
             {
-                string ip = _chosenSight?.Ip ?? (_chosenRow?.Address ?? "");
+                string ip = _chosenSight?.Address ?? (ChosenTarget?.Address ?? "");
                 string? sizeChoice = ip.Length > 0 && sizePicked.TryGetValue(ip, out var moved) ? moved : null;
                 // Only show the picture on the devices marked Shows the picture.
                 {
                     if (_chosenSight != null)
-                        await ViewerPicture.ShowAsync(_chosenSight.ViewerId, _chosenSight.Ip,
-                            _chosenSight.AddonVersion ?? ViewerDiscovery.AddonVersionOf(_chosenSight.Name), false,
+                        await ViewerPicture.ShowAsync(_chosenSight.Id, _chosenSight.Address,
+                            ViewerDiscovery.AddonVersionOf(_chosenSight.Name), false,
                             sizeChoice);
-                    else if (_chosenRow != null)
-                        await ViewerPicture.ShowAsync(_vm.Document, _chosenRow, false, sizeChoice);
+                    else if (ChosenTarget != null)
+                        await ViewerPicture.ShowAsync(_vm.Document, ChosenTarget, false, sizeChoice);
                 }
                 connectAfter = true;
             }
@@ -157,6 +155,8 @@ public partial class PanelsView
         DockPanel.SetDock(footer, Dock.Bottom);
         DockPanel.SetDock(sizeChoice, Dock.Bottom);
 
+        _finder.OnViewer += OnViewerDiscovered;
+        _finder.OnGone += OnViewerGone;
         try
         {
             _finder.Start();
@@ -212,12 +212,12 @@ public partial class PanelsView
                 // colour, so it never looks disabled or unclickable.
                 if ((r as View)?.DataContext is ViewerSight sv)
                 {
-                    if (_chosenSight != null && SameDevice(sv, _chosenSight))
+                    if (_chosenSight != null && SameTablet(sv, _chosenSight))
                     {
                         r.Classes.Set("selected-tablet", true);
                         r.Classes.Set("showing-tablet", true);
                     }
-                    else if (TabletStreams.PoweredOn.Contains(sv.Ip))
+                    else if (TabletStreams.PoweredOn.Contains(sv.Address))
                     {
                         r.Classes.Set("selected-tablet", false);
                         r.Classes.Set("showing-tablet", true);
@@ -230,12 +230,12 @@ public partial class PanelsView
                     continue;
                 }
                 if ((r as View)?.DataContext is not TabletTarget tt) continue;
-                if (_chosenRow == tt || (_chosenSight != null && SameDevice(tt, _chosenSight))
+                if (ChosenTarget == tt || (_chosenSight != null && SameDevice(tt, _chosenSight))
                     || TabletStreams.PoweredOn.Contains(tt.Address))
                 {
                     r.Classes.Set("selected-tablet", true);
                     r.Classes.Set("showing-tablet",
-                        _chosenRow == tt || TabletStreams.PoweredOn.Contains(tt.Address));
+                        ChosenTarget == tt || TabletStreams.PoweredOn.Contains(tt.Address));
                 }
                 else r.Classes.Set("selected-tablet", false);
             }
@@ -245,8 +245,8 @@ public partial class PanelsView
                 {
                     continue;
                 }
-                string title = "PRIRATRA Ultra X1 Plus"; string subtitle = FormatMenuAddress(sight.Ip);
-                seen.Add(sight.ViewerId);
+                string title = "PRIRATRA Ultra X1 Plus"; string subtitle = FormatMenuAddress(sight.Address);
+                seen.Add(sight.Id);
                 var row = new Button { HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch };
                 row.Classes.Add("app-tile");
@@ -276,16 +276,14 @@ public partial class PanelsView
             // Devices remembered from an earlier session. Nothing is lost when
             // the finder restarts, and the addresses are refreshed so a device
             // that got a new lease is found again.
-            var fresh = _finder.Sightings.Select(s => ViewerDiscovery.Canonical(s.Ip))
+            var fresh = _finder.Sightings.Select(s => ViewerDiscovery.Canonical(s.Address))
                 .ToHashSet(StringComparer.Ordinal);
             var saved = _finder.KnownViewers()
-                .Where(k => !fresh.Contains(ViewerDiscovery.Canonical(k.Ip))
-                    && ViewerDiscovery.Canonical(k.Ip).Length > 0)
+                .Where(k => !fresh.Contains(ViewerDiscovery.Canonical(k.Address))
+                    && ViewerDiscovery.Canonical(k.Address).Length > 0)
                 .Select(k => new ViewerSight
                 {
-                    ViewerId = k.ViewerId, Name = k.Name, Ip = k.Ip, Port = ViewerPorts.FramePort,
-                    FrameworkVersion = Seal.Product.FrameworkVersion,
-                    AddonVersion = ViewerDiscovery.AddonVersionOf(k.Name), Stale = true,
+                    Id = k.Id, Name = k.Name, Address = k.Address,
                 })
                 .ToList();
             if (saved.Count > 0)
@@ -307,7 +305,7 @@ public partial class PanelsView
                         {
                             new TextBlock { Text = title, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                 MaxLines = 1, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
-                            new TextBlock { Text = "Last address " + FormatMenuAddress(sight.Ip),
+                            new TextBlock { Text = "Last address " + FormatMenuAddress(sight.Address),
                                 Classes = { "tile-detail" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                 MaxLines = 1, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
                         }
@@ -356,7 +354,7 @@ public partial class PanelsView
                 item.Click += (_, _) => ChooseCandidate(null, item, null);
                 item.DoubleTapped += (_, _) =>
                 {
-                    _chosenRow = row; _chosenInk = null; _chosenSight = null;
+                    _chosenRow = item; _chosenInk = null; _chosenSight = null;
                     page = 0; ResetWizard();
                     _tabletNext = item;
                     dialog.Close();
@@ -494,6 +492,85 @@ public partial class PanelsView
             },
         };
         await dlg.ShowDialog(HostWindow);
+    }
+
+    #endregion
+
+    #region Device choice
+
+    /// <summary>The row last shown as chosen in Connect Device.</summary>
+    private Button? _chosenPreview;
+
+    /// <summary>The name of the device chosen in Connect Device.</summary>
+    private string? SelectedName { get; set; }
+
+    /// <summary>The saved tablet behind the chosen row, when the row is one.</summary>
+    private TabletTarget? ChosenTarget => _chosenRow?.DataContext as TabletTarget;
+
+    private string? GetSelectedName() => ChosenTarget?.Name ?? _chosenSight?.Name;
+
+    /// <summary>Only one row reads as chosen: the last choice decides, the row shown before steps back.</summary>
+    private void ShowSelectedPreview()
+    {
+        if (_chosenPreview != null && _chosenPreview != _chosenRow)
+        {
+            _chosenPreview.ClearValue(BackgroundProperty);
+            _chosenPreview.ClearValue(ForegroundProperty);
+        }
+        _chosenPreview = _chosenRow;
+        if (_chosenRow != null)
+        {
+            _chosenRow.Background = new SolidColorBrush(Color.FromRgb(0x00, 0x78, 0x8C));
+            _chosenRow.Foreground = Brushes.White;
+        }
+        OnSelectionEnabled(0);
+    }
+
+    /// <summary>Choose a device row: a sighting, or a saved tablet when <paramref name="sight"/> is null.</summary>
+    private void ChooseCandidate(ViewerSight? sight, Button row, Action? chosen)
+    {
+        if (_chosenRow != row) _chosenInk = row.Foreground;
+        _chosenSight = sight;
+        _chosenRow = row;
+        SelectedName = GetSelectedName();
+        ShowSelectedPreview();
+        chosen?.Invoke();
+    }
+
+    /// <summary>Next is offered on the first page once a device is chosen.</summary>
+    private void OnSelectionEnabled(int page)
+    {
+        if (_tabletNext != null) _tabletNext.IsEnabled = page == 0 && (_chosenSight != null || _chosenRow != null);
+    }
+
+    /// <summary>The chosen device is neither asked to show the picture nor receiving it.</summary>
+    private static bool SelectionNeedsPicture(TabletTarget? target, ViewerSight? sight)
+    {
+        string? id = target?.ViewerId ?? sight?.Id;
+        string address = ViewerDiscovery.Canonical(target?.Address ?? sight?.Address);
+        if (string.IsNullOrEmpty(id) && address.Length == 0) return false;
+        if (address.Length > 0 && TabletStreams.PoweredOn.Contains(address)) return false;
+        return !TabletPairPolicy.PictureIsThisViewer(id, TabletStreams.Current?.Feeds.Select(f => (f.ViewerId, f.Connected)));
+    }
+
+    /// <summary>Asks the panel's active tablet to bring up the picture the stream is waiting to send.</summary>
+    private async Task EnsurePictureForTabletAsync()
+    {
+        var target = TabletLayout.Active(_vm.Document);
+        if (target != null && LooksReal(target))
+            await ViewerPicture.ShowAsync(_vm.Document, target, false, null);
+    }
+
+    /// <summary>A saved tablet that is a device on the network, not only a design size.</summary>
+    private static bool LooksReal(TabletTarget target) => ViewerDiscovery.Canonical(target.Address).Length > 0;
+
+    private static bool SameDevice(TabletTarget target, ViewerSight sight) =>
+        TabletStreams.SightingAlreadyAdded(new[] { target }, sight);
+
+    private static string FormatMenuAddress(string? address)
+    {
+        var canonical = ViewerDiscovery.Canonical(address);
+        return canonical.Length > 0 ? canonical : "No address";
     }
 
     #endregion
