@@ -422,6 +422,15 @@ public partial class PanelsView
         if (done && LibrariesChanged is null) RefreshLockBadges();
     }
 
+    /// <summary>Redraws the library icons, so a purchase added or removed shows its lock state.</summary>
+    public void RefreshLockBadges()
+    {
+        var item = Picker.List.SelectedItem;
+        var src = Picker.List.ItemsSource;
+        Picker.List.ItemsSource = null; Picker.List.ItemsSource = src;
+        Picker.List.SelectedItem = item;
+    }
+
     #endregion
     #region License detail
 
@@ -497,6 +506,9 @@ public partial class PanelsView
     #endregion
 
     #region Device choice
+
+    /// <summary>The window this view sits in; dialogs open over it.</summary>
+    private Window? HostWindow => TopLevel.GetTopLevel(this) as Window;
 
     /// <summary>The row last shown as chosen in Connect Device.</summary>
     private Button? _chosenPreview;
