@@ -24,6 +24,7 @@ public sealed class FixedDeviceRouter
         public int? A { get; private set; }
         public int? B { get; private set; }
         public int? Push { get; private set; }
+        public bool Done => A is not null && (!_encoder || B is not null);
 
         // Encoder: turn (A and B) or push. Button/switch: one press.
         public bool Feed(string line)

@@ -160,7 +160,7 @@ public sealed partial class SimulatorPluginsWindow
             // Tag carries which action this is; avoids a second handler that has
             // to guess from the label text.
             await Run(sim, downgrade: more.Tag is PluginDialog.SecondaryAction action &&
-                                      action == PluginDialog.SecondaryAction.InstallOlderPlugin);
+                                      action == PluginDialog.SecondaryAction.InstallOlder);
 
         return new RowUi(panel, label, install, details, status, more);
     }
@@ -214,8 +214,8 @@ public sealed partial class SimulatorPluginsWindow
         var result = MsfsAddonInstaller.Install(
             _msfs,
             sim == Call.Msfs2024 ? "MSFS 2024" : "MSFS 2020",
-            allowDowngrade: false,
-            fallbackPackage: _msfsPackage);
+            simulatorRunning: running,
+            bundledPackage: _msfsPackage);
 
         _report?.Invoke(result.Text.Replace('\n', ' '));
         if (!result.Ok) await Ack("MSFS add-on", result.Text);

@@ -308,7 +308,7 @@ public static void MigrateLegacyStartup()
             AutoLaunchSettings.Load().StartWithWindows)
             SetStartWithWindows(true); // also removes the legacy-named one via WriteStartupShortcut
     }
-    catch (Exception ex) { PanelLog.Write($"Start-with-Windows shortcut not updated: {ex.Message}"); } // never block startup
+    catch (Exception ex) { LaunchTimer.Log($"Start-with-Windows shortcut not updated: {ex.Message}"); } // never block startup
 }
 
 /// <summary>Captions of the def panels currently running.</summary>
@@ -360,13 +360,13 @@ public static void StartupCheck(bool force = false)
         return;
     // Self-healing only (never enables a checkbox the user turned off): fix a stale shortcut target.
     try { RepairStartupShortcut(); }
-    catch (Exception ex) { PanelLog.Write($"Start-with-Windows shortcut not updated: {ex.Message}"); }
+    catch (Exception ex) { LaunchTimer.Log($"Start-with-Windows shortcut not updated: {ex.Message}"); }
     try
     {
         if (StartWithWindows || AnyAutoLaunch())
             StartTrayIfNeeded();
     }
-    catch (Exception ex) { PanelLog.Write($"Auto-launch helper not started: {ex.Message}"); }
+    catch (Exception ex) { LaunchTimer.Log($"Auto-launch helper not started: {ex.Message}"); }
 }
 
 /// <summary>Make sure the keepalive/launcher helper process is running. This is a cheap no-op

@@ -257,4 +257,47 @@ public sealed partial class SimulatorComputerWindow : Window
         _bus()?.Retarget(SimulatorHost.Effective, SimulatorHost.EffectivePort);
         Refresh();
     }
+    /// <summary>Brings the status lines, the network switch and the found list up to date.</summary>
+    private void Refresh()
+    {
+        var bus = _bus();
+        _xplane.Text = bus?.StatusText ?? "X-Plane not connected";
+        var sim = Live.Sim;
+        _msfs.Text = sim.IsOpen
+            ? (sim.SimProduct.Length > 0 ? sim.SimProduct : "Microsoft Flight Simulator") + " connected"
+            : sim.DllMissing ? SimConnectLink.DllMissingMessage : "Microsoft Flight Simulator not connected";
+        _simConnect.Text = !sim.IsOpen ? sim.LoadError ?? ""
+            : sim.WasmReady ? $"MSFS add-on {sim.AddonVersion} answering."
+            : "The MSFS add-on is not answering: L: variables, H: events and calculator code are unavailable.";
+
+        _syncing = true;
+        try
+        {
+            var local = bus is { IsOpen: true, IsRemote: false };
+            _allow.IsEnabled = local;
+            _allow.IsChecked = local && bus!.NetworkMode == true;
+
+            var found = _discovery?.Found() ?? [];
+            var shown = _found.Items.OfType<ComboBoxItem>().Select(i => ((DiscoveredSimulator)i.Tag!).Label).ToList();
+            if (!shown.SequenceEqual(found.Select(f => f.Label)))
+            {
+                var picked = (_found.SelectedItem as ComboBoxItem)?.Tag as DiscoveredSimulator;
+                _found.Items.Clear();
+                foreach (var f in found)
+                {
+                    var item = new ComboBoxItem { Content = f.Label, Tag = f };
+                    _found.Items.Add(item);
+                    if (picked != null && f.Value == picked.Value) _found.SelectedItem = item;
+                }
+            }
+
+            var error = _discovery?.Error;
+            _search.Text = error != null ? "Search unavailable."
+                : found.Count == 0 ? "Looking for X-Plane on the network…" : "";
+            _searchDetail.Text = error ?? "";
+            _searchDetail.IsVisible = error != null;
+        }
+        finally { _syncing = false; }
+        SyncChoice();
+    }
 }
