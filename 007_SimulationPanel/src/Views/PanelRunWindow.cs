@@ -46,6 +46,10 @@ public sealed class PanelRunWindow : Window
     /// <summary>Where the panel was loaded from, if from a file.</summary>
     public string? SavePath { get; set; }
 
+    /// <summary>A running instrument changed one of its user properties (instance id, name, value);
+    /// on a live run the open document keeps the new value.</summary>
+    public event Action<string, string, string>? PropertySaved;
+
     /// <summary>True while a pick on the panel waits for a click.</summary>
     public bool Picking => _pick != null;
 
@@ -54,6 +58,12 @@ public sealed class PanelRunWindow : Window
         Live ??= new XPlanePluginBus();
         _liveUsers++;
         Runtime = new PanelRuntime(doc, Live) { LiveDocument = live };
+        Runtime.PropertyChanged += (id, name, value) =>
+        {
+            if (live?.Instruments.FirstOrDefault(i => i.InstanceId == id) is { } placed && Runtime.Placement(id) is { } running)
+                placed.Properties = new Dictionary<string, string>(running.Properties);
+            PropertySaved?.Invoke(id, name, value);
+        };
         Title = string.IsNullOrWhiteSpace(doc.Name) ? "Panel" : doc.Name;
         Width = Math.Max(doc.Display.Width, 100);
         Height = Math.Max(doc.Display.Height, 100);
@@ -78,6 +88,16 @@ public sealed class PanelRunWindow : Window
 
     public IReadOnlyList<InstrumentStudio.Core.VELTEVIKApi.VELTEVIKRuntime.HwInput>? HwInputs(string instanceId) =>
         Runtime.HwInputs(instanceId);
+
+    /// <summary>True while the panel is running this instrument.</summary>
+    public bool HasInstrument(string instanceId) => Runtime.Contains(instanceId);
+
+    /// <summary>Restarts one instrument with new user properties; null on success, else why not.</summary>
+    public string? RestartInstrument(string instanceId, IReadOnlyDictionary<string, string> properties) =>
+        Runtime.Restart(instanceId, properties);
+
+    /// <summary>Resets one instrument's <paramref name="scope"/> and restarts it; null on success, else why not.</summary>
+    public string? ResetInstrument(string instanceId, string scope) => Runtime.Reset(instanceId, scope);
 
     public void SetRefreshHz(string instanceId, int? hz) => Runtime.SetRefreshHz(instanceId, hz);
 
