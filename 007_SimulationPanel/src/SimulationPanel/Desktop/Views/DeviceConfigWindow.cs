@@ -50,7 +50,7 @@ public sealed class DeviceConfigWindow : Window
         return panel;
     }
 
-    public DeviceConfigWindow(PanelDocument doc, ((string Port, string Description)[] boards, string err) discovered, Func<PanelInstrument, string> name)
+    public DeviceConfigWindow(PanelDocument doc, Func<PanelInstrument, string> name)
     {
         _doc = doc;
         _name = name;
