@@ -65,8 +65,8 @@ public sealed class PanelRunWindow : Window
             PropertySaved?.Invoke(id, name, value);
         };
         Title = string.IsNullOrWhiteSpace(doc.Name) ? "Panel" : doc.Name;
-        Width = Math.Max(doc.Display.Width, 100);
-        Height = Math.Max(doc.Display.Height, 100);
+        Width = Math.Max(PanelSize(doc).W, 100);
+        Height = Math.Max(PanelSize(doc).H, 100);
         Content = _image;
         Panels.Add(this);
         Running = this;
@@ -116,10 +116,15 @@ public sealed class PanelRunWindow : Window
         if (_mockFeed.OfferClear()) Dispatcher.UIThread.Post(() => _mockFeed.Drain(Runtime.Bus));
     }
 
+    /// <summary>The panel's size: the display's when set, else the extent of its instruments.</summary>
+    private static (int W, int H) PanelSize(PanelDocument d) =>
+        (d.Display.Width ?? (int)Math.Ceiling(d.Instruments.Select(i => i.X + i.Width).DefaultIfEmpty(0).Max()),
+         d.Display.Height ?? (int)Math.Ceiling(d.Instruments.Select(i => i.Y + i.Height).DefaultIfEmpty(0).Max()));
+
     private Point ToPanel(Point p)
     {
-        var w = Math.Max(Runtime.Document.Display.Width, 1);
-        var h = Math.Max(Runtime.Document.Display.Height, 1);
+        var w = Math.Max(PanelSize(Runtime.Document).W, 1);
+        var h = Math.Max(PanelSize(Runtime.Document).H, 1);
         var s = Math.Min(_image.Bounds.Width / w, _image.Bounds.Height / h);
         if (s <= 0) return p;
         var ox = (_image.Bounds.Width - w * s) / 2;
@@ -143,7 +148,8 @@ public sealed class PanelRunWindow : Window
     {
         Runtime.Pump();
         if (!Runtime.TakeChanged() && _image.Source != null) return;
-        using var frame = Runtime.Compose(Math.Max(Runtime.Document.Display.Width, 1), Math.Max(Runtime.Document.Display.Height, 1));
+        var size = PanelSize(Runtime.Document);
+        using var frame = Runtime.Compose(Math.Max(size.W, 1), Math.Max(size.H, 1));
         var bmp = new WriteableBitmap(new PixelSize(frame.Width, frame.Height), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Premul);
         using (var fb = bmp.Lock())
