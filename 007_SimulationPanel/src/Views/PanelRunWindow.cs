@@ -46,6 +46,10 @@ public sealed class PanelRunWindow : Window
     /// <summary>Where the panel was loaded from, if from a file.</summary>
     public string? SavePath { get; set; }
 
+    /// <summary>A running instrument changed one of its user properties (instance id, name, value);
+    /// on a live run the open document keeps the new value.</summary>
+    public event Action<string, string, string>? PropertySaved;
+
     /// <summary>True while a pick on the panel waits for a click.</summary>
     public bool Picking => _pick != null;
 
@@ -54,9 +58,15 @@ public sealed class PanelRunWindow : Window
         Live ??= new XPlanePluginBus();
         _liveUsers++;
         Runtime = new PanelRuntime(doc, Live) { LiveDocument = live };
+        Runtime.PropertyChanged += (id, name, value) =>
+        {
+            if (live?.Instruments.FirstOrDefault(i => i.InstanceId == id) is { } placed && Runtime.Placement(id) is { } running)
+                placed.Properties = new Dictionary<string, string>(running.Properties);
+            PropertySaved?.Invoke(id, name, value);
+        };
         Title = string.IsNullOrWhiteSpace(doc.Name) ? "Panel" : doc.Name;
-        Width = Math.Max(doc.Display.Width, 100);
-        Height = Math.Max(doc.Display.Height, 100);
+        Width = Math.Max(PanelSize(doc).W, 100);
+        Height = Math.Max(PanelSize(doc).H, 100);
         Content = _image;
         Panels.Add(this);
         Running = this;
@@ -78,6 +88,16 @@ public sealed class PanelRunWindow : Window
 
     public IReadOnlyList<InstrumentStudio.Core.VELTEVIKApi.VELTEVIKRuntime.HwInput>? HwInputs(string instanceId) =>
         Runtime.HwInputs(instanceId);
+
+    /// <summary>True while the panel is running this instrument.</summary>
+    public bool HasInstrument(string instanceId) => Runtime.Contains(instanceId);
+
+    /// <summary>Restarts one instrument with new user properties; null on success, else why not.</summary>
+    public string? RestartInstrument(string instanceId, IReadOnlyDictionary<string, string> properties) =>
+        Runtime.Restart(instanceId, properties);
+
+    /// <summary>Resets one instrument's <paramref name="scope"/> and restarts it; null on success, else why not.</summary>
+    public string? ResetInstrument(string instanceId, string scope) => Runtime.Reset(instanceId, scope);
 
     public void SetRefreshHz(string instanceId, int? hz) => Runtime.SetRefreshHz(instanceId, hz);
 
@@ -110,10 +130,15 @@ public sealed class PanelRunWindow : Window
         if (_mockFeed.OfferClear()) Dispatcher.UIThread.Post(() => _mockFeed.Drain(Runtime.Bus));
     }
 
+    /// <summary>The panel's size: the display's when set, else the extent of its instruments.</summary>
+    private static (int W, int H) PanelSize(PanelDocument d) =>
+        (d.Display.Width ?? (int)Math.Ceiling(d.Instruments.Select(i => i.X + i.Width).DefaultIfEmpty(0).Max()),
+         d.Display.Height ?? (int)Math.Ceiling(d.Instruments.Select(i => i.Y + i.Height).DefaultIfEmpty(0).Max()));
+
     private Point ToPanel(Point p)
     {
-        var w = Math.Max(Runtime.Document.Display.Width, 1);
-        var h = Math.Max(Runtime.Document.Display.Height, 1);
+        var w = Math.Max(PanelSize(Runtime.Document).W, 1);
+        var h = Math.Max(PanelSize(Runtime.Document).H, 1);
         var s = Math.Min(_image.Bounds.Width / w, _image.Bounds.Height / h);
         if (s <= 0) return p;
         var ox = (_image.Bounds.Width - w * s) / 2;
@@ -137,7 +162,8 @@ public sealed class PanelRunWindow : Window
     {
         Runtime.Pump();
         if (!Runtime.TakeChanged() && _image.Source != null) return;
-        using var frame = Runtime.Compose(Math.Max(Runtime.Document.Display.Width, 1), Math.Max(Runtime.Document.Display.Height, 1));
+        var size = PanelSize(Runtime.Document);
+        using var frame = Runtime.Compose(Math.Max(size.W, 1), Math.Max(size.H, 1));
         var bmp = new WriteableBitmap(new PixelSize(frame.Width, frame.Height), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Premul);
         using (var fb = bmp.Lock())
