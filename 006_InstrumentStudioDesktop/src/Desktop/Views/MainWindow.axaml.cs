@@ -126,18 +126,18 @@ public partial class MainWindow : Window
                 + "Studio build does not ship its .vsix.");
             return false;
         }
-        if (installed is not null && installed >= bundled.Value.version) return true;
+        if (installed is not null && installed >= bundled.Value.Version) return true;
         var what = installed is null
             ? $"The Studio extension is not installed in VS Code. Install version "
-                + $"{bundled.Value.version}, which ships with Studio?"
+                + $"{bundled.Value.Version}, which ships with Studio?"
             : $"VS Code has Studio extension {installed}; this Studio build ships "
-                + $"{bundled.Value.version}. Update it?"
+                + $"{bundled.Value.Version}. Update it?"
                 + (VsCodeRunning() ? " VS Code is open, so reload its window afterwards "
                     + "(Developer: Reload Window)." : "");
         if (!await AskYesNo("Studio extension", what))
             return installed is not null;   // declined: the old extension stays
         StatusText.Text = "Installing the Studio extension…";
-        var error = await VsCodeLauncher.InstallAsync(code, bundled.Value.path);
+        var error = await VsCodeLauncher.InstallAsync(code, bundled.Value.Path);
         if (error is not null)
         {
             await ShowNotice("Studio extension", "Installing the extension failed: " + error);
@@ -145,9 +145,9 @@ public partial class MainWindow : Window
         }
         if (VsCodeRunning())
         {
-            VsCodeLauncher.RequestReload(bundled.Value.version);
+            VsCodeLauncher.RequestReload(bundled.Value.Version);
             if (installed is not null)
-                await ShowNotice("Studio extension", VsCodeLauncher.RestartNotice(installed, bundled.Value.version));
+                await ShowNotice("Studio extension", VsCodeLauncher.RestartNotice(installed, bundled.Value.Version));
         }
         return true;
     }

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             {
                 var value = new TextBlock { Foreground = new SolidColorBrush(Color.Parse("#D0D3D8")) };
                 var label = new TextBlock { Text = v.Label, Foreground = new SolidColorBrush(Color.Parse("#D0D3D8")) };
-                ToolTip.SetTip(label, string.Join("\n", v.Targets.Select(t => t.Path)));   // the raw DataRef, not a guess
+                ToolTip.SetTip(label, string.Join("\n", v.Targets.Select(t => t.Name)));   // the raw DataRef, not a guess
 
                 var readout = new Grid { ColumnDefinitions = new("*,Auto") };
                 readout.Children.Add(label);
@@ -153,9 +153,9 @@ public partial class MainWindow : Window
         _settingMock = true;
         try
         {
-            if (_mockSliders.TryGetValue("hdg", out var h)) h.Slider.Value = _vm.MapHeading;
-            if (_mockSliders.TryGetValue("trk", out var t)) t.Slider.Value = _vm.MapTrack;
-            if (_mockSliders.TryGetValue("magvar", out var m)) m.Slider.Value = _vm.Mock["magvar"];
+            if (_mockSliders.TryGetValue("hdg", out var h)) h.slider.Value = _vm.MapHeading;
+            if (_mockSliders.TryGetValue("trk", out var t)) t.slider.Value = _vm.MapTrack;
+            if (_mockSliders.TryGetValue("magvar", out var m)) m.slider.Value = _vm.Mock["magvar"];
             if (_magAutoBox is not null) _magAutoBox.IsChecked = _vm.Mock.MagVarAuto;
             if (_gpsFailBox is not null) _gpsFailBox.IsChecked = _vm.Mock.GpsFailed;
             if (_comBoxes.TryGetValue("COM1 receive", out var c11)) c11.IsChecked = _vm.Mock.Com1Receive;

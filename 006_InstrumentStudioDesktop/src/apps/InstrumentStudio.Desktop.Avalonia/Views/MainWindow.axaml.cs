@@ -17,6 +17,7 @@ using InstrumentStudio.Desktop.ViewModels;
 using InstrumentStudio.Ui;
 using SimulationPanel.Desktop.Views;
 using InstrumentStudio.Core.Library;
+using Path = System.IO.Path;
 
 namespace InstrumentStudio.Desktop.Views;
 
