@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.Controls.ApplicationLifetimes;
+using InstrumentStudio.Core;
 using InstrumentStudio.Core.Aviation;
 
 namespace InstrumentStudio.Desktop.Views;
@@ -75,4 +77,60 @@ public partial class MainWindow
         DataCycleBannerText.IsVisible = notice.Show && notice.Banner != null;
         DataCycleBannerText.Text = notice.Banner;
     }
+    // The Hardware tab's "Inputs mapped" log listens to the boards only while the tab is on screen.
+    private void WireInputsHeard()
+    {
+        _onInputHeard = (board, line, link) => Dispatcher.UIThread.Post(() =>
+        {
+            if (MainTabs.SelectedItem == HardwareTab) AddInputHeard(DateTime.Now, board, link, line);
+            else { _inputsLog.Add(DateTime.Now, board, link, line); _inputsDirty = true; }
+        });
+        MainTabs.SelectionChanged += (_, e) =>
+        {
+            if (e.Source != MainTabs) return;
+            Live.Hardware.LineHeardFrom -= _onInputHeard;
+            if (MainTabs.SelectedItem != HardwareTab) return;
+            Live.Hardware.LineHeardFrom += _onInputHeard;
+            if (_inputsDirty) ShowInputsHeard();
+        };
+        Closed += (_, _) => Live.Hardware.LineHeardFrom -= _onInputHeard;
+    }
+
+    private async Task CopyInputsHeardAsync()
+    {
+        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+        if (clipboard != null) await clipboard.SetTextAsync(_inputsLog.Text());
+    }
+
+    // A second launch hands its command (open an instrument, open it on its DataRefs, stop) to this Studio.
+    private void WireHandoff() => StudioHandoff.ListenCommands(HandleStudioCommand);
+
+    public void HandleStudioCommand(string verb, string arg)
+    {
+        if (verb == "stop")
+        {
+            _closingForStop = true;
+            (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+            return;
+        }
+        if ((verb != "open" && verb != "datarefs") || string.IsNullOrWhiteSpace(arg)) return;
+        try
+        {
+            _vm.LoadInstrument(arg, false);
+            ShowOutput();
+            ShowInstrument();
+            ShowInstrumentTab();
+            StatusText.Text = _vm.Status;
+            LoadedText.Text = _vm.LoadedName;
+            UpdateLoadedHeader();
+            if (verb == "datarefs") OpenDatarefsFor(arg);
+        }
+        catch (Exception ex)
+        {
+            ShowOpenError(arg, ex);
+        }
+    }
+
+    // The DataRefs window of the instrument just loaded from this path.
+    private void OpenDatarefsFor(string path) => OpenDatarefsWindow(PackageLoader.Open(path), _vm.LoadedId, path);
 }
