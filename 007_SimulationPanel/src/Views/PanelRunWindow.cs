@@ -101,20 +101,6 @@ public sealed class PanelRunWindow : Window
 
     public void SetRefreshHz(string instanceId, int? hz) => Runtime.SetRefreshHz(instanceId, hz);
 
-    /// <summary>True while this panel runs the instrument.</summary>
-    public bool HasInstrument(string instanceId) => Runtime.Contains(instanceId);
-
-    /// <summary>Restarts one instrument with new user properties; null on success, else why it would not start.</summary>
-    public string? RestartInstrument(string instanceId, IReadOnlyDictionary<string, string> properties) =>
-        Runtime.Restart(instanceId, properties);
-
-    /// <summary>An instrument saved one of its user properties onto the panel: instance id, name, value.</summary>
-    public event Action<string, string, string>? PropertySaved
-    {
-        add => Runtime.PropertyChanged += value;
-        remove => Runtime.PropertyChanged -= value;
-    }
-
     /// <summary>The next click on the panel names the control under it (null when there is none).</summary>
     public void BeginPick(Action<PanelRuntime.Pick?> picked) => _pick = picked;
 

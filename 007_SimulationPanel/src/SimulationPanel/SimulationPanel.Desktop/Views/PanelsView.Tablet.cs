@@ -507,9 +507,6 @@ public partial class PanelsView
 
     #region Device choice
 
-    /// <summary>The window this view sits in; dialogs open over it.</summary>
-    private Window? HostWindow => TopLevel.GetTopLevel(this) as Window;
-
     /// <summary>The row last shown as chosen in Connect Device.</summary>
     private Button? _chosenPreview;
 

@@ -173,9 +173,6 @@ public partial class PanelsView : UserControl
     /// <summary>The window this view is shown in, for dialogs it owns.</summary>
     Window? HostWindow => _hostWindow ?? TopLevel.GetTopLevel(this) as Window;
 
-    /// <summary>The screens of the window this view is shown in.</summary>
-    Avalonia.Controls.Screens Screens => (TopLevel.GetTopLevel(this) ?? throw new InvalidOperationException("No window")).Screens!;
-
     void Opened()
     {
         if (_opened) return;

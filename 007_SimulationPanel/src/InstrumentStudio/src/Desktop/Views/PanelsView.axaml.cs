@@ -407,9 +407,6 @@ public partial class PanelsView : UserControl
     /// Names a test root vs a published one in the title and the launch window.
     public static string DevTag => TrustRoot.IsDev ? "  [DEV: test root]" : "";
 
-    /// The window this view sits in: the owner of its dialogs.
-    private Window? HostWindow => _hostWindow ??= TopLevel.GetTopLevel(this) as Window;
-
     /// The screens of the window this view sits in, or of the main window while it sits in none.
     private ScreenSet Screens => new((TopLevel.GetTopLevel(this)
         ?? (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow)
