@@ -7,6 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Platform.Storage;
 using IO = System.IO;
 using Ports = System.IO.Ports;
 using InstrumentStudio.Core;
@@ -378,7 +379,7 @@ public sealed class AddDeviceWindow : Window
                 Text = PortSafety.ListLabel(_board, p) + SerialPortCatalog.ChipNote(chips, p.Port) + (ids.TryGetValue(p.Port, out var id) ? " — " + id.Summary : ""),
                 // Not free, but not a dead end either: "Show all ports"
                 // offers it anyway.
-                Opacity = PortSafety.Match(_board, p) == PortMatch.Wrong ? 0.5 : 1.0,
+                Opacity = PortSafety.Match(_board, p) == PortMatch.Unlikely ? 0.5 : 1.0,
             };
         });
         var showAll = new CheckBox { Content = "Show all ports" };
@@ -422,7 +423,7 @@ public sealed class AddDeviceWindow : Window
                 }
                 var shown = showAll.IsChecked == true
                     ? all
-                    : all.Where(p => PortSafety.Match(_board, p) != PortMatch.Wrong || p.Port == keep).ToList();
+                    : all.Where(p => PortSafety.Match(_board, p) != PortMatch.Unlikely || p.Port == keep).ToList();
 
                 // The recommended board when nothing was picked by hand: what is
                 // left after the controllers Studio already holds are removed.
@@ -500,7 +501,7 @@ public sealed class AddDeviceWindow : Window
                     // Show it, and select it, rather than filtering it out of
                     // a list that never contained it.
                     var p = SerialPortList.List().FirstOrDefault(q => q.Port == found);
-                    if (p is not null && PortSafety.Match(_board, p) == PortMatch.Wrong)
+                    if (p is not null && PortSafety.Match(_board, p) == PortMatch.Unlikely)
                     {
                         showAll.IsChecked = true;
                     }
@@ -689,7 +690,7 @@ public sealed class AddDeviceWindow : Window
             }
         }
 
-        if (_board.Flash == FlashMethod.ArduinoCore)
+        if (_board.Flash == FlashMethod.Esptool)
         {
             var backup = new Button { Content = "Back up firmware" };
             var restore = new Button { Content = "Restore firmware…" };
@@ -881,7 +882,7 @@ public sealed class AddDeviceWindow : Window
                             }
 
                             Log("Checking what is on " + port + "...");
-                            var probed = await PortSafety.ProbeDetailAsync(port, _board.Flash == FlashMethod.ArduinoCore, System.TimeSpan.FromSeconds(2.5));
+                            var probed = await PortSafety.ProbeDetailAsync(port, _board.Flash == FlashMethod.Esptool, System.TimeSpan.FromSeconds(2.5));
 
                             // Say what was found on the port, so the beginner
                             // sees which thing they are about to write over.
@@ -913,7 +914,7 @@ public sealed class AddDeviceWindow : Window
                         _cancel = new Threading.CancellationTokenSource();
 
                         // A backup comes before the write it protects.
-                        if (_board.Flash == FlashMethod.ArduinoCore && await Ask("Back up first?",
+                        if (_board.Flash == FlashMethod.Esptool && await Ask("Back up first?",
                                 "Back up the firmware now on the controller before flashing? " +
                                 "The backup goes to " + FirmwareBackup.DefaultFolder() +
                                 " and can be put back later with Restore firmware.", "Yes", "Skip", false))

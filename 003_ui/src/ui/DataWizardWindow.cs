@@ -30,7 +30,7 @@ public static class DataWizardWindow
                     Scope0Available = uuid != null,
                     All = DataWizard.LibraryContext(),
                 },
-                uuid == null ? DataWizard.Scope.AllPanels : DataWizard.Scope.LaunchingPanel);
+                uuid == null ? DataWizard.Scope.All : DataWizard.Scope.LaunchingPanel);
 
     /// <summary>Opens the wizard for a panel's instruments; with none, it starts on all panels.</summary>
     public static Task<Result> Show(Window owner, IReadOnlyList<Instrument> context, string contextTitle)
@@ -42,7 +42,7 @@ public static class DataWizardWindow
             HighlightedPanel = has ? context : null,
             Scope0Available  = has,
             All              = DataWizard.LibraryContext(),
-        }, has ? DataWizard.Scope.LaunchingPanel : DataWizard.Scope.AllPanels, contextTitle);
+        }, has ? DataWizard.Scope.LaunchingPanel : DataWizard.Scope.All, contextTitle);
     }
 
     public static async Task<Result> Show(Window? owner, ScopeBags bags, DataWizard.Scope preferred,
@@ -50,14 +50,14 @@ public static class DataWizardWindow
     {
         var scope = preferred;
         if (scope == DataWizard.Scope.LaunchingPanel && !bags.Scope0Available)
-            scope = DataWizard.Scope.AllPanels;
+            scope = DataWizard.Scope.All;
         IReadOnlyList<Instrument> Current() => bags.Resolve(scope);
         IReadOnlyList<PackLine> Lines() => DataWizard.Screen(Current());
         string ScopeBlurb() => scope switch
         {
             DataWizard.Scope.LaunchingPanel => string.IsNullOrWhiteSpace(contextTitle)
                 ? "Data for instruments on the panel that launched this wizard" : $"Data for {contextTitle}",
-            DataWizard.Scope.LastExportedPanel => "Data for panels shown in the panels list",
+            DataWizard.Scope.ShownInPanelsList => "Data for panels shown in the panels list",
             DataWizard.Scope.HighlightedPanel => "Data for the highlighted panel in the panels list",
             DataWizard.Scope.HighlightedInstrument => "Data for the highlighted / marked instrument",
             _ => "Data for all panels and instruments",
@@ -67,7 +67,7 @@ public static class DataWizardWindow
         Result result = Result.Closed;
         bool bought = false;            // the user chose "I already bought it"
         bool codeRequested = false;     // an email code was just sent (Step 2 sub-state)
-        var useSub = UseSubStep.ChooseProduct; // current Step 2 sub-state
+        var useSub = UseSubStep.SelectProducts; // current Step 2 sub-state
         // Instruments picked on Step 3 for download; set by "Download data".
         IReadOnlyList<string>? downloadPick = null;
 
@@ -112,8 +112,8 @@ public static class DataWizardWindow
         {
             if (shown == null) return;
             // While this computer holds no seat, Back on Step 2 walks the sub-steps first.
-            if (shown == DataWizard.Step.Use && ParentSeat.Load() == null && useSub > UseSubStep.ChooseProduct)
-            { useSub = useSub - 1; Render(DataWizard.Step.Use); return; }
+            if (shown == DataWizard.Step.UseHere && ParentSeat.Load() == null && useSub > UseSubStep.SelectProducts)
+            { useSub = useSub - 1; Render(DataWizard.Step.UseHere); return; }
             var prev = (DataWizard.Step)Math.Max(0, (int)shown.Value - 1);
             Render(prev);
         };
@@ -178,7 +178,7 @@ public static class DataWizardWindow
                 {
                     if (!e.GetCurrentPoint(cell).Properties.IsLeftButtonPressed) return;
                     useSub = jump;
-                    Render(DataWizard.Step.Use);
+                    Render(DataWizard.Step.UseHere);
                 };
                 Grid.SetColumn(cell, i);
                 useSubStepper.Children.Add(cell);
@@ -193,7 +193,7 @@ public static class DataWizardWindow
                 {
                     if (!e.GetCurrentPoint(label).Properties.IsLeftButtonPressed) return;
                     useSub = jump;
-                    Render(DataWizard.Step.Use);
+                    Render(DataWizard.Step.UseHere);
                 };
                 Grid.SetColumn(label, i);
                 Grid.SetRow(label, 1);
@@ -216,7 +216,7 @@ public static class DataWizardWindow
                 bool done = i < (int)cur, here = i == (int)cur;
                 var step = (DataWizard.Step)i;
                 // A divided Step 2 stays amber even when done.
-                string dot = step == DataWizard.Step.Use && curUseFill == DataWizard.UseFill.Divided && (done || here)
+                string dot = step == DataWizard.Step.UseHere && curUseFill == DataWizard.UseFill.Partial && (done || here)
                     ? "#C9A227" : done ? "#3FB950" : here ? "#C9A227" : "#4A4F58";
 
                 // Connector lines
@@ -229,7 +229,7 @@ public static class DataWizardWindow
                         Width = 80, VerticalAlignment = VerticalAlignment.Center });
 
                 Control inner;
-                if (step == DataWizard.Step.Use && curUseFill == DataWizard.UseFill.Divided)
+                if (step == DataWizard.Step.UseHere && curUseFill == DataWizard.UseFill.Partial)
                 {
                     // Divided use: a half-filled dot with the step number.
                     var g = new Grid { Width = 24, Height = 24 };
@@ -245,7 +245,7 @@ public static class DataWizardWindow
                         HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
                 cell.Children.Add(new Border { Width = 24, Height = 24, CornerRadius = new Avalonia.CornerRadius(12),
-                    Background = step == DataWizard.Step.Use && curUseFill == DataWizard.UseFill.Divided ? Brushes.Transparent : B(dot),
+                    Background = step == DataWizard.Step.UseHere && curUseFill == DataWizard.UseFill.Partial ? Brushes.Transparent : B(dot),
                     HorizontalAlignment = HorizontalAlignment.Center, BorderBrush = B(here ? "#FFFFFF" : dot),
                     BorderThickness = new Avalonia.Thickness(here ? 2 : 0),
                     Child = inner });
@@ -295,7 +295,7 @@ public static class DataWizardWindow
             SetPrimary(null, null, true);
             back.IsVisible = step != DataWizard.Step.Buy;
             // Only Step 2 shows the sub-stepper.
-            useSubStepper.IsVisible = step == DataWizard.Step.Use;
+            useSubStepper.IsVisible = step == DataWizard.Step.UseHere;
 
             var activated = ParentSeat.Load();
             var child = ChildSeat.IsLive() ? ChildSeat.Load() : null;
@@ -313,15 +313,15 @@ public static class DataWizardWindow
                     open.Click += (_, _) => StoreLinks.Open(StoreLinks.DataYear);
                     body.Children.Add(open);
                     SetPrimary("I already bought it – Next",
-                        (_, _) => { bought = true; Render(DataWizard.Step.Use); });
+                        (_, _) => { bought = true; Render(DataWizard.Step.UseHere); });
                     break;
 
-                case DataWizard.Step.Use:
+                case DataWizard.Step.UseHere:
                     heading.Text = "Step 2 of 4: Use this purchase on this computer";
                     if (activated != null)
-                        useSub = UseSubStep.ChooseProduct;
-                    else if (child == null && codeRequested && useSub < UseSubStep.Email)
-                        useSub = UseSubStep.Email;
+                        useSub = UseSubStep.SelectProducts;
+                    else if (child == null && codeRequested && useSub < UseSubStep.EmailCode)
+                        useSub = UseSubStep.EmailCode;
                     RenderUseSubStepper(useSub);
                     // A computer borrowing another computer's subscription has no sub-steps.
                     if (activated == null && child != null)
@@ -372,10 +372,10 @@ public static class DataWizardWindow
                             check.IsEnabled = false;
                             msg.Text = await LanDataService.PollOnceAsync();
                             check.IsEnabled = true;
-                            if (!ChildSeat.IsLive()) Render(DataWizard.Step.Use);
+                            if (!ChildSeat.IsLive()) Render(DataWizard.Step.UseHere);
                         };
                         var stopLink = new Button { Content = "Stop using that subscription" };
-                        stopLink.Click += (_, _) => { ChildSeat.StopLocal(); Render(DataWizard.Step.Use); };
+                        stopLink.Click += (_, _) => { ChildSeat.StopLocal(); Render(DataWizard.Step.UseHere); };
                         body.Children.Add(check);
                         body.Children.Add(stopLink);
 
@@ -386,7 +386,7 @@ public static class DataWizardWindow
                     {
                         switch (useSub)
                         {
-                            case UseSubStep.ChooseProduct:
+                            case UseSubStep.SelectProducts:
                                 info.Text += " Select each paid data product this computer should use, then continue to get a code by email.";
                                 body.Children.Add(productBody);
                                 SetPrimary("Next: get code from email", (_, _) =>
@@ -394,11 +394,11 @@ public static class DataWizardWindow
                                     if (productChecks.Count > 0 && productChecks.Values.All(d => d.IsChecked != true))
                                     { msg.Text = "Select at least one paid data product to use on this computer."; return; }
                                     PersistSelectedProducts();
-                                    useSub = UseSubStep.Email;
-                                    Render(DataWizard.Step.Use);
+                                    useSub = UseSubStep.EmailCode;
+                                    Render(DataWizard.Step.UseHere);
                                 });
                                 break;
-                            case UseSubStep.Email:
+                            case UseSubStep.EmailCode:
                                 info.Text += " Type the email you bought data with and press Email me a code.";
                                 body.Children.Add(productBody);
                                 body.Children.Add(email);
@@ -410,8 +410,8 @@ public static class DataWizardWindow
                                         var sent = await ParentSeat.RequestCodeAsync(email.Text ?? "");
                                         codeRequested = true;
                                         code.IsVisible = true;
-                                        useSub = UseSubStep.EnterCode;
-                                        Render(DataWizard.Step.Use);
+                                        useSub = UseSubStep.Activate;
+                                        Render(DataWizard.Step.UseHere);
                                         msg.Text = sent;
                                     }
                                     catch (Exception ex) { msg.Text = ex.Message; }

@@ -14,6 +14,9 @@ namespace InstrumentStudio.Core.Library
 
         /// <summary>A data product.</summary>
         AircraftData,
+
+        /// <summary>An instrument package.</summary>
+        Instrument,
     }
 
     /// <summary>

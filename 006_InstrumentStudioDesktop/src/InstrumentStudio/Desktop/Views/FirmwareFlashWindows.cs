@@ -2,6 +2,7 @@ namespace InstrumentStudio.Desktop.Views;
 
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using InstrumentStudio.Core.Hardware;
 using InstrumentStudio.Ui;
 

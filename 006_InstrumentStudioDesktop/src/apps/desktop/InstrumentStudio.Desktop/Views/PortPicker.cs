@@ -173,7 +173,7 @@ internal static class PortPicker
                 {
                     t.Text = e.Label + (e.Suggested ? "  ← suggested" : "");
                     if (e.Suggested) { t.FontWeight = FontWeight.Bold; t.Foreground = Accent; }
-                    else if (e.Kind is SerialPortKind.IsCandidateBasic or SerialPortKind.IsStaleBasicIp) t.Opacity = 0.6;
+                    else if (e.Kind is SerialPortKind.NotEsp32 or SerialPortKind.NotController) t.Opacity = 0.6;
                 }
                 return t;
             });
