@@ -123,7 +123,7 @@ public static class SetupFlowWindow
         int width = (int)Math.Ceiling(dlg.Bounds.Width * scale), height = (int)Math.Ceiling(dlg.Bounds.Height * scale);
         int left = Math.Clamp(dlg.Position.X, space.X, Math.Max(space.X, space.X + space.Width - width));
         int top = Math.Clamp(dlg.Position.Y, space.Y, Math.Max(space.Y, space.Y + space.Height - height));
-        dlg.Position = new PixelPoint(left, top);
+        dlg.Position = new Avalonia.PixelPoint(left, top);
     }
 
     private static IBrush Brush(string hex) => new SolidColorBrush(Color.Parse(hex));

@@ -31,8 +31,8 @@ public static class LanFirewallWindow
     public static async System.Threading.Tasks.Task StartLanShareAsync(Window? owner)
     {
         var declined = ParentSeat.Load() != null && !await AllowListenAsync(owner);
-        if (declined) LanDataService.Refresh(allowListening: false);
-        else LanDataService.Refresh(allowListening: true);
+        if (declined) LanDataService.Refresh(listen: false);
+        else LanDataService.Refresh(listen: true);
     }
 
     private static async System.Threading.Tasks.Task<bool> ShowAsync(Window? owner)

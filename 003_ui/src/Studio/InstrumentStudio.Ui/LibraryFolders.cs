@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.IO.Compression;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Aviation;
 using InstrumentStudio.Core.Library;
