@@ -349,7 +349,7 @@ public partial class DatarefsWindow : Window
             case RowSend.Kind.None:
                 return name.Length == 0 ? "Type a dataref or sim variable first."
                     : "Not a sim name this window can send to (use B:, K:, L:, A: or an X-Plane sim/... dataref).";
-            case RowSend.Kind.XpPlugin:
+            case RowSend.Kind.XPlane:
                 return _xplane is { IsOpen: true } ? null : "X-Plane is not connected.";
             case RowSend.Kind.Local:
                 if (!sim.IsOpen) return "Microsoft Flight Simulator is not connected.";
@@ -369,13 +369,13 @@ public partial class DatarefsWindow : Window
         var upTip = !live ? why : kind switch
         {
             RowSend.Kind.Input => "Turn up: the event's _INC partner when the aircraft has one, otherwise its current value + 1",
-            RowSend.Kind.Event => "Send " + RowSend.KStepPartner(name, true),
+            RowSend.Kind.KEvent => "Send " + RowSend.KStepPartner(name, true),
             _ => "Current live value + 1"
         };
         var downTip = !live ? why : kind switch
         {
             RowSend.Kind.Input => "Turn down: the event's _DEC partner when the aircraft has one, otherwise its current value - 1",
-            RowSend.Kind.Event => "Send " + RowSend.KStepPartner(name, false),
+            RowSend.Kind.KEvent => "Send " + RowSend.KStepPartner(name, false),
             _ => "Current live value - 1"
         };
         ToolTip.SetTip(row.Send, live ? "Set " + name + " to the typed number" : why);
@@ -434,7 +434,7 @@ public partial class DatarefsWindow : Window
         var step = up ? 1.0 : -1.0;
         switch (kind)
         {
-            case RowSend.Kind.Event:
+            case RowSend.Kind.KEvent:
                 // A key event has no value to nudge: fire its up or down partner.
                 var partner = RowSend.KStepPartner(name, up);
                 link.Transmit(SimConnectLink.Strip(partner), 0);
@@ -486,7 +486,7 @@ public partial class DatarefsWindow : Window
                         ? "Sent " + text + " to " + name + "."
                         : "Microsoft Flight Simulator did not accept " + text + " for " + name + ".");
                     return;
-                case RowSend.Kind.Event:
+                case RowSend.Kind.KEvent:
                     link.Transmit(SimConnectLink.Strip(name), (uint)(int)System.Math.Round(v));
                     break;
                 case RowSend.Kind.Local:
@@ -496,7 +496,7 @@ public partial class DatarefsWindow : Window
                     var (varname, unit) = RowSend.SplitSimVar(name);
                     link.Set(varname, unit, v);
                     break;
-                case RowSend.Kind.XpPlugin:
+                case RowSend.Kind.XPlane:
                     var xpRow = row.Read();
                     _xplane.Set(name, xpRow.WireType, v, Math.Max(0, xpRow.Index - 1));
                     break;

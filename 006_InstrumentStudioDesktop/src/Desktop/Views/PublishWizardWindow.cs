@@ -31,6 +31,7 @@ public sealed partial class PublishWizardWindow : Window
 	private readonly Expander _help;
 	private readonly TextBlock _status;
 	private readonly ProgressBar _busy;
+	private readonly Button _back, _next, _later;
 	private bool _working, _offline;
 
 	public PublishWizardWindow() : this(null, null) { }

@@ -26,6 +26,7 @@ namespace InstrumentStudio.Desktop.Views
         private readonly TextBlock _status;
         private readonly TextBox _value;
         private readonly TextBlock _current;
+        private readonly Button _send, _inc, _dec;
         private string _result;
         private List<SimVariablePicker.Item> _all = new List<SimVariablePicker.Item>();
 
@@ -242,7 +243,7 @@ namespace InstrumentStudio.Desktop.Views
         private string ValueError()
         {
             string text = _value.Text ?? "";
-            string error = VELTEVIKApi.DatarefInputValidator.ValidateValue("FLOAT", text);
+            string error = Core.VELTEVIKApi.DatarefInputValidator.ValidateValue("FLOAT", text);
             bool wrong = error != null && text.Trim().Length > 0;
             if (wrong)
             {
