@@ -75,7 +75,7 @@ public sealed class DesktopTabletStream : ITabletStream
         {
             var diag = _host?.Diagnostics;
             if (!Running || diag is null || diag.EncoderError.Length > 0) return false;
-            return diag.PeerState == (int)PeerState.HelloAccepted || Feeds.Any(f => f.Connected);
+            return diag.PeerState == StreamStatus.PeerConnected || Feeds.Any(f => f.Connected);
         }
     }
 

@@ -1076,7 +1076,7 @@ namespace InstrumentStudio.Desktop.ViewModels
         {
             clockwise = false;
             if (_host is null) return false;
-            return _host.Hover(nx * _host.Scene.Width, ny * _host.Scene.Height, ref clockwise);
+            return _host.Hover(nx * _host.Scene.Width, ny * _host.Scene.Height, out clockwise);
         }
 
         /// <summary>
