@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Ui;
 
@@ -591,11 +593,11 @@ public partial class PanelsView
 
     private async void OnSavePanel(object? sender, RoutedEventArgs e)
     {
-        await SaveAsync(forceDialog: true);
+        await SaveAsync(forcePicker: true);
     }
 
     private async void OnAbout(object? sender, RoutedEventArgs e)
     {
-        await AboutWindow.Show(HostWindow, "Simulation Instruments Studio");
+        await InstrumentStudio.Desktop.Views.AboutWindow.Show(HostWindow, "Simulation Instruments Studio");
     }
 }

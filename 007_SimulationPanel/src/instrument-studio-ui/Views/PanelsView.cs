@@ -500,8 +500,8 @@ namespace SimulationPanel.Desktop.Views
             _scaleBase.Clear();
             foreach (var i in SelectedInstruments())
                 _scaleBase[i.InstanceId] = (i.X, i.Y, i.Width, i.Height);
-            _scaleLeft = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.x) : 0;
-            _scaleTop = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.y) : 0;
+            _scaleLeft = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.L) : 0;
+            _scaleTop = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.T) : 0;
             _scaleBusy = true;
             ScaleSlider.Value = 100;
             bool many = _scaleBase.Count > 1;

@@ -15,6 +15,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Path = System.IO.Path;
 using SimulationPanel.Desktop.ViewModels;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Library;
@@ -569,7 +571,7 @@ public partial class PanelsView : UserControl
         var dy = mouse.Y - _press.Y;
         foreach (var (id, o) in _origins)
         {
-            var (nx, ny) = PlacementGesture.Move(o.X, o.Y, dx, dy);
+            var (nx, ny) = PlacementGesture.Move(o.L, o.T, dx, dy);
             var member = _vm.Document.Instruments.FirstOrDefault(i => i.InstanceId == id);
             if (member is not null)
             {

@@ -75,7 +75,7 @@ namespace SimulationPanel.Desktop.Views
             List<FoundPanel> found;
             try
             {
-                found = await Task.Run(() => PanelFinder.Find(roots, folder));
+                found = await Task.Run(() => PanelFinder.Search(roots, folder));
             }
             catch (Exception ex)
             {
