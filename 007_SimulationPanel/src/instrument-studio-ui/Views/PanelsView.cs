@@ -165,7 +165,7 @@ namespace SimulationPanel.Desktop.Views
         private async Task<bool> SaveAsync(bool forcePicker)
         {
             WriteWindowPrefs();
-            if (!await AllowSaveCapture(forPrompt: false)) return false;
+            if (!await AllowSaveCapture(addingNew: false)) return false;
             if (HostCanSave is { } gate && !await gate())
             {
                 StatusText.Text = "Not saved. Saving needs Builder ($4/month or $39/year). You can still arrange and launch this panel.";
@@ -184,7 +184,7 @@ namespace SimulationPanel.Desktop.Views
             _vm.Document.Display.Fullscreen = !string.Equals(_vm.Document.Display.Placement, "custom", StringComparison.OrdinalIgnoreCase);
             PanelDocumentIO.Save(path, _vm.Document);
             _panelPath = path;
-            SaveThumbnail(path, _vm.Document, fullColor: true);
+            SaveThumbnail(path, _vm.Document, fromCanvas: true);
             if (PanelPane.IsVisible) RefreshPanelList();
             MarkSaved();
             StatusText.Text = $"Saved {path}";
@@ -252,7 +252,7 @@ namespace SimulationPanel.Desktop.Views
             if (clicked is { PackagePath: string pathForRemove } && UnlockedOnThisComputer(pathForRemove))
             {
                 var remove = NewRemoveItem(new CatalogItem { Name = InstrumentName(clicked), LocalPath = pathForRemove });
-                remove.Click += OnRemoveLicense;
+                remove.Click += RemoveLicensedAsync;
                 menu.Items.Add(remove);
             }
             menu.Items.Add(new Separator());
@@ -293,7 +293,7 @@ namespace SimulationPanel.Desktop.Views
 
             var result = await DataWizardWindow.Show(
                 host, bags, Scope.LaunchingPanel, item.Name);
-            if (result != DataWizardWindow.Result.DownloadRequested) return;
+            if (result != DataWizardWindow.Result.Download) return;
             var wanted = bags.Resolve(Scope.LaunchingPanel);
             var targets = DataWizard.DownloadTargets(wanted, null);
 
@@ -347,7 +347,7 @@ namespace SimulationPanel.Desktop.Views
             var result = await DataWizardWindow.Show(
                 TopLevel.GetTopLevel(this) as Window, bags,
                 Scope.HighlightedInstrument, PanelTag());
-            if (result != DataWizardWindow.Result.DownloadRequested) return;
+            if (result != DataWizardWindow.Result.Download) return;
             var wanted = bags.Resolve(Scope.HighlightedInstrument);
             var targets = DataWizard.DownloadTargets(wanted, null);
 

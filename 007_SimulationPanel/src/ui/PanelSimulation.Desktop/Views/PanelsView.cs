@@ -171,15 +171,15 @@ public partial class PanelsView : UserControl
         var hostRunWizard = HostAviationDataWizard;
         if (hostRunWizard is not null)
         {
-            await hostRunWizard(scopes, Scope.AllPanels, $"panel {entry.Name}");
+            await hostRunWizard(scopes, Scope.HighlightedPanel, $"panel {entry.Name}");
             return;
         }
 
         var result = await InstrumentStudio.Ui.DataWizardWindow.Show(
-            owner, scopes, Scope.AllPanels, $"panel {entry.Name}");
+            owner, scopes, Scope.HighlightedPanel, $"panel {entry.Name}");
         if (result != InstrumentStudio.Ui.DataWizardWindow.Result.Download) return;
 
-        var targets = DataWizard.DownloadTargets(scopes.Resolve(Scope.AllPanels));
+        var targets = DataWizard.DownloadTargets(scopes.Resolve(Scope.HighlightedPanel));
         var host = HostDownloadData;
         if (host != null) { await host(targets); return; }
         try
@@ -248,7 +248,7 @@ public partial class PanelsView : UserControl
                 if (snap != null) preview.Source = ToAvalonia(snap);
             var label = new TextBlock
             {
-                Text = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Title, info.Kind),
+                Text = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Status, info.Detail),
                 Foreground = Avalonia.Media.Brushes.White, FontSize = 12,
                 Margin = new Avalonia.Thickness(4), IsHitTestVisible = false,
             };
@@ -293,7 +293,7 @@ public partial class PanelsView : UserControl
         foreach (var cap in caps)
         {
             var info = InstrumentStudio.Core.Panel.PopoutCaptureHub.Slot(cap.Id).Read();
-            var caption = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Title, info.Kind);
+            var caption = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Status, info.Detail);
             if (_captureTiles.TryGetValue(cap.Id, out var tile) && tile is Border tileBorder
                 && tileBorder.Child is Grid child)
             {
