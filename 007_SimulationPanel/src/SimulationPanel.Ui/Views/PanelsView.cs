@@ -14,6 +14,14 @@ namespace SimulationPanel.Desktop.Views;
 
 public partial class PanelsView
 {
+    /// <summary>The window this view sits in; null while it is not shown.</summary>
+    private Window? HostWindow => TopLevel.GetTopLevel(this) as Window;
+
+    private IStorageProvider StorageProvider => TopLevel.GetTopLevel(this)!.StorageProvider;
+
+    /// <summary>Asked to open an instrument package, which the instrument project opens instead.</summary>
+    public event Action<string>? OpenPackageRequested;
+
     // Panel scale: resizes every instrument together as one scene. Dragging rescales around
     // where the gesture began; the baseline is dropped once the drag is baked into an
     // undoable checkpoint, so the next drag compounds from the saved sizes.

@@ -76,16 +76,28 @@ namespace SimulationPanel.Desktop.Views
         /// immediately closing doesn't prompt).
         private void AcceptOpenBaseline()
         {
-            SettleBaseline("open");
+            AcceptBaseline("open");
             // The viewport reports its real size a layout pass later (a
             // freshly opened panel falls back to design-canvas geometry
             // first), so a reported change is the normal case of that late
             // pass — not an edit. Settle it as the baseline.
-            Dispatcher.UIThread.Post(() => SettleBaseline("open-settled"), DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(() => AcceptBaseline("open-settled"), DispatcherPriority.Background);
         }
 
         /// The host's dirty test.
         public bool HasUnsavedChanges => IsDirty;
+
+        /// The title the host window shows for this panel; a change is passed on to the host.
+        public string HostTitle
+        {
+            get => _hostTitle;
+            set { _hostTitle = value; HostTitleChanged?.Invoke(value); }
+        }
+        private string _hostTitle = "Simulation Instruments Studio";
+        public event Action<string>? HostTitleChanged;
+
+        /// The panel as the data wizard names it.
+        private string PanelTag() => "panel " + _vm.Document.Name;
 
         public string DirtyDetailForTests()
         {

@@ -51,7 +51,7 @@ namespace SimulationPanel.Desktop.Views
                 PanelDocumentIO.Save(_panelPath, _vm.Document);
                 return _panelPath;
             }
-            var chosen = await ChoosePanelPathAsync(forOpen: false);
+            var chosen = await ChoosePanelPathAsync(ask: false);
             if (chosen == null) return null;
             PanelDocumentIO.Save(chosen, _vm.Document);
             _panelPath = chosen;
