@@ -127,8 +127,8 @@ public partial class PanelsView
         var name = _vm.Document.Name;
         if (ask || PanelsFolder.NeedsName(name))
         {
-            var chosen = await AskPanelNameAsync(ask ? "Save panel as" : "Name this panel",
-                PanelsFolder.NeedsName(name) ? "" : name);
+            var chosen = await AskForPanelNameAsync(title: ask ? "Save panel as" : "Name this panel",
+                initial: PanelsFolder.NeedsName(name) ? "" : name);
             if (string.IsNullOrWhiteSpace(chosen)) return null;              // Escape — keep what we had
             name = chosen.Trim();
             if (_vm.Document.Name != name) _vm.Document.Name = name;
@@ -351,7 +351,7 @@ public partial class PanelsView
     {
         AircraftMatch.Loaded += OnAircraftLoadedForPanels;
         Sim.AircraftChanged += OnMsfsAircraftPath;
-        Closed += (_, _) =>
+        DetachedFromVisualTree += (_, _) =>
         {
             AircraftMatch.Loaded -= OnAircraftLoadedForPanels;
             Sim.AircraftChanged -= OnMsfsAircraftPath;
@@ -484,7 +484,7 @@ public partial class PanelsView
     // viewer that came back with different sizes slip through with a stale size.
     private static string SavedKey(TabletTarget t)
         => $"{t.Name}|{t.Width}x{t.Height}|{t.ReportedUsableWidth}x{t.ReportedUsableHeight}|"
-            + $"{PanelStream.TabletStreamSize.For(t)}";
+            + $"{InstrumentStudio.Core.PanelStream.TabletStreamSize.For(t)}";
 
     /// <summary>Sync the children with the desired controls, reusing in place where they
     /// already match, so a row that stays is not torn out of the visual tree.</summary>

@@ -327,9 +327,9 @@ public partial class PanelsView
         {
             if (e.Property != RangeBase.ValueProperty) return;
             label.Text = PanelTextScale.Label(slider.Value);
-            foreach (var t in targets) t.TextScale = PanelTextScale.Clamp(slider.Value);
+            foreach (var t in targets) t.TextScale = PanelTextScale.Normalize(slider.Value);
             StatusText.Text = "Text scale " + label.Text + ". Save applies it to the panel.";
-            FillInstrumentProperties();
+            ShowProperties();
             RebuildCanvas();
         };
         label.Text = PanelTextScale.Label(slider.Value);
