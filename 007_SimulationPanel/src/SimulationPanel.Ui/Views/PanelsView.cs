@@ -15,7 +15,7 @@ namespace SimulationPanel.Desktop.Views;
 public partial class PanelsView
 {
     /// <summary>The window this view sits in; null while it is not shown.</summary>
-    private Window? HostWindow => TopLevel.GetTopLevel(this) as Window;
+    private Window? HostWindow => _hostWindow ??= TopLevel.GetTopLevel(this) as Window;
 
     private IStorageProvider StorageProvider => TopLevel.GetTopLevel(this)!.StorageProvider;
 

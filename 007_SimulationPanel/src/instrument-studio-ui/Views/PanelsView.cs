@@ -90,10 +90,9 @@ namespace SimulationPanel.Desktop.Views
         /// The title the host window shows for this panel; a change is passed on to the host.
         public string HostTitle
         {
-            get => _hostTitle;
+            get => _hostTitle ?? "Simulation Instruments Studio";
             set { _hostTitle = value; HostTitleChanged?.Invoke(value); }
         }
-        private string _hostTitle = "Simulation Instruments Studio";
         public event Action<string>? HostTitleChanged;
 
         /// The panel as the data wizard names it.
