@@ -403,7 +403,7 @@ public partial class PanelsView : UserControl
         // A capture layer handles its own press.
         if (CaptureFrom(e.Source) is { } hit)
         {
-            HandleCapturePress(hit, e);
+            _ = OnCaptureTilePressedAsync(e, hit);
             return;
         }
 

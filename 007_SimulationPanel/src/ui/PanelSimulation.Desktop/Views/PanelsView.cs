@@ -309,6 +309,117 @@ public partial class PanelsView : UserControl
         }
     }
 
+    /// <summary>Keeps the capture pictures on the canvas and in the capture list current while captures are held.</summary>
+    private void EnsureCaptureTimer()
+    {
+        if (_captureTimer == null)
+        {
+            _captureTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            _captureTimer.Tick += (_, _) =>
+            {
+                if (_captureHolds.Count == 0) { _captureTimer.Stop(); return; }
+                UpdateCapturePreviews();
+            };
+        }
+        if (!_captureTimer.IsEnabled) _captureTimer.Start();
+    }
+
+    /// <summary>
+    /// Fills the Screen captures list: one row per kept window, with its picture and name. A row
+    /// drags onto the panel; its right-click menu sends a placed capture to the back or forgets it.
+    /// </summary>
+    private void RefreshCaptureList()
+    {
+        CaptureList.Children.Clear();
+        _captureThumbs.Clear();
+        var captures = _vm.Document.Captures ?? new System.Collections.Generic.List<InstrumentStudio.Core.Panel.WindowCaptureLayer>();
+        if (captures.Count == 0)
+        {
+            CaptureList.Children.Add(new TextBlock
+            {
+                Text = "No screen captures yet.",
+                Opacity = 0.7,
+                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                Margin = new Avalonia.Thickness(6),
+            });
+            return;
+        }
+        foreach (var layer in captures)
+        {
+            var thumb = new Avalonia.Controls.Image
+            {
+                Width = 64, Height = 40,
+                Stretch = Avalonia.Media.Stretch.Uniform,
+                IsHitTestVisible = false,
+            };
+            using (var snap = CroppedPreview(layer))
+                if (snap != null) thumb.Source = ToAvalonia(snap);
+            _captureThumbs[layer.Id] = thumb;
+            var name = new TextBlock
+            {
+                Text = string.IsNullOrWhiteSpace(layer.Name) ? "Screen capture" : layer.Name,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
+            };
+            var where = new TextBlock
+            {
+                Text = layer.Parked ? "Not on the panel" : "On the panel",
+                FontSize = 11, Opacity = 0.7,
+            };
+            var row = new Border
+            {
+                Padding = new Avalonia.Thickness(4),
+                Background = Avalonia.Media.Brushes.Transparent,
+                Tag = layer,
+                Child = new StackPanel
+                {
+                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    Spacing = 8,
+                    Children = { thumb, new StackPanel { Children = { name, where } } },
+                },
+            };
+            ToolTip.SetTip(row, "Drag onto the panel to place it.");
+            row.PointerPressed += (_, e) =>
+            {
+                if (!e.GetCurrentPoint(row).Properties.IsRightButtonPressed) return;
+                var menu = new ContextMenu();
+                if (!layer.Parked)
+                {
+                    var back = new MenuItem { Header = "Send to back" };
+                    back.Click += async (_, _) =>
+                    {
+                        if (await AllowPlaceCapture()) RestackCapture(layer.Id, false);
+                    };
+                    menu.Items.Add(back);
+                }
+                var remove = new MenuItem { Header = "Remove from Screen captures" };
+                remove.Click += async (_, _) =>
+                {
+                    if (!await ConfirmCapture("Remove from Screen captures", CaptureActions.RemoveSourcePrompt(layer.Name))) return;
+                    CaptureActions.Forget(captures, layer);
+                    if (_captureHolds.Remove(layer.Id)) PopoutCaptureHub.Release("editor", layer.Id);
+                    PopoutCaptureHub.Remove(layer.Id);
+                    _selected.Remove(layer.Id);
+                    MarkDirty("capture removed");
+                    RebuildCanvas();
+                    RefreshCaptureList();
+                };
+                menu.Items.Add(remove);
+                menu.Open(row);
+                e.Handled = true;
+            };
+            row.PointerMoved += async (_, e) =>
+            {
+                if (e.Source is Button) return;
+                if (!e.GetCurrentPoint(row).Properties.IsLeftButtonPressed) return;
+                var data = new DataObject();
+                data.Set(CaptureDragFormat, layer.Id);
+                await DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);
+            };
+            CaptureList.Children.Add(row);
+        }
+    }
+
     /// <summary>
     /// Layer preview, cropped to the configured rectangle.
     /// </summary>
