@@ -203,7 +203,7 @@ namespace SimulationPanel.Desktop.Views
         }
         private async void OnLibraryFolders(object? sender, RoutedEventArgs e)
         {
-            if (!await LibraryFoldersWindow.Show(HostWindow ?? throw new InvalidOperationException("No window"), followInstructions: true)) return;
+            if (!await LibraryFoldersWindow.Show(HostWindow ?? throw new InvalidOperationException("No window"), showInstall: true)) return;
             LoadAllLibraries();
             RefreshLibrary();
         }

@@ -386,6 +386,16 @@ public partial class PanelsView : UserControl
         }
     }
 
+    /// <summary>The menu of the panel itself, where nothing is under the pointer: its devices.</summary>
+    private ContextMenu CanvasMenu()
+    {
+        var menu = new ContextMenu();
+        var devices = new MenuItem { Header = "Devices..." };
+        devices.Click += (_, _) => OnDeviceConfig(null, new Avalonia.Interactivity.RoutedEventArgs());
+        menu.Items.Add(devices);
+        return menu;
+    }
+
     // ---------------- click / drag / double-click ----------------
 
     private void OnCanvasPressed(object? sender, PointerPressedEventArgs e)
