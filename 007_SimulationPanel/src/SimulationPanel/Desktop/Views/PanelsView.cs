@@ -83,8 +83,8 @@ namespace SimulationPanel.Desktop.Views
                 IsChecked = PanelLauncher.StartupCheckDefault(settings, panelRules),
             };
             ToolTip.SetTip(box, "Same switch as Settings > Start auto-launch with Windows. The helper opens your auto-launch panels when a matching airplane loads in MSFS or X-Plane.");
-            box.AttachedToVisualTree += (_, _) => Focus.HoldClicksUntilDataBindingsSettle(box);
-            box.DetachedFromVisualTree += (_, _) => Focus.ReleaseClicks(box);
+            box.AttachedToVisualTree += (_, _) => global::SimulationPanel.Desktop.Focus.HoldClicksUntilDataBindingsSettle(box);
+            box.DetachedFromVisualTree += (_, _) => global::SimulationPanel.Desktop.Focus.ReleaseClicks(box);
             return box;
         }
 
