@@ -227,7 +227,7 @@ namespace SimulationPanel.Desktop.Views
                         var lines = report.Changes.Select(c => "  " + c).Concat(files.Changes)
                             .Where(x => !string.IsNullOrWhiteSpace(x));
                         StatusText.Text = "License updated: " + string.Join(". ", lines);
-                        LoadPanels();
+                        RefreshPanelList();
                     });
                 }
             });
