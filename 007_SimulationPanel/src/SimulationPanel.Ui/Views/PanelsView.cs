@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Ui;
 
@@ -12,6 +14,14 @@ namespace SimulationPanel.Desktop.Views;
 
 public partial class PanelsView
 {
+    /// <summary>The window this view sits in; null while it is not shown.</summary>
+    private Window? HostWindow => _hostWindow ??= TopLevel.GetTopLevel(this) as Window;
+
+    private IStorageProvider StorageProvider => TopLevel.GetTopLevel(this)!.StorageProvider;
+
+    /// <summary>Asked to open an instrument package, which the instrument project opens instead.</summary>
+    public event Action<string>? OpenPackageRequested;
+
     // Panel scale: resizes every instrument together as one scene. Dragging rescales around
     // where the gesture began; the baseline is dropped once the drag is baked into an
     // undoable checkpoint, so the next drag compounds from the saved sizes.
@@ -591,11 +601,11 @@ public partial class PanelsView
 
     private async void OnSavePanel(object? sender, RoutedEventArgs e)
     {
-        await SaveAsync(forceDialog: true);
+        await SaveAsync(forcePicker: true);
     }
 
     private async void OnAbout(object? sender, RoutedEventArgs e)
     {
-        await AboutWindow.Show(HostWindow, "Simulation Instruments Studio");
+        await InstrumentStudio.Desktop.Views.AboutWindow.Show(HostWindow, "Simulation Instruments Studio");
     }
 }

@@ -76,16 +76,27 @@ namespace SimulationPanel.Desktop.Views
         /// immediately closing doesn't prompt).
         private void AcceptOpenBaseline()
         {
-            SettleBaseline("open");
+            AcceptBaseline("open");
             // The viewport reports its real size a layout pass later (a
             // freshly opened panel falls back to design-canvas geometry
             // first), so a reported change is the normal case of that late
             // pass — not an edit. Settle it as the baseline.
-            Dispatcher.UIThread.Post(() => SettleBaseline("open-settled"), DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(() => AcceptBaseline("open-settled"), DispatcherPriority.Background);
         }
 
         /// The host's dirty test.
         public bool HasUnsavedChanges => IsDirty;
+
+        /// The title the host window shows for this panel; a change is passed on to the host.
+        public string HostTitle
+        {
+            get => _hostTitle ?? "Simulation Instruments Studio";
+            set { _hostTitle = value; HostTitleChanged?.Invoke(value); }
+        }
+        public event Action<string>? HostTitleChanged;
+
+        /// The panel as the data wizard names it.
+        private string PanelTag() => "panel " + _vm.Document.Name;
 
         public string DirtyDetailForTests()
         {
@@ -165,7 +176,7 @@ namespace SimulationPanel.Desktop.Views
         private async Task<bool> SaveAsync(bool forcePicker)
         {
             WriteWindowPrefs();
-            if (!await AllowSaveCapture(forPrompt: false)) return false;
+            if (!await AllowSaveCapture(addingNew: false)) return false;
             if (HostCanSave is { } gate && !await gate())
             {
                 StatusText.Text = "Not saved. Saving needs Builder ($4/month or $39/year). You can still arrange and launch this panel.";
@@ -184,7 +195,7 @@ namespace SimulationPanel.Desktop.Views
             _vm.Document.Display.Fullscreen = !string.Equals(_vm.Document.Display.Placement, "custom", StringComparison.OrdinalIgnoreCase);
             PanelDocumentIO.Save(path, _vm.Document);
             _panelPath = path;
-            SaveThumbnail(path, _vm.Document, fullColor: true);
+            SaveThumbnail(path, _vm.Document, fromCanvas: true);
             if (PanelPane.IsVisible) RefreshPanelList();
             MarkSaved();
             StatusText.Text = $"Saved {path}";
@@ -252,7 +263,7 @@ namespace SimulationPanel.Desktop.Views
             if (clicked is { PackagePath: string pathForRemove } && UnlockedOnThisComputer(pathForRemove))
             {
                 var remove = NewRemoveItem(new CatalogItem { Name = InstrumentName(clicked), LocalPath = pathForRemove });
-                remove.Click += OnRemoveLicense;
+                remove.Click += RemoveLicensedAsync;
                 menu.Items.Add(remove);
             }
             menu.Items.Add(new Separator());
@@ -293,7 +304,7 @@ namespace SimulationPanel.Desktop.Views
 
             var result = await DataWizardWindow.Show(
                 host, bags, Scope.LaunchingPanel, item.Name);
-            if (result != DataWizardWindow.Result.DownloadRequested) return;
+            if (result != DataWizardWindow.Result.Download) return;
             var wanted = bags.Resolve(Scope.LaunchingPanel);
             var targets = DataWizard.DownloadTargets(wanted, null);
 
@@ -347,7 +358,7 @@ namespace SimulationPanel.Desktop.Views
             var result = await DataWizardWindow.Show(
                 TopLevel.GetTopLevel(this) as Window, bags,
                 Scope.HighlightedInstrument, PanelTag());
-            if (result != DataWizardWindow.Result.DownloadRequested) return;
+            if (result != DataWizardWindow.Result.Download) return;
             var wanted = bags.Resolve(Scope.HighlightedInstrument);
             var targets = DataWizard.DownloadTargets(wanted, null);
 
@@ -500,8 +511,8 @@ namespace SimulationPanel.Desktop.Views
             _scaleBase.Clear();
             foreach (var i in SelectedInstruments())
                 _scaleBase[i.InstanceId] = (i.X, i.Y, i.Width, i.Height);
-            _scaleLeft = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.x) : 0;
-            _scaleTop = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.y) : 0;
+            _scaleLeft = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.L) : 0;
+            _scaleTop = _scaleBase.Count > 0 ? _scaleBase.Values.Min(v => v.T) : 0;
             _scaleBusy = true;
             ScaleSlider.Value = 100;
             bool many = _scaleBase.Count > 1;

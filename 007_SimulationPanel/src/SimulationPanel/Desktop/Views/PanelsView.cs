@@ -51,7 +51,7 @@ namespace SimulationPanel.Desktop.Views
                 PanelDocumentIO.Save(_panelPath, _vm.Document);
                 return _panelPath;
             }
-            var chosen = await ChoosePanelPathAsync(forOpen: false);
+            var chosen = await ChoosePanelPathAsync(ask: false);
             if (chosen == null) return null;
             PanelDocumentIO.Save(chosen, _vm.Document);
             _panelPath = chosen;
@@ -83,8 +83,8 @@ namespace SimulationPanel.Desktop.Views
                 IsChecked = PanelLauncher.StartupCheckDefault(settings, panelRules),
             };
             ToolTip.SetTip(box, "Same switch as Settings > Start auto-launch with Windows. The helper opens your auto-launch panels when a matching airplane loads in MSFS or X-Plane.");
-            box.AttachedToVisualTree += (_, _) => Focus.HoldClicksUntilDataBindingsSettle(box);
-            box.DetachedFromVisualTree += (_, _) => Focus.ReleaseClicks(box);
+            box.AttachedToVisualTree += (_, _) => global::SimulationPanel.Desktop.Focus.HoldClicksUntilDataBindingsSettle(box);
+            box.DetachedFromVisualTree += (_, _) => global::SimulationPanel.Desktop.Focus.ReleaseClicks(box);
             return box;
         }
 
@@ -203,7 +203,7 @@ namespace SimulationPanel.Desktop.Views
         }
         private async void OnLibraryFolders(object? sender, RoutedEventArgs e)
         {
-            if (!await LibraryFoldersWindow.Show(HostWindow ?? throw new InvalidOperationException("No window"), followInstructions: true)) return;
+            if (!await LibraryFoldersWindow.Show(HostWindow ?? throw new InvalidOperationException("No window"), showInstall: true)) return;
             LoadAllLibraries();
             RefreshLibrary();
         }
@@ -227,7 +227,7 @@ namespace SimulationPanel.Desktop.Views
                         var lines = report.Changes.Select(c => "  " + c).Concat(files.Changes)
                             .Where(x => !string.IsNullOrWhiteSpace(x));
                         StatusText.Text = "License updated: " + string.Join(". ", lines);
-                        LoadPanels();
+                        RefreshPanelList();
                     });
                 }
             });

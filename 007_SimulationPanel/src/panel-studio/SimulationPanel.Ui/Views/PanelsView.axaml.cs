@@ -15,6 +15,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Path = System.IO.Path;
 using SimulationPanel.Desktop.ViewModels;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.Library;
@@ -384,6 +386,16 @@ public partial class PanelsView : UserControl
         }
     }
 
+    /// <summary>The menu of the panel itself, where nothing is under the pointer: its devices.</summary>
+    private ContextMenu CanvasMenu()
+    {
+        var menu = new ContextMenu();
+        var devices = new MenuItem { Header = "Devices..." };
+        devices.Click += (_, _) => OnDeviceConfig(null, new Avalonia.Interactivity.RoutedEventArgs());
+        menu.Items.Add(devices);
+        return menu;
+    }
+
     // ---------------- click / drag / double-click ----------------
 
     private void OnCanvasPressed(object? sender, PointerPressedEventArgs e)
@@ -401,7 +413,7 @@ public partial class PanelsView : UserControl
         // A capture layer handles its own press.
         if (CaptureFrom(e.Source) is { } hit)
         {
-            HandleCapturePress(hit, e);
+            _ = OnCaptureTilePressedAsync(e, hit);
             return;
         }
 
@@ -569,7 +581,7 @@ public partial class PanelsView : UserControl
         var dy = mouse.Y - _press.Y;
         foreach (var (id, o) in _origins)
         {
-            var (nx, ny) = PlacementGesture.Move(o.X, o.Y, dx, dy);
+            var (nx, ny) = PlacementGesture.Move(o.L, o.T, dx, dy);
             var member = _vm.Document.Instruments.FirstOrDefault(i => i.InstanceId == id);
             if (member is not null)
             {

@@ -171,15 +171,15 @@ public partial class PanelsView : UserControl
         var hostRunWizard = HostAviationDataWizard;
         if (hostRunWizard is not null)
         {
-            await hostRunWizard(scopes, Scope.AllPanels, $"panel {entry.Name}");
+            await hostRunWizard(scopes, Scope.HighlightedPanel, $"panel {entry.Name}");
             return;
         }
 
         var result = await InstrumentStudio.Ui.DataWizardWindow.Show(
-            owner, scopes, Scope.AllPanels, $"panel {entry.Name}");
+            owner, scopes, Scope.HighlightedPanel, $"panel {entry.Name}");
         if (result != InstrumentStudio.Ui.DataWizardWindow.Result.Download) return;
 
-        var targets = DataWizard.DownloadTargets(scopes.Resolve(Scope.AllPanels));
+        var targets = DataWizard.DownloadTargets(scopes.Resolve(Scope.HighlightedPanel));
         var host = HostDownloadData;
         if (host != null) { await host(targets); return; }
         try
@@ -248,7 +248,7 @@ public partial class PanelsView : UserControl
                 if (snap != null) preview.Source = ToAvalonia(snap);
             var label = new TextBlock
             {
-                Text = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Title, info.Kind),
+                Text = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Status, info.Detail),
                 Foreground = Avalonia.Media.Brushes.White, FontSize = 12,
                 Margin = new Avalonia.Thickness(4), IsHitTestVisible = false,
             };
@@ -293,7 +293,7 @@ public partial class PanelsView : UserControl
         foreach (var cap in caps)
         {
             var info = InstrumentStudio.Core.Panel.PopoutCaptureHub.Slot(cap.Id).Read();
-            var caption = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Title, info.Kind);
+            var caption = InstrumentStudio.Core.Panel.CaptureSource.Label(cap, info.Status, info.Detail);
             if (_captureTiles.TryGetValue(cap.Id, out var tile) && tile is Border tileBorder
                 && tileBorder.Child is Grid child)
             {
@@ -306,6 +306,117 @@ public partial class PanelsView : UserControl
             if (_captureThumbs.TryGetValue(cap.Id, out var thumb))
                 using (var snap = CroppedPreview(cap))
                     thumb.Source = snap == null ? null : ToAvalonia(snap);
+        }
+    }
+
+    /// <summary>Keeps the capture pictures on the canvas and in the capture list current while captures are held.</summary>
+    private void EnsureCaptureTimer()
+    {
+        if (_captureTimer == null)
+        {
+            _captureTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            _captureTimer.Tick += (_, _) =>
+            {
+                if (_captureHolds.Count == 0) { _captureTimer.Stop(); return; }
+                UpdateCapturePreviews();
+            };
+        }
+        if (!_captureTimer.IsEnabled) _captureTimer.Start();
+    }
+
+    /// <summary>
+    /// Fills the Screen captures list: one row per kept window, with its picture and name. A row
+    /// drags onto the panel; its right-click menu sends a placed capture to the back or forgets it.
+    /// </summary>
+    private void RefreshCaptureList()
+    {
+        CaptureList.Children.Clear();
+        _captureThumbs.Clear();
+        var captures = _vm.Document.Captures ?? new System.Collections.Generic.List<InstrumentStudio.Core.Panel.WindowCaptureLayer>();
+        if (captures.Count == 0)
+        {
+            CaptureList.Children.Add(new TextBlock
+            {
+                Text = "No screen captures yet.",
+                Opacity = 0.7,
+                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                Margin = new Avalonia.Thickness(6),
+            });
+            return;
+        }
+        foreach (var layer in captures)
+        {
+            var thumb = new Avalonia.Controls.Image
+            {
+                Width = 64, Height = 40,
+                Stretch = Avalonia.Media.Stretch.Uniform,
+                IsHitTestVisible = false,
+            };
+            using (var snap = CroppedPreview(layer))
+                if (snap != null) thumb.Source = ToAvalonia(snap);
+            _captureThumbs[layer.Id] = thumb;
+            var name = new TextBlock
+            {
+                Text = string.IsNullOrWhiteSpace(layer.Name) ? "Screen capture" : layer.Name,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
+            };
+            var where = new TextBlock
+            {
+                Text = layer.Parked ? "Not on the panel" : "On the panel",
+                FontSize = 11, Opacity = 0.7,
+            };
+            var row = new Border
+            {
+                Padding = new Avalonia.Thickness(4),
+                Background = Avalonia.Media.Brushes.Transparent,
+                Tag = layer,
+                Child = new StackPanel
+                {
+                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    Spacing = 8,
+                    Children = { thumb, new StackPanel { Children = { name, where } } },
+                },
+            };
+            ToolTip.SetTip(row, "Drag onto the panel to place it.");
+            row.PointerPressed += (_, e) =>
+            {
+                if (!e.GetCurrentPoint(row).Properties.IsRightButtonPressed) return;
+                var menu = new ContextMenu();
+                if (!layer.Parked)
+                {
+                    var back = new MenuItem { Header = "Send to back" };
+                    back.Click += async (_, _) =>
+                    {
+                        if (await AllowPlaceCapture()) RestackCapture(layer.Id, false);
+                    };
+                    menu.Items.Add(back);
+                }
+                var remove = new MenuItem { Header = "Remove from Screen captures" };
+                remove.Click += async (_, _) =>
+                {
+                    if (!await ConfirmCapture("Remove from Screen captures", CaptureActions.RemoveSourcePrompt(layer.Name))) return;
+                    CaptureActions.Forget(captures, layer);
+                    if (_captureHolds.Remove(layer.Id)) PopoutCaptureHub.Release("editor", layer.Id);
+                    PopoutCaptureHub.Remove(layer.Id);
+                    _selected.Remove(layer.Id);
+                    MarkDirty("capture removed");
+                    RebuildCanvas();
+                    RefreshCaptureList();
+                };
+                menu.Items.Add(remove);
+                menu.Open(row);
+                e.Handled = true;
+            };
+            row.PointerMoved += async (_, e) =>
+            {
+                if (e.Source is Button) return;
+                if (!e.GetCurrentPoint(row).Properties.IsLeftButtonPressed) return;
+                var data = new DataObject();
+                data.Set(CaptureDragFormat, layer.Id);
+                await DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);
+            };
+            CaptureList.Children.Add(row);
         }
     }
 
