@@ -101,9 +101,6 @@ public sealed class PanelRunWindow : Window
 
     public void SetRefreshHz(string instanceId, int? hz) => Runtime.SetRefreshHz(instanceId, hz);
 
-    /// <summary>Whether the instrument is running in this panel.</summary>
-    public bool HasInstrument(string instanceId) => Runtime.RefreshHzOf(instanceId) != null;
-
     /// <summary>The next click on the panel names the control under it (null when there is none).</summary>
     public void BeginPick(Action<PanelRuntime.Pick?> picked) => _pick = picked;
 

@@ -14,9 +14,6 @@ namespace SimulationPanel.Desktop.Views;
 
 public partial class PanelsView
 {
-    /// <summary>The window this view sits in; null while it is not shown.</summary>
-    private Window? HostWindow => _hostWindow ??= TopLevel.GetTopLevel(this) as Window;
-
     private IStorageProvider StorageProvider => TopLevel.GetTopLevel(this)!.StorageProvider;
 
     /// <summary>Asked to open an instrument package, which the instrument project opens instead.</summary>
