@@ -132,6 +132,16 @@ public partial class PanelsView : UserControl
         });
     }
 
+    /// <summary>What the connection line says about the simulators.</summary>
+    private void RefreshSimLink()
+    {
+        bool xp = (PanelRunWindow.Live ?? _probe)?.IsOpen == true;
+        bool msfs = InstrumentStudio.Core.Live.Sim.IsOpen;
+        var notice = InstrumentStudio.Core.SimStatus.Current();
+        SimLink.Text = InstrumentStudio.Core.SimStatus.Text(xp, msfs, notice);
+        SimLink.Foreground = new SolidColorBrush(Color.Parse(InstrumentStudio.Core.SimStatus.Color(xp, msfs, notice)));
+    }
+
     private void OnClosed(object? sender, EventArgs e)
     {
         _simTimer.Stop();
@@ -142,7 +152,7 @@ public partial class PanelsView : UserControl
 
     private async void OnOpened(object? sender, EventArgs e)
     {
-        LicenseRemoval.RetryPendingAsync(null);
+        _ = InstrumentStudio.Core.Sealing.LicenseRemoval.RetryPendingAsync(null);
         StartLicenseChecks();
         FillDisplays();
         string root = FindRepoRoot();

@@ -413,7 +413,7 @@ public partial class PanelsView : UserControl
                 return;
             }
             _panelPress = e.GetPosition(PanelList);
-            _panelDrag = (e.Source is Control source ? VisualTreeExt.FindAncestorOfType<ListBoxItem>(source)?.Tag : null) as PanelEntry
+            _panelDrag = (e.Source is Control source ? Avalonia.VisualTree.VisualExtensions.FindAncestorOfType<ListBoxItem>(source)?.Tag : null) as PanelEntry
                 ?? (PanelList.SelectedItem as ListBoxItem)?.Tag as PanelEntry;
         }, RoutingStrategies.Bubble, handledEventsToo: true);
         PanelList.AddHandler(InputElement.PointerMovedEvent, async (_, e) =>

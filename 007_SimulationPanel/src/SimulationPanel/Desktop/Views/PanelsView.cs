@@ -216,17 +216,14 @@ namespace SimulationPanel.Desktop.Views
             var extra = _libFolders.Folders.ToList();
             _ = Task.Run(async () =>
             {
-                var report = await LicenseUpdater.CheckAndFix(_sealed, CheckState, extra);
-                await Dispatcher.UIThread.InvokeAsync(() => ApplyLicenseReport(report));
-                if (report.Changes.Count > 0)
+                var report = await LicenseCheck.RunAsync(SealedLicense.LicensesFolder, CheckState, MachineId.Current(), LicenseRemoval.BaseUrl(), extra);
+                var gone = report.Where(p => p.result == LicenseCheck.Answer.Revoked).Select(p => p.packageId).ToList();
+                if (gone.Count > 0)
                 {
-                    var files = await LicenseUpdater.Refresh(_sealed, CheckState, extra);
-                    if (files.GetType().IsValueType) return;
+                    SealedAccess.Forget();
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        var lines = report.Changes.Select(c => "  " + c).Concat(files.Changes)
-                            .Where(x => !string.IsNullOrWhiteSpace(x));
-                        StatusText.Text = "License updated: " + string.Join(". ", lines);
+                        StatusText.Text = "Removed because the purchase was refunded: " + string.Join(", ", gone);
                         RefreshPanelList();
                     });
                 }

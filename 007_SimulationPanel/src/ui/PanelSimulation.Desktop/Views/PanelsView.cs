@@ -421,6 +421,24 @@ public partial class PanelsView : UserControl
     }
 
     /// <summary>
+    /// Places a kept capture dragged from the Screen captures list, centred where it was dropped,
+    /// on top of the panel.
+    /// </summary>
+    private async System.Threading.Tasks.Task PlaceCapture(string id, Avalonia.Point at)
+    {
+        var layer = _vm.Document.Captures?.FirstOrDefault(c => c.Id == id);
+        if (layer == null || !await AllowPlaceCapture()) return;
+        layer.X = Math.Max(0, Math.Round(at.X - layer.Width / 2));
+        layer.Y = Math.Max(0, Math.Round(at.Y - layer.Height / 2));
+        layer.Parked = false;
+        if (_captureHolds.Add(layer.Id)) PopoutCaptureHub.Acquire("editor", layer.Id);
+        MarkDirty("capture placed");
+        RestackCapture(layer.Id, true);
+        RefreshCaptureList();
+        DesignCanvas.Focus();
+    }
+
+    /// <summary>
     /// Layer preview, cropped to the configured rectangle.
     /// </summary>
     private static SkiaSharp.SKBitmap? CroppedPreview(InstrumentStudio.Core.Panel.WindowCaptureLayer layer)
