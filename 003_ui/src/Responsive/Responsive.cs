@@ -31,7 +31,7 @@ public static partial class Responsive
     }
     public static readonly Size Chrome = new(16, 40);
 
-    private static readonly HashSet<string> Skip = [nameof(InstrumentStudio.Desktop.Views.InstrumentWindow), nameof(SimulationPanel.Desktop.Views.PanelRunWindow), nameof(MainWindow)];
+    private static readonly HashSet<string> Skip = [nameof(InstrumentStudio.Desktop.Views.InstrumentWindow), nameof(SimulationPanel.Desktop.Views.PanelRunWindow), nameof(InstrumentStudio.Desktop.Views.MainWindow)];
 
     private static Size Wanted(Window w)
     {

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         _pluginOffered = true;
         var result = PluginDialog.RunningButSilent(
             XPlanePluginInstaller.Check(
-                CurrentXPlaneRoot, XPlanePluginInstaller.BundledPath()).State == XPlanePluginInstaller.State.Outdated);
+                CurrentXPlaneRoot, XPlanePluginInstaller.BundledPath()).State == XPlanePluginInstaller.State.Newer);
         ShowPluginWindow(result);
     }
 
@@ -394,5 +394,47 @@ public partial class MainWindow : Window
         panel.Children.Add(row);
         dlg.Content = panel;
         await dlg.ShowDialog<bool?>(this);
+    }
+
+    /// <summary>
+    /// The VS Code note as a dialog: {code} in the title and paragraphs reads as VS Code.
+    /// OK closes it with true; with cancelled, Cancel closes it with false. The hide tick
+    /// shows only when offered.
+    /// </summary>
+    private (Window, CheckBox) SharedVsCodeNote(string title, string[] paragraphs, bool offerHide, bool hidden, bool cancelled)
+    {
+        static string Name(string s) => s.Replace("{code}", "VS Code");
+        var dlg = new Window
+        {
+            Title = Name(title),
+            Width = ShortHeight,
+            SizeToContent = SizeToContent.Height,
+            CanResize = true,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            ShowInTaskbar = false,
+        };
+        var panel = new StackPanel { Margin = new Thickness(18), Spacing = 10 };
+        foreach (var p in paragraphs)
+            panel.Children.Add(new SelectableTextBlock { Text = Name(p), TextWrapping = TextWrapping.Wrap });
+        var check = new CheckBox { Content = VsCodeTrustNote.HideCheckLabel, IsChecked = hidden, IsVisible = offerHide };
+        panel.Children.Add(check);
+        var row = new StackPanel
+        {
+            Orientation = Avalonia.Layout.Orientation.Horizontal,
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+            Spacing = 8,
+        };
+        if (cancelled)
+        {
+            var cancel = new Button { Content = "Cancel", MinWidth = 90, IsCancel = true };
+            cancel.Click += (_, _) => dlg.Close(false);
+            row.Children.Add(cancel);
+        }
+        var ok = new Button { Content = "OK", MinWidth = 90, IsDefault = true };
+        ok.Click += (_, _) => dlg.Close(true);
+        row.Children.Add(ok);
+        panel.Children.Add(row);
+        dlg.Content = panel;
+        return (dlg, check);
     }
 }

@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         // so there is no launching panel.
         var bags = BuildScopeBags(launching: null, scope0: false);
         var r = await DataWizardWindow.Show(this, bags, DataWizard.Scope.All);
-        if (r != DataWizardWindow.Result.Done) return;
+        if (r != DataWizardWindow.Result.Download) return;
         // What the page downloaded, else every download target in scope.
         var uuids = DataWizardWindow.LastDownloadUuids
                     ?? DataWizard.DownloadTargets(bags.Resolve(DataWizard.Scope.All));

@@ -17,6 +17,7 @@ using Avalonia.Platform.Storage;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.FlightPlans;
+using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Core.Scripting;
 using InstrumentStudio.Core.Sealing;

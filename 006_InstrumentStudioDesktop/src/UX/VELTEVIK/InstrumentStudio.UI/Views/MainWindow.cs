@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         bool realControl = src is Avalonia.Controls.Primitives.ToggleButton or Avalonia.Controls.Button
             or ComboBox or Avalonia.Controls.ListBox or Avalonia.Controls.ListBoxItem
             or MenuItem or TreeView or TreeViewItem;
-        if (InstrumentEnterKey.Decide(false, multilineBox, realControl, _vm.IsLoaded, _vm.IsRunning) != EnterAction.Reset) return;
+        if (InstrumentEnterKey.Decide(false, multilineBox, realControl, _vm.IsLoaded, _vm.IsRunning) != EnterAction.Restart) return;
         e.Handled = true;
         OnRestartInstrument(this, new Avalonia.Interactivity.RoutedEventArgs());
     }
