@@ -301,6 +301,8 @@ public partial class MainWindow : Window
         Grid.SetColumn(pins, 4);
         row.Children.Add(pins);
         var showAll = false;
+        // This row picks the pin of the function's first signal.
+        var sig = d.Signals.Count > 0 ? d.Signals[0] : d.Name;
         board.SelectionChanged += (_, _) => RefreshPins();
         channel.SelectionChanged += (_, _) => RefreshPins();
 
@@ -315,7 +317,7 @@ public partial class MainWindow : Window
                 {
                     Text = b is null
                         ? "Choose a controller to show its pins."
-                        : $"{a.Pin} ({(string.IsNullOrEmpty(a.Channel) ? "" : "Channel " + a.Channel + ", ")}its polarity)",
+                        : $"{a.Pins.GetValueOrDefault(sig)} ({(string.IsNullOrEmpty(a.Channel) ? "" : "Channel " + a.Channel + ", ")}its polarity)",
                     Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 0, 8, 0)
                 };
@@ -335,26 +337,15 @@ public partial class MainWindow : Window
                     {
                         Content = p.Label, Width = 50, Margin = new Thickness(0, 0, 4, 3),
                         Padding = new Thickness(2, 2), MinHeight = 26, FontSize = 11, Tag = p,
-                        Background = p.Simulator == true ? new SolidColorBrush(Color.Parse("#4A4000"))
-                            : p.Interrupt == true ? new SolidColorBrush(Color.Parse("#102040"))
-                            : p.Avail == false ? new SolidColorBrush(Color.Parse("#300000")) : null
+                        Background = HwIdCatalog.FindPin(b.Name, p.Label)?.DontUse == true ? new SolidColorBrush(Color.Parse("#300000")) : null
                     };
                     ToolTip.SetTip(pinButton, p.ToString());
                     // Assigned and missing pins stand out; input-only pins are the only real USB I/O.
-                    if (a.Pin == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
-                    if (a.Pin == p.Label && a.Missing) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));
+                    if (a.Pins.GetValueOrDefault(sig) == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
+                    if (a.Pins.GetValueOrDefault(sig) == p.Label && _assign.InConflict(a, sig)) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));
                     pinButton.Click += (_, _) =>
                     {
-                        a.Pin = p.Label;
-                        // Polarity marks the switch closure, not the GPIO level, so "Highly
-                        // Recommended" is decided to diverge from the level a closure gives.
-                        if (a.Kind == "switch")
-                            a.Flip = (d.Flip ?? false) != (p.HighlyRecommended == true);
-                        // The band selector board (374 eight-pole, 371 seven-pole) walks its
-                        // channel with each selection; other controllers keep the channel as
-                        // you set it.
-                        if (HwIdCatalog.Find(a.Board)?.PerPolarity == true)
-                            SelectNextChannel();
+                        a.Pins[sig] = p.Label;
                         PersistAssignment();
                         RefreshPins();
                     };
@@ -362,6 +353,13 @@ public partial class MainWindow : Window
                 }
                 showAll = true;
             }
+        }
+        // The row's controller and channel go into the assignment; Save wiring writes the file.
+        void PersistAssignment()
+        {
+            if (HwBoards.Find(board.SelectedItem as string) is { } chosen) a.Board = chosen.Name;
+            if (channel.SelectedItem is string ch) a.Channel = ch.Replace("Channel ", "");
+            HwShowConflicts();
         }
         RefreshPins();
         return row;
