@@ -15,6 +15,8 @@ public enum DataUpdateState
     Locked,
     /// <summary>Something went wrong with the manifest, the download or the unlock reply.</summary>
     Failed,
+    /// <summary>The user cancelled the download; partial files are kept.</summary>
+    Cancelled,
     /// <summary>The same as <see cref="Failed"/>.</summary>
     Error = Failed,
 }

@@ -95,7 +95,7 @@ public partial class MainWindow
         }
 
         var updated = results.Any(r => r.State == DataUpdateState.Updated);
-        if (results.FirstOrDefault(r => r.State == DataUpdateState.Missing) is { } missing)
+        if (results.FirstOrDefault(r => r.State == DataUpdateState.NoLicense) is { } missing)
             _lockedDataBuy = missing.BuyUrl;
         var text = DataUpdateText.Join(results,
             "Reload the panel (or restart in the Instrument tab) to use the new data.");
