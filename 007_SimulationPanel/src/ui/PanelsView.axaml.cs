@@ -230,7 +230,7 @@ public partial class PanelsView : UserControl
     private void AcceptBaseline(string phase)
     {
         string json = PanelDocumentIO.ToJson(_vm.Document);
-        if (_savedJson.Length > 0 && json != _savedJson)
+        if (_savedJson is { Length: > 0 } && json != _savedJson)
             CaptureTrace.Note("dirty", phase + " baseline " + PanelDirtyDiff.Describe(_savedJson, json)
                 + " caller=" + PanelDirtyDiff.Caller());
         _savedJson = json;

@@ -104,7 +104,7 @@ namespace SimulationPanel.Desktop.Views
             return now == _savedJson ? "" : PanelDirtyDiff.Describe(_savedJson, now);
         }
 
-        private bool IsDirty => PanelDocumentIO.ToJson(_vm.Document) != _savedJson;
+        private bool IsDirty => _savedJson != null && PanelDocumentIO.ToJson(_vm.Document) != _savedJson;
 
         /// Asks what to do about unsaved changes before New/Open/Delete
         /// discards them. False means the user chose Cancel.

@@ -213,7 +213,7 @@ namespace SimulationPanel.Desktop.Views
 
         private void StartLicenseChecks()
         {
-            var extra = _libFolders.Folders.ToList();
+            var extra = (_libFolders ?? LibraryFolders.Load()).Folders.ToList();
             _ = Task.Run(async () =>
             {
                 var report = await LicenseCheck.RunAsync(SealedLicense.LicensesFolder, CheckState, MachineId.Current(), LicenseRemoval.BaseUrl(), extra);
