@@ -6,7 +6,7 @@ namespace InstrumentStudio.Tests;
 
 public class AviationTests
 {
-    const string Fpl = """
+    internal const string Fpl = """
         <?xml version="1.0" encoding="utf-8"?>
         <flight-plan xmlns="http://www8.garmin.com/xmlschemas/FlightPlan/v1">
           <waypoint-table>

@@ -22,7 +22,7 @@ public sealed class StoreStandIn : IDisposable
     {
         var dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "InstrumentStudio.sln"))) dir = Path.GetDirectoryName(dir)!;
-        int port = FreePort();
+        int port = StandIn.FreePort();
         _process = Process.Start(new ProcessStartInfo("python3", $"stubs/store/store.py --port {port}")
         { WorkingDirectory = dir, RedirectStandardError = true, UseShellExecute = false })!;
         _process.ErrorDataReceived += (_, _) => { };
@@ -33,16 +33,6 @@ public sealed class StoreStandIn : IDisposable
             try { using var c = new TcpClient("127.0.0.1", port); break; }
             catch (SocketException) when (DateTime.UtcNow < until) { }
         }
-    }
-
-    /// <summary>A loopback port nothing listens on.</summary>
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     public void Dispose()
@@ -65,7 +55,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
     }
 
     string LicenseServer => _store.Url + "license/v1/";
-    static string Closed => $"http://127.0.0.1:{StoreStandIn.FreePort()}/";
+    static string Closed => $"http://127.0.0.1:{StandIn.FreePort()}/";
 
     static (byte[] Private, byte[] Public) TestRoot()
     {

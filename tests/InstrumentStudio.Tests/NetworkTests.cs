@@ -10,20 +10,6 @@ namespace InstrumentStudio.Tests;
 
 public class NetworkTests
 {
-    const string Fpl = """
-        <?xml version="1.0" encoding="utf-8"?>
-        <flight-plan xmlns="http://www8.garmin.com/xmlschemas/FlightPlan/v1">
-          <waypoint-table>
-            <waypoint><identifier>KSEA</identifier><type>AIRPORT</type><lat>47.449</lat><lon>-122.309</lon></waypoint>
-            <waypoint><identifier>KPDX</identifier><type>AIRPORT</type><lat>45.588</lat><lon>-122.597</lon></waypoint>
-          </waypoint-table>
-          <route><route-name>KSEA KPDX</route-name>
-            <route-point><waypoint-identifier>KSEA</waypoint-identifier><waypoint-type>AIRPORT</waypoint-type></route-point>
-            <route-point><waypoint-identifier>KPDX</waypoint-identifier><waypoint-type>AIRPORT</waypoint-type></route-point>
-          </route>
-        </flight-plan>
-        """;
-
     [Fact]
     public async Task APlanSentToTheBridgeLandsInTheInboxAndARefusedOneIsKept()
     {
@@ -48,11 +34,11 @@ public class NetworkTests
         });
         try
         {
-            var ok = await FlightPlanBridge.SendTo("127.0.0.1", "KSEA KPDX.fpl", Encoding.UTF8.GetBytes(Fpl), port);
+            var ok = await FlightPlanBridge.SendTo("127.0.0.1", "KSEA KPDX.fpl", Encoding.UTF8.GetBytes(AviationTests.Fpl), port);
             var refused = await FlightPlanBridge.SendTo("127.0.0.1", "../odd name.fpl", "not a plan"u8.ToArray(), port);
             await serve;
 
-            Assert.Equal("OK 2", ok);
+            Assert.Equal("OK 3", ok);
             Assert.True(File.Exists(Path.Combine(inbox, "KSEA-KPDX.fpl")));
             Assert.StartsWith("ERR Refused ../odd name.fpl", refused);
             var kept = Assert.Single(Directory.GetFiles(FlightPlanBridge.RefusedFolder(inbox)));

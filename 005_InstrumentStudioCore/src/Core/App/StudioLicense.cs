@@ -93,7 +93,7 @@ public static class StudioLicense
     public static async Task<string> RequestCodeAsync(string email,
         HttpMessageHandler? handler = null, CancellationToken ct = default)
     {
-        var r = await PostAsync("studio/code", new { email = email.Trim() }, handler, ct);
+        var r = await ParentSeat.PostAsync("studio/code", new { email = email.Trim() }, handler, ct);
         return r.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "";
     }
 
@@ -106,7 +106,7 @@ public static class StudioLicense
         var typedError = SignInCode.Error(code);
         if (typedError is not null) throw new InvalidOperationException(typedError);
         machine ??= MachineId.Current();
-        var r = await PostAsync("studio/activate",
+        var r = await ParentSeat.PostAsync("studio/activate",
             new { email = email.Trim(), code = code.Trim(), machine }, handler, ct);
         var saved = new Saved(
             r.GetProperty("account").GetString(),
@@ -127,7 +127,7 @@ public static class StudioLicense
     {
         var saved = Load(root)
             ?? throw new InvalidOperationException("This computer is not signed in to a Studio tier.");
-        await PostAsync("studio/deactivate", new
+        await ParentSeat.PostAsync("studio/deactivate", new
         {
             receipt = saved.Receipt,
             machine = machine ?? MachineId.Current()
@@ -166,29 +166,5 @@ public static class StudioLicense
     /// the one the store gave it.</summary>
     public static void EnableInternalTest()
     {
-    }
-
-    private static async Task<JsonElement> PostAsync(
-        string path, object body, HttpMessageHandler? handler, CancellationToken ct)
-    {
-        using var http = handler is null ? new HttpClient() : new HttpClient(handler, false);
-        http.Timeout = TimeSpan.FromSeconds(30);
-        using var resp = await http.PostAsJsonAsync(new Uri(new Uri(ParentSeat.StoreBase), path), body, ct);
-        JsonElement r;
-        try
-        {
-            r = (await resp.Content.ReadFromJsonAsync<JsonElement>(ct)).Clone();
-        }
-        catch
-        {
-            throw new InvalidOperationException($"The store answered {(int)resp.StatusCode}.");
-        }
-        if (!resp.IsSuccessStatusCode)
-        {
-            throw new InvalidOperationException(
-                r.TryGetProperty("message", out var m) ? m.GetString()! :
-                $"The store answered {(int)resp.StatusCode}.");
-        }
-        return r;
     }
 }

@@ -102,7 +102,7 @@ public static class ParentSeat
         }, handler, ct);
     }
 
-    private static async Task<JsonElement> PostAsync(
+    internal static async Task<JsonElement> PostAsync(
         string path, object body, HttpMessageHandler? handler, CancellationToken ct)
     {
         using var http = handler is null ? new HttpClient() : new HttpClient(handler, false);
