@@ -81,7 +81,7 @@ public static class ActivationCodeWindow
 
             try
             {
-                await InstrumentStudio.Core.Sealing.LicenseServiceClient.ActivateAsync(sisxPath, code, null, (HttpMessageHandler?)null, null, null, null);
+                await InstrumentStudio.Core.Sealing.LicenseServiceClient.ActivateAsync(sisxPath, code, InstrumentStudio.Core.Sealing.LicenseRemoval.BaseUrl(), (HttpMessageHandler?)null, null, null, null);
                 done = true;
                 box.Close();
             }

@@ -491,6 +491,9 @@ public partial class MainWindow
     private void OnSimulatorPlugins(object? sender, RoutedEventArgs e)
         => ShowPluginWindow(null);
 
+    private void OnSimulatorComputer(object? sender, RoutedEventArgs e) =>
+        SimulatorComputerWindow.ShowFor(this, () => _vm.PluginBus, () => ShowPluginWindow(null));
+
     private void ShowPluginWindow(string? reason) =>
         SimulatorPluginsWindow.ShowFor(this, () => CurrentXPlaneRoot,
             () => OnFolders(this, new RoutedEventArgs()), reason, t => StatusText.Text = t);
