@@ -24,11 +24,10 @@ public static class TabletStreams
     /// <summary>The addresses of the devices asked to show the picture.</summary>
     public static HashSet<string> PoweredOn { get; } = new(StringComparer.Ordinal);
 
-    /// <summary>A sighting of a device on the network: a reported screen and an address other than this computer's loopback.</summary>
+    /// <summary>A sighting of a device on the network: a reported screen and an address.</summary>
     public static bool IsRealDevice(ViewerSight sight) =>
         sight.UsableWidth > 0 && sight.UsableHeight > 0
-        && System.Net.IPAddress.TryParse(ViewerDiscovery.Canonical(sight.Address), out var ip)
-        && !System.Net.IPAddress.IsLoopback(ip);
+        && System.Net.IPAddress.TryParse(ViewerDiscovery.Canonical(sight.Address), out _);
 
     /// <summary>The sighting is a device the panel already has as a tablet, by viewer id or address.</summary>
     public static bool SightingAlreadyAdded(IEnumerable<TabletTarget>? tablets, ViewerSight sight) =>

@@ -27,6 +27,8 @@ namespace SimulationPanel.Desktop.Views;
 /// </summary>
 public partial class PanelsView
 {
+    private void OnConnectDevice(object? sender, RoutedEventArgs e) => AddTabletFromDiscoveryAsync();
+
     /// Add a device from the finder. Opens Connect Device; anything the user
     /// applies is added as a tablet with its picture size.
     private async void AddTabletFromDiscoveryAsync()
@@ -80,6 +82,7 @@ public partial class PanelsView
         var apply = new Button { Content = "Connect", IsVisible = false, HorizontalAlignment = HorizontalAlignment.Right };
         var cancel = new Button { Content = "Cancel" };
         var find = new Button { Content = "Search" };
+        manualRow.Children.Add(find);
         find.Click += async (_, _) => { find.IsEnabled = false; await RefreshAddressesAsync(); RefreshFindState(); };
 
         int page = 0;
@@ -380,6 +383,14 @@ public partial class PanelsView
 
         async Task RefreshAddressesAsync()
         {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(manual.Text)) _finder?.QueryInterfaces();
+                else _finder?.Query(manual.Text.Trim(), 9741);
+            }
+            catch (Exception ex) { status.Text = ex.Message; }
+            find.IsEnabled = true;
+            await Task.CompletedTask;
         }
 
         void OnViewerDiscovered(ViewerSight sight)

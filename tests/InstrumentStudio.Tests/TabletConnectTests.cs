@@ -1,0 +1,66 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using InstrumentStudio.Core;
+using InstrumentStudio.Core.Panel;
+using InstrumentStudio.Desktop.Views;
+
+namespace InstrumentStudio.Tests;
+
+[Collection("process-wide")]
+public class TabletConnectTests
+{
+    static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static T Find<T>(ILogical root, Func<T, bool> match) where T : ILogical =>
+        root.GetLogicalDescendants().OfType<T>().First(match);
+
+    // Job 52: Connect Device from the Panels tab; a typed address is asked directly on the viewer
+    // port, and the viewer that answers is listed to pick.
+    [AvaloniaFact]
+    public void ConnectDeviceAsksATypedAddressAndListsTheViewerThatAnswers()
+    {
+        using var temp = new TempFolder();
+        VeltevikSettings.FileOverride = Path.Combine(temp.Path, "settings.json");
+        using var viewer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9741));
+        try
+        {
+            var window = new MainWindow();
+            window.ShowPanelsTab();
+            window.Show();
+            Click(Find<Button>(window.Panels, b => b.Content as string == "Connect Device..."));
+            Dispatcher.UIThread.RunJobs();
+            var dialog = window.OwnedWindows.Single(w => w.Title == "Connect Device");
+            Find<TextBox>(dialog, t => t.Watermark?.StartsWith("Device address") == true).Text = "127.0.0.1";
+            Click(Find<Button>(dialog, b => b.Content as string == "Search"));
+
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            viewer.Client.ReceiveTimeout = 3000;
+            string asked;
+            do asked = Encoding.UTF8.GetString(viewer.Receive(ref from));
+            while (!ViewerBeacon.IsQuery(asked));
+            var answer = Encoding.UTF8.GetBytes(ViewerBeacon.Format(new ViewerSight
+            {
+                Id = "tab-9", Name = "Cockpit tablet", UsableWidth = 1280, UsableHeight = 800,
+                PhysicalWidth = 1280, PhysicalHeight = 800, Density = 1,
+            }));
+            viewer.Send(answer, from);
+
+            Assert.True(StandIn.Until(() =>
+            {
+                Dispatcher.UIThread.RunJobs();
+                var row = dialog.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "127.0.0.1");
+                return row != null;
+            }));
+            Click(Find<Button>(dialog, b => b.Content as string == "Cancel"));
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
+        }
+        finally { VeltevikSettings.FileOverride = null; }
+    }
+}
