@@ -339,7 +339,7 @@ public partial class MainWindow : Window
                         Padding = new Thickness(2, 2), MinHeight = 26, FontSize = 11, Tag = p,
                         Background = HwIdCatalog.FindPin(b.Name, p.Label)?.DontUse == true ? new SolidColorBrush(Color.Parse("#300000")) : null
                     };
-                    ToolTip.SetTip(pinButton, p.ToString());
+                    ToolTip.SetTip(pinButton, HwIdCatalog.Describe(b.Name, p.Label) ?? p.ToString());
                     // Assigned and missing pins stand out; input-only pins are the only real USB I/O.
                     if (a.Pins.GetValueOrDefault(sig) == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
                     if (a.Pins.GetValueOrDefault(sig) == p.Label && _assign.InConflict(a, sig)) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));

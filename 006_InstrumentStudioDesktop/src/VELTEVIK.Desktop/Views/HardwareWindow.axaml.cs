@@ -26,7 +26,7 @@ namespace InstrumentStudio.Desktop.Views
                 if (PinList.SelectedItem is string pin) { _pins.Remove(pin); RefreshPins(); }
             };
             _timer = new System.Timers.Timer(1000);
-            _timer.Elapsed += (_, _) => Dispatcher.UIThread.Post(RefreshBoards);
+            _timer.Elapsed += (_, _) => { Live.Hardware.PumpIfIdle(); Dispatcher.UIThread.Post(RefreshBoards); };
             _timer.Start();
             Closed += (_, _) => _timer.Dispose();
             RefreshBoards();
