@@ -22,6 +22,7 @@ public static class StudioHandoff
     public const string PanelsEvent = @"Local\SimulationInstrumentsOpenPanels";
     public const string CommandEvent = @"Local\SimulationInstrumentsStudioCommand";
     private static EventWaitHandle? _commandEvent;
+    private static Mutex? _commandMark;
 
     public static bool TrayRunning()
     {
@@ -108,6 +109,14 @@ public static class StudioHandoff
                 return true;
             }
         }
+        catch (PlatformNotSupportedException)
+        {
+            // No named events off Windows: a named mutex marks the listener, which polls the queue.
+            if (!Mutex.TryOpenExisting(CommandEvent, out var mark)) return false;
+            mark.Dispose();
+            StudioCommandQueue.Write(dir ?? CommandDir, verb, arg);
+            return true;
+        }
         catch { return false; }
     }
 
@@ -120,16 +129,17 @@ public static class StudioHandoff
     /// second launch hands off to.</summary>
     public static void ListenCommands(Action<string, string> handle)
     {
-        if (_commandEvent is not null) return;
+        if (_commandEvent is not null || _commandMark is not null) return;
         try { _commandEvent = new EventWaitHandle(false, EventResetMode.AutoReset, CommandEvent); }
+        catch (PlatformNotSupportedException) { _commandMark = new Mutex(false, CommandEvent); }
         catch { return; }
         TakeCommands();   // commands queued before this listener are dropped
-        var ev = _commandEvent!;
+        var ev = _commandEvent;
         new Thread(() =>
         {
             while (true)
             {
-                ev.WaitOne();
+                if (ev is null) Thread.Sleep(250); else ev.WaitOne();
                 foreach (var c in TakeCommands())
                     Dispatcher.UIThread.Post(() => { try { handle(c.Verb, c.Arg); } catch (Exception ex) { MainViewModel.ReportAppError("handoff", ex); } });
             }

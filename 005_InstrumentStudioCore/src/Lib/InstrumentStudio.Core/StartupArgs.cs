@@ -40,7 +40,7 @@ public sealed record StartupArgs(StartupMode Mode, IReadOnlyList<string> Run, IR
         mode ??= rest.Any(r => Is(r, "--instrument") || Is(r, "--debug") ||
                                Is(r, "--activate") || Is(r, "--pack-closed"))
                     ? StartupMode.Studio
-                    : StartupMode.Panels;
+                    : StartupMode.Default;
         return new StartupArgs(mode.Value, run, rest);
     }
 
