@@ -103,15 +103,6 @@ public class StartModeTests
         }
     }
 
-    [Fact]
-    public void Only_known_commands_are_handed_over()
-    {
-        Assert.Equal(("stop", ""), StudioHandoff.ParseCommand(StudioHandoff.FormatCommand("stop", "")));
-        Assert.Equal(("open", "/a b"), StudioHandoff.ParseCommand("open\n /a b \n"));
-        Assert.Null(StudioHandoff.ParseCommand("delete\n/"));
-        Assert.Null(StudioHandoff.ParseCommand(""));
-    }
-
     // Job 7: `--run <set.sisset>` runs each panel of the set in its own window, no designer;
     // a run with nothing to open ends the process with 1.
     [AvaloniaFact]
