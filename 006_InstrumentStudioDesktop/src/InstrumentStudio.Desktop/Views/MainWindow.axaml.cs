@@ -524,6 +524,11 @@ public partial class MainWindow : Window
 
     private void OnOpenStore(object sender, RoutedEventArgs e) => OpenUrl(StoreUrl);
 
+    // Help > Report a Bug / Request a Feature: the site's form, with this build and OS filled in.
+    private void OnReportBug(object sender, RoutedEventArgs e) => OpenUrl(FeedbackLink.ForThisComputer(FeedbackLink.Kind.Bug));
+
+    private void OnRequestFeature(object sender, RoutedEventArgs e) => OpenUrl(FeedbackLink.ForThisComputer(FeedbackLink.Kind.Feature));
+
     private static void OpenUrl(string url)
     {
         try

@@ -603,6 +603,10 @@ public partial class PanelsView
 
     private async void OnAbout(object? sender, RoutedEventArgs e)
     {
-        await InstrumentStudio.Desktop.Views.AboutWindow.Show(HostWindow, "Simulation Instruments Studio");
+        // Hosted in Studio, this item sits in the Studio's Help menu: a view never shown (the Instrument
+        // tab is open) has no visual host yet, but its logical one is the Studio window.
+        await InstrumentStudio.Desktop.Views.AboutWindow.Show(
+            HostWindow ?? Avalonia.LogicalTree.LogicalExtensions.FindLogicalAncestorOfType<Window>(this)!,
+            "Simulation Instruments Studio");
     }
 }
