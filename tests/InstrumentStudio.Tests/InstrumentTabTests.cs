@@ -83,13 +83,14 @@ public class InstrumentTabTests
         var view = inst.FindControl<Image>("View")!;
         Assert.True(s.Until(() => !preview.IsVisible && view.Source is WriteableBitmap b && Pixel(b, 50, 50) == 0xFFFF0000),
             "the script's red canvas never reached the instrument window");
-        Assert.Equal("Running", s.Named<TextBlock>("RunStateText").Text);
+        Assert.True(s.Until(() => s.Named<TextBlock>("RunStateText").Text == "Running"));
 
         Studio.Click(s.Named<Button>("RestartButton"));
-        Assert.True(s.Until(() => s.Named<TextBlock>("StatusText").Text == "Running." && inst.IsVisible));
+        bool shown() => s.Window.OwnedWindows.OfType<InstrumentWindow>().Any(w => w.IsVisible);
+        Assert.True(s.Until(() => s.Named<TextBlock>("StatusText").Text == "Running." && shown()));
 
         Studio.Click(s.Named<Button>("StopButton"));
-        Assert.True(s.Until(() => !inst.IsVisible && s.Named<TextBlock>("RunStateText").Text == "Idle"));
+        Assert.True(s.Until(() => !shown() && s.Named<TextBlock>("RunStateText").Text == "Idle"));
         Assert.True(s.Named<Button>("RunButton").IsVisible);
     }
 
