@@ -26,4 +26,17 @@ public class InstrumentRuntimeTests
         Assert.Equal((byte)0, pixel.Green);
         Assert.True(host.Script.Globals.Get("drawn").Number >= 1);
     }
+
+    // Text with no font of its own draws in the face Studio ships (BundledFonts, the output's Fonts folder).
+    [Fact]
+    public void TextWithoutAFontOfItsOwnDrawsInTheBundledFace()
+    {
+        using var temp = new TempFolder();
+        var root = TempFolder.Instrument(temp, "label", """txt_add("88", "size:24; color:white", 0, 0, 100, 30)""");
+        using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), new SimBus());
+        host.Load();
+
+        using SKBitmap picture = host.Scene.Render();
+        Assert.Contains(Enumerable.Range(0, 100 * 30), i => picture.GetPixel(i % 100, i / 100).Alpha > 0);
+    }
 }
