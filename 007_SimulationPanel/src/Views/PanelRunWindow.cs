@@ -40,6 +40,7 @@ public sealed class PanelRunWindow : Window
     private readonly Image _image = new() { Stretch = Avalonia.Media.Stretch.Uniform };
     private readonly DispatcherTimer _timer;
     private Action<PanelRuntime.Pick?>? _pick;
+    private readonly PixelRect? _screen;
 
     public PanelRuntime Runtime { get; }
 
@@ -65,8 +66,17 @@ public sealed class PanelRunWindow : Window
             PropertySaved?.Invoke(id, name, value);
         };
         Title = string.IsNullOrWhiteSpace(doc.Name) ? "Panel" : doc.Name;
+        _screen = ScreenFor(doc.Display);
         Width = Math.Max(PanelSize(doc).W, 100);
         Height = Math.Max(PanelSize(doc).H, 100);
+        Topmost = doc.Display.AlwaysOnTop;
+        if (_screen is { } screen)
+        {
+            Position = screen.Position;
+            if (doc.Display.Fullscreen) WindowState = WindowState.FullScreen;
+        }
+        else if (string.Equals(doc.Display.Placement, "custom", StringComparison.OrdinalIgnoreCase))
+            Position = new PixelPoint(doc.Display.X ?? 0, doc.Display.Y ?? 0);
         Content = _image;
         Panels.Add(this);
         Running = this;
@@ -116,8 +126,16 @@ public sealed class PanelRunWindow : Window
         if (_mockFeed.OfferClear()) Dispatcher.UIThread.Post(() => _mockFeed.Drain(Runtime.Bus));
     }
 
-    /// <summary>The panel's size: the display's when set, else the extent of its instruments.</summary>
-    private static (int W, int H) PanelSize(PanelDocument d) =>
+    /// <summary>The screen chosen for a panel placed on a display, as the designer measures it; else null.</summary>
+    private PixelRect? ScreenFor(PanelDisplay d)
+    {
+        var all = Screens?.All ?? [];
+        if (!string.Equals(d.Placement, "display", StringComparison.OrdinalIgnoreCase) || all.Count == 0) return null;
+        return all[DisplayNumbering.Resolve(d, ScreenNames.Infos(all))].Bounds;
+    }
+
+    /// <summary>The panel's size: its screen's on a display, else the display's when set, else the extent of its instruments.</summary>
+    private (int W, int H) PanelSize(PanelDocument d) => _screen is { } s ? (s.Width, s.Height) :
         (d.Display.Width ?? (int)Math.Ceiling(d.Instruments.Select(i => i.X + i.Width).DefaultIfEmpty(0).Max()),
          d.Display.Height ?? (int)Math.Ceiling(d.Instruments.Select(i => i.Y + i.Height).DefaultIfEmpty(0).Max()));
 

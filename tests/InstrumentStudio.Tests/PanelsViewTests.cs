@@ -1,0 +1,116 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using InstrumentStudio.Core;
+using InstrumentStudio.Core.Library;
+using InstrumentStudio.Core.Panel;
+using InstrumentStudio.Desktop.Views;
+using SimulationPanel.Desktop;
+using SimulationPanel.Desktop.Views;
+
+namespace InstrumentStudio.Tests;
+
+/// <summary>The Panels tab's design jobs (22-27), driven through PanelsView's own controls in the
+/// program's main window, with HOME and the library list pointed at a temp folder.</summary>
+[Collection("process-wide")]
+public class PanelsViewTests
+{
+    sealed class Studio : IDisposable
+    {
+        public readonly TempFolder Temp = new();
+        public readonly string Instruments;
+        readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+        public readonly MainWindow Window;
+        public PanelsView View => Window.Panels;
+
+        public Studio()
+        {
+            Environment.SetEnvironmentVariable("HOME", Temp.Path);
+            VeltevikSettings.FileOverride = Path.Combine(Temp.Path, "settings.json");
+            SharedLibrary.SharedPathOverride = Path.Combine(Temp.Path, "library-folders.json");
+            Instruments = Path.Combine(Temp.Path, "Instruments");
+            TempFolder.Instrument(Temp, "Instruments/gauge", "user_prop_add_integer(\"Brightness\", 0, 100, 70, \"Screen brightness\")\n"
+                + "canvas_add(0, 0, 100, 100, function() _rect(0, 0, 100, 100) _fill(\"#ff0000\") end)\n");
+            SharedLibrary.Save(new SharedLibrary.Data { Folders = [Instruments], InstallFolder = Instruments });
+            Window = new MainWindow();
+            Window.ShowPanelsTab();
+            Window.Show();
+            Pump(() => Library.ItemCount > 0);
+        }
+
+        public T Get<T>(string name) where T : Control => View.FindControl<T>(name)!;
+        public ListBox Library => View.FindControl<InstrumentStudio.Ui.InstrumentPicker>("Picker")!.List;
+        // The view keeps its panel in a private view model; the tests read it as the view does.
+        public PanelDocument Document => ((SimulationPanel.Desktop.ViewModels.PanelViewModel)typeof(PanelsView)
+            .GetField("_vm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(View)!).Document;
+        public PanelInstrument Only => Assert.Single(Document.Instruments);
+
+        public static void Pump(Func<bool> until)
+        {
+            for (var i = 0; i < 300 && !until(); i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); }
+            Assert.True(until());
+        }
+
+        public Point OnCanvas(double x, double y) => Get<Canvas>("DesignCanvas").TranslatePoint(new Point(x, y), Window)!.Value;
+
+        /// <summary>Drags the library's first instrument onto the canvas at (x, y).</summary>
+        public void DropInstrument(double x, double y)
+        {
+            var data = new DataObject();
+            data.Set("veltevik-catalog-id", ((CatalogItem)Library.Items[0]!).Id);
+            foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+                Window.DragDrop(OnCanvas(x, y), step, data, DragDropEffects.Copy);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        public void Dispose()
+        {
+            PanelLauncher.CloseAll();
+            foreach (var owned in Window.OwnedWindows.ToList()) owned.Close();
+            Window.Close();   // an edited panel asks first: answer "Don't save"
+            foreach (var ask in Window.OwnedWindows.ToList())
+                Click(ask.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Don't save"));
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(Window.IsVisible);
+            VeltevikSettings.FileOverride = null;
+            SharedLibrary.SharedPathOverride = null;
+            Environment.SetEnvironmentVariable("HOME", _home);
+            Temp.Dispose();
+        }
+    }
+
+    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    // Job 22: an instrument dragged in lands centred on the drop, is selected, moves with the
+    // mouse (snapping to the panel edge), and undo/redo put it back and forth.
+    [AvaloniaFact]
+    public void An_instrument_dropped_on_the_canvas_moves_with_the_mouse_and_undo_puts_it_back()
+    {
+        using var s = new Studio();
+        s.DropInstrument(300, 300);
+        var inst = s.Only;
+        Assert.Equal((250.0, 250.0), (inst.X, inst.Y));
+        Assert.Equal("100 x 100 at 250, 250", s.Get<TextBlock>("SelectedText").Text);
+
+        s.Window.MouseDown(s.OnCanvas(300, 300), MouseButton.Left);
+        s.Window.MouseMove(s.OnCanvas(400, 350), RawInputModifiers.LeftMouseButton);
+        s.Window.MouseUp(s.OnCanvas(400, 350), MouseButton.Left);
+        Assert.Equal((350.0, 300.0), (inst.X, inst.Y));
+        s.Window.MouseDown(s.OnCanvas(400, 350), MouseButton.Left);
+        s.Window.MouseMove(s.OnCanvas(55, 98), RawInputModifiers.LeftMouseButton);
+        s.Window.MouseUp(s.OnCanvas(55, 98), MouseButton.Left);
+        Assert.Equal((0.0, 48.0), (inst.X, inst.Y));
+
+        s.View.HostCommand("undo");
+        Assert.Equal((350.0, 300.0), (s.Only.X, s.Only.Y));
+        s.View.HostCommand("redo");
+        Assert.Equal((0.0, 48.0), (s.Only.X, s.Only.Y));
+    }
+}
