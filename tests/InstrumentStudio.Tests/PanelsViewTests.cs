@@ -9,6 +9,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using InstrumentStudio.Core;
+using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
 using InstrumentStudio.Desktop.Views;
@@ -35,6 +36,7 @@ public class PanelsViewTests
             Environment.SetEnvironmentVariable("HOME", Temp.Path);
             VeltevikSettings.FileOverride = Path.Combine(Temp.Path, "settings.json");
             SharedLibrary.SharedPathOverride = Path.Combine(Temp.Path, "library-folders.json");
+            Directory.CreateDirectory(Path.Combine(Temp.Path, "Documents"));
             Instruments = Path.Combine(Temp.Path, "Instruments");
             TempFolder.Instrument(Temp, "Instruments/gauge", "user_prop_add_integer(\"Brightness\", 0, 100, 70, \"Screen brightness\")\n"
                 + "canvas_add(0, 0, 100, 100, function() _rect(0, 0, 100, 100) _fill(\"#ff0000\") end)\n");
@@ -112,5 +114,76 @@ public class PanelsViewTests
         Assert.Equal((350.0, 300.0), (s.Only.X, s.Only.Y));
         s.View.HostCommand("redo");
         Assert.Equal((0.0, 48.0), (s.Only.X, s.Only.Y));
+    }
+
+    // Job 23: the selected instrument's own properties, its exact size (the aspect link keeps its
+    // shape) and its NICE choice are written to this copy on the panel.
+    [AvaloniaFact]
+    public void The_selected_instruments_properties_size_and_nice_choice_are_kept_on_the_panel()
+    {
+        using var s = new Studio();
+        s.DropInstrument(300, 300);
+        var props = s.Get<StackPanel>("PropList");
+        var brightness = props.GetVisualDescendants().OfType<TextBox>().Single(b => b.Text == "70");
+        brightness.Text = "40";
+        brightness.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        Assert.Equal("40", s.Only.Properties["Brightness"]);
+
+        var width = s.Get<TextBox>("WidthBox");
+        width.Text = "240";
+        width.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        Assert.Equal((240.0, 240.0), (s.Only.Width, s.Only.Height));
+        width.Text = "10";
+        width.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        Assert.Equal((80.0, 80.0), (s.Only.Width, s.Only.Height));
+
+        var nice = props.GetVisualDescendants().OfType<ComboBox>().Single();
+        nice.SelectedIndex = 2;
+        Assert.False(s.Only.NiceKnob);
+    }
+
+    // Job 24: launch opens the panel in its own window on the chosen display, on top as set;
+    // the same button then closes it.
+    [AvaloniaFact]
+    public void Launch_opens_the_panel_on_its_display_and_the_button_then_closes_it()
+    {
+        using var s = new Studio();
+        s.DropInstrument(300, 300);
+        s.Get<CheckBox>("TopmostBox").IsChecked = true;
+        Click(s.Get<Button>("LaunchButton"));
+
+        var (_, win) = Assert.Single(PanelLauncher.Running);
+        var screen = s.Window.Screens.All[0].Bounds;
+        Assert.True(win.IsVisible && win.Topmost);
+        Assert.Equal((screen.Position, (double)screen.Width), (win.Position, win.Width));
+        Assert.True(s.Document.Display.AlwaysOnTop);
+        Assert.Equal("Close panel", s.Get<TextBlock>("LaunchLabel").Text);
+
+        Click(s.Get<Button>("LaunchButton"));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(PanelLauncher.Running);
+        Assert.Equal("Launch panel", s.Get<TextBlock>("LaunchLabel").Text);
+    }
+
+    // Job 27: File > Create desktop shortcut saves the panel under its name, then writes a
+    // Linux .desktop entry that runs it without the designer.
+    [AvaloniaFact]
+    public void A_desktop_shortcut_saves_the_panel_and_runs_it_with_run()
+    {
+        using var s = new Studio();
+        s.DropInstrument(300, 300);
+        Directory.CreateDirectory(Path.Combine(s.Temp.Path, "Desktop"));   // GetFolderPath names only a folder that exists
+        PanelsView.NamePromptOverride = _ => "Six pack";
+        try
+        {
+            s.View.HostCommand("desktopshortcut");
+            Studio.Pump(() => File.Exists(Path.Combine(s.Temp.Path, "Desktop", "Six pack.desktop")));
+        }
+        finally { PanelsView.NamePromptOverride = null; }
+        var saved = Path.Combine(PanelsFolder.Current(), "Six pack.sispanel");
+        Assert.Equal("Six pack", PanelDocumentIO.Load(saved).Name);
+        var entry = File.ReadAllText(Path.Combine(s.Temp.Path, "Desktop", "Six pack.desktop"));
+        Assert.Contains("\nName=Six pack\n", entry);
+        Assert.EndsWith($"--run \"{saved}\"\nTerminal=false\n", entry);
     }
 }
