@@ -16,12 +16,21 @@ public static class SerialPortList
 {
 	public static IReadOnlyList<SerialPortInfo> List()
 	{
-		string[] names;
-		try { names = System.IO.Ports.SerialPort.GetPortNames(); } catch { names = []; }
+		var names = Names();
 		var info = OperatingSystem.IsWindows() ? WindowsInfo() : [];
 		return names.Distinct(StringComparer.OrdinalIgnoreCase)
 			.OrderBy(n => int.TryParse(new string(n.Where(char.IsDigit).ToArray()), out var v) ? v : int.MaxValue)
 			.Select(n => info.TryGetValue(n, out var i) ? i : OperatingSystem.IsLinux() ? LinuxInfo(n) : new(n, "")).ToList();
+	}
+
+	/// <summary>The OS's port names, and the controller port VELTEVIK_HW_PORT names (the only one
+	/// HardwareBus then opens), which the OS may not list (a pseudo-terminal).</summary>
+	public static string[] Names()
+	{
+		string[] names;
+		try { names = System.IO.Ports.SerialPort.GetPortNames(); } catch { names = []; }
+		var forced = Environment.GetEnvironmentVariable("VELTEVIK_HW_PORT")?.Trim();
+		return string.IsNullOrEmpty(forced) ? names : [.. names, forced];
 	}
 
 	private static SerialPortInfo LinuxInfo(string port)

@@ -238,11 +238,7 @@ public static class SerialPortCatalog
                .Select(e => e.Port)
                .ToList();
 
-    public static string[] PortNames()
-    {
-        try { return System.IO.Ports.SerialPort.GetPortNames(); }
-        catch { return Array.Empty<string>(); }
-    }
+    public static string[] PortNames() => SerialPortList.Names();
 
     /// <summary>
     /// The ports the OS says are serial, each carrying what the OS says it is;

@@ -59,7 +59,8 @@ internal static class PortPicker
 
     private static IReadOnlyDictionary<string, string> Controllers()
     {
-        try { return Hardware.UsbControllerPorts(); } catch { return new Dictionary<string, string>(); }
+        // An idle bus (no instrument running) is pumped here, so a controller it opened is named.
+        try { Hardware.PumpIfIdle(); return Hardware.UsbControllerPorts(); } catch { return new Dictionary<string, string>(); }
     }
 
     /// <summary>Ports + controller set: the watch only rebuilds when this changes.</summary>
