@@ -1045,10 +1045,11 @@ public sealed class HardwareBus
 
     private void UsbLoop()
     {
-        var forced = Environment.GetEnvironmentVariable("VELTEVIK_HW_PORT")?.Trim() ?? "";
         var baud = int.TryParse(Environment.GetEnvironmentVariable("VELTEVIK_HW_BAUD"), out var b) && b > 0 ? b : 115200;
         while (true)
         {
+            // Read each pass, as the port lists read it, so the two never disagree.
+            var forced = Environment.GetEnvironmentVariable("VELTEVIK_HW_PORT")?.Trim() ?? "";
             try
             {
                 var present = forced.Length > 0 ? [forced] : CandidatePorts();
