@@ -439,6 +439,7 @@ public partial class MainWindow : Window
         LoadedText.Text = _vm.LoadedName;
         UpdateLoadedHeader();
         AltSlider.Value = _vm.Altitude;
+        AltValue.Text = ((int)_vm.Altitude) + " ft";
         _vm.ZoomMap(1);
         MapImage.Source = _vm.MapFrame;
     }
