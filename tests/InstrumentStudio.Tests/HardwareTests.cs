@@ -14,7 +14,7 @@ public class HardwareTests
         Environment.SetEnvironmentVariable("VELTEVIK_HW_PORT", pty);
         try
         {
-            var bus = new HardwareBus();
+            var bus = Live.Hardware;   // the program's one bus: a second would keep scanning the port after the test
             Assert.True(StandIn.Until(() => bus.Boards().Any(b => b.Name == "ESP32"), step: bus.Pump), "no board on " + pty);
 
             var rows = new[]

@@ -236,6 +236,12 @@ public class StartModeTests
             Assert.Equal(0, desktop.ExitCode);
             Assert.True(AppTray.Exiting);
         }
-        finally { Clean(); }
+        finally
+        {
+            // The tray is started once per process: later tests must not shut this test's lifetime down again.
+            typeof(AppTray).GetField("_desktop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+                .SetValue(null, null);
+            Clean();
+        }
     }
 }
