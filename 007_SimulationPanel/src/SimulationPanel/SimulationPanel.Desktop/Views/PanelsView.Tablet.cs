@@ -491,7 +491,7 @@ public partial class PanelsView
             // that computer.
             await LicenseCheck.RunAsync(InstrumentStudio.Core.Sealing.SealedLicense.LicensesFolder, CheckState,
                 InstrumentStudio.Core.Sealing.MachineId.Current(),
-                LicenseRemoval.BaseUrl(), _libFolders.Folders.ToList());
+                LicenseRemoval.BaseUrl(), _libFolders.Folders.ToList(), force: true);
             status.Text = LicenseCheck.StatusLine(LicenseCheck.Get(CheckState, packId));
             check.IsEnabled = true;
         };

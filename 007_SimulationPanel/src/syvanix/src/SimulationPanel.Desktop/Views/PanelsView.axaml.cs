@@ -136,6 +136,9 @@ public partial class PanelsView : UserControl
             MenuItem removeItem = NewRemoveItem(item);
             removeItem.Click += RemoveLicensedAsync;
             menu.Items.Insert(2, removeItem);
+            var purchaseItem = new MenuItem { Header = "Purchase on this computer…", Name = "PurchaseItem", DataContext = item };
+            purchaseItem.Click += ShowPurchaseAsync;
+            menu.Items.Insert(2, purchaseItem);
         }
 
         HostItemMenu?.Invoke(item, menu);
