@@ -74,4 +74,30 @@ public class DesktopStartTests
         }
         finally { VeltevikSettings.FileOverride = null; }
     }
+
+    // Job 59: Settings > Folders... moves the folder card into its own window, filled in, and back on close.
+    [AvaloniaFact]
+    public void Settings_folders_opens_the_folder_card_in_its_window_and_takes_it_back()
+    {
+        using var temp = new TempFolder();
+        VeltevikSettings.FileOverride = Path.Combine(temp.Path, "settings.json");
+        try
+        {
+            var window = Start("--studio");
+            var host = window.FindControl<ContentControl>("FoldersHost")!;
+            var card = Assert.IsAssignableFrom<Control>(host.Content);
+            var settings = window.FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>().Single(m => m.Header as string == "_Settings");
+            settings.Items.OfType<MenuItem>().Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+
+            var folders = window.OwnedWindows.Single(w => w.Title == "Folders");
+            Assert.Null(host.Content);
+            Assert.Same(folders, TopLevel.GetTopLevel(card));
+            Assert.False(string.IsNullOrEmpty(window.FindControl<SelectableTextBlock>("NewInstrumentPathText")!.Text));
+            folders.Close();
+            Assert.Same(card, host.Content);
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
+        }
+        finally { VeltevikSettings.FileOverride = null; }
+    }
 }
