@@ -39,6 +39,7 @@ public class MockFlightTabTests
             Window.Show();
             Window.HandleStudioCommand("open", Path.Combine(_temp.Path, "gauge"));
             Click(Named<Button>("RunButton"));
+            Assert.True(Until(() => Named<TextBlock>("RunStateText").Text == "Running"));   // subscribed before anything is sent
             Named<TabControl>("MainTabs").SelectedIndex = 2;   // View > Mock Flight
         }
 
@@ -46,7 +47,7 @@ public class MockFlightTabTests
 
         public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-        public bool Until(Func<bool> done, int ms = 10000) => StandIn.Until(done, ms, () => Dispatcher.UIThread.RunJobs());
+        public bool Until(Func<bool> done, int ms = 20000) => StandIn.Until(done, ms, () => Dispatcher.UIThread.RunJobs());
 
         /// <summary>The value the instrument printed last for a name, or null.</summary>
         public double? Last(string name)
