@@ -35,7 +35,9 @@ public sealed class BleScanWindow : Window
         Title = "Bluetooth controllers";
         Width = 480;
         Height = 520;
+        SizeToContent = SizeToContent.Height; // the status line at the bottom stays on screen
         Background = Bg;
+        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark; // the dark background wants light letters
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         _scan.Click += async (_, _) => await Scan();
