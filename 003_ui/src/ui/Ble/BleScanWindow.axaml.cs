@@ -37,7 +37,6 @@ public sealed class BleScanWindow : Window
         Height = 520;
         SizeToContent = SizeToContent.Height; // the status line at the bottom stays on screen
         Background = Bg;
-        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark; // the dark background wants light letters
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         _scan.Click += async (_, _) => await Scan();

@@ -15,8 +15,7 @@ public static class NewInstrumentWindow
     {
         var dlg = new Window { Title = "New instrument", Width = 440, SizeToContent = SizeToContent.Height,
             CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = new SolidColorBrush(Color.Parse("#1B1E24")),
-            RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark };   // the dark background wants light letters
+            Background = new SolidColorBrush(Color.Parse("#1B1E24")) };
         var sub = new SolidColorBrush(Color.Parse("#8A8F99"));
         var name = new TextBox { Watermark = "e.g. Fuel gauge" };
         var author = new TextBox { Watermark = "Your name or company",

@@ -64,7 +64,6 @@ public partial class PanelsView
             SizeToContent = SizeToContent.Height,
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark, // the steps write in white
             Background = new SolidColorBrush(Color.FromRgb(0x1c, 0x20, 0x28)),
             Content = new DockPanel { Margin = new Thickness(12), Children = { buttons, wizard.body } },
         };
