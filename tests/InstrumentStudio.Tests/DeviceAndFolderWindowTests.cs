@@ -38,12 +38,14 @@ public class DeviceAndFolderWindowTests
             Window.FindControl<TabControl>("MainTabs")!.SelectedItem = Window.FindControl<TabItem>("HardwareTab");
             Dispatcher.UIThread.RunJobs();
             // Ports: the picker lists the board's port and names the controller on it.
-            Assert.True(Pump(() =>
+            if (Pump(() =>
             {
                 Click(Buttons(Window).First(b => b.Content as string == "Ports"));
                 return Live.Hardware.UsbControllerPorts().TryGetValue(Port, out var name) && name == "ESP32"
                        && Window.FindControl<ComboBox>("HwPortBox")!.SelectedItem as string == Port;
-            }), "the port picker did not find the board on " + Port);
+            })) return;
+            Dispose();
+            Assert.Fail("the port picker did not find the board on " + Port);
         }
 
         public T Dialog<T>() where T : Window
