@@ -105,6 +105,7 @@ public class PanelsViewTests
         s.Window.MouseMove(s.OnCanvas(400, 350), RawInputModifiers.LeftMouseButton);
         s.Window.MouseUp(s.OnCanvas(400, 350), MouseButton.Left);
         Assert.Equal((350.0, 300.0), (inst.X, inst.Y));
+        Assert.Equal("100 x 100 at 350, 300", s.Get<TextBlock>("SelectedText").Text);
         s.Window.MouseDown(s.OnCanvas(400, 350), MouseButton.Left);
         s.Window.MouseMove(s.OnCanvas(55, 98), RawInputModifiers.LeftMouseButton);
         s.Window.MouseUp(s.OnCanvas(55, 98), MouseButton.Left);

@@ -62,6 +62,7 @@ public partial class PanelsView : UserControl
         PanelRuntime.EditorDragging = false;
         var cap = SelectedCapture();
         if (cap != null) ShowCaptureSelection(cap);
+        else if (_vm.Selected != null) ShowSize(_vm.Selected);
         Checkpoint();
         _drag = null;
         _sizing = false;
