@@ -22,7 +22,7 @@ public static class UserFolders
 
     /// <summary>The app's folder in the user's Documents.</summary>
     public static string DefaultRoot() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), RootName);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), RootName);
 
     /// <summary>Where instruments go when the user has not chosen a folder.</summary>
     public static string DefaultInstrumentsFolder() => Path.Combine(DefaultRoot(), "Instruments");
