@@ -16,7 +16,6 @@ namespace InstrumentStudio.Tests;
 [Collection("process-wide")]
 public class CaptureWizardTests
 {
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     static IEnumerable<string?> Texts(Window w) => w.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text);
 

@@ -87,7 +87,7 @@ public class DesktopStartTests
             var host = window.FindControl<ContentControl>("FoldersHost")!;
             var card = Assert.IsAssignableFrom<Control>(host.Content);
             var settings = window.FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>().Single(m => m.Header as string == "_Settings");
-            settings.Items.OfType<MenuItem>().Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            Click(settings.Items.OfType<MenuItem>().Single());
 
             var folders = window.OwnedWindows.Single(w => w.Title == "Folders");
             Assert.Null(host.Content);

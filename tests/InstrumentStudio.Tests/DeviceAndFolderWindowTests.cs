@@ -69,9 +69,6 @@ public class DeviceAndFolderWindowTests
     }
 
     static IEnumerable<Button> Buttons(ILogical root) => root.GetLogicalDescendants().OfType<Button>();
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    static bool Pump(Func<bool> done, int ms = 10000) =>
-        StandIn.Until(done, ms, () => Dispatcher.UIThread.RunJobs());
 
     // Jobs 47 and 50: Flash Firmware opens on the board's port; with no esptool on this machine the
     // flash fails cleanly and says why, and the port goes back to Studio.

@@ -41,16 +41,9 @@ public class InstrumentTabTests
 
         public T Named<T>(string name) where T : Control => Window.FindControl<T>(name)!;
 
-        public static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+        public bool Until(Func<bool> done, int ms = 10000) => Pump(done, ms);
 
-        public bool Until(Func<bool> done, int ms = 10000) => StandIn.Until(done, ms, () => Dispatcher.UIThread.RunJobs());
-
-        public Window Owned(string title)
-        {
-            Assert.True(Until(() => Window.OwnedWindows.Any(w => w.Title == title), 3000),
-                "no window " + title + "; open: " + string.Join(", ", Window.OwnedWindows.Select(w => w.Title)));
-            return Window.OwnedWindows.First(w => w.Title == title);
-        }
+        public Window Owned(string title) => Ui.Owned(Window, title);
 
         public void Dispose()
         {
@@ -79,17 +72,17 @@ public class InstrumentTabTests
         var preview = inst.FindControl<Viewbox>("PreviewMark")!;
         Assert.True(preview.IsVisible);   // loaded, not running: the idle preview
 
-        Studio.Click(s.Named<Button>("RunButton"));
+        Click(s.Named<Button>("RunButton"));
         var view = inst.FindControl<Image>("View")!;
         Assert.True(s.Until(() => !preview.IsVisible && view.Source is WriteableBitmap b && Pixel(b, 50, 50) == 0xFFFF0000),
             "the script's red canvas never reached the instrument window");
         Assert.True(s.Until(() => s.Named<TextBlock>("RunStateText").Text == "Running"));
 
-        Studio.Click(s.Named<Button>("RestartButton"));
+        Click(s.Named<Button>("RestartButton"));
         bool shown() => s.Window.OwnedWindows.OfType<InstrumentWindow>().Any(w => w.IsVisible);
         Assert.True(s.Until(() => s.Named<TextBlock>("StatusText").Text == "Running." && shown()));
 
-        Studio.Click(s.Named<Button>("StopButton"));
+        Click(s.Named<Button>("StopButton"));
         Assert.True(s.Until(() => !shown() && s.Named<TextBlock>("RunStateText").Text == "Idle"));
         Assert.True(s.Named<Button>("RunButton").IsVisible);
     }
@@ -102,11 +95,11 @@ public class InstrumentTabTests
             "--set", Alt + "=1234");
         using var s = new Studio($"xpl_dataref_subscribe(\"{Alt}\", \"FLOAT\", function(v) end)",
             "{\"simulatorComputer\": \"127.0.0.1:" + port + "\"}");
-        Studio.Click(s.Named<Button>("DatarefsButton"));
+        Click(s.Named<Button>("DatarefsButton"));
         var win = s.Owned("Dataref conversions");
         Assert.Contains("1 datarefs subscribed", Texts(win));
 
-        Studio.Click(win.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Add row"));
+        Click(win.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Add row"));
         var row = win.GetVisualDescendants().OfType<StackPanel>().Last(p => p.Children.OfType<AutoCompleteBox>().Any());
         var boxes = row.Children.OfType<TextBox>().ToList();   // value, live, count, element, send value
         TextBox live = boxes[1], send = boxes[4];
@@ -115,9 +108,9 @@ public class InstrumentTabTests
 
         Button Btn(string text) => row.Children.OfType<Button>().First(b => b.Content as string == text);
         send.Text = "2000";
-        Studio.Click(Btn("Send"));
+        Click(Btn("Send"));
         Assert.True(s.Until(() => live.Text == "2000"), "after Send: " + live.Text);
-        Studio.Click(Btn("+"));
+        Click(Btn("+"));
         Assert.True(s.Until(() => live.Text == "2001"), "after +: " + live.Text);
 
         var conversion = row.Children.OfType<ComboBox>().Last();
@@ -138,7 +131,7 @@ public class InstrumentTabTests
         Environment.SetEnvironmentVariable("PATH", s.Temp.Path);
         try
         {
-            Studio.Click(s.Named<Button>("DebugVsCodeButton"));
+            Click(s.Named<Button>("DebugVsCodeButton"));
             Assert.Contains("VS Code was not found", Texts(s.Owned("VS Code not found")));
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
@@ -151,13 +144,13 @@ public class InstrumentTabTests
     public void The_address_dialog_lists_this_computers_addresses_and_copies_them()
     {
         using var s = new Studio("");
-        Studio.Click(s.Window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "LAN"));
+        Click(s.Window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "LAN"));
         var dlg = s.Owned("This computer's address");
         var addresses = TrayAbout.LanAddresses();
         Assert.Contains(TrayAbout.LanLine(addresses), Texts(dlg));
 
         var copy = dlg.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Copy");
-        Studio.Click(copy);
+        Click(copy);
         Assert.True(s.Until(() => copy.Content as string == "Copied"));
         var expected = addresses.Count == 0 ? TrayAbout.LanLine(addresses) : string.Join(Environment.NewLine, addresses);
         Assert.Equal(expected, dlg.Clipboard!.GetTextAsync().Result);
@@ -170,19 +163,19 @@ public class InstrumentTabTests
         var help = s.Named<MenuItem>("StudioHelpMenu").Items.OfType<MenuItem>().ToList();
 
         // About comes from the hosted Panels view, which --studio has not shown yet
-        Studio.Click(help.First(i => i.Header as string == "About"));
+        Click(help.First(i => i.Header as string == "About"));
         Assert.Contains("Lua engine:", Texts(s.Owned("About Simulation Instruments Studio")));
 
-        Studio.Click(help.First(i => i.Header as string == "Keyboard Shortcuts"));
+        Click(help.First(i => i.Header as string == "Keyboard Shortcuts"));
         var keys = Texts(s.Owned("Keyboard shortcuts: Instrument"));
         foreach (var (key, what) in ShortcutList.For("Instrument")) Assert.Contains(key + "\n" + what, keys);
 
-        Studio.Click(s.Named<Button>("RunButton"));
+        Click(s.Named<Button>("RunButton"));
         var output = s.Named<TextBox>("OutputBox");
         Assert.True(s.Until(() => (output.Text ?? "").Contains("ERROR - logic.lua:1: Font 'NoSuchFace' was not found")),
             "output: " + output.Text);
         var copy = s.Window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Copy output");
-        Studio.Click(copy);
+        Click(copy);
         Assert.True(s.Until(() => copy.Content as string == "Copied"));
         Assert.Equal(output.Text, s.Window.Clipboard!.GetTextAsync().Result);
     }

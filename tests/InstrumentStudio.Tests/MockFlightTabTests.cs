@@ -45,9 +45,7 @@ public class MockFlightTabTests
 
         public T Named<T>(string name) where T : Control => Window.FindControl<T>(name)!;
 
-        public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-        public bool Until(Func<bool> done, int ms = 20000) => StandIn.Until(done, ms, () => Dispatcher.UIThread.RunJobs());
+        public bool Until(Func<bool> done, int ms = 20000) => Pump(done, ms);
 
         /// <summary>The value the instrument printed last for a name, or null.</summary>
         public double? Last(string name)

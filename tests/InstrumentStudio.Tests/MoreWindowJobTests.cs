@@ -49,7 +49,7 @@ public class MoreWindowJobTests
         }
 
         public void Until(Func<bool> done) =>
-            Assert.True(StandIn.Until(done, 10000, () => Dispatcher.UIThread.RunJobs()));
+            Assert.True(Pump(done));
 
         public T Owned<T>(Func<T, bool>? which = null) where T : Window
         {
@@ -81,7 +81,6 @@ public class MoreWindowJobTests
         }
     }
 
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
     static Button ButtonOf(Window w, string text) => w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
 
     /// <summary>A dropped file as the desktop hands it over (Avalonia's own file item; user code may not implement one).</summary>

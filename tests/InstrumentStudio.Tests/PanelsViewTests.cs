@@ -88,7 +88,6 @@ public class PanelsViewTests
         }
     }
 
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     // Job 22: an instrument dragged in lands centred on the drop, is selected, moves with the
     // mouse (snapping to the panel edge), and undo/redo put it back and forth.

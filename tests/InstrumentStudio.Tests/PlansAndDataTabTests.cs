@@ -46,13 +46,9 @@ public class PlansAndDataTabTests : IClassFixture<StoreStandIn>
             Window.Show();
         }
 
-        public bool Until(Func<bool> done, int ms = 10000) => StandIn.Until(done, ms, () => Dispatcher.UIThread.RunJobs());
+        public bool Until(Func<bool> done, int ms = 10000) => Pump(done, ms);
 
-        public Window Owned(string title)
-        {
-            Assert.True(Until(() => Window.OwnedWindows.Any(w => w.Title == title), 5000), "no window " + title);
-            return Window.OwnedWindows.First(w => w.Title == title);
-        }
+        public Window Owned(string title) => Ui.Owned(Window, title);
 
         public void Dispose()
         {
@@ -65,8 +61,6 @@ public class PlansAndDataTabTests : IClassFixture<StoreStandIn>
             Temp.Dispose();
         }
     }
-
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     static Button ButtonIn(Visual where, string content) =>
         where.GetVisualDescendants().OfType<Button>().First(b => b.IsVisible && Equals(b.Content, content));

@@ -27,17 +27,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
     readonly StoreStandIn _store;
     public PublishTabTests(StoreStandIn store) => _store = store;
 
-    static T Find<T>(ILogical root, Func<T, bool> match) where T : class =>
-        root.GetLogicalDescendants().OfType<T>().First(match);
     static Button ButtonOf(ILogical root, string content) => Find<Button>(root, b => b.Content as string == content);
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-    static Window Owned(Window owner, string title)
-    {
-        Window? w = null;
-        Assert.True(StandIn.Until(() => (w = owner.OwnedWindows.FirstOrDefault(o => o.Title == title)) != null, 5000, () => Dispatcher.UIThread.RunJobs()), title);
-        return w!;
-    }
-    static bool Pump(Func<bool> done) => StandIn.Until(done, 15000, () => Dispatcher.UIThread.RunJobs());
 
     /// <summary>The program's main window on a settings file of its own, closed afterwards.</summary>
     static void WithMainWindow(Action<MainWindow> use)

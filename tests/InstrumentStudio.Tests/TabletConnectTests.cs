@@ -15,11 +15,6 @@ namespace InstrumentStudio.Tests;
 [Collection("process-wide")]
 public class TabletConnectTests
 {
-    static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    static T Find<T>(ILogical root, Func<T, bool> match) where T : ILogical =>
-        root.GetLogicalDescendants().OfType<T>().First(match);
-
     // Job 52: Connect Device from the Panels tab; a typed address is asked directly on the viewer
     // port, and the viewer that answers is listed to pick.
     [AvaloniaFact]
@@ -35,7 +30,7 @@ public class TabletConnectTests
             window.Show();
             Click(Find<Button>(window.Panels, b => b.Content as string == "Connect Device..."));
             Dispatcher.UIThread.RunJobs();
-            var dialog = window.OwnedWindows.Single(w => w.Title == "Connect Device");
+            var dialog = Owned(window, "Connect Device");
             Find<TextBox>(dialog, t => t.Watermark?.StartsWith("Device address") == true).Text = "127.0.0.1";
             Click(Find<Button>(dialog, b => b.Content as string == "Search"));
 
@@ -51,12 +46,7 @@ public class TabletConnectTests
             }));
             viewer.Send(answer, from);
 
-            Assert.True(StandIn.Until(() =>
-            {
-                Dispatcher.UIThread.RunJobs();
-                var row = dialog.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "127.0.0.1");
-                return row != null;
-            }));
+            Assert.True(Pump(() => dialog.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "127.0.0.1")));
             Click(Find<Button>(dialog, b => b.Content as string == "Cancel"));
             window.Close();
             Dispatcher.UIThread.RunJobs();
