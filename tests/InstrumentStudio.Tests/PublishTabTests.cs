@@ -214,7 +214,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
     });
 
     // Job 58: Tools > Simulator Computer (mended: nothing opened it): another computer needs an
-    // address; a typed one is saved for the simulator link.
+    // address; a typed one is saved for the simulator link, and This computer clears it again.
     [AvaloniaFact]
     public void TheSimulatorComputerWindowSavesATypedComputer() => WithMainWindow(window =>
     {
@@ -231,5 +231,8 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         Click(connect);
         Assert.Equal("127.0.0.1:" + port, SimulatorHost.Saved);
         Assert.Equal(port, SimulatorHost.EffectivePort);
+
+        Find<RadioButton>(sim, r => r.Content as string == "This computer").IsChecked = true;
+        Assert.Equal("", SimulatorHost.Saved);
     });
 }

@@ -39,6 +39,13 @@ public class SimulatorTests
         finally { VeltevikSettings.FileOverride = null; }
     }
 
+    [Fact]
+    public void WithNothingListeningTheLinkNeverCountsAsConnected()
+    {
+        using var bus = new XPlanePluginBus("127.0.0.1", StandIn.FreePort());
+        Assert.False(StandIn.Until(() => bus.IsOpen, ms: 1500, step: () => Thread.Sleep(1)));
+    }
+
     [Theory]
     [InlineData("", "127.0.0.1", 4730)]
     [InlineData("sim-pc:4740", "sim-pc", 4740)]
@@ -96,6 +103,25 @@ public class SimulatorTests
 
         Assert.Equal(140, host.Script.Globals.Get("ias").Number);
         Assert.Equal(140 * 0.514444, bus.Read("sim/flightmodel/position/true_airspeed"), 6);
+    }
+
+    [Fact]
+    public void ADatarefRowsConversionReachesTheScript()
+    {
+        using var temp = new TempFolder();
+        var root = TempFolder.Instrument(temp, "asi", $$"""
+            ias = -1
+            xpl_dataref_subscribe("{{Ias}}", "FLOAT", function(v) ias = v end)
+            """);
+        temp.Write("asi/datarefs.json", $$"""{"bindings": [{"dataref": "{{Ias}}", "conversion": "kt_mps"}]}""");
+        var bus = new SimBus();
+        using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), bus);
+        host.Load();
+
+        bus.Write(Ias, 100.0);
+        host.Api.PumpTimers();
+
+        Assert.Equal(100 * 1852d / 3600d, host.Script.Globals.Get("ias").Number, 6);
     }
 
     [Fact]

@@ -253,8 +253,8 @@ public sealed partial class VELTEVIKRuntime
             var (dref, type) = pairs[n];
             if (string.IsNullOrWhiteSpace(dref) || _datarefs.HostOwnsScript(dref)) { arrived[n] = true; continue; }
             // A mapped row replaces the dataref and its wire type
-            var simrows = _datarefs.RowsFor(dref).ToList();
-            if (simrows.Count > 0) { dref = simrows[0].Dataref; type = simrows[0].WireType; }
+            var row = _datarefs.RowsFor(dref).FirstOrDefault();
+            if (row != null) { dref = row.Dataref; type = row.WireType; }
             var slot = n;
             var declared = pairs[n].Type;
             // An array type delivers one table, updated in place
@@ -263,9 +263,11 @@ public sealed partial class VELTEVIKRuntime
             Table? arrayTable = null;
             WatchBus(dref, type, Own(v => OnLua(() =>
             {
+                // the row's conversion, as the DataRefs window shows it
+                var got = row == null ? v : DatarefTable.Apply(v, row);
                 if (count > 0)
                 {
-                    if (v is not Array av) return;
+                    if (got is not Array av) return;
                     arrayTable ??= new Table(_host.Script);
                     for (var k = Math.Min(count, av.Length); k > 0; k--)
                         arrayTable[k] = DynValue.NewNumber(Convert.ToDouble(av.GetValue(k - 1), CultureInfo.InvariantCulture));
@@ -279,7 +281,7 @@ public sealed partial class VELTEVIKRuntime
                     var isFP = v is double or float;
                     if ((dt is "INT" or "INTEGER") && isFP) return;
                     if (dt is "FLOAT" or "DOUBLE" or "NUMBER" or "" && isNum) return;
-                    values[slot] = ToDyn(v);
+                    values[slot] = ToDyn(got);
                 }
                 arrived[slot] = true;
                 if (Array.TrueForAll(arrived, a => a)) SubCall(cb, (DynValue[])values.Clone());

@@ -395,7 +395,9 @@ public sealed partial class XPlanePluginBus : SimBus, IDisposable
     public static bool ConnectFinished(Socket socket)
     {
         int error = socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error) is int e ? e : 0;
-        return error == 0 && socket.Poll(0, SelectMode.SelectWrite);
+        // Reading the error clears it, so a refused handshake must fail here, not on the next check.
+        if (error != 0) throw new SocketException(error);
+        return socket.Poll(0, SelectMode.SelectWrite);
     }
 
     private void Ensure()

@@ -246,7 +246,7 @@ public sealed partial class SimulatorComputerWindow : Window
     private void Apply()
     {
         var choice = _here.IsChecked == true ? null : _name.Text;
-        if (_other.IsChecked == true && string.IsNullOrEmpty(SimulatorHost.Normalize(choice)))
+        if (choice != null && string.IsNullOrEmpty(SimulatorHost.Normalize(choice)))
         {
             _hint.Text = "Type the name or IP address of the computer running X-Plane.";
             _hint.IsVisible = true;
