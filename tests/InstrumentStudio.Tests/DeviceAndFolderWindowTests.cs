@@ -120,6 +120,27 @@ public class DeviceAndFolderWindowTests
         Assert.Equal(("ESP32", bench.Port), (saved.Prefix, saved.Port));
     }
 
+    // Restore firmware: a backup chosen and confirmed, with no esptool on this machine, says why and
+    // never says it is done.
+    [AvaloniaFact]
+    public void AFailedFirmwareRestoreIsNotReportedDone()
+    {
+        if (FirmwareFlasher.FindEsptool() is not null) return;
+        using var bench = new Bench();
+        var bin = Path.Combine(bench.Temp.Path, "backup.bin");
+        File.WriteAllBytes(bin, new byte[8192]);
+        FirmwareBackup.WriteSidecar(bin, FirmwareBackup.MakeInfo("Desk", bench.Port,
+            FirmwareBackup.ParseFlashId("Chip is ESP32 (revision v3.0)\nMAC: 10:91:a8:23:9b:40\n") with { FlashSize = 8192 }, bin, DateTimeOffset.Now));
+        PickerChooses(bench.Window, bin);
+
+        Click(Buttons(bench.Window).First(b => b.Content as string == "Restore"));
+        Click(Buttons(Owned(bench.Window, "Restore firmware")).First(b => b.Content as string == "Restore"));
+        var log = bench.Window.FindControl<TextBox>("HwLog")!;
+        Assert.True(Pump(() => log.Text?.Contains("esptool not found") == true), log.Text);
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("Done in", log.Text);
+    }
+
     // Job 54: a tablet's pairing asks for a panel in the choice window; the panel picked there is
     // the answer the pairing gets, and Cancel answers none.
     [AvaloniaFact]

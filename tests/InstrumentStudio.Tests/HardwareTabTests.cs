@@ -47,13 +47,14 @@ public class HardwareTabTests
         /// <summary>File > Save As by its shortcut: on the Hardware tab it saves the controller profile.</summary>
         public void SaveAs() => Window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
 
-        /// <summary>Chooses a controller for a function's row and clicks one of its pins.</summary>
-        public Button Wire(string function, string board, string pin)
+        /// <summary>Chooses a controller for a function's row and clicks one of its pins (of its
+        /// <paramref name="signal"/>th signal).</summary>
+        public Button Wire(string function, string board, string pin, int signal = 0)
         {
             var row = Find<StackPanel>("HwFnRows").Children.OfType<Grid>()
                 .First(g => g.Children.OfType<TextBlock>().First().Text == function);
             row.Children.OfType<ComboBox>().First().SelectedItem = board;
-            var button = row.Children.OfType<WrapPanel>().Single().Children.OfType<Button>().First(b => b.Content as string == pin);
+            var button = row.GetLogicalDescendants().OfType<WrapPanel>().ElementAt(signal).Children.OfType<Button>().First(b => b.Content as string == pin);
             Click(button);
             return button;
         }
@@ -85,6 +86,21 @@ public class HardwareTabTests
         var saved = HwAssignmentSet.Load("6f1c2d3e-0000-4000-8000-000000000005").Find("Push")!;
         Assert.Equal(("ESP32", "GPIO34"), (saved.Board, saved.Pins["Pin"]));
         Assert.Contains("Pins not sent: Give the controller a name", s.Find<TextBox>("HwLog").Text);
+    }
+
+    // A dial has a pin choice for each of its two signals; both are saved and go to the controller as its DIAL line.
+    [AvaloniaFact]
+    public void BothPinsOfADialAreWiredAndSentAsItsSetupLine()
+    {
+        using var s = new Studio();
+        s.Wire("Knob", "ESP32", "GPIO4");
+        s.Wire("Knob", "ESP32", "GPIO5", signal: 1);
+        s.Find<TextBox>("HwNameBox").Text = "ESP32";
+        s.Click("Save Wiring");
+
+        var saved = HwAssignmentSet.Load("6f1c2d3e-0000-4000-8000-000000000005").Find("Knob")!;
+        Assert.Equal(("GPIO4", "GPIO5"), (saved.Pins["Pin A"], saved.Pins["Pin B"]));
+        Assert.EndsWith("Sent 1 pin lines to ESP32:\nDIAL 4 5", s.Find<TextBox>("HwLog").Text);
     }
 
     // Job 46: a new controller profile takes the pins wired to it and File > Save As keeps it

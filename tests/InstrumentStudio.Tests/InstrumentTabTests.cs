@@ -67,7 +67,9 @@ public class InstrumentTabTests
     [AvaloniaFact]
     public void Run_draws_the_script_in_the_instrument_window_Restart_keeps_it_and_Stop_closes_it()
     {
-        using var s = new Studio("canvas_add(0, 0, 100, 100, function() _rect(0, 0, 100, 100) _fill(\"red\") end)");
+        // each stop takes a moment, so the window's 20 Hz tick sees a restart stopped
+        using var s = new Studio("instrument_on_unload(function() local t = os.clock() while os.clock() - t < 0.2 do end end)\n" +
+            "canvas_add(0, 0, 100, 100, function() _rect(0, 0, 100, 100) _fill(\"red\") end)");
         var inst = s.Window.OwnedWindows.OfType<InstrumentWindow>().Single();
         var preview = inst.FindControl<Viewbox>("PreviewMark")!;
         Assert.True(preview.IsVisible);   // loaded, not running: the idle preview
@@ -78,9 +80,17 @@ public class InstrumentTabTests
             "the script's red canvas never reached the instrument window");
         Assert.True(s.Until(() => s.Named<TextBlock>("RunStateText").Text == "Running"));
 
-        Click(s.Named<Button>("RestartButton"));
         bool shown() => s.Window.OwnedWindows.OfType<InstrumentWindow>().Any(w => w.IsVisible);
-        Assert.True(s.Until(() => s.Named<TextBlock>("StatusText").Text == "Running." && shown()));
+        var vm = (InstrumentStudio.Desktop.ViewModels.MainViewModel)s.Window.DataContext!;
+        for (var i = 1; i <= 2; i++)
+        {
+            // a window that takes its time to close, as on a real display: the restart's Run lands meanwhile
+            s.Window.OwnedWindows.OfType<InstrumentWindow>().Single(w => w.IsVisible).Closing +=
+                (_, _) => SpinWait.SpinUntil(() => vm.IsRunning, 2000);
+            Click(s.Named<Button>("RestartButton"));
+            s.Until(() => false, 300);
+            Assert.True(s.Until(() => s.Named<TextBlock>("StatusText").Text == "Running." && shown()), "lost at restart " + i);
+        }
 
         Click(s.Named<Button>("StopButton"));
         Assert.True(s.Until(() => !shown() && s.Named<TextBlock>("RunStateText").Text == "Idle"));

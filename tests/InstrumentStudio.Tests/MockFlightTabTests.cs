@@ -136,7 +136,8 @@ public class MockFlightTabTests
 
         Enter("45.5/-122.6 46.2/-121.9 47.4/-122.3");
         Assert.True(s.Shows("count", 3), "route count: " + s.Last("count"));
-        Assert.Null(message.Foreground);
+        Assert.Equal("Route loaded: 3 points.", message.Text);
+        Assert.Equal(s.Window.Foreground, message.Foreground);   // the normal text colour
 
         Enter("45.5/-122.6 NOWHERE");
         Assert.True(s.Until(() => message.Foreground == Brushes.OrangeRed), "message: " + message.Text);

@@ -83,10 +83,6 @@ public class MoreWindowJobTests
 
     static Button ButtonOf(Window w, string text) => w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
 
-    /// <summary>A dropped file as the desktop hands it over (Avalonia's own file item; user code may not implement one).</summary>
-    static IStorageItem Dropped(string path) => (IStorageItem)Activator.CreateInstance(
-        typeof(IStorageFile).Assembly.GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!, new FileInfo(path))!;
-
     // Job 9 (and 10/13's menu): on the Instrument tab the File menu carries New/Open/Save As; New on the
     // Basic tier makes a temporary draft through the New instrument window and opens it.
     [AvaloniaFact]
@@ -124,7 +120,7 @@ public class MoreWindowJobTests
         foreach (var round in new[] { "Gauge.zip", "Gauge (2).zip" })
         {
             var data = new DataObject();
-            data.Set(DataFormats.Files, new[] { Dropped(pkg), Dropped(notes) });
+            data.Set(DataFormats.Files, new IStorageItem[] { FileItem(pkg), FileItem(notes) });
             s.Window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
             s.Window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy);
             s.Until(() => File.Exists(Path.Combine(s.Instruments, round)));
@@ -132,6 +128,24 @@ public class MoreWindowJobTests
         }
         Assert.Equal(2, Directory.GetFiles(s.Instruments).Length);
         s.Until(() => list.ItemCount == 2);
+    }
+
+    // Job 15: Unpack to Instruments folder on a packed instrument of the library: its own uuid is no clash,
+    // so it unpacks beside the package under the same name and uuid.
+    [AvaloniaFact]
+    public void A_packed_instrument_unpacks_into_the_library_without_a_clash_with_itself()
+    {
+        using var s = new Studio();
+        var source = TempFolder.Instrument(s.Temp, "src/Gauge", "print('hi')");
+        System.IO.Compression.ZipFile.CreateFromDirectory(source, Path.Combine(s.Instruments, "Gauge.zip"));
+        s.Window.ShowInstrumentTab();
+        var picker = s.Window.FindControl<InstrumentPicker>("Picker")!;
+        s.Until(() => picker.List.ItemCount == 1);
+
+        var menu = picker.ItemMenu!(picker.List.Items.OfType<CatalogItem>().Single());
+        Click(menu.Items.OfType<MenuItem>().Single(i => i.Header as string == "Unpack to Instruments folder…"));
+        s.Until(() => File.Exists(Path.Combine(s.Instruments, "Gauge", "logic.lua")));
+        Assert.Equal(PackageLoader.ReadInfo(source).Uuid, PackageLoader.ReadInfo(Path.Combine(s.Instruments, "Gauge")).Uuid);
     }
 
     // Job 28: Panel > Auto-launch... saves the panel with its aircraft rule and lists it for the --tray

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 
 namespace InstrumentStudio.Tests;
@@ -21,5 +22,34 @@ public static class Ui
         Assert.True(Pump(() => owner.OwnedWindows.Any(w => w.Title == title), 5000),
             "no window " + title + "; open: " + string.Join(", ", owner.OwnedWindows.Select(w => w.Title)));
         return owner.OwnedWindows.First(w => w.Title == title);
+    }
+
+    /// <summary>A file as the desktop hands it over (Avalonia's own file item; user code may not implement one).</summary>
+    public static IStorageFile FileItem(string path) => (IStorageFile)Activator.CreateInstance(
+        typeof(IStorageFile).Assembly.GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!, new FileInfo(path))!;
+
+    /// <summary>From now on the window's open-file picker answers <paramref name="path"/>, as if the user
+    /// chose it (the headless platform has no picker).</summary>
+    public static void PickerChooses(TopLevel window, string path)
+    {
+        var picker = System.Reflection.DispatchProxy.Create<IStorageProvider, Picker>();
+        ((Picker)(object)picker).Path = path;
+        typeof(TopLevel).GetField("_storageProvider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(window, picker);
+    }
+
+    /// <summary>The picker itself: user code may not implement IStorageProvider, so a proxy answers its calls.</summary>
+    public class Picker : System.Reflection.DispatchProxy
+    {
+        public string Path = "";
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "get_CanOpen" => true,
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([FileItem(Path)]),
+            _ when method.ReturnType == typeof(bool) => false,
+            // every other call finds nothing
+            _ => typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [null]),
+        };
     }
 }

@@ -297,63 +297,71 @@ public partial class MainWindow : Window
         Grid.SetColumn(channel, 3);
         row.Children.Add(channel);
 
-        var pins = new WrapPanel();
-        Grid.SetColumn(pins, 4);
-        row.Children.Add(pins);
-        var showAll = false;
-        // This row picks the pin of the function's first signal.
-        var sig = d.Signals.Count > 0 ? d.Signals[0] : d.Name;
-        board.SelectionChanged += (_, _) => RefreshPins();
-        channel.SelectionChanged += (_, _) => RefreshPins();
-
-        void RefreshPins()
+        var signalRows = new StackPanel();
+        Grid.SetColumn(signalRows, 4);
+        row.Children.Add(signalRows);
+        // One pin choice per signal: a dial's Pin A and Pin B, a switch's positions.
+        var refreshers = new List<Action>();
+        foreach (var sig in d.Signals.Count > 0 ? d.Signals : [d.Name])
         {
-            pins.Children.Clear();
-            var b = HwBoards.Find((board.SelectedItem as string) ?? a.Board);
-            var unchanged = b is not null && b.Name == a.Board;
-            if (b is null || unchanged && !showAll)
+            var pins = new WrapPanel();
+            signalRows.Children.Add(pins);
+            var showAll = false;
+            refreshers.Add(RefreshPins);
+
+            void RefreshPins()
             {
-                var note = new TextBlock
+                pins.Children.Clear();
+                if (d.Signals.Count > 1)
+                    pins.Children.Add(new TextBlock { Text = sig, Width = 70, VerticalAlignment = VerticalAlignment.Center });
+                var b = HwBoards.Find((board.SelectedItem as string) ?? a.Board);
+                var unchanged = b is not null && b.Name == a.Board;
+                if (b is null || unchanged && !showAll)
                 {
-                    Text = b is null
-                        ? "Choose a controller to show its pins."
-                        : $"{a.Pins.GetValueOrDefault(sig)} ({(string.IsNullOrEmpty(a.Channel) ? "" : "Channel " + a.Channel + ", ")}its polarity)",
-                    Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(0, 0, 8, 0)
-                };
-                pins.Children.Add(note);
-                if (b is not null)
-                {
-                    var all = new Button { Content = "Other controllers…", Margin = new Thickness(0, 0, 6, 0) };
-                    all.Click += (_, _) => { showAll = true; RefreshPins(); };
-                    pins.Children.Add(all);
-                }
-            }
-            else
-            {
-                foreach (var p in b.Pins)
-                {
-                    var pinButton = new Button
+                    var note = new TextBlock
                     {
-                        Content = p.Label, Width = 50, Margin = new Thickness(0, 0, 4, 3),
-                        Padding = new Thickness(2, 2), MinHeight = 26, FontSize = 11, Tag = p,
-                        Background = HwIdCatalog.FindPin(b.Name, p.Label)?.DontUse == true ? new SolidColorBrush(Color.Parse("#300000")) : null
+                        Text = b is null
+                            ? "Choose a controller to show its pins."
+                            : $"{a.Pins.GetValueOrDefault(sig)} ({(string.IsNullOrEmpty(a.Channel) ? "" : "Channel " + a.Channel + ", ")}its polarity)",
+                        Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center,
+                        Margin = new Thickness(0, 0, 8, 0)
                     };
-                    ToolTip.SetTip(pinButton, HwIdCatalog.Describe(b.Name, p.Label) ?? p.ToString());
-                    // Assigned and missing pins stand out; input-only pins are the only real USB I/O.
-                    if (a.Pins.GetValueOrDefault(sig) == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
-                    if (a.Pins.GetValueOrDefault(sig) == p.Label && _assign.InConflict(a, sig)) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));
-                    pinButton.Click += (_, _) =>
+                    pins.Children.Add(note);
+                    if (b is not null)
                     {
-                        a.Pins[sig] = p.Label;
-                        PersistAssignment();
-                        RefreshPins();
-                    };
-                    pins.Children.Add(pinButton);
+                        var all = new Button { Content = "Other controllers…", Margin = new Thickness(0, 0, 6, 0) };
+                        all.Click += (_, _) => { showAll = true; RefreshPins(); };
+                        pins.Children.Add(all);
+                    }
                 }
-                showAll = true;
+                else
+                {
+                    foreach (var p in b.Pins)
+                    {
+                        var pinButton = new Button
+                        {
+                            Content = p.Label, Width = 50, Margin = new Thickness(0, 0, 4, 3),
+                            Padding = new Thickness(2, 2), MinHeight = 26, FontSize = 11, Tag = p,
+                            Background = HwIdCatalog.FindPin(b.Name, p.Label)?.DontUse == true ? new SolidColorBrush(Color.Parse("#300000")) : null
+                        };
+                        ToolTip.SetTip(pinButton, HwIdCatalog.Describe(b.Name, p.Label) ?? p.ToString());
+                        // Assigned and missing pins stand out; input-only pins are the only real USB I/O.
+                        if (a.Pins.GetValueOrDefault(sig) == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
+                        if (a.Pins.GetValueOrDefault(sig) == p.Label && _assign.InConflict(a, sig)) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));
+                        pinButton.Click += (_, _) =>
+                        {
+                            a.Pins[sig] = p.Label;
+                            PersistAssignment();
+                            RefreshPins();
+                        };
+                        pins.Children.Add(pinButton);
+                    }
+                    showAll = true;
+                }
             }
         }
+        board.SelectionChanged += (_, _) => refreshers.ForEach(r => r());
+        channel.SelectionChanged += (_, _) => refreshers.ForEach(r => r());
         // The row's controller and channel go into the assignment; Save wiring writes the file.
         void PersistAssignment()
         {
@@ -361,7 +369,7 @@ public partial class MainWindow : Window
             if (channel.SelectedItem is string ch) a.Channel = ch.Replace("Channel ", "");
             HwShowConflicts();
         }
-        RefreshPins();
+        refreshers.ForEach(r => r());
         return row;
     }
 }

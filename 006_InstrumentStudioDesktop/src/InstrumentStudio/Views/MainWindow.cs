@@ -305,7 +305,7 @@ public partial class MainWindow
     private async Task<string?> UnpackToInstruments(string zipPath)
     {
         UnpackPlan plan;
-        try { plan = InstrumentUnpacker.Inspect(zipPath, LibraryRoot, _libItems.Select(i => i.Uuid)); }
+        try { plan = InstrumentUnpacker.Inspect(zipPath, LibraryRoot, _libItems.Where(i => i.LocalPath != zipPath).Select(i => i.Uuid)); }
         catch (Exception ex) { await ShowNotice("Unpack to Instruments folder", $"Could not read {Path.GetFileName(zipPath)}: {ex.Message}"); return null; }
         bool keepBoth = false;
         if (plan.Conflict)

@@ -308,15 +308,17 @@ public partial class MainWindow : Window
             UpdateInstrumentDetails();
             UpdateMenuScope();
             _instrument?.Refresh();
-            if (_wasRunning && !_vm.IsRunning)
+            // Read once: Restart's Stop and Run change it on another thread.
+            var running = _vm.IsRunning;
+            if (_wasRunning && !running)
             {
                 CloseInstrumentOnStop();
             }
-            else if (!_wasRunning && _vm.IsRunning && (_instrument == null || !_instrument.IsVisible))
+            else if (!_wasRunning && running && (_instrument == null || !_instrument.IsVisible))
             {
                 ShowInstrument();        // run starts: instrument opens and takes focus
             }
-            _wasRunning = _vm.IsRunning;
+            _wasRunning = running;
             if (_vm.MapFrame != null) MapImage.Source = _vm.MapFrame;
             ShowOutput();
         });

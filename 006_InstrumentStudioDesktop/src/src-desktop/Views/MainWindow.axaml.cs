@@ -228,7 +228,7 @@ public partial class MainWindow : Window
     {
         var text = RouteBox.Text ?? "";
         RouteMessage.IsVisible = true;
-        RouteMessage.Foreground = null;
+        RouteMessage.ClearValue(TextBlock.ForegroundProperty);
         RouteMessage.Text = "Resolving route…";
 
         // The route lookup runs off the UI thread.

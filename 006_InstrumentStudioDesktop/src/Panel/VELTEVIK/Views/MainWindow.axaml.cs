@@ -172,8 +172,8 @@ public partial class MainWindow : Window
             try
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                await FirmwareBackup.RestoreAsync(boardPort, restoreFile, HwFwLog);
-                HwFwLog($"Done in {sw.Elapsed.TotalSeconds:0.0}s. The controller has been rebooted.");
+                if (await FirmwareBackup.RestoreAsync(boardPort, restoreFile, HwFwLog))
+                    HwFwLog($"Done in {sw.Elapsed.TotalSeconds:0.0}s. The controller has been rebooted.");
             }
             catch (Exception ex)
             {
