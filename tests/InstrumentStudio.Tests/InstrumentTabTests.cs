@@ -58,12 +58,6 @@ public class InstrumentTabTests
 
     static string Texts(Window w) => string.Join("\n", w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
 
-    static uint Pixel(WriteableBitmap bmp, int x, int y)
-    {
-        using var fb = bmp.Lock();
-        return (uint)System.Runtime.InteropServices.Marshal.ReadInt32(fb.Address, y * fb.RowBytes + x * 4);
-    }
-
     [AvaloniaFact]
     public void Run_draws_the_script_in_the_instrument_window_Restart_keeps_it_and_Stop_closes_it()
     {

@@ -62,11 +62,11 @@ public class PanelsViewTests
 
         public Point OnCanvas(double x, double y) => Get<Canvas>("DesignCanvas").TranslatePoint(new Point(x, y), Window)!.Value;
 
-        /// <summary>Drags the library's first instrument onto the canvas at (x, y).</summary>
-        public void DropInstrument(double x, double y)
+        /// <summary>Drags the library's first instrument (or <paramref name="item"/>) onto the canvas at (x, y).</summary>
+        public void DropInstrument(double x, double y, CatalogItem? item = null)
         {
             var data = new DataObject();
-            data.Set("veltevik-catalog-id", ((CatalogItem)Library.Items[0]!).Id);
+            data.Set("veltevik-catalog-id", (item ?? (CatalogItem)Library.Items[0]!).Id);
             foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
                 Window.DragDrop(OnCanvas(x, y), step, data, DragDropEffects.Copy);
             Dispatcher.UIThread.RunJobs();
@@ -116,6 +116,37 @@ public class PanelsViewTests
         Assert.Equal((0.0, 48.0), (s.Only.X, s.Only.Y));
     }
 
+    // A packed instrument (the library tags it as a panel item) is placed like a folder one, not opened as a panel.
+    [AvaloniaFact]
+    public void A_packed_instrument_dropped_on_the_canvas_is_placed()
+    {
+        using var s = new Studio();
+        var zip = Path.Combine(s.Instruments, "Packed.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(TempFolder.Instrument(s.Temp, "src/Packed", "print('hi')"), zip);
+        s.View.ReloadLibraries();
+        Studio.Pump(() => s.Library.ItemCount == 2);
+
+        s.DropInstrument(300, 300, s.Library.Items.OfType<CatalogItem>().Single(i => i.LocalPath == zip));
+        Assert.Equal(zip, s.Only.PackagePath);
+    }
+
+    // The panel library filters as soon as an aircraft is picked.
+    [AvaloniaFact]
+    public void Picking_an_aircraft_filters_the_panel_library()
+    {
+        using var s = new Studio();
+        var folder = Directory.CreateDirectory(PanelsFolder.Current()).FullName;
+        foreach (var (name, aircraft) in new[] { ("Skyhawk", "C172"), ("Boeing", "B738") })
+            PanelDocumentIO.Save(Path.Combine(folder, name + ".sispanel"),
+                new PanelDocument { Name = name, Match = [new PanelMatch { Sim = "xpl", Aircraft = [aircraft] }] });
+        Click(s.Get<RadioButton>("LibModePanels"));
+        var list = s.Get<ListBox>("PanelList");
+        Studio.Pump(() => list.ItemCount == 2);
+
+        s.View.PickPanelAircraft("C172");
+        Assert.Equal(1, list.ItemCount);
+    }
+
     // Job 23: the selected instrument's own properties, its exact size (the aspect link keeps its
     // shape) and its NICE choice are written to this copy on the panel.
     [AvaloniaFact]
@@ -163,6 +194,25 @@ public class PanelsViewTests
         Dispatcher.UIThread.RunJobs();
         Assert.Empty(PanelLauncher.Running);
         Assert.Equal("Launch panel", s.Get<TextBlock>("LaunchLabel").Text);
+    }
+
+    // The window's background: "Solid colour" saves as solid, and the running panel shows that colour.
+    [AvaloniaFact]
+    public void A_solid_background_colour_is_saved_and_shown_by_the_running_panel()
+    {
+        using var s = new Studio();
+        s.DropInstrument(300, 300);
+        var colour = s.Get<TextBox>("BackgroundColorBox");
+        colour.Text = "#300030";
+        colour.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        var mode = s.Get<ComboBox>("BackgroundMode");
+        mode.SelectedItem = mode.Items.OfType<ComboBoxItem>().Single(i => i.Content as string == "Solid colour");
+        Assert.Equal(("solid", "#300030"), (s.Document.Display.BackgroundMode, s.Document.Display.BackgroundColor));
+
+        Click(s.Get<Button>("LaunchButton"));
+        var image = (Image)Assert.Single(PanelLauncher.Running).Win.Content!;
+        Studio.Pump(() => image.Source is Avalonia.Media.Imaging.WriteableBitmap);
+        Assert.Equal(0xFF300030u, Pixel((Avalonia.Media.Imaging.WriteableBitmap)image.Source!, 0, 0));
     }
 
     // Job 27: File > Create desktop shortcut saves the panel under its name, then writes a

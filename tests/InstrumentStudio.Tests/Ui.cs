@@ -24,6 +24,12 @@ public static class Ui
         return owner.OwnedWindows.First(w => w.Title == title);
     }
 
+    public static uint Pixel(Avalonia.Media.Imaging.WriteableBitmap bmp, int x, int y)
+    {
+        using var fb = bmp.Lock();
+        return (uint)System.Runtime.InteropServices.Marshal.ReadInt32(fb.Address, y * fb.RowBytes + x * 4);
+    }
+
     /// <summary>A file as the desktop hands it over (Avalonia's own file item; user code may not implement one).</summary>
     public static IStorageFile FileItem(string path) => (IStorageFile)Activator.CreateInstance(
         typeof(IStorageFile).Assembly.GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!, new FileInfo(path))!;

@@ -167,7 +167,9 @@ public sealed class PanelRunWindow : Window
         Runtime.Pump();
         if (!Runtime.TakeChanged() && _image.Source != null) return;
         var size = PanelSize(Runtime.Document);
-        using var frame = Runtime.Compose(Math.Max(size.W, 1), Math.Max(size.H, 1));
+        var display = Runtime.Document.Display;
+        SKColor? solid = display.BackgroundMode == "solid" && SKColor.TryParse(display.BackgroundColor, out var colour) ? colour : null;
+        using var frame = Runtime.Compose(Math.Max(size.W, 1), Math.Max(size.H, 1), solid);
         var bmp = new WriteableBitmap(new PixelSize(frame.Width, frame.Height), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Premul);
         using (var fb = bmp.Lock())

@@ -34,7 +34,7 @@ public sealed class PanelViewModel
     {
         // An installed panel whose file exists on disk opens as the new panel. A panel that is
         // not installed has no file, so there is nothing to open and we say so.
-        if (item.Kind == CatalogKind.Panel && item.LocalPath is { } pdef && File.Exists(pdef))
+        if (item.Kind == CatalogKind.Panel && item.LocalPath is { } pdef && PanelDocumentIO.IsPanelFile(pdef))
         {
             Document = PanelDocumentIO.Load(pdef);
             Status = "Opened panel " + Document.Name;

@@ -243,6 +243,8 @@ namespace SimulationPanel.Desktop.Views
         private void SetupPanelAircraft()
         {
             PanelListMenu.Opening += (_, _) => FillRemoveAircraftMenu();
+            // Typed, picked from its list or from the ▾ menu: the panel list follows the filter box.
+            PanelAircraftFilter.PropertyChanged += (_, e) => { if (e.Property == AutoCompleteBox.TextProperty) OnPanelFilter(null, new RoutedEventArgs()); };
         }
 
         /// <summary>Build the names the filter and its list show: every airplane named by a panel.</summary>
