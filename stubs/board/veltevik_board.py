@@ -17,7 +17,7 @@ What it answers (the host's side of the protocol, as HardwareBus writes it):
     CHANNEL <X>          -> takes the channel, answers ID <prefix> <X>
     CFG CLEAR|<row>|END  -> keeps the pin table (BTN g, SW g, DIAL a b); END reports it as PINS lines
     WIFI, HOST, BAUD     -> kept and shown
-    LED/OUT/PWM/DAC/STEP/SPEED <gpio> <value>, STEP/CHR/BA <id> ..., MSG ... -> kept and shown
+    LED/OUT/PWM/DAC/STEP/SPEED <gpio> <value>, STEP/CHR/BA <id> ..., MSG ..., IN <gpio>, ENC <a> <b> -> kept and shown
     anything else        -> ERR unknown <verb>
 
 Inputs are driven from this program's own standard input, one command a line:
@@ -125,6 +125,8 @@ class Board:
             self.declared[key] = line
         elif verb == "MSG":
             self.declared["MSG " + (args[0] if args else "")] = line
+        elif verb in ("IN", "ENC") and args:
+            self.declared[line] = line   # a fixed device's input pins
         else:
             self.send(f"ERR unknown {verb}")
 

@@ -210,9 +210,69 @@ public class PanelsViewTests
         Assert.Equal(("solid", "#300030"), (s.Document.Display.BackgroundMode, s.Document.Display.BackgroundColor));
 
         Click(s.Get<Button>("LaunchButton"));
-        var image = (Image)Assert.Single(PanelLauncher.Running).Win.Content!;
+        var image = Assert.Single(PanelLauncher.Running).Win.GetVisualDescendants().OfType<Image>().Single();
         Studio.Pump(() => image.Source is Avalonia.Media.Imaging.WriteableBitmap);
         Assert.Equal(0xFF300030u, Pixel((Avalonia.Media.Imaging.WriteableBitmap)image.Source!, 0, 0));
+    }
+
+    // The end of a Demo Flight is announced in the running panel's window.
+    [AvaloniaFact]
+    public void The_end_of_a_demo_flight_shows_in_the_run_window()
+    {
+        var win = new PanelRunWindow(new PanelDocument());
+        win.Show();
+        try
+        {
+            var raise = (Action<string>)typeof(PanelRuntime).GetField(nameof(PanelRuntime.DemoFlightEnded),
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(win.Runtime)!;
+            raise(DemoFlightLimit.EndedNotice);
+            Studio.Pump(() => win.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsVisible && t.Text == DemoFlightLimit.EndedNotice));
+        }
+        finally { win.Close(); }
+    }
+
+    // The hardware tray stands beside the editor with the NICE knob and the panel's devices; Remove takes one out.
+    [AvaloniaFact]
+    public void The_hardware_tray_lists_the_panels_devices_and_removes_one()
+    {
+        using var s = new Studio();
+        PanelTray.AddDevice(s.Document, new InstrumentStudio.Core.Hardware.AddedDevice { Prefix = "ESP32", Board = "ESP32", Port = "/dev/ttyUSB0" });
+        s.DropInstrument(300, 300);   // the editor redraws, the tray with it
+        var tray = s.View.GetVisualDescendants().OfType<HardwareTrayView>().Single();
+        Assert.Equal(["Hardware tray", "NICE knob", "Not connected", "ESP32", "ESP32 · channel A · /dev/ttyUSB0"],
+            tray.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t is not ("Remove" or "Add hardware...")));
+
+        Click(tray.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Remove"));
+        Assert.Empty(s.Document.Tray);
+    }
+
+    // A fixed device on the board stand-in: when the panel runs, the controller's press of its pin
+    // presses the instrument control the device is bound to.
+    [AvaloniaFact]
+    public void A_fixed_devices_press_on_its_controller_presses_its_control_in_the_running_panel()
+    {
+        using var temp = new TempFolder();
+        using var board = new StandIn("stubs/board/veltevik_board.py");
+        Environment.SetEnvironmentVariable("VELTEVIK_HW_PORT", board.FirstLine.Trim());
+        var doc = new PanelDocument();
+        doc.Instruments.Add(new PanelInstrument { InstanceId = "switch", Width = 100, Height = 100, PackagePath = TempFolder.Instrument(temp, "switch",
+            "button_add(nil, nil, 0, 0, 50, 50, function() xpl_dataref_write(\"test/pressed\", \"INT\", 1) end)") });
+        doc.Hardware.Devices.Add(new PanelDevice { Prefix = "ESP32", Type = "button", PinA = 13, TargetInstance = "switch", TargetControl = 0 });
+        var win = new PanelRunWindow(doc);
+        win.Show();
+        try
+        {
+            // each step as the run window's timer takes it
+            bool Step(Func<bool> done) { win.Runtime.Pump(); return done(); }
+            Assert.True(Pump(() => Step(() => InstrumentStudio.Core.Live.Hardware.Boards().Any(b => b.Name == "ESP32"))));
+            board.Process.StandardInput.WriteLine("press 13");
+            Assert.True(Pump(() => Step(() => win.Runtime.Bus.Read("test/pressed") == 1)));
+        }
+        finally
+        {
+            win.Close();
+            Environment.SetEnvironmentVariable("VELTEVIK_HW_PORT", null);
+        }
     }
 
     // Job 27: File > Create desktop shortcut saves the panel under its name, then writes a

@@ -37,7 +37,17 @@ public sealed class PanelRunWindow : Window
     private static int _liveUsers;
 
     private readonly PanelMockFeed _mockFeed = new();
+    private readonly FixedDeviceRouter _router = new();
+    /// <summary>What this window declared to the controllers, so they forget it when it closes.</summary>
+    private readonly string _declaredKey = "fixed-device " + Guid.NewGuid() + " ";
     private readonly Image _image = new() { Stretch = Avalonia.Media.Stretch.Uniform };
+    /// <summary>A notice over the panel's foot, such as the end of a Demo Flight.</summary>
+    private readonly TextBlock _notice = new()
+    {
+        IsVisible = false, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Padding = new Thickness(12, 8),
+        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
+        Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#E0202020")), Foreground = Avalonia.Media.Brushes.White,
+    };
     private readonly DispatcherTimer _timer;
     private Action<PanelRuntime.Pick?>? _pick;
     private readonly PixelRect? _screen;
@@ -77,17 +87,26 @@ public sealed class PanelRunWindow : Window
         }
         else if (string.Equals(doc.Display.Placement, "custom", StringComparison.OrdinalIgnoreCase))
             Position = new PixelPoint(doc.Display.X ?? 0, doc.Display.Y ?? 0);
-        Content = _image;
+        Content = new Panel { Children = { _image, _notice } };
+        Runtime.DemoFlightEnded += notice => Dispatcher.UIThread.Post(() => { _notice.Text = notice; _notice.IsVisible = true; });
         Panels.Add(this);
         Running = this;
         Activated += (_, _) => Running = this;
         _image.PointerPressed += OnPressed;
         _image.PointerReleased += (_, e) => { var p = ToPanel(e.GetPosition(_image)); Runtime.Pointer(p.X, p.Y, false); };
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(1000.0 / Math.Max(Runtime.FastestHz, 1)), DispatcherPriority.Render, (_, _) => Render());
+        // The panel's fixed devices: their setup lines go to their controllers (again after a reconnect),
+        // and each line those controllers send drives the control it is bound to.
+        foreach (var d in doc.Hardware.Devices)
+            foreach (var (line, n) in FixedDeviceRouter.SetupLines(d).Select((line, n) => (line, n)))
+                InstrumentStudio.Core.Live.Hardware.Declare(_declaredKey + d.Id + " " + n, d.BoardName, line);
+        InstrumentStudio.Core.Live.Hardware.LineHeard += OnControllerLine;
         Opened += (_, _) => { _timer.Start(); InstrumentsReady?.Invoke(); };
         Closed += (_, _) =>
         {
             _timer.Stop();
+            InstrumentStudio.Core.Live.Hardware.LineHeard -= OnControllerLine;
+            InstrumentStudio.Core.Live.Hardware.Forget(_declaredKey);
             Panels.Remove(this);
             if (Running == this) Running = Panels.All.LastOrDefault();
             Runtime.Dispose();
@@ -149,6 +168,15 @@ public sealed class PanelRunWindow : Window
         var oy = (_image.Bounds.Height - h * s) / 2;
         return new Point((p.X - ox) / s, (p.Y - oy) / s);
     }
+
+    /// <summary>A line from a controller, off the UI thread: what it means for the fixed devices drives the instruments,
+    /// as the open document binds them on a live run.</summary>
+    private void OnControllerLine(string board, string line) => Dispatcher.UIThread.Post(() =>
+    {
+        _router.Configure((Runtime.LiveDocument ?? Runtime.Document).Hardware.Devices);
+        foreach (var a in _router.Input(board, line))
+            Runtime.Drive(a.Instance, a.Control, a.Kind, a.Value, a.Hw);
+    });
 
     private void OnPressed(object? sender, PointerPressedEventArgs e)
     {

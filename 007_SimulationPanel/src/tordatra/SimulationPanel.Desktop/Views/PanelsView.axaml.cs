@@ -150,6 +150,7 @@ public partial class PanelsView : UserControl
     public PanelsView()
     {
         InitializeComponent();
+        _hwTray = HardwareTray;
         _simTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _simTimer.Tick += OnSimTimerTick;
         _pairing = new PanelStream.PairingLaunch();

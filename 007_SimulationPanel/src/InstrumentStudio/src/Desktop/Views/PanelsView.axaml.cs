@@ -420,13 +420,50 @@ public partial class PanelsView : UserControl
     {
         if (_hwTray is null) return;
         var list = new StackPanel { Spacing = 4 };
+        list.Children.Add(new TextBlock { Text = "Hardware tray", FontWeight = Avalonia.Media.FontWeight.SemiBold });
         foreach (var item in PanelTray.Shown(_vm.Document, _shownNice.Item1, _shownNice.Item2))
         {
-            var row = new StackPanel();
-            row.Children.Add(new TextBlock { Text = item.Name, FontWeight = Avalonia.Media.FontWeight.SemiBold });
-            row.Children.Add(new TextBlock { Text = item.Subtitle, FontSize = 11 });
+            var row = new DockPanel();
+            if (!item.Auto)
+            {
+                var remove = new Button { Content = "Remove", VerticalAlignment = VerticalAlignment.Center };
+                var id = item.Id;
+                remove.Click += (_, _) => { if (PanelTray.Remove(_vm.Document, id)) MarkDirty("tray"); RefreshHardwareTray(); };
+                DockPanel.SetDock(remove, Dock.Right);
+                row.Children.Add(remove);
+            }
+            var text = new StackPanel();
+            text.Children.Add(new TextBlock { Text = item.Name, FontWeight = Avalonia.Media.FontWeight.SemiBold });
+            text.Children.Add(new TextBlock { Text = item.Subtitle, FontSize = 11 });
+            row.Children.Add(text);
             list.Children.Add(row);
         }
+        var add = new Button { Content = "Add hardware..." };
+        add.Click += async (_, _) => await AddHardwareAsync();
+        list.Children.Add(add);
         _hwTray.Content = list;
+    }
+
+    /// Add hardware: a controller set up in the add-device dialog joins the tray, or updates its entry there.
+    private async System.Threading.Tasks.Task AddHardwareAsync()
+    {
+        try
+        {
+            var dialog = new InstrumentStudio.Ui.AddDeviceWindow(PortBroker.HoldForFlash, null);
+            await dialog.ShowDialog(HostWindow!);
+            if (dialog.Result is { } result)
+            {
+                PanelTray.AddDevice(_vm.Document, result, out var updatedExisting);
+                MarkDirty("tray");
+                StatusText.Text = updatedExisting
+                    ? "This " + result.Board + " is already in the Hardware list; updated the existing entry instead of adding another."
+                    : "Added " + result.DeviceName + " to the Hardware tray.";
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Add hardware failed: " + ex.Message;
+        }
+        RefreshHardwareTray();
     }
 }
