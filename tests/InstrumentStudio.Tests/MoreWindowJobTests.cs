@@ -148,12 +148,16 @@ public class MoreWindowJobTests
         Assert.Equal(PackageLoader.ReadInfo(source).Uuid, PackageLoader.ReadInfo(Path.Combine(s.Instruments, "Gauge")).Uuid);
     }
 
-    // Job 28: Panel > Auto-launch... saves the panel with its aircraft rule and lists it for the --tray
-    // helper; a later panel sees the suggestion bar when that aircraft loads.
+    // Job 28: Panel > Auto-launch... adds the aircraft loaded in the X-Plane stand-in as a rule, saves the
+    // panel with it and lists it for the --tray helper; a later panel sees the suggestion bar when that
+    // aircraft loads.
     [AvaloniaFact]
-    public void Auto_launch_rules_are_saved_for_the_helper_and_the_loaded_aircraft_suggests_the_panel()
+    public async Task Auto_launch_rules_are_saved_for_the_helper_and_the_loaded_aircraft_suggests_the_panel()
     {
         using var s = new Studio();
+        var port = StandIn.FreePort();
+        using var xplane = new StandIn("stubs/xplane/xplane_standin.py", "--port", port.ToString(), "--bind", "127.0.0.1", "--icao", "MISC172");
+        SimulatorHost.Set("127.0.0.1:" + port);
         var (running, launch) = (PanelLauncher.IsTrayRunning, PanelLauncher.LaunchTray);
         var launched = 0;
         PanelLauncher.IsTrayRunning = () => false;
@@ -164,8 +168,12 @@ public class MoreWindowJobTests
             s.Window.ShowPanelsTab();
             Click(s.Menu("_Panel", "Auto-launch..."));
             var dialog = s.Owned<Window>(w => w.Title == "Auto-launch Skyhawk panel");
-            Click(ButtonOf(dialog, "Add rule"));
-            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "MISC172";
+            var addCurrent = ButtonOf(dialog, "Add current aircraft");
+            // awaiting hands the UI thread back, so the dialog's watcher and its ticker run
+            for (var wait = 0; wait < 300 && !addCurrent.IsEnabled; wait++) await Task.Delay(50);
+            Assert.True(addCurrent.IsEnabled);
+            Click(addCurrent);
+            Assert.Equal("MISC172", dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text);
             Click(ButtonOf(dialog, "Save"));
             var path = Path.Combine(PanelsFolder.Current(), "Skyhawk panel.sispanel");
             s.Until(() => AutoLaunchSettings.Load().Panels.Contains(path));

@@ -133,7 +133,8 @@ public class StartModeTests
     }
 
     // Jobs 7 and 56: the `--tray` helper watches the loaded aircraft (X-Plane stand-in) and opens the
-    // auto-launch panel that matches it; its menu's Quit closes the panels and ends the process.
+    // auto-launch panel that matches it, closing it when another aircraft loads; its menu's Quit closes
+    // the panels and ends the process.
     [AvaloniaFact]
     public async Task Tray_helper_opens_the_auto_launch_panel_for_the_loaded_aircraft()
     {
@@ -153,6 +154,8 @@ public class StartModeTests
             Assert.True(PanelLauncher.IsTrayRunning());
             await Pump(() => PanelLauncher.Open.ContainsKey(auto));
             Assert.False(PanelLauncher.Open.ContainsKey(other));
+            xplane.Process.StandardInput.WriteLine("aircraft B738");   // the panel opened for the C172 closes
+            await Pump(() => PanelLauncher.Open.ContainsKey(other) && !PanelLauncher.Open.ContainsKey(auto));
 
             var menu = TrayIcon.GetIcons(Avalonia.Application.Current!)!.Single().Menu!;
             var quit = menu.Items.OfType<NativeMenuItem>().Single(i => i.Header == "Quit");

@@ -77,10 +77,23 @@ public static class TrayHost
         _watcher = new AircraftWatcher();
     }
 
-    /// <summary>Opens every listed panel flagged AutoLaunch that matches the loaded aircraft and
-    /// is not open here or in another Studio already.</summary>
+    /// <summary>The panels this helper opened, which it closes again when the aircraft changes to one they do not match.</summary>
+    private static readonly HashSet<string> AutoLaunched = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Closes the auto-launched panels that no longer match the loaded aircraft, then opens
+    /// every listed panel flagged AutoLaunch that matches it and is not open here or in another
+    /// Studio already.</summary>
     private static void LaunchFor(LoadedAircraft aircraft)
     {
+        AutoLaunched.RemoveWhere(p => !PanelLauncher.Open.ContainsKey(p));   // closed by hand meanwhile
+        foreach (var full in AutoLaunched.ToList())
+        {
+            try { if (AircraftMatch.PanelMatches(PanelDocumentIO.Load(full), aircraft)) continue; }
+            catch (Exception ex) { LaunchTimer.Log($"auto-launch {full}: {ex.Message}"); }
+            LaunchTimer.Log($"auto-launch closes  {full}  for {aircraft.Sim} {aircraft.Title}");
+            PanelLauncher.Close(full);
+            AutoLaunched.Remove(full);
+        }
         foreach (var path in AutoLaunchSettings.Load().Panels.Where(File.Exists))
         {
             try
@@ -91,6 +104,7 @@ public static class TrayHost
                 if (doc.AutoLaunch != true || !AircraftMatch.PanelMatches(doc, aircraft)) continue;
                 LaunchTimer.Log($"auto-launch  {full}  for {aircraft.Sim} {aircraft.Title}");
                 PanelLauncher.Run(full);
+                AutoLaunched.Add(full);
             }
             catch (Exception ex) { LaunchTimer.Log($"auto-launch {path}: {ex.Message}"); }
         }

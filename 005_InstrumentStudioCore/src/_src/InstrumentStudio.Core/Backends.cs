@@ -473,6 +473,8 @@ public sealed partial class XPlanePluginBus : SimBus, IDisposable
         // Back to blocking for the long-lived socket; the 20 ms send timeout bounds a stall on a
         // wedged X-Plane.
         _client.Client.Blocking = true;
+        // The reader starts on the new stream as soon as it is set: clear what the last one left first.
+        _wire.Reset(); _capVideo = false;
         _stream = _client.GetStream();
         _client.Client.ReceiveTimeout = 0;
         _client.Client.SendTimeout = 20;
@@ -492,7 +494,6 @@ public sealed partial class XPlanePluginBus : SimBus, IDisposable
         if (IsRemote) Log($"connected to {_host}:{_port}");
         SimSource.LogBoth(true, Live.Sim.IsOpen);
         _pending.Clear();
-        _wire.Reset(); _capVideo = false;
         _helloAt = DateTimeOffset.MaxValue;
         // Replay the subscriptions, watches and video subscriptions after whatever else is still
         // queued.

@@ -98,7 +98,6 @@ public partial class PanelsView : UserControl
             DispatcherTimer ticker = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             ticker.Tick += (_, _) => Live();
             Live();
-            addCurrent.IsEnabled = ConnectedAircraft().Count > 0;
             ToolTip.SetShowOnDisabled(addCurrent, true);
             ToolTip.SetTip(addCurrent,
                 "Adds a rule for the aircraft loaded in the connected sim (MSFS or X-Plane)");
@@ -273,6 +272,7 @@ public partial class PanelsView : UserControl
             void Live()
             {
                 var now = ConnectedAircraft();
+                addCurrent.IsEnabled = now.Count > 0;
                 current.Text = now.Count == 0
                     ? (InstrumentStudio.Core.Live.Sim.IsOpen ? "MSFS connected; waiting for it to report the aircraft." : "No sim connected.")
                     : "Loaded now: " + string.Join("; ", now.Select(n => n.SimTitle + " " + n.Title));
