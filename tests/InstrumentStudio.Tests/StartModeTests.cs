@@ -133,8 +133,8 @@ public class StartModeTests
     }
 
     // Jobs 7 and 56: the `--tray` helper watches the loaded aircraft (X-Plane stand-in) and opens the
-    // auto-launch panel that matches it, closing it when another aircraft loads; its menu's Quit closes
-    // the panels and ends the process.
+    // auto-launch panel that matches it, closing it when another aircraft loads; a second launch brings
+    // the Studio window up, and stopping it from the Studio closes the panels and ends the process.
     [AvaloniaFact]
     public async Task Tray_helper_opens_the_auto_launch_panel_for_the_loaded_aircraft()
     {
@@ -147,6 +147,7 @@ public class StartModeTests
         var auto = Panel(temp, "auto", true, new PanelMatch { Sim = "xpl", Aircraft = ["C172"] });
         var other = Panel(temp, "other", true, new PanelMatch { Sim = "xpl", Aircraft = ["B738"] });
         new AutoLaunchSettings { Panels = [auto, other] }.Save();
+        var (designer, designers) = (PanelShell.OpenDesigner, 0);
         try
         {
             using var desktop = new Desktop();
@@ -157,14 +158,17 @@ public class StartModeTests
             xplane.Process.StandardInput.WriteLine("aircraft B738");   // the panel opened for the C172 closes
             await Pump(() => PanelLauncher.Open.ContainsKey(other) && !PanelLauncher.Open.ContainsKey(auto));
 
-            var menu = TrayIcon.GetIcons(Avalonia.Application.Current!)!.Single().Menu!;
-            var quit = menu.Items.OfType<NativeMenuItem>().Single(i => i.Header == "Quit");
-            ((INativeMenuItemExporterEventsImplBridge)quit).RaiseClicked();
-            Assert.Equal(0, desktop.ExitCode);
+            // a second plain launch rings the helper, which brings the Studio window up
+            PanelShell.OpenDesigner = () => { designers++; return new Window(); };
+            Assert.True(StudioHandoff.TrayRunning() && StudioHandoff.TrySignal(studio: false));
+            await Pump(() => designers == 1);
+
+            PanelLauncher.StopTray();   // "Stop it now" in the Studio
+            Assert.True(Ui.Pump(() => desktop.ExitCode == 0));   // not awaited: the shutdown ends the UI loop
             Assert.Empty(PanelLauncher.Running);
             Assert.False(PanelLauncher.IsTrayRunning());
         }
-        finally { Clean(); }
+        finally { PanelShell.OpenDesigner = designer; Clean(); }
     }
 
     // Job 56: start auto-launch with the system writes the `--tray` autostart entry and removes it

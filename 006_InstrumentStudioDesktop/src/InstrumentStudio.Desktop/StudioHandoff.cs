@@ -43,6 +43,7 @@ public static class StudioHandoff
             using (evt) evt.Set();
             return true;
         }
+        catch (PlatformNotSupportedException) { return Ring(studio ? StudioEvent : PanelsEvent); }
         catch { return false; }
     }
 
@@ -50,23 +51,55 @@ public static class StudioHandoff
     {
         foreach (var studio in new[] { true, false })
         {
+            var side = studio;
+            void Open() => Dispatcher.UIThread.Post(() =>
+            {
+                try { open(side); }
+                catch (Exception ex) { MainViewModel.ReportAppError("handoff", ex); }
+            });
             EventWaitHandle ev;
             try { ev = new EventWaitHandle(false, EventResetMode.AutoReset, studio ? StudioEvent : PanelsEvent); }
+            catch (PlatformNotSupportedException) { OnRing(studio ? StudioEvent : PanelsEvent, Open); continue; }
             catch { continue; }
-            var side = studio;
             new Thread(() =>
             {
                 while (true)
                 {
                     ev.WaitOne();
-                    Dispatcher.UIThread.Post(() =>
-                    {
-                        try { open(side); }
-                        catch (Exception ex) { MainViewModel.ReportAppError("handoff", ex); }
-                    });
+                    Open();
                 }
             }) { IsBackground = true, Name = "StudioHandoff" }.Start();
         }
+    }
+
+    // No named events off Windows: as with the commands below, a named mutex marks the listener
+    // and a file in its own folder of the inbox rings it.
+    private static readonly List<Mutex> _marks = new();
+    private static string Bell(string name) => Path.Combine(CommandDir, name[(name.IndexOf('\\') + 1)..]);
+
+    /// <summary>Off Windows: rings the listener of <paramref name="name"/>; false when none listens.</summary>
+    public static bool Ring(string name)
+    {
+        if (!Mutex.TryOpenExisting(name, out var mark)) return false;
+        mark.Dispose();
+        StudioCommandQueue.Write(Bell(name), "open", "");
+        return true;
+    }
+
+    /// <summary>Off Windows: listens for <paramref name="name"/>, calling <paramref name="rung"/> on
+    /// its own thread each time it is rung.</summary>
+    public static void OnRing(string name, Action rung)
+    {
+        lock (_marks) _marks.Add(new Mutex(false, name));
+        StudioCommandQueue.Take(Bell(name));   // rings from before this listener are dropped
+        new Thread(() =>
+        {
+            while (true)
+            {
+                Thread.Sleep(250);
+                if (StudioCommandQueue.Take(Bell(name)).Count > 0) rung();
+            }
+        }) { IsBackground = true, Name = "StudioHandoff" }.Start();
     }
 
     // ── Handing a *command* to the Studio that is already running ────────────

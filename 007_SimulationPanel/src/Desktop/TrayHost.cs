@@ -46,6 +46,10 @@ public static class TrayHost
                 Dispatcher.UIThread.Post(() => Quit(desktop));
             }) { IsBackground = true, Name = "TrayHostQuit" }.Start();
         }
+        catch (PlatformNotSupportedException)
+        {
+            InstrumentStudio.Desktop.StudioHandoff.OnRing(@"Local\SimulationPanelAutoLaunchQuit", () => Dispatcher.UIThread.Post(() => Quit(desktop)));
+        }
         catch (Exception ex) { LaunchTimer.Log($"auto-launch quit event: {ex.Message}"); }
 
         InstrumentStudio.Desktop.StudioHandoff.Listen(studio =>

@@ -396,8 +396,12 @@ public static Action LaunchTray { get; set; } = () =>
 /// <summary>Stop a running keepalive/launcher helper by signalling its quit event.</summary>
 public static Action StopTray { get; set; } = () =>
 {
-    if (EventWaitHandle.TryOpenExisting(@"Local\SimulationPanelAutoLaunchQuit", out var quit))
-        using (quit) quit.Set();
+    try
+    {
+        if (EventWaitHandle.TryOpenExisting(@"Local\SimulationPanelAutoLaunchQuit", out var quit))
+            using (quit) quit.Set();
+    }
+    catch (PlatformNotSupportedException) { InstrumentStudio.Desktop.StudioHandoff.Ring(@"Local\SimulationPanelAutoLaunchQuit"); }
 };
 
 /// <summary>Resolve the start-up .lnk's own target. Tests can override this without needing a
