@@ -15,8 +15,12 @@ namespace InstrumentStudio.Tests;
 [Collection("process-wide")]
 public class TabletConnectTests
 {
+    static PanelDocument PanelsViewDocument(MainWindow window) => ((SimulationPanel.Desktop.ViewModels.PanelViewModel)typeof(SimulationPanel.Desktop.Views.PanelsView)
+        .GetField("_vm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window.Panels)!).Document;
+
     // Job 52: Connect Device from the Panels tab; a typed address is asked directly on the viewer
-    // port, and the viewer that answers is listed to pick.
+    // port, and the viewer that answers is listed by its name to pick; the picked row stays marked,
+    // and Connect makes it the panel's tablet with the picture size chosen.
     [AvaloniaFact]
     public void ConnectDeviceAsksATypedAddressAndListsTheViewerThatAnswers()
     {
@@ -47,7 +51,21 @@ public class TabletConnectTests
             viewer.Send(answer, from);
 
             Assert.True(Pump(() => dialog.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "127.0.0.1")));
-            Click(Find<Button>(dialog, b => b.Content as string == "Cancel"));
+            Button Row() => dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.DataContext is ViewerSight);
+            Assert.Contains(Row().GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Cockpit_tablet");
+            Click(Row());
+            var chosen = ((Avalonia.Media.ISolidColorBrush)Row().Background!).Color;
+            Pump(() => false, 2500);   // the list refreshes every 2 s
+            Assert.Equal(chosen, (Row().Background as Avalonia.Media.ISolidColorBrush)?.Color);
+
+            // Next, a picture size, Connect: the device is the panel's tablet and its stream is asked for.
+            Click(Find<Button>(dialog, b => b.Content as string == "Next"));
+            Find<RadioButton>(dialog, r => r.GroupName == "tablet-stream-size" && r.IsEnabled).IsChecked = true;
+            Click(Find<Button>(dialog, b => b.Content as string == "Connect"));
+            Assert.True(Pump(() => !dialog.IsVisible));
+            var tablet = TabletLayout.Active(PanelsViewDocument(window));
+            Assert.Equal(("tab-9", "max-resolution"), (tablet?.ViewerId, tablet?.StreamSize));
+            Assert.NotEqual("Choose a device first.", window.Panels.FindControl<TextBlock>("StatusText")!.Text);
             window.Close();
             Dispatcher.UIThread.RunJobs();
         }

@@ -14,6 +14,7 @@ using Avalonia.Threading;
 using SkiaSharp;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
+using InstrumentStudio.Core.PanelStream;
 using InstrumentStudio.Core.Sealing;
 using InstrumentStudio.Ui;
 using View = Avalonia.Controls.Control;
@@ -119,7 +120,18 @@ public partial class PanelsView
             // Remember the picture size on the device and restart its stream.
             if (_chosenSight != null || (ChosenTarget != null && LooksReal(ChosenTarget)))
             {
+                // The chosen device becomes the panel's tablet, with the picture size picked for it.
+                var target = _chosenSight != null ? TabletLayout.FromSight(_chosenSight) : ChosenTarget!;
+                target.StreamSize = StreamFrame.MaxFpsDiffers(target.Width, target.Height) ? sizeMode : "max-resolution";
+                if (!string.IsNullOrEmpty(target.ViewerId)) TabletStreamSizeMemory.Set(target.ViewerId, target.StreamSize);
+                int index = _vm.Document.Tablets.FindIndex(t => t == target || !string.IsNullOrEmpty(t.ViewerId) && t.ViewerId == target.ViewerId);
+                if (index >= 0) _vm.Document.Tablets[index] = target; else _vm.Document.Tablets.Add(target);
+                _vm.Document.ActiveTabletId = target.Id;
+                _vm.Document.Display.Placement = "tablet";
+                _vm.Document.Display.Width = target.Width;
+                _vm.Document.Display.Height = target.Height;
                 string ip = _chosenSight?.Address ?? (ChosenTarget?.Address ?? "");
+                if (ip.Length > 0) sizePicked[ip] = target.StreamSize;
                 string? sizeChoice = ip.Length > 0 && sizePicked.TryGetValue(ip, out var moved) ? moved : null;
                 // Only show the picture on the devices marked Shows the picture.
                 {
@@ -248,7 +260,7 @@ public partial class PanelsView
                 {
                     continue;
                 }
-                string title = "PRIRATRA Ultra X1 Plus"; string subtitle = FormatMenuAddress(sight.Address);
+                string title = string.IsNullOrWhiteSpace(sight.Name) ? "Tablet" : sight.Name; string subtitle = FormatMenuAddress(sight.Address);
                 seen.Add(sight.Id);
                 var row = new Button { HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch };
@@ -273,6 +285,7 @@ public partial class PanelsView
                 row.DataContext = sight;
                 row.Click += (_, _) => ChooseCandidate(sight, row, null);
                 row.DoubleTapped += (_, _) => { if (!TabletStreams.SightingAlreadyAdded(_vm.Document.Tablets, sight)) _chosenRow = null; ChooseCandidate(sight, row, null); if (TabletStreams.SightingAlreadyAdded(_vm.Document.Tablets, sight)) { } else next.Command?.Execute(null); };
+                if (_chosenSight != null && SameTablet(sight, _chosenSight)) ChooseCandidate(sight, row, null);   // still the choice after a rebuild
                 sightRows.Add((sight, row));
                 rows.Children.Add(row);
             }
@@ -295,7 +308,7 @@ public partial class PanelsView
                     Margin = new Thickness(0, 8, 0, 0) });
                 foreach (var sight in saved)
                 {
-                    string title = "PRIRATRA Ultra X1 Plus";
+                    string title = string.IsNullOrWhiteSpace(sight.Name) ? "Tablet" : sight.Name;
                     var srow = new Button { HorizontalAlignment = HorizontalAlignment.Stretch,
                         HorizontalContentAlignment = HorizontalAlignment.Stretch };
                     srow.Classes.Add("app-tile");
@@ -327,12 +340,13 @@ public partial class PanelsView
                         if (TabletStreams.SightingAlreadyAdded(_vm.Document.Tablets, sight)) return;
                         next.Command?.Execute(null);
                     };
+                    if (_chosenSight != null && SameTablet(sight, _chosenSight)) ChooseCandidate(sight, srow, null);
                     rows.Children.Add(srow);
                 }
             }
             foreach (var row in _vm.Document.Tablets.Where(LooksReal))
             {
-                string title = "PRIRATRA Ultra X1 Plus"; string subtitle = FormatMenuAddress(row.Address);
+                string title = row.Name; string subtitle = FormatMenuAddress(row.Address);
                 var item = new Button { HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch };
                 item.Classes.Add("app-tile");
@@ -362,6 +376,7 @@ public partial class PanelsView
                     _tabletNext = item;
                     dialog.Close();
                 };
+                if (ChosenTarget == row) ChooseCandidate(null, item, null);
                 savedRows[row] = (title, item);
                 rows.Children.Add(item);
             }
