@@ -1,5 +1,7 @@
 using System.Net;
+using Avalonia.Headless.XUnit;
 using InstrumentStudio.Core.Panel;
+using SimulationPanel.Desktop;
 
 namespace InstrumentStudio.Tests;
 
@@ -60,5 +62,40 @@ public class TrayPairingAskTests
             Assert.Equal(TrayPairing.Busy, TrayPairing.Ask(request, () => false));
         }
         finally { TrayPairing.Handler = null; }
+    }
+
+    // A tablet asks the tray to pair; once that pairing is done, the next "Stream to Device" code
+    // window (a new stream start and its window, as the Panels tab opens them) is left open.
+    [AvaloniaFact]
+    public async Task AFinishedTrayPairingLeavesTheNextCodeWindowOpen()
+    {
+        using var temp = new TempFolder();
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", temp.Path);   // the device's remembered panel
+        var stream = TabletStreams.Current!;
+        try
+        {
+            var panel = Path.Combine(temp.Path, "six.sispanel");
+            PanelDocumentIO.Save(panel, new PanelDocument { Name = "Six pack" });
+            TabletPanelMemory.Remember("tab-7", panel);
+            TabletTrayPairing.Install();
+            var screen = new TabletScreenReport { UsableWidth = 1280, UsableHeight = 800, PhysicalWidth = 1280, PhysicalHeight = 800 };
+            Assert.True(TrayPairing.TryParse(TrayPairing.RequestLine("tab-7", "iPad", false, screen), IPAddress.Loopback, out var request));
+            var asked = Task.Run(() => TrayPairing.Ask(request, () => false));
+            Assert.True(Pump(() => asked.IsCompleted && TabletPairWindow.IsOpen), "asked: " + (asked.IsCompleted ? asked.Result : "..."));
+            TabletPairWindow.Completed();   // the device entered the code
+
+            Assert.Null(stream.Start(new PanelDocument { Name = "Six pack" }, 1280, 800, TabletStreams.NewToken(), StandIn.FreePort()));
+            TabletPairWindow.Open(new TabletPairPrompt { ViewerId = "tab-7", TabletName = "iPad", Code = stream.PairCode ?? "" }, () => { }, () => { });
+            // awaiting hands the UI thread back, so the tray's watch ticks (once a second)
+            for (var wait = 0; wait < 30 && TabletPairWindow.IsOpen; wait++) await Task.Delay(100);
+            Assert.True(TabletPairWindow.IsOpen);
+        }
+        finally
+        {
+            TabletPairWindow.Dismiss();
+            stream.Stop();
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
     }
 }

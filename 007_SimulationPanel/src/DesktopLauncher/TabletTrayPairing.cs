@@ -556,6 +556,14 @@ public static class TabletTrayPairing
     {
         bool flowed = false;
         DateTime quietSince = default;
+        if (window)
+        {
+            // Once its window closes (the pairing finished, or its owner closed it), the windows
+            // opened later belong to others.
+            Action<string>? gone = null;
+            gone = code => { if (code.Length > 0) return; window = false; TabletPairWindow.CodeAnnounced -= gone; };
+            TabletPairWindow.CodeAnnounced += gone;
+        }
         _watch?.Stop();
         // DispatcherTimer leaves an unhandled Tick to the UI thread's last-chance
         // handler, so every tick is contained and appears in the trace instead.
