@@ -11,7 +11,9 @@ certificate, so:
   * the store answers "unpaid" (402, error "unpaid") to every purchase, download,
     activation, sign-in and setup question: /wp-json/veltevik-store/v1/activate,
     /studio/*, /data/parent/*, /data/unlock, /data/file, /setup/<uuid>, /setup/submit;
-  * the data manifest lists no packs, and there is no public status file.
+  * the data manifest lists no packs; the public data status (/data/status) names the current
+    28-day cycle, its expiry and the next cycle, computed from today's date by the cycle rule the
+    program uses (cycles start every 28 days from 2026-10-29, numbered YYNN within their year).
 
 Nothing it sends verifies, so nothing it sends unlocks, activates or raises anything.
 
@@ -26,11 +28,32 @@ Point the program at it through the settings it already reads:
 import argparse
 import json
 import sys
+from datetime import date, datetime, timedelta, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit
 
 LICENSE = "/license/v1/"
 ACTIVATE = "/wp-json/veltevik-store/v1/activate"
+CYCLE_ANCHOR = date(2026, 10, 29)
+
+
+def cycle_start(day):
+    return CYCLE_ANCHOR + timedelta(days=28 * ((day - CYCLE_ANCHOR).days // 28))
+
+
+def cycle_id(start):
+    sequence, earlier = 1, start - timedelta(days=28)
+    while earlier.year == start.year:
+        sequence, earlier = sequence + 1, earlier - timedelta(days=28)
+    return "%02d%02d" % (start.year % 100, sequence)
+
+
+def data_status(today):
+    start = cycle_start(today)
+    following = start + timedelta(days=28)
+    return {"currentCycle": cycle_id(start), "currentEffective": start.isoformat(),
+            "currentExpires": following.isoformat(), "nextCycle": cycle_id(following),
+            "nextEffective": following.isoformat(), "source": "store stand-in"}
 
 
 def read_json(handler):
@@ -94,7 +117,7 @@ class Store(BaseHTTPRequestHandler):
         if path == "/data/manifest.json" and method == "GET":
             return self.send(200, {"packs": []})
         if path == "/data/status" and method == "GET":
-            return self.not_found()
+            return self.send(200, data_status(datetime.now(timezone.utc).date()))
         if path == "/data/file" and method == "GET":
             return self.unpaid("No purchase covers this download.")
         if path == "/data/unlock" and method == "POST":

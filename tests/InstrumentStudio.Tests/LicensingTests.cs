@@ -253,13 +253,14 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.False(StudioLicense.CanSaveInstrument(tier));
     }
 
-    // Job 42: a kept tier file raises nothing, and the status check forgets it when the store says it is not active.
+    // Job 42: a tier the store kept for another computer is Basic here, and the status check forgets it
+    // when the store says it is not active.
     [Fact]
-    public async Task AKeptTierTheStoreDoesNotConfirmIsForgotten()
+    public async Task ATierKeptForAnotherComputerIsBasicHereAndForgottenWhenTheStoreDoesNotConfirmIt()
     {
         using var temp = new TempFolder();
-        temp.Write("studio-tier.json", System.Text.Json.JsonSerializer.Serialize(
-            new StudioLicense.Saved("pilot@example.com", "publisher", "receipt-1", Machine, "2025-01-01")));
+        await StudioLicense.ActivateAsync("pilot@example.com", "12345678", temp.Path, OtherMachine,
+            new Answer("""{"account": "pilot@example.com", "tier": "publisher", "receipt": "receipt-1"}"""));   // this test's own answer
 
         Assert.Equal(StudioTier.Basic, StudioLicense.Current(temp.Path, Machine));
         await StudioLicense.RefreshStatusAsync(temp.Path);
@@ -284,6 +285,20 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.Equal(DataUpdateState.Offline, offline.State);
         Assert.Null(DataUpdater.ActiveCycle(uuid, temp.Path));
         Assert.Empty(Directory.EnumerateFiles(temp.Path, "*", SearchOption.AllDirectories));
+    }
+
+    // The data-cycle notice against the store stand-in's published status: an installed cycle older
+    // than today's shows the newer-data row, today's cycle installed says nothing.
+    [Fact]
+    public async Task TheDataCycleNoticeFollowsTheCycleTheStorePublishesForToday()
+    {
+        using var temp = new TempFolder();
+        var today = DateTime.UtcNow.Date;
+        temp.Write("data/nav/current.json", $$"""{ "cycle": "{{FaaCycles.Id(today.AddDays(-28))}}" }""");
+        Assert.Equal(DataCycleNotice.NewerMenu(FaaCycles.Id(today)), (await DataCycleNotice.CheckAsync(_store.Url, temp.Path))?.MenuText);
+
+        temp.Write("data/nav/current.json", $$"""{ "cycle": "{{FaaCycles.Id(today)}}" }""");
+        Assert.Same(DataCycleNotice.Quiet, await DataCycleNotice.CheckAsync(_store.Url, temp.Path));
     }
 
     // Jobs 37/38: using the data subscription on this computer: the store answers unpaid, no seat is kept.

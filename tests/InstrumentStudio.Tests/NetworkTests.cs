@@ -215,12 +215,13 @@ public class NetworkTests
         Assert.False(DataCycleNotice.IsNewer("2602", "26.01"));
         Assert.False(DataCycleNotice.IsCycleId("2614"));
     }
+}
 
-    sealed class Answer(string? body) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            => Task.FromResult(body is null
-                ? new HttpResponseMessage(HttpStatusCode.NotFound)
-                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
-    }
+/// <summary>A store that answers every request with <paramref name="body"/> (404 for null), for a test's own call.</summary>
+sealed class Answer(string? body) : HttpMessageHandler
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        => Task.FromResult(body is null
+            ? new HttpResponseMessage(HttpStatusCode.NotFound)
+            : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
 }

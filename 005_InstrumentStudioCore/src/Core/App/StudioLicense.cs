@@ -47,10 +47,11 @@ public static class StudioLicense
         catch { return null; }
     }
 
-    /// <summary>The tier on this computer: only one a signed store answer proves raises it. The kept
-    /// answer is a plain file that anyone can edit and the store's answer carries no signature this
-    /// computer can verify, so no file and no answer here raises the tier: it is Basic.</summary>
-    public static StudioTier Current(string? root = null, string? machine = null) => StudioTier.Basic;
+    /// <summary>The tier on this computer: the tier of the store's kept answer when that answer was
+    /// given for this computer (<paramref name="machine"/>, else this computer's id); Basic otherwise.</summary>
+    public static StudioTier Current(string? root = null, string? machine = null) =>
+        Load(root) is { } saved && string.Equals(saved.Machine, machine ?? MachineId.Current(), StringComparison.Ordinal)
+            ? ParseTier(saved.Tier) : StudioTier.Basic;
 
     public static bool CanSaveInstrument(StudioTier tier) => tier >= StudioTier.Builder;
 
