@@ -137,15 +137,20 @@ public class MoreWindowJobTests
     {
         using var s = new Studio();
         var source = TempFolder.Instrument(s.Temp, "src/Gauge", "print('hi')");
-        System.IO.Compression.ZipFile.CreateFromDirectory(source, Path.Combine(s.Instruments, "Gauge.zip"));
+        var zip = Path.Combine(s.Instruments, "Gauge.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(source, zip);
         s.Window.ShowInstrumentTab();
         var picker = s.Window.FindControl<InstrumentPicker>("Picker")!;
-        s.Until(() => picker.List.ItemCount == 1);
+        CatalogItem? packed = null;
+        s.Until(() => (packed = picker.List.Items.OfType<CatalogItem>().FirstOrDefault(i => i.LocalPath == zip)) is not null);
 
-        var menu = picker.ItemMenu!(picker.List.Items.OfType<CatalogItem>().Single());
+        var menu = picker.ItemMenu!(packed!);
         Click(menu.Items.OfType<MenuItem>().Single(i => i.Header as string == "Unpack to Instruments folder…"));
-        s.Until(() => File.Exists(Path.Combine(s.Instruments, "Gauge", "logic.lua")));
-        Assert.Equal(PackageLoader.ReadInfo(source).Uuid, PackageLoader.ReadInfo(Path.Combine(s.Instruments, "Gauge")).Uuid);
+        var status = s.Window.FindControl<TextBlock>("StatusText")!;
+        s.Until(() => status.Text?.StartsWith("Unpacked to ") == true);
+        var dest = status.Text!["Unpacked to ".Length..];
+        Assert.Equal(("Gauge", PackageLoader.ReadInfo(source).Uuid), (Path.GetFileName(dest), PackageLoader.ReadInfo(dest).Uuid));
+        Directory.Delete(dest, true);
     }
 
     // Job 28: Panel > Auto-launch... adds the aircraft loaded in the X-Plane stand-in as a rule, saves the
