@@ -51,22 +51,30 @@ public static class StudioHandoff
     {
         foreach (var studio in new[] { true, false })
         {
-            var side = studio;
-            void Open() => Dispatcher.UIThread.Post(() =>
-            {
-                try { open(side); }
-                catch (Exception ex) { MainViewModel.ReportAppError("handoff", ex); }
-            });
             EventWaitHandle ev;
             try { ev = new EventWaitHandle(false, EventResetMode.AutoReset, studio ? StudioEvent : PanelsEvent); }
-            catch (PlatformNotSupportedException) { OnRing(studio ? StudioEvent : PanelsEvent, Open); continue; }
+            catch (PlatformNotSupportedException)
+            {
+                var rung = studio;
+                OnRing(studio ? StudioEvent : PanelsEvent, () => Dispatcher.UIThread.Post(() =>
+                {
+                    try { open(rung); }
+                    catch (Exception ex) { MainViewModel.ReportAppError("handoff", ex); }
+                }));
+                continue;
+            }
             catch { continue; }
+            var side = studio;
             new Thread(() =>
             {
                 while (true)
                 {
                     ev.WaitOne();
-                    Open();
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        try { open(side); }
+                        catch (Exception ex) { MainViewModel.ReportAppError("handoff", ex); }
+                    });
                 }
             }) { IsBackground = true, Name = "StudioHandoff" }.Start();
         }

@@ -253,8 +253,9 @@ public sealed partial class VELTEVIKRuntime
             var (dref, type) = pairs[n];
             if (string.IsNullOrWhiteSpace(dref) || _datarefs.HostOwnsScript(dref)) { arrived[n] = true; continue; }
             // A mapped row replaces the dataref and its wire type
-            var row = _datarefs.RowsFor(dref).FirstOrDefault();
-            if (row != null) { dref = row.Dataref; type = row.WireType; }
+            var simrows = _datarefs.RowsFor(dref).ToList();
+            if (simrows.Count > 0) { dref = simrows[0].Dataref; type = simrows[0].WireType; }
+            var row = simrows.Count > 0 ? simrows[0] : null;
             var slot = n;
             var declared = pairs[n].Type;
             // An array type delivers one table, updated in place

@@ -301,67 +301,66 @@ public partial class MainWindow : Window
         Grid.SetColumn(signalRows, 4);
         row.Children.Add(signalRows);
         // One pin choice per signal: a dial's Pin A and Pin B, a switch's positions.
-        var refreshers = new List<Action>();
-        foreach (var sig in d.Signals.Count > 0 ? d.Signals : [d.Name])
-        {
-            var pins = new WrapPanel();
-            signalRows.Children.Add(pins);
-            var showAll = false;
-            refreshers.Add(RefreshPins);
+        IReadOnlyList<string> signals = d.Signals.Count > 0 ? d.Signals : [d.Name];
+        var shownAll = new HashSet<int>();
+        foreach (var _ in signals) signalRows.Children.Add(new WrapPanel());
+        board.SelectionChanged += (_, _) => RefreshAllPins();
+        channel.SelectionChanged += (_, _) => RefreshAllPins();
+        void RefreshAllPins() { for (var i = 0; i < signals.Count; i++) RefreshPins(i); }
 
-            void RefreshPins()
+        void RefreshPins(int i)
+        {
+            var sig = signals[i];
+            var pins = (WrapPanel)signalRows.Children[i];
+            var showAll = shownAll.Contains(i);
+            pins.Children.Clear();
+            if (signals.Count > 1)
+                pins.Children.Add(new TextBlock { Text = sig, Width = 70, VerticalAlignment = VerticalAlignment.Center });
+            var b = HwBoards.Find((board.SelectedItem as string) ?? a.Board);
+            var unchanged = b is not null && b.Name == a.Board;
+            if (b is null || unchanged && !showAll)
             {
-                pins.Children.Clear();
-                if (d.Signals.Count > 1)
-                    pins.Children.Add(new TextBlock { Text = sig, Width = 70, VerticalAlignment = VerticalAlignment.Center });
-                var b = HwBoards.Find((board.SelectedItem as string) ?? a.Board);
-                var unchanged = b is not null && b.Name == a.Board;
-                if (b is null || unchanged && !showAll)
+                var note = new TextBlock
                 {
-                    var note = new TextBlock
-                    {
-                        Text = b is null
-                            ? "Choose a controller to show its pins."
-                            : $"{a.Pins.GetValueOrDefault(sig)} ({(string.IsNullOrEmpty(a.Channel) ? "" : "Channel " + a.Channel + ", ")}its polarity)",
-                        Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center,
-                        Margin = new Thickness(0, 0, 8, 0)
-                    };
-                    pins.Children.Add(note);
-                    if (b is not null)
-                    {
-                        var all = new Button { Content = "Other controllers…", Margin = new Thickness(0, 0, 6, 0) };
-                        all.Click += (_, _) => { showAll = true; RefreshPins(); };
-                        pins.Children.Add(all);
-                    }
-                }
-                else
+                    Text = b is null
+                        ? "Choose a controller to show its pins."
+                        : $"{a.Pins.GetValueOrDefault(sig)} ({(string.IsNullOrEmpty(a.Channel) ? "" : "Channel " + a.Channel + ", ")}its polarity)",
+                    Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center,
+                    Margin = new Thickness(0, 0, 8, 0)
+                };
+                pins.Children.Add(note);
+                if (b is not null)
                 {
-                    foreach (var p in b.Pins)
-                    {
-                        var pinButton = new Button
-                        {
-                            Content = p.Label, Width = 50, Margin = new Thickness(0, 0, 4, 3),
-                            Padding = new Thickness(2, 2), MinHeight = 26, FontSize = 11, Tag = p,
-                            Background = HwIdCatalog.FindPin(b.Name, p.Label)?.DontUse == true ? new SolidColorBrush(Color.Parse("#300000")) : null
-                        };
-                        ToolTip.SetTip(pinButton, HwIdCatalog.Describe(b.Name, p.Label) ?? p.ToString());
-                        // Assigned and missing pins stand out; input-only pins are the only real USB I/O.
-                        if (a.Pins.GetValueOrDefault(sig) == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
-                        if (a.Pins.GetValueOrDefault(sig) == p.Label && _assign.InConflict(a, sig)) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));
-                        pinButton.Click += (_, _) =>
-                        {
-                            a.Pins[sig] = p.Label;
-                            PersistAssignment();
-                            RefreshPins();
-                        };
-                        pins.Children.Add(pinButton);
-                    }
-                    showAll = true;
+                    var all = new Button { Content = "Other controllers…", Margin = new Thickness(0, 0, 6, 0) };
+                    all.Click += (_, _) => { shownAll.Add(i); RefreshPins(i); };
+                    pins.Children.Add(all);
                 }
             }
+            else
+            {
+                foreach (var p in b.Pins)
+                {
+                    var pinButton = new Button
+                    {
+                        Content = p.Label, Width = 50, Margin = new Thickness(0, 0, 4, 3),
+                        Padding = new Thickness(2, 2), MinHeight = 26, FontSize = 11, Tag = p,
+                        Background = HwIdCatalog.FindPin(b.Name, p.Label)?.DontUse == true ? new SolidColorBrush(Color.Parse("#300000")) : null
+                    };
+                    ToolTip.SetTip(pinButton, HwIdCatalog.Describe(b.Name, p.Label) ?? p.ToString());
+                    // Assigned and missing pins stand out; input-only pins are the only real USB I/O.
+                    if (a.Pins.GetValueOrDefault(sig) == p.Label) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#4FB0FF"));
+                    if (a.Pins.GetValueOrDefault(sig) == p.Label && _assign.InConflict(a, sig)) pinButton.BorderBrush = new SolidColorBrush(Color.Parse("#FF6060"));
+                    pinButton.Click += (_, _) =>
+                    {
+                        a.Pins[sig] = p.Label;
+                        PersistAssignment();
+                        RefreshPins(i);
+                    };
+                    pins.Children.Add(pinButton);
+                }
+                shownAll.Add(i);
+            }
         }
-        board.SelectionChanged += (_, _) => refreshers.ForEach(r => r());
-        channel.SelectionChanged += (_, _) => refreshers.ForEach(r => r());
         // The row's controller and channel go into the assignment; Save wiring writes the file.
         void PersistAssignment()
         {
@@ -369,7 +368,7 @@ public partial class MainWindow : Window
             if (channel.SelectedItem is string ch) a.Channel = ch.Replace("Channel ", "");
             HwShowConflicts();
         }
-        refreshers.ForEach(r => r());
+        RefreshAllPins();
         return row;
     }
 }
