@@ -31,7 +31,7 @@ public class MoreWindowJobTests
         public readonly MainWindow Window = null!;
         readonly string? _home = Environment.GetEnvironmentVariable("HOME");
 
-        public Studio()
+        public Studio(Action<Studio>? fill = null)
         {
             Environment.SetEnvironmentVariable("HOME", Temp.Path);
             Directory.CreateDirectory(Path.Combine(Temp.Path, "Documents"));
@@ -43,6 +43,7 @@ public class MoreWindowJobTests
             Instruments = Path.Combine(Temp.Path, "Instruments");
             Directory.CreateDirectory(Instruments);
             SharedLibrary.Save(new SharedLibrary.Data { Folders = [Instruments], InstallFolder = Instruments });
+            fill?.Invoke(this);
             Window = new MainWindow();
             Window.Show();
             Dispatcher.UIThread.RunJobs();
@@ -135,10 +136,13 @@ public class MoreWindowJobTests
     [AvaloniaFact]
     public void A_packed_instrument_unpacks_into_the_library_without_a_clash_with_itself()
     {
-        using var s = new Studio();
-        var source = TempFolder.Instrument(s.Temp, "src/Gauge", "print('hi')");
-        var zip = Path.Combine(s.Instruments, "Gauge.zip");
-        System.IO.Compression.ZipFile.CreateFromDirectory(source, zip);
+        string source = "", zip = "";
+        using var s = new Studio(st =>
+        {
+            source = TempFolder.Instrument(st.Temp, "src/Gauge", "print('hi')");
+            zip = Path.Combine(st.Instruments, "Gauge.zip");
+            System.IO.Compression.ZipFile.CreateFromDirectory(source, zip);
+        });
         s.Window.ShowInstrumentTab();
         var picker = s.Window.FindControl<InstrumentPicker>("Picker")!;
         CatalogItem? packed = null;
