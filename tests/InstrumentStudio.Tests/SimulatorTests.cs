@@ -9,6 +9,12 @@ public class SimulatorTests
 {
     const string Ias = "sim/cockpit2/gauges/indicators/airspeed_kts_pilot";
 
+    /// <summary>An instrument whose script keeps the airspeed it is handed in <c>ias</c>.</summary>
+    static string Airspeed(TempFolder temp) => TempFolder.Instrument(temp, "asi", $$"""
+        ias = -1
+        xpl_dataref_subscribe("{{Ias}}", "FLOAT", function(v) ias = v end)
+        """);
+
     [Fact]
     public void TheLiveLinkReadsSetsAndCommandsXPlaneAtTheSavedSimulatorComputer()
     {
@@ -88,10 +94,7 @@ public class SimulatorTests
     public void MockFlightValuesReachTheInstrumentsSubscribedDataref()
     {
         using var temp = new TempFolder();
-        var root = TempFolder.Instrument(temp, "asi", $$"""
-            ias = -1
-            xpl_dataref_subscribe("{{Ias}}", "FLOAT", function(v) ias = v end)
-            """);
+        var root = Airspeed(temp);
         var bus = new SimBus();
         using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), bus);
         host.Load();
@@ -109,10 +112,7 @@ public class SimulatorTests
     public void ADatarefRowsConversionReachesTheScript()
     {
         using var temp = new TempFolder();
-        var root = TempFolder.Instrument(temp, "asi", $$"""
-            ias = -1
-            xpl_dataref_subscribe("{{Ias}}", "FLOAT", function(v) ias = v end)
-            """);
+        var root = Airspeed(temp);
         temp.Write("asi/datarefs.json", $$"""{"bindings": [{"dataref": "{{Ias}}", "conversion": "kt_mps"}]}""");
         var bus = new SimBus();
         using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), bus);
