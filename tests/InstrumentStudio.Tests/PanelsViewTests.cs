@@ -50,8 +50,9 @@ public class PanelsViewTests
         public T Get<T>(string name) where T : Control => View.FindControl<T>(name)!;
         public ListBox Library => View.FindControl<InstrumentStudio.Ui.InstrumentPicker>("Picker")!.List;
         // The view keeps its panel in a private view model; the tests read it as the view does.
-        public PanelDocument Document => ((SimulationPanel.Desktop.ViewModels.PanelViewModel)typeof(PanelsView)
-            .GetField("_vm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(View)!).Document;
+        public SimulationPanel.Desktop.ViewModels.PanelViewModel Vm => (SimulationPanel.Desktop.ViewModels.PanelViewModel)typeof(PanelsView)
+            .GetField("_vm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(View)!;
+        public PanelDocument Document => Vm.Document;
         public PanelInstrument Only => Assert.Single(Document.Instruments);
 
         public static void Pump(Func<bool> until)
@@ -213,6 +214,28 @@ public class PanelsViewTests
         var image = Assert.Single(PanelLauncher.Running).Win.GetVisualDescendants().OfType<Image>().Single();
         Studio.Pump(() => image.Source is Avalonia.Media.Imaging.WriteableBitmap);
         Assert.Equal(0xFF300030u, Pixel((Avalonia.Media.Imaging.WriteableBitmap)image.Source!, 0, 0));
+    }
+
+    // An installed panel opened from the instrument list brings its own window settings, as it
+    // does opened from the Panels list.
+    [AvaloniaFact]
+    public void An_installed_panel_from_the_instrument_list_opens_with_its_own_window_settings()
+    {
+        using var s = new Studio();
+        var colour = s.Get<TextBox>("BackgroundColorBox");
+        colour.Text = "#123456";
+        colour.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        var purple = new PanelDocument { Name = "Purple" };
+        purple.Display.BackgroundColor = "#300030";
+        var path = Path.Combine(s.Temp.Path, "purple.sispanel");
+        PanelDocumentIO.Save(path, purple);
+        var item = new CatalogItem { Id = "installed-purple", Name = "Purple", LocalPath = path };
+        s.Vm.Library.Items.Add(item);
+
+        s.DropInstrument(300, 300, item);
+        Click(Find<Button>(Owned(s.Window, "Unsaved changes"), b => b.Content as string == "Don't save"));
+        Studio.Pump(() => s.Document.Name == "Purple");
+        Assert.Equal("#300030", colour.Text);
     }
 
     // The end of a Demo Flight is announced in the running panel's window.

@@ -276,6 +276,7 @@ public partial class PanelsView
         StatusText.Text = message == null ? "Waiting for the device." : message;
         SyncLaunchUi();
         if (message != null) { _pairing.Stop(); return; }
+        if (stream.CodeUsed) stream.RefreshCode();
         TabletPairWindow.Open(new TabletPairPrompt
         {
             ViewerId = target.ViewerId,

@@ -58,8 +58,8 @@ public partial class PanelsView
         var sizeChoice = new StackPanel { Spacing = 4, IsVisible = false, Margin = new Thickness(0, 8, 0, 8),
             Children = { new TextBlock { Text = "Picture size", FontWeight = FontWeight.SemiBold },
                          sizeResolution, sizeFps } };
-        sizeResolution.IsCheckedChanged += (_, _) => { if (!sizeSetting) sizeMode = "max-resolution"; };
-        sizeFps.IsCheckedChanged += (_, _) => { if (!sizeSetting) sizeMode = "max-fps"; };
+        sizeResolution.IsCheckedChanged += (_, _) => { if (!sizeSetting && sizeResolution.IsChecked == true) sizeMode = "max-resolution"; };
+        sizeFps.IsCheckedChanged += (_, _) => { if (!sizeSetting && sizeFps.IsChecked == true) sizeMode = "max-fps"; };
         var sightRows = new List<(ViewerSight Sight, Button Row)>();
         var savedRows = new Dictionary<TabletTarget, (string Name, Control Detail)>();
 
@@ -426,6 +426,7 @@ public partial class PanelsView
             sizeChoice.IsVisible = false;
             back.IsVisible = false;
             apply.IsVisible = false;
+            next.IsVisible = true;
             step.Text = "Pick the device. Only one device can be connected. Choosing another stops the current stream.";
             RefreshSightRows();
             RefreshFindState();

@@ -260,8 +260,13 @@ public partial class PanelsView : UserControl
         PlaceFromLibrary(item, null);
     }
 
-    private void PlaceFromLibrary(CatalogItem item, Point? at)
+    private async void PlaceFromLibrary(CatalogItem item, Point? at)
     {
+        if (item.Kind == CatalogKind.Panel && item.LocalPath is { } panel && PanelDocumentIO.IsPanelFile(panel))
+        {
+            if (await ConfirmDiscardAsync()) { OpenPanelFile(panel); ApplyPanelFilter(); }
+            return;
+        }
         int before = _vm.Document.Instruments.Count;
         _vm.AddToPanel(item);
         _selected.Clear();
