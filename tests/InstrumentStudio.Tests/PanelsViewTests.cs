@@ -217,11 +217,15 @@ public class PanelsViewTests
     }
 
     // An installed panel opened from the instrument list brings its own window settings, as it
-    // does opened from the Panels list.
+    // does opened from the Panels list, and the info box keeps no other panel's description.
     [AvaloniaFact]
     public void An_installed_panel_from_the_instrument_list_opens_with_its_own_window_settings()
     {
         using var s = new Studio();
+        PanelDocumentIO.Save(Path.Combine(Directory.CreateDirectory(PanelsFolder.Current()).FullName, "Blue.sispanel"),
+            new PanelDocument { Name = "Blue", Description = "Blue's own panel" });
+        s.View.RefreshPanelList();
+        s.Get<ListBox>("PanelList").SelectedIndex = 0;
         var colour = s.Get<TextBox>("BackgroundColorBox");
         colour.Text = "#123456";
         colour.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
@@ -231,11 +235,15 @@ public class PanelsViewTests
         PanelDocumentIO.Save(path, purple);
         var item = new CatalogItem { Id = "installed-purple", Name = "Purple", LocalPath = path };
         s.Vm.Library.Items.Add(item);
+        LibraryHide.RaiseChanged();   // the instrument list shows it, and it is picked there
+        Dispatcher.UIThread.RunJobs();
+        s.Library.SelectedItem = item;
 
         s.DropInstrument(300, 300, item);
         Click(Find<Button>(Owned(s.Window, "Unsaved changes"), b => b.Content as string == "Don't save"));
         Studio.Pump(() => s.Document.Name == "Purple");
         Assert.Equal("#300030", colour.Text);
+        Assert.DoesNotContain("Blue", s.Get<TextBlock>("DescText").Text);
     }
 
     // The end of a Demo Flight is announced in the running panel's window.

@@ -186,6 +186,8 @@ public sealed class LibraryFolders
     public static string? ExtractPlain(string file)
     {
         string? full, dir, stamp;
+        // Two scans reaching one package at once would clear each other's extraction.
+        lock (ExtractLock)
         try
         {
             var pkgInfo = new FileInfo(file);
@@ -228,6 +230,8 @@ public sealed class LibraryFolders
         }
         catch { return null; }
     }
+
+    private static readonly object ExtractLock = new();
 
     public static string? PackagePreview(string file)
     {

@@ -206,6 +206,7 @@ public static class LibraryLoader
         bool updating = picker.HasLoaded;   // already on screen: keep it visible while we re-check
         string banner = updating ? "Updating library contents…" : "Loading your library folders…";
         picker.SetBusy(banner);
+        bool done = false;   // a progress post that arrives after the scan leaves the line cleared
         try
         {
             LibraryCache.Data cache = await Task.Run(LibraryCache.Load);
@@ -240,7 +241,7 @@ public static class LibraryLoader
                         lastShown = now;
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
-                            if (isCurrent()) picker.SetBusy($"{banner} {n} found");
+                            if (isCurrent() && !done) picker.SetBusy($"{banner} {n} found");
                         });
                     }, known);
                 }
@@ -256,6 +257,7 @@ public static class LibraryLoader
         }
         finally
         {
+            done = true;
             if (isCurrent()) { picker.SetBusy(null); picker.HasLoaded = true; }
         }
     }

@@ -264,7 +264,7 @@ public partial class PanelsView : UserControl
     {
         if (item.Kind == CatalogKind.Panel && item.LocalPath is { } panel && PanelDocumentIO.IsPanelFile(panel))
         {
-            if (await ConfirmDiscardAsync()) { OpenPanelFile(panel); ApplyPanelFilter(); }
+            if (await ConfirmDiscardAsync()) { OpenPanelFile(panel); PanelList.SelectedItem = null; ApplyPanelFilter(); }
             return;
         }
         int before = _vm.Document.Instruments.Count;
