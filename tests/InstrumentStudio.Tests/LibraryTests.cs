@@ -3,6 +3,7 @@ using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Samples;
+using InstrumentStudio.Ui;
 
 namespace InstrumentStudio.Tests;
 
@@ -69,6 +70,27 @@ public class LibraryTests
             Assert.Equal(["Clock"], Names(CatalogQuery.Apply(items, new CatalogFilter())));
         }
         finally { VeltevikSettings.FileOverride = null; }
+    }
+
+    // Job 8: the Instrument tab's list and the Panels tab's list each call ThumbRenderer.Attach when their scan ends.
+    [Fact]
+    public void BothLibraryListsGetTheRenderedThumbnailOfAPackageWithoutAPicture()
+    {
+        using var temp = new TempFolder();
+        LocalCache.RootOverride = Path.Combine(temp.Path, "cache");
+        try
+        {
+            var package = TempFolder.Instrument(temp, "square", "x = 1\n");
+            var instrumentList = new List<CatalogItem> { new() { Name = "Square", LocalPath = package } };
+            var panelList = new List<CatalogItem> { new() { Name = "Square", LocalPath = package } };
+            using var got = new CountdownEvent(2);
+            ThumbRenderer.Attach(instrumentList, (item, png) => { item.PreviewPath = png; got.Signal(); });
+            ThumbRenderer.Attach(panelList, (item, png) => { item.PreviewPath = png; got.Signal(); });
+
+            Assert.True(got.Wait(TimeSpan.FromSeconds(30)));
+            Assert.All(instrumentList.Concat(panelList), i => Assert.True(File.Exists(i.PreviewPath)));
+        }
+        finally { LocalCache.RootOverride = null; }
     }
 
     // Job 9: New instrument as MainWindow.OnNewInstrument makes it; its own logic runs cleanly.

@@ -14,30 +14,32 @@ namespace InstrumentStudio.Ui;
 public static class ThumbRenderer
 {
     private static readonly object Gate = new();
-    private static readonly Queue<(CatalogItem Item, Action<CatalogItem, string> Done)> Queue = new();
+    private static readonly Queue<(CatalogItem Item, Action<CatalogItem, string> Done, object Owner)> Queue = new();
     private static bool _running;
-    private static int _generation;
+    private static readonly Dictionary<object, int> Generations = new(ReferenceEqualityComparer.Instance);
 
     /// <summary>How many thumbnails are still to be rendered; raised from the rendering thread.</summary>
     public static event Action<int>? PendingChanged;
 
     /// <summary>Gives each item without a picture its thumbnail: a cached one at once, the others as they
-    /// are rendered. A later call replaces the items still waiting.</summary>
+    /// are rendered. A later call for the same list replaces that list's items still waiting.</summary>
     public static void Attach(IEnumerable<CatalogItem> items, Action<CatalogItem, string> done)
     {
         var list = items.Where(i => i.PreviewPath == null && !string.IsNullOrEmpty(i.LocalPath)).ToList();
         int left;
         lock (Gate)
         {
-            _generation++;
+            Generations[items] = Generations.GetValueOrDefault(items) + 1;
+            var others = Queue.Where(e => !ReferenceEquals(e.Owner, items)).ToList();
             Queue.Clear();
+            foreach (var e in others) Queue.Enqueue(e);
             foreach (var item in list)
             {
                 string thumb;
                 try { thumb = CachePath(item.LocalPath!); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { continue; }
                 if (File.Exists(thumb)) done(item, thumb);
-                else Queue.Enqueue((item, done));
+                else Queue.Enqueue((item, done, items));
             }
             left = Queue.Count;
             if (left > 0 && !_running)
@@ -53,13 +55,13 @@ public static class ThumbRenderer
     {
         while (true)
         {
-            (CatalogItem Item, Action<CatalogItem, string> Done) next;
+            (CatalogItem Item, Action<CatalogItem, string> Done, object Owner) next;
             int generation;
             lock (Gate)
             {
                 if (Queue.Count == 0) { _running = false; return; }
                 next = Queue.Dequeue();
-                generation = _generation;
+                generation = Generations[next.Owner];
             }
             var path = next.Item.LocalPath!;
             string? made = null;
@@ -69,9 +71,9 @@ public static class ThumbRenderer
                 if (File.Exists(thumb) || TryRender(path, thumb)) made = thumb;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { }
-            int left;
-            lock (Gate) left = Queue.Count;
-            if (made != null && generation == Volatile.Read(ref _generation)) next.Done(next.Item, made);
+            int left; bool current;
+            lock (Gate) (left, current) = (Queue.Count, Generations[next.Owner] == generation);
+            if (made != null && current) next.Done(next.Item, made);
             PendingChanged?.Invoke(left);
         }
     }
