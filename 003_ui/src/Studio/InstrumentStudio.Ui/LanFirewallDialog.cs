@@ -82,7 +82,17 @@ public static class LanFirewallWindow
                 },
             },
         };
-        await dlg.ShowDialog(owner);
+        if (owner != null)
+        {
+            await dlg.ShowDialog(owner);
+        }
+        else
+        {
+            var closed = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            dlg.Closed += (_, _) => closed.TrySetResult(true);
+            dlg.Show();
+            await closed.Task;
+        }
         return go;
     }
 }
