@@ -109,6 +109,18 @@ public sealed class MacBleTransport : IBleTransport
     static readonly ConcurrentDictionary<string, TaskCompletionSource<(bool ok, int maxWrite)>> _connecting =
         new(StringComparer.OrdinalIgnoreCase);
     static readonly ConcurrentDictionary<string, Link> _links = new(StringComparer.OrdinalIgnoreCase);
+    // Disconnect events still owed for links we closed ourselves; they belong to the old link.
+    static readonly Dictionary<string, int> _goneToSkip = new(StringComparer.OrdinalIgnoreCase);
+
+    static bool SkipGone(string key)
+    {
+        lock (_goneToSkip)
+        {
+            if (!_goneToSkip.TryGetValue(key, out var n)) return false;
+            if (n <= 1) _goneToSkip.Remove(key); else _goneToSkip[key] = n - 1;
+            return true;
+        }
+    }
 
     static readonly StateCb OnState = s =>
     {
@@ -134,6 +146,7 @@ public sealed class MacBleTransport : IBleTransport
     static readonly GoneCb OnGone = u =>
     {
         var key = Str(u);
+        if (SkipGone(key)) return;
         if (_connecting.TryRemove(key, out var tcs)) tcs.TrySetResult((false, 0));
         if (_links.TryRemove(key, out var link)) link.Dropped();
     };
@@ -263,7 +276,9 @@ public sealed class MacBleTransport : IBleTransport
         public void Dispose()
         {
             if (_closed) return;
+            var wasOpen = _open;
             _closed = true;
+            if (wasOpen) lock (_goneToSkip) _goneToSkip[Id] = _goneToSkip.TryGetValue(Id, out var n) ? n + 1 : 1;
             _links.TryRemove(new KeyValuePair<string, Link>(Id, this));
             try { sisble_disconnect(Id); } catch { }
         }
