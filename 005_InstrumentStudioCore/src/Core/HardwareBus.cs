@@ -474,7 +474,7 @@ public sealed class HardwareBus
                  : kind.Contains("chr", StringComparison.OrdinalIgnoreCase) ? "CHR"
                  : kind.Contains("stepper", StringComparison.OrdinalIgnoreCase) && kind.Contains("speed", StringComparison.OrdinalIgnoreCase) ? "SPEED"
                  : kind.Contains("stepper", StringComparison.OrdinalIgnoreCase) ? "STEP" : "OUT";
-        Send(board, $"{verb} {bare} {value}\n");
+        Send(board, FormattableString.Invariant($"{verb} {bare} {value}\n"));
     }
 
     /// <summary>Post a typed value to one endpoint.</summary>
