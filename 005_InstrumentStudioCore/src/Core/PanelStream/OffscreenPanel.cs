@@ -158,7 +158,7 @@ public sealed class OffscreenPanel : IDisposable
         // A pointer on a letterboxed frame maps back into the panel's own design space first, so the click lands
         // where the pilot saw it.
         StreamCommand command;
-        if (frameCommand.Kind == "pointer" && _box.Scale > 0 && _box.Scale < 1)
+        if (frameCommand.Kind == "pointer" && _box.Scale > 0)
         {
             var (dx, dy) = _box.ToDesign(frameCommand.X, frameCommand.Y);
             command = new StreamCommand
@@ -216,9 +216,19 @@ public sealed class OffscreenPanel : IDisposable
                 done.Set();
             }
         });
-        if (_thread != null && Thread.CurrentThread != _thread)
+        var thread = _thread;
+        if (thread != null && Thread.CurrentThread != thread)
         {
-            done.Wait();
+            while (!done.Wait(20))
+            {
+                if (!thread.IsAlive && (_thread == null || _thread == thread))
+                {
+                    while (_inbox.TryDequeue(out Action? work))
+                    {
+                        work();
+                    }
+                }
+            }
         }
         if (error != null)
         {
