@@ -47,8 +47,10 @@ public static class Rpn
         {
             if (char.IsWhiteSpace(script[i]) || script[i] is '(' or ')') { i++; continue; }
             var start = i;
-            // Standalone +,-,*,/ operator if preceded by whitespace
-            if ("*+-/".Contains(script[i]) && (i == 0 || char.IsWhiteSpace(script[i - 1])))
+            // Standalone +,-,*,/ operator if preceded by whitespace, unless '-' starts a number
+            if ("*+-/".Contains(script[i]) && (i == 0 || char.IsWhiteSpace(script[i - 1]))
+                && !(script[i] == '-' && i + 1 < script.Length
+                     && (char.IsDigit(script[i + 1]) || script[i + 1] == '.')))
             {
                 result.Add(script[i].ToString()); i++; continue;
             }
