@@ -118,7 +118,8 @@ public sealed class SceneBus
                 {
                     var p = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     if (p.Length >= 4)
-                        mesh.Faces.Add((Index(p[1]), Index(p[2]), Index(p[3])));
+                        for (int k = 3; k < p.Length; k++)
+                            mesh.Faces.Add((Index(p[1]), Index(p[k - 1]), Index(p[k])));
                 }
             }
             return mesh;
@@ -179,7 +180,8 @@ public sealed class SceneBus
             else data = File.ReadAllBytes(BufferPath(path, uri));
             int offset = view.TryGetProperty("byteOffset", out var off) ? off.GetInt32() : 0;
             int len = view.GetProperty("byteLength").GetInt32();
-            return data.AsSpan(offset, len).ToArray();
+            int accOffset = acc.TryGetProperty("byteOffset", out var aoff) ? aoff.GetInt32() : 0;
+            return data.AsSpan(offset + accOffset, len - accOffset).ToArray();
         }
 
         // External buffers are resolved against the model's own folder and must stay inside it.
