@@ -32,7 +32,14 @@ public class SimBus
     /// <summary>The current value as a <see cref="double"/> (0 when unknown or non-numeric).</summary>
     public double Read(string dataref)
         => _values.TryGetValue(dataref, out var v) && v is IConvertible c
-            ? Convert.ToDouble(c, CultureInfo.InvariantCulture) : 0d;
+            ? ToDoubleOrZero(c) : 0d;
+
+    private static double ToDoubleOrZero(IConvertible c)
+    {
+        try { return Convert.ToDouble(c, CultureInfo.InvariantCulture); }
+        catch (FormatException) { return 0d; }
+        catch (InvalidCastException) { return 0d; }
+    }
 
     /// <summary>A write from Studio overriding the simulated value (the simulator's own writes still apply).</summary>
     public void WriteOverride(string dataref, object? value)
@@ -51,8 +58,10 @@ public class SimBus
     /// <summary>The simulator's write handler: stores and delivers the value (see the class summary).</summary>
     public void Write(string dataref, object? value)
     {
-        if (!_overrideWriting && _overridden.Contains(dataref)) { return; }
-        if (!_overrideWriting && !OwnerWriting && Owned.Contains(dataref)) { return; }
+        var overriding = _overrideWriting;
+        _overrideWriting = false;
+        if (!overriding && _overridden.Contains(dataref)) { return; }
+        if (!overriding && !OwnerWriting && Owned.Contains(dataref)) { return; }
         _values.TryGetValue(dataref, out var old);
         if (old is Array && value is not Array && value is not null) { return; }
         _values[dataref] = value;
