@@ -309,9 +309,9 @@ public sealed class VeltevikPlate : IDisposable
             {
                 ColorFilter = SKColorFilter.CreateColorMatrix(new float[]
                 {
-                    -1, 0, 0, 0, 255,
-                     0,-1, 0, 0, 255,
-                     0, 0,-1, 0, 255,
+                    -1, 0, 0, 0, 1,
+                     0,-1, 0, 0, 1,
+                     0, 0,-1, 0, 1,
                      0, 0, 0, 1,   0,
                 }),
             };
