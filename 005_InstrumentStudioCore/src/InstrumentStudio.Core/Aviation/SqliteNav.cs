@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace InstrumentStudio.Core.Aviation;
@@ -9,7 +10,7 @@ internal static class SqliteNav
     private static readonly IntPtr Transient = new IntPtr(-1);
 
     [DllImport("sqlite3", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int sqlite3_open(string file, out IntPtr db);
+    private static extern int sqlite3_open([MarshalAs(UnmanagedType.LPUTF8Str)] string file, out IntPtr db);
 
     [DllImport("sqlite3", CallingConvention = CallingConvention.Cdecl)]
     private static extern int sqlite3_close(IntPtr db);
@@ -51,6 +52,9 @@ internal static class SqliteNav
                 return false;
             }
 
+            // The imports bind through Live's resolver, which maps "sqlite3" to this platform's file.
+            RuntimeHelpers.RunClassConstructor(typeof(Live).TypeHandle);
+
             if (sqlite3_open(path, out var db) != 0)
             {
                 return false;
@@ -58,8 +62,15 @@ internal static class SqliteNav
 
             try
             {
-                Exec(db, "CREATE TABLE nav (type TEXT, ident TEXT, name TEXT, lat REAL, lon REAL, freq REAL)");
-                Exec(db, "BEGIN");
+                if (Exec(db, "CREATE TABLE nav (type TEXT, ident TEXT, name TEXT, lat REAL, lon REAL, freq REAL)") != 0)
+                {
+                    return false;
+                }
+
+                if (Exec(db, "BEGIN") != 0)
+                {
+                    return false;
+                }
                 if (sqlite3_prepare16_v2(db, "INSERT INTO nav VALUES (?,?,?,?,?,?)", -1, out var stmt, IntPtr.Zero) == 0)
                 {
                     try
@@ -72,7 +83,11 @@ internal static class SqliteNav
                             sqlite3_bind_double(stmt, 4, row.Lat);
                             sqlite3_bind_double(stmt, 5, row.Lon);
                             sqlite3_bind_double(stmt, 6, row.Freq);
-                            sqlite3_step(stmt);
+                            if (sqlite3_step(stmt) != 101)
+                            {
+                                return false;
+                            }
+
                             sqlite3_reset(stmt);
                         }
                     }
@@ -81,9 +96,12 @@ internal static class SqliteNav
                         sqlite3_finalize(stmt);
                     }
                 }
+                else
+                {
+                    return false;
+                }
 
-                Exec(db, "COMMIT");
-                return true;
+                return Exec(db, "COMMIT") == 0;
             }
             finally
             {
@@ -96,7 +114,7 @@ internal static class SqliteNav
         }
     }
 
-    private static void Exec(IntPtr db, string sql) => sqlite3_exec(db, sql, IntPtr.Zero, IntPtr.Zero, out _);
+    private static int Exec(IntPtr db, string sql) => sqlite3_exec(db, sql, IntPtr.Zero, IntPtr.Zero, out _);
 
     private static string Library() =>
         OperatingSystem.IsWindows() ? "sqlite3"
