@@ -14,10 +14,11 @@ namespace InstrumentStudio.Core;
 /// locking.</para>
 public sealed class JoystickBus
 {
-    private readonly List<Action<string, int, double>> _watch = new();
+    private readonly List<(string Name, Action<string, int, double> Callback)> _watch = new();
     private readonly List<string> _names = new();
     private readonly List<LinuxPad> _linux = new();
     private readonly uint[] _packet = new uint[4];
+    private readonly ushort[] _buttons = new ushort[4];
     private bool _scanned;
 
     [DllImport("xinput1_4", EntryPoint = "XInputGetState")]
@@ -41,7 +42,7 @@ public sealed class JoystickBus
     public void Watch(string name, Action<string, int, double> callback)
     {
         Scan();
-        _watch.Add(callback);
+        _watch.Add((name, callback));
     }
 
     /// <summary>Reads every controller once. Called from the engine's worker loop.</summary>
@@ -83,11 +84,17 @@ public sealed class JoystickBus
         {
             if (XInputGetState(i, out var now) != 0 || now.PacketNumber == _packet[i]) continue;
             _packet[i] = now.PacketNumber;
-            Fire("BUTTON", now.Gamepad.Buttons, now.Gamepad.Buttons);
-            Fire("AXIS", 0, now.Gamepad.ThumbLX / 32767.0);
-            Fire("AXIS", 1, now.Gamepad.ThumbLY / 32767.0);
-            Fire("AXIS", 2, now.Gamepad.ThumbRX / 32767.0);
-            Fire("AXIS", 3, now.Gamepad.ThumbRY / 32767.0);
+            var pad = "XInput " + i;
+            var changed = now.Gamepad.Buttons ^ _buttons[i];
+            _buttons[i] = now.Gamepad.Buttons;
+            for (var b = 0; b < 16; b++)
+            {
+                if (((changed >> b) & 1) != 0) Fire(pad, "BUTTON", b, (now.Gamepad.Buttons >> b) & 1);
+            }
+            Fire(pad, "AXIS", 0, now.Gamepad.ThumbLX / 32767.0);
+            Fire(pad, "AXIS", 1, now.Gamepad.ThumbLY / 32767.0);
+            Fire(pad, "AXIS", 2, now.Gamepad.ThumbRX / 32767.0);
+            Fire(pad, "AXIS", 3, now.Gamepad.ThumbRY / 32767.0);
         }
     }
 
@@ -102,15 +109,18 @@ public sealed class JoystickBus
                 var value = BitConverter.ToInt16(ev, 4);
                 var type = ev[6] & 0x7F;   // strip the INIT bit
                 var number = ev[7];
-                if (type == 1) Fire("BUTTON", number, value);
-                else if (type == 2) Fire("AXIS", number, value / 32767.0);
+                if (type == 1) Fire(Path.GetFileName(pad.Path), "BUTTON", number, value);
+                else if (type == 2) Fire(Path.GetFileName(pad.Path), "AXIS", number, value / 32767.0);
             }
         }
     }
 
-    private void Fire(string kind, int number, double value)
+    private void Fire(string pad, string kind, int number, double value)
     {
-        foreach (var cb in _watch) cb(kind, number, value);
+        foreach (var w in _watch)
+        {
+            if (w.Name == pad) w.Callback(kind, number, value);
+        }
     }
 
     private readonly record struct LinuxPad(string Path, int Fd);
