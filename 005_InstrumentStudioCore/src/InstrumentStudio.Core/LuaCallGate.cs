@@ -81,7 +81,7 @@ public sealed class LuaCallGate
             Action work;
             lock (_gate)
             {
-                if (_closed || _wait.Count == 0) { return done; }
+                if (_closed || _wait.Count == 0 || (_owned && Environment.CurrentManagedThreadId != _owner)) { return done; }
                 work = _wait.Dequeue();
             }
             TryRun(work);
