@@ -30,6 +30,10 @@ public static class MsfsGnsGlide
     private static Unit _one;
     private static Unit _two;
 
+    // Whether unit 1's own (_1) names have reported
+    private static bool _oneOwnVdef;
+    private static bool _oneOwnVflag;
+
     public static bool IsNeedle(string name) => Same(name, Needle);
 
     public static bool IsValid(string name) => Same(name, Valid);
@@ -134,6 +138,8 @@ public static class MsfsGnsGlide
         {
             _one = default;
             _two = default;
+            _oneOwnVdef = false;
+            _oneOwnVflag = false;
         }
     }
 
@@ -169,13 +175,23 @@ public static class MsfsGnsGlide
             {
                 if (junction)
                 {
-                    // The shared name only fills slot 1 while it has not
-                    // been filled yet.
+                    // The shared name only fills slot 1 while unit 1's own
+                    // name has not reported yet.
                     bool seen;
                     lock (Gate)
-                        seen = forVdef ? _one.VdefSeen : _one.VflagSeen;
+                        seen = forVdef ? _oneOwnVdef : _oneOwnVflag;
                     if (seen)
                         return;
+                }
+                else if (slot == 1)
+                {
+                    lock (Gate)
+                    {
+                        if (forVdef)
+                            _oneOwnVdef = true;
+                        else
+                            _oneOwnVflag = true;
+                    }
                 }
 
                 if (forVdef)
