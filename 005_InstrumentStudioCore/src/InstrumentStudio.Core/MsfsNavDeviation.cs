@@ -131,6 +131,7 @@ public static class MsfsNavDeviation
     private static bool SimWatching;
     private static bool Drives;
     private static bool DrivesSeen;
+    private static bool HdefNumbered, VdefNumbered;
     // Per receiver (1-based index): the panel's CDI, GSI, and TO/FROM channels, and the
     // GNS 430's own CDI deflection, to/from, and vertical flag.
     private static readonly double[] Cdi = new double[3], Gsi = new double[3];
@@ -224,8 +225,8 @@ public static class MsfsNavDeviation
             DoubleChannel("NAV TOFROM:" + n, x => { FromTo[n] = x; FromToSeen[n] = true; });
             Channel("NAV HAS GLIDE SLOPE:" + n, b => { Glide[n] = b; GlideSeen[n] = true; });
             // The GNS 430's own CDI outputs: deflection, to/from, and the vertical flag.
-            LocalChannel("L:GNS430_CDI_HDEF_" + n, x => { Hdef[n] = x; HdefSeen[n] = true; });
-            LocalChannel("L:GNS430_CDI_VDEF_" + n, x => { Vdef[n] = x; VdefSeen[n] = true; });
+            LocalChannel("L:GNS430_CDI_HDEF_" + n, x => { Hdef[n] = x; HdefSeen[n] = true; if (n == 1) HdefNumbered = true; });
+            LocalChannel("L:GNS430_CDI_VDEF_" + n, x => { Vdef[n] = x; VdefSeen[n] = true; if (n == 1) VdefNumbered = true; });
             LocalChannel("L:GNS430_CDI_TOFROM_" + n, x => { Tofrom[n] = x; TofromSeen[n] = true; });
             LocalChannel("L:GNS430_CDI_VFLAG_" + n, x => { Vflag[n] = x; VflagSeen[n] = true; });
         }
@@ -234,7 +235,7 @@ public static class MsfsNavDeviation
         {
             lock (Gate)
             {
-                if (!HdefSeen[1]) { Hdef[1] = x; HdefSeen[1] = true; }
+                if (!HdefNumbered) { Hdef[1] = x; HdefSeen[1] = true; }
             }
             Publish();
         });
@@ -242,7 +243,7 @@ public static class MsfsNavDeviation
         {
             lock (Gate)
             {
-                if (!VdefSeen[1]) { Vdef[1] = x; VdefSeen[1] = true; }
+                if (!VdefNumbered) { Vdef[1] = x; VdefSeen[1] = true; }
             }
             Publish();
         });
