@@ -73,6 +73,15 @@ public static class MsfsRows
         catch { return new List<SavedRow>(); }
     }
 
+    private static bool TryLoad(string uuid, out List<SavedRow> rows)
+    {
+        rows = new List<SavedRow>();
+        var path = FileFor(uuid);
+        if (path == null || !File.Exists(path)) return true;
+        try { rows = JsonSerializer.Deserialize<FileDto>(File.ReadAllText(path), JsonOpts)?.Rows ?? new List<SavedRow>(); return true; }
+        catch { return false; }
+    }
+
     public static void Save(string uuid, IReadOnlyList<SavedRow> rows)
     {
         var path = FileFor(uuid);
@@ -97,7 +106,7 @@ public static class MsfsRows
         var analysis = MsfsTranslate.Analyze(files);
         // Bindings from datarefs.json count as calls too.
         if (!string.IsNullOrWhiteSpace(root)) AddDatarefTable(analysis, root);
-        var saved = Load(uuid);
+        var loaded = TryLoad(uuid, out var saved);
         Func<string, string, string, Suggestion?> sug = suggest ?? DefaultSuggest;
         result.Rows.AddRange(Resolve(analysis, direction, saved, sug, instrument, result.Log));
         var file = saved.Where(s => !string.Equals(s.Direction, direction, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -107,7 +116,7 @@ public static class MsfsRows
             file.Add(old ?? new SavedRow { Key = row.Key, Direction = direction, Kind = row.Kind });
             if (old != null && string.IsNullOrWhiteSpace(old.Kind)) old.Kind = row.Kind;
         }
-        Save(uuid, file);
+        if (loaded) Save(uuid, file);
         foreach (var line in result.Log) LaunchTimer.Log(line);
         return result;
     }
@@ -283,7 +292,7 @@ public static class MsfsRows
         r.Sign = saved.Sign == null || saved.Sign == 0 ? r.DefaultSign : saved.Sign.Value;
         r.Unmapped = sug == null && string.IsNullOrWhiteSpace(saved.Other);
         if (sug == null && !string.IsNullOrWhiteSpace(saved.Other))
-            r.Action = r.Kind == "event" ? "command" : "value";
+            r.Action = r.Kind is "event" or "command" ? "command" : "value";
         return r;
     }
 
