@@ -48,8 +48,8 @@ namespace InstrumentStudio.Core.Panel
             for (int r = 0; r < plan.Rows; r++)
             {
                 int from = r * plan.SourceStride, to = r * destStride;
-                if ((uint)from > (uint)(source.Length - plan.BytesPerRow)
-                    || (uint)to > (uint)(dest.Length - plan.BytesPerRow))
+                if ((uint)from > (long)source.Length - plan.BytesPerRow
+                    || (uint)to > (long)dest.Length - plan.BytesPerRow)
                     return false;
                 source.Slice(from, plan.BytesPerRow).CopyTo(dest.Slice(to, plan.BytesPerRow));
             }
