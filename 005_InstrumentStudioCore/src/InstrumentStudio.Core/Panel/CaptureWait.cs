@@ -66,7 +66,7 @@ namespace InstrumentStudio.Core.Panel
                 || stage is "start-failed" or "copy-failed" or "fault";
             if (failed)
             {
-                return detail.Length > 0 ? detail : "The window did not start.";
+                return !string.IsNullOrEmpty(detail) ? detail : "The window did not start.";
             }
             return Waiting(window, waited);
         }
