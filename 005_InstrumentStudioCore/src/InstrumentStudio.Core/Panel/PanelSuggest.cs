@@ -50,7 +50,7 @@ public static class PanelSuggest
             if (string.IsNullOrWhiteSpace(panel.Path) || !seen.Add(Norm(panel.Path))) continue;
             if (!AircraftMatch.PanelMatches(panel.Doc, a)) continue;
             var s = AircraftMatch.Specificity(panel.Doc, a);
-            if (s <= score) continue;
+            if (s <= score || ModeOf(panel.Doc.AutoSelect) == PanelAutoMode.Off) continue;
             best = panel; score = s;
         }
         if (best is not { } pick) return null;
