@@ -91,7 +91,11 @@ public sealed class ViewerDiscovery : IDisposable
         while (!token.IsCancellationRequested)
         {
             UdpReceiveResult got;
-            try { got = await udp.ReceiveAsync(token); }
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(token);
+            wait.CancelAfter(GoneAfter);
+            try { got = await udp.ReceiveAsync(wait.Token); }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { ExpireOld(); continue; }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
             catch { break; }
             ExpireOld();
             if (!ViewerBeacon.TryParse(Encoding.UTF8.GetString(got.Buffer), out var sight)) continue;
