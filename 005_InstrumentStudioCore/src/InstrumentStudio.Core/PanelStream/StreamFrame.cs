@@ -40,8 +40,8 @@ public static class StreamFrame
         int alignedHeight = Align(scaledHeight);
         if (!Fits(alignedWidth, alignedHeight, longSide, shortSide))
         {
-            alignedWidth = Math.Max(Macroblock, AlignDown(alignedWidth));
-            alignedHeight = Math.Max(Macroblock, AlignDown(alignedHeight));
+            alignedWidth = Math.Max(Macroblock, AlignDown(scaledWidth));
+            alignedHeight = Math.Max(Macroblock, AlignDown(scaledHeight));
         }
 
         double actualScale = alignedWidth == Align(scaledWidth) && alignedHeight == Align(scaledHeight)
