@@ -27,7 +27,7 @@ public sealed partial class VELTEVIKRuntime
         for (int dLat = -(int)ts; dLat <= (int)ts; dLat += (int)ts)
         for (int dLon = -(int)ts; dLon <= (int)ts; dLon += (int)ts)
         {
-            string name = $"N{latTile + dLat:00}W{Math.Abs(lonTile + dLon):000}.json";
+            string name = $"N{latTile + dLat:00}{(lonTile + dLon < 0 ? "W" : "E")}{Math.Abs(lonTile + dLon):000}.json";
             byte[]? b = null;
             if (!string.IsNullOrWhiteSpace(root))
             {
