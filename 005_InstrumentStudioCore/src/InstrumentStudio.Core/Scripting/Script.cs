@@ -401,9 +401,9 @@ return wrap, fnid, { __name = 'userdata', __metatable = false }
             else if (Cancel.IsCancellationRequested)
                 Stop("The script ran too long and was stopped.");
         }
-        // Yield only from the runner being resumed; elsewhere the stop takes effect once
-        // control is back in that runner.
-        if (_abort && _runners.Count > 0 && _runners.Peek() == p) {
+        // Yield from whichever thread is running, so a script's own coroutine hands control
+        // back to the runner being resumed, where the stop takes effect.
+        if (_abort && _runners.Count > 0) {
             Lua t = State(p);
             if (t.IsYieldable) t.Yield(0);
             return;
