@@ -842,11 +842,13 @@ public sealed class SimConnectLink
 			id = (uint)_next++;
 			_events[name] = id;
 			SimConnect_MapClientEventToSimEvent(_handle, id, name);
+		}
+		if (!_eventSubs.TryGetValue(id, out var subs))
+		{
+			_eventSubs[id] = subs = [];
 			SimConnect_AddClientEventToNotificationGroup(_handle, EventGroup, id, 0);
 			SimConnect_SetNotificationGroupPriority(_handle, EventGroup, 2000000000);
 		}
-		if (!_eventSubs.TryGetValue(id, out var subs))
-			_eventSubs[id] = subs = [];
 		subs.Add(callback);
 	}
 
@@ -1063,7 +1065,7 @@ public sealed class SimConnectLink
 			_routeWait = false;
 			_routeAt = DateTimeOffset.MinValue;
 		}
-		else if (!_busy && !_localInFlight && _locals.Count > 0 && WasmReady)
+		else if (!_busy && !_localInFlight && !_localListPending && _locals.Count > 0 && WasmReady)
 		{
 			var watch = _locals[_localCursor++ % _locals.Count];
 			_localSent = DateTimeOffset.UtcNow;
