@@ -208,7 +208,7 @@ public sealed class TileCache
         for (int tx = (int)Math.Floor(left / 256.0); tx <= (int)Math.Floor((left + width) / 256.0); tx++)
         for (int ty = (int)Math.Floor(top / 256.0); ty <= (int)Math.Floor((top + height) / 256.0); ty++)
         {
-            var bmp = Tile(z, Mod(tx, n), Math.Clamp(ty, 0, n - 1), sat);
+            using var bmp = Tile(z, Mod(tx, n), Math.Clamp(ty, 0, n - 1), sat);
             if (bmp != null) canvas.DrawBitmap(bmp, new SKRect((float)(tx * 256 - left), (float)(ty * 256 - top), (float)(tx * 256 - left + 256), (float)(ty * 256 - top + 256)));
         }
     }
