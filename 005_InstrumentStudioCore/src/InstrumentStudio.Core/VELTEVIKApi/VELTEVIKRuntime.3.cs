@@ -300,9 +300,9 @@ public sealed partial class VELTEVIKRuntime
                 case "layer_add":
                     return RunLayer(args);
                 case "nav_calc_distance":
-                    return Num(Haversine(D(args, 1), D(args, 2), D(args, 3), D(args, 4)));
+                    return Num(Haversine(D(args, 0), D(args, 1), D(args, 2), D(args, 3)));
                 case "nav_calc_bearing":
-                    return Num(Bearing(D(args, 1), D(args, 2), D(args, 3), D(args, 4)));
+                    return Num(Bearing(D(args, 0), D(args, 1), D(args, 2), D(args, 3)));
                 case "geo_rotate_coordinates":
                     return GeoRotate(args);
                 case "instrument_set_help_url":
