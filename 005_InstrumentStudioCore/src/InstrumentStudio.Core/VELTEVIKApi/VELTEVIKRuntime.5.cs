@@ -448,18 +448,19 @@ public sealed partial class VELTEVIKRuntime
     private DynValue SimEvent(CallbackArguments args)
     {
         var name = Str(args, 0, "");
-        var data = (uint)D(args, 1);
+        var value = Math.Truncate(D(args, 1));
+        var data = unchecked((uint)(long)value);
         if (_host.TryFromXPlane(name, out var row) && _host.Bus is XPlanePluginBus xb)
         {
-            if (row.Action == "write") xb.Set(row.Other, "FLOAT", MsfsRows.ApplyToXPlane(row, data), 0);
+            if (row.Action == "write") xb.Set(row.Other, "FLOAT", MsfsRows.ApplyToXPlane(row, value), 0);
             else xb.CommandOnce(row.Other);
             return LogCmd("CMND", row.Other);
         }
-        if (SimConnectLink.IsHtml(name)) Live.Sim.Html(name, data);
+        if (SimConnectLink.IsHtml(name)) Live.Sim.Html(name, value);
         else if (SimConnectLink.IsInput(name))
         {
-            _host.Bus.Write(name, (double)data);
-            Live.Sim.SetInput(name, (double)data);
+            _host.Bus.Write(name, value);
+            Live.Sim.SetInput(name, value);
         }
         else
         {
