@@ -214,8 +214,10 @@ public static class Sectionals
         {
             var warpArgs = new List<string> { "-overwrite", "-t_srs", "EPSG:3857", "-r", "bilinear", "-dstalpha" };
             warpArgs.AddRange(cutline);
-            warpArgs.AddRange(new[] { "-co", "COMPRESS=DEFLATE", "-co", "TILED=YES", "-co", "BIGTIFF=IF_SAFER", input, merc });
+            string partial = Path.Combine(src, chart + ".3857.tmp.tif");
+            warpArgs.AddRange(new[] { "-co", "COMPRESS=DEFLATE", "-co", "TILED=YES", "-co", "BIGTIFF=IF_SAFER", input, partial });
             await Run(warp, warpArgs);
+            File.Move(partial, merc, true);
         }
 
         Status = "Building " + nice + "… 30%";
