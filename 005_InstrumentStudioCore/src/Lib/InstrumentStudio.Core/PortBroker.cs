@@ -57,7 +57,7 @@ public static class PortBroker
     /// <summary>True when some owner other than the flasher has the port.</summary>
     public static bool IsHeld(string port)
     {
-        return SerialClaims.IsClaimedByOther(port, "") && !SerialClaims.IsClaimedByOther(port, FlashOwner);
+        return SerialClaims.IsClaimedByOther(port, "") && SerialClaims.IsClaimedByOther(port, FlashOwner);
     }
 
     /// <summary>Disposable handle. Releases the port when disposed.</summary>
