@@ -9,7 +9,7 @@ public static class NiceMarks
 {
     /// <summary>Whether a node wears a NICE mark.</summary>
     public static bool Marked(SceneNode node, bool showAvailable)
-        => NiceHub.Draws(node) || NiceHub.MatchesShape(node);
+        => NiceHub.Draws(node) || (showAvailable && NiceHub.MatchesShape(node));
 
     public static void Draw(SKCanvas canvas, SceneGraph scene, SKRect dest, bool showAvailable)
     {
