@@ -671,7 +671,13 @@ public sealed class PanelRuntime : IDisposable
         if (_bus is XPlanePluginBus xb) xb.Apply(o => o is LuaInstrumentHost h && due.Contains(h));
         foreach (var s in _slots)
             if (due.Contains(s.Host))
-                using (Owning(s.Host)) s.Host.Pump();
+            {
+                try
+                {
+                    using (Owning(s.Host)) s.Host.Pump();
+                }
+                catch (Exception e) { NoteScript(s, e); }
+            }
         return true;
     }
 
