@@ -25,21 +25,27 @@ public sealed class LanDataDiscovery : System.IDisposable
             return;
         }
 
-        _seen[found.Address + ":" + found.Port] = found;
+        lock (_seen)
+        {
+            _seen[found.Address + ":" + found.Port] = found;
+        }
     }
 
     public System.Collections.Generic.IReadOnlyList<DiscoveredParent> Found(System.DateTimeOffset? now = null)
     {
         System.DateTimeOffset at = now ?? System.DateTimeOffset.UtcNow;
-        foreach (System.Collections.Generic.KeyValuePair<string, DiscoveredParent> pair in _seen.ToList())
+        lock (_seen)
         {
-            if (at - pair.Value.LastSeenUtc > LanDataBeacon.Expiry)
+            foreach (System.Collections.Generic.KeyValuePair<string, DiscoveredParent> pair in _seen.ToList())
             {
-                _seen.Remove(pair.Key);
+                if (at - pair.Value.LastSeenUtc > LanDataBeacon.Expiry)
+                {
+                    _seen.Remove(pair.Key);
+                }
             }
-        }
 
-        return _seen.Values.OrderBy(d => d.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
+            return _seen.Values.OrderBy(d => d.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
+        }
     }
 
     public void Start()
@@ -201,7 +207,7 @@ public sealed class LanDataHost : System.IDisposable
                     AutoFlush = true,
                 };
 
-                string? line = await reader.ReadLineAsync(ct);
+                string? line = await ReadBoundedLineAsync(reader, ct);
                 if (string.IsNullOrWhiteSpace(line) || line.Length > MaxLine)
                 {
                     return;
@@ -242,6 +248,29 @@ public sealed class LanDataHost : System.IDisposable
             {
             }
         }
+    }
+
+    private static async Task<string?> ReadBoundedLineAsync(System.IO.StreamReader reader, System.Threading.CancellationToken ct)
+    {
+        var sb = new System.Text.StringBuilder();
+        var one = new char[1];
+        while (sb.Length <= MaxLine)
+        {
+            int n = await reader.ReadAsync(new System.Memory<char>(one), ct);
+            if (n == 0)
+            {
+                return sb.Length == 0 ? null : sb.ToString();
+            }
+
+            if (one[0] == '\n')
+            {
+                return sb.ToString().TrimEnd('\r');
+            }
+
+            sb.Append(one[0]);
+        }
+
+        return sb.ToString();
     }
 
     /// <summary>
