@@ -252,6 +252,8 @@ public sealed partial class VELTEVIKRuntime
             n.VisibleItems = Math.Max(1, (int)D(args, 3, 1));
             n.ItemW = (float)D(args, 4, n.W);
             n.ItemH = (float)D(args, 5, n.H);
+            // the node spans every visible item along the strip direction
+            if (horizontal) { n.W = n.ItemW * n.VisibleItems; } else { n.H = n.ItemH * n.VisibleItems; }
             // the loaded image becomes the strip the carot slices from
             if (n.Image != null) { n.Frames.Add(n.Image); }
         }
@@ -449,7 +451,7 @@ public sealed partial class VELTEVIKRuntime
             else
             {
                 int r = 1;
-                foreach (string raw in text.Split('\n'))
+                foreach (string raw in text.TrimEnd('\r', '\n').Split('\n'))
                 {
                     Table row = new Table(_host.Script);
                     int f = 1;
