@@ -174,6 +174,7 @@ public partial class MainWindow
     internal static string AlertMessage(string item)
     {
         var s = item.StartsWith("⚠ ", StringComparison.Ordinal) ? item["⚠ ".Length..] : item;
-        return s[4..];
+        var i = s.IndexOf(": ", StringComparison.Ordinal);
+        return i >= 0 ? s[(i + 2)..] : s;
     }
 }
