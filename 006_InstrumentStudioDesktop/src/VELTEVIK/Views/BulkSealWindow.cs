@@ -36,6 +36,7 @@ public sealed class BulkSealWindow : Window
     private readonly Button _next = new() { Content = "Next", MinWidth = 90, Classes = { "accent" }, IsDefault = true };
     private bool _working;
     private bool _sealed;
+    private bool _busyFailed;
 
     public BulkSealWindow(string? startFolder = null)
     {
@@ -114,6 +115,7 @@ public sealed class BulkSealWindow : Window
                     var items = _items; var cat = _catalog; var outp = _output; var ver = _version; var ow = _overwrite;
                     await Task.Run(() => BulkSealRunner.Run(p, items, cat, outp, ver, ow, prog));
                 });
+                if (_busyFailed) return;
                 _sealed = true;
                 if (!_items.Any(i => i.Status == BulkStatus.Sealed)) { _page = 5; Render(); return; }
                 break;
@@ -131,6 +133,7 @@ public sealed class BulkSealWindow : Window
                     await BulkSealRunner.RegisterAsync(_pub.State.Publisher!, _items,
                         _pub.State.ApiToken, _pub.State.ServiceUrl, null, null, prog);
                 });
+                if (_busyFailed) return;
                 break;
             case 5:
                 Close();
@@ -145,7 +148,8 @@ public sealed class BulkSealWindow : Window
         _working = true;
         _back.IsEnabled = _next.IsEnabled = _later.IsEnabled = _body.IsEnabled = false;
         _bar.IsVisible = true; _bar.Value = 0;
-        try { await work(); } catch (Exception ex) { Status(ex.Message, true); }
+        _busyFailed = false;
+        try { await work(); } catch (Exception ex) { _busyFailed = true; Status(ex.Message, true); }
         finally
         {
             _working = false;
