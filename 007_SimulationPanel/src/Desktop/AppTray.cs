@@ -148,6 +148,7 @@ public static class AppTray
             // Studio had unsaved work and cancelled: quitting must not leave a tray with no way
             // back — the tray stays and the pending code may open a window again.
             if (_builder != null) TabletTrayPairing.AllowCodes();
+            else if (!Exiting) Shutdown();
         }
         else Shutdown();
     }
