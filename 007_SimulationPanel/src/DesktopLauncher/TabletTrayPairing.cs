@@ -183,6 +183,7 @@ public static class TabletTrayPairing
 
             var started = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
             PanelDocument? document = prepared;
+            string? ownedBefore = _owned;
             string? prefixedPath = openPath;
             string? prefixedNote = openNote;
             ThreadPool.QueueUserWorkItem(_ =>
@@ -198,7 +199,7 @@ public static class TabletTrayPairing
                 Dispatcher.UIThread.Post(() =>
                 {
                     string? owned = _owned;
-                    if (owned is not null && stream.Token == owned)
+                    if (owned is not null && owned != ownedBefore && stream.Token == owned)
                     {
                         stream.UseApproval(null);
                         stream.UseResume(null, null);
@@ -570,8 +571,8 @@ public static class TabletTrayPairing
         _watch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _watch.Tick += (_, _) => PeriodicTrace.Run("pair-watch", () =>
         {
-            // A closed gate means this session is over.
-            if (!Gate.IsCurrent(attempt)) { _watch?.Stop(); return; }
+            // A closed gate before the picture flowed means this session is over.
+            if (!flowed && !Gate.IsCurrent(attempt)) { _watch?.Stop(); return; }
             if (window)
             {
                 var expires = stream.CodeExpiresUtc;
@@ -625,7 +626,14 @@ public static class TabletTrayPairing
                     // Only this viewer's feed is released; anyone else still viewing
                     // keeps the broadcast and its pair code running.
                     if (quiet == "stop-this") stream.StopViewer(request.ViewerId);
-                    else StopStream(stream, attempt, null);
+                    else
+                    {
+                        _watch?.Stop();
+                        stream.UseApproval(null);
+                        stream.UseResume(null, null);
+                        stream.WaitQuiet(400);
+                        stream.Stop();
+                    }
                 }
             }
             else if (window && !stream.HelloAccepted && !stream.PictureFlowing && !stream.SessionOpen)
