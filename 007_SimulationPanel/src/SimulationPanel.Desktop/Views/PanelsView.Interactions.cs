@@ -348,6 +348,8 @@ public partial class PanelsView
         {
             if (done) return;
             foreach (var t in targets) t.TextScale = before.TryGetValue(t, out var v) ? v : null;
+            ShowProperties();
+            RebuildCanvas();
             done = true;
             w.Close();
         }
