@@ -141,6 +141,8 @@ public sealed class DeviceConfigWindow : Window
             niceReverseIn.IsChecked = revState.Inner;
             syncingReverse = false;
         }
+        revState.Revert(Live.Nice.ReversedOuter, Live.Nice.ReversedInner);
+        SyncReverse();
 
         Closed += (_, _) =>
         {
