@@ -371,10 +371,8 @@ public partial class PanelsView
                 item.Click += (_, _) => ChooseCandidate(null, item, null);
                 item.DoubleTapped += (_, _) =>
                 {
-                    _chosenRow = item; _chosenInk = null; _chosenSight = null;
-                    page = 0; ResetWizard();
-                    _tabletNext = item;
-                    dialog.Close();
+                    ChooseCandidate(null, item, null);
+                    apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 };
                 if (ChosenTarget == row) ChooseCandidate(null, item, null);
                 savedRows[row] = (title, item);
@@ -390,6 +388,7 @@ public partial class PanelsView
         void RefreshFindState()
         {
             empty = null;
+            if (_finder == null) return;
             // Rebuilding the list while the user is picking one closes the
             // drop down. Leave the list as it is until a choice is made.
             if (_chosenSight != null || _chosenRow != null) return;
