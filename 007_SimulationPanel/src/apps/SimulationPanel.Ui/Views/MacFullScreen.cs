@@ -51,6 +51,13 @@ internal static class MacFullScreen
                     window.Height = window.MinHeight = window.MaxHeight = frame.Height / scaling;
                 }
             }
+            else
+            {
+                window.ClearValue(Window.MinWidthProperty);
+                window.ClearValue(Window.MaxWidthProperty);
+                window.ClearValue(Window.MinHeightProperty);
+                window.ClearValue(Window.MaxHeightProperty);
+            }
         }
         catch
         {
