@@ -330,8 +330,8 @@ namespace SimulationPanel.Desktop.Views
             if (controlURIs.Length == 0) return;
 
             var list = _vm.Document.Instruments
-                .Where(i => i.Uuid.Length > 0)
-                .Select(i => new Instrument(i.Uuid.Trim(), InstrumentName(i))).ToList();
+                .Where(i => !string.IsNullOrWhiteSpace(i.Uuid))
+                .Select(i => new Instrument(i.Uuid!.Trim(), InstrumentName(i))).ToList();
             var clickedInstrument = new Instrument(
                 clicked.Uuid.Trim(), InstrumentName(clicked));
             var panelList = _vm.Document.Instruments
