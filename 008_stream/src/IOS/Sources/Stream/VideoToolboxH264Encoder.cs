@@ -167,6 +167,7 @@ public sealed class VideoToolboxH264Encoder : IPanelEncoder
         }
 
         IntPtr pixels;
+        int status;
         lock (_gate)
         {
             if (_disposed) { error = "The encoder is closed."; return false; }
@@ -191,19 +192,19 @@ public sealed class VideoToolboxH264Encoder : IPanelEncoder
                 error = exception.Message;
                 return false;
             }
+
+            bool force = Interlocked.Exchange(ref _force, 0) == 1;
+            // A monotonic presentation clock counted in frames.
+            var time = new Native.CMTime { Value = _frame, Timescale = _framesPerSecond, Flags = 1, Epoch = 0 };
+            _frame++;
+
+            _done.Reset();
+            IntPtr properties = force ? Native.ForceKeyFrame() : IntPtr.Zero;
+            status = Native.VTCompressionSessionEncodeFrame(_session, pixels, time,
+                new Native.CMTime { Flags = 0 }, properties, IntPtr.Zero, IntPtr.Zero);
+            Native.Release(properties);
+            Native.Release(pixels);
         }
-
-        bool force = Interlocked.Exchange(ref _force, 0) == 1;
-        // A monotonic presentation clock counted in frames.
-        var time = new Native.CMTime { Value = _frame, Timescale = _framesPerSecond, Flags = 1, Epoch = 0 };
-        _frame++;
-
-        _done.Reset();
-        IntPtr properties = force ? Native.ForceKeyFrame() : IntPtr.Zero;
-        int status = Native.VTCompressionSessionEncodeFrame(_session, pixels, time,
-            new Native.CMTime { Flags = 0 }, properties, IntPtr.Zero, IntPtr.Zero);
-        Native.Release(properties);
-        Native.Release(pixels);
 
         if (status != 0)
         {
