@@ -62,6 +62,7 @@ public sealed class AmfH264Encoder : IPanelEncoder
     private bool _hostOnly;
     private bool _disposed;
     private HeldSurface? _hostSurface;
+    private EncodedAccessUnit? _pending;
     private nint _context;
     private nint _component;
     private EncoderDxgi? _dxgi;
@@ -249,6 +250,12 @@ public sealed class AmfH264Encoder : IPanelEncoder
                 }
 
                 _fed += 1;
+                if (_pending is not null)
+                {
+                    unit = _pending;
+                    _pending = null;
+                    return true;
+                }
                 for (var attempt = 0; attempt < 8; attempt += 1)
                 {
                     if (Take(out unit, out var query))
@@ -484,7 +491,10 @@ public sealed class AmfH264Encoder : IPanelEncoder
             }
             if (hr == InputFull)
             {
-                Take(out _, out _);
+                if (Take(out var early, out _) && early is not null)
+                {
+                    _pending = early;
+                }
                 hr = SubmitInput(surface);
                 if (Trace())
                 {
