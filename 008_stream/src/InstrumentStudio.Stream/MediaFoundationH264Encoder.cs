@@ -40,7 +40,7 @@ public sealed class MediaFoundationH264Encoder : IPanelEncoder
     public const bool ReapplyForcesKeyframe = false;
     private const int MfNeedMoreInput = unchecked((int)0xC00D6D72);
     private const int MfStreamChange = unchecked((int)0xC00D6D61);
-    private const int MfNotAccepting = unchecked((int)0xC00D6D70);
+    private const int MfNotAccepting = unchecked((int)0xC00D36B5);
     private readonly Queue<EncodedAccessUnit> _ready = new();
     private readonly Queue<bool> _pendingKey = new();
     private readonly StreamRateGuard _rate = new();
@@ -837,8 +837,8 @@ public sealed class MediaFoundationH264Encoder : IPanelEncoder
     {
         error = null;
         var data = CopySample(taken);
-        var pended = _pendingKey.Count > 0 && _pendingKey.Dequeue();
-        var keyframe = pended || IsKeyframe(data);
+        if (_pendingKey.Count > 0) _pendingKey.Dequeue();
+        var keyframe = IsKeyframe(data);
         _ready.Enqueue(new EncodedAccessUnit(data, keyframe));
         if (_noOutputReported) StreamLog.Note("encoder output resumed after " + _inputsSinceOutput + " inputs");
         _noOutputReported = false;
