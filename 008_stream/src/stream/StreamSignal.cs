@@ -34,7 +34,7 @@ public static class StreamSignal
     {
       using var document = JsonDocument.Parse(line);
       var root = document.RootElement;
-      if (!root.TryGetProperty("t", out var hw) || hw.ValueKind != JsonValueKind.String)
+      if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("t", out var hw) || hw.ValueKind != JsonValueKind.String)
       {
         error = "Signaling needs a string field t.";
         return false;
