@@ -555,7 +555,17 @@ public static class DataWizardWindow
             Children = { disclaimer, stepper, useSubStepper, scopeBox, heading, info, body, msg, foot } };
         dlg.Content = outer;
 
-        await dlg.ShowDialog(owner!);
+        if (owner != null)
+        {
+            await dlg.ShowDialog(owner);
+        }
+        else
+        {
+            var closed = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            dlg.Closed += (_, _) => closed.TrySetResult(true);
+            dlg.Show();
+            await closed.Task;
+        }
         return result;
     }
 
