@@ -123,4 +123,17 @@ public class RuntimeRuleTests
         Assert.False(PropertyUndoStack.Applies("Instrument", true, true, propFieldHasPendingEdit: true));
         Assert.False(PropertyUndoStack.Applies("Panels", false, false, false));
     }
+
+    [Fact]
+    public void AnEndlessLoopInsideAScriptsOwnCoroutineIsStopped()
+    {
+        var run = Task.Run(() =>
+        {
+            using var script = new InstrumentStudio.Core.Scripting.Script { InstructionLimitPerCall = 1_000_000 };
+            Assert.ThrowsAny<InstrumentStudio.Core.Scripting.ScriptRuntimeException>(() =>
+                script.DoString("local co = coroutine.create(function() while true do end end)\ncoroutine.resume(co)\nwhile true do end"));
+        });
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the runaway coroutine was never stopped");
+        run.GetAwaiter().GetResult();
+    }
 }

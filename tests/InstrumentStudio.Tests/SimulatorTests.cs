@@ -125,6 +125,10 @@ public class SimulatorTests
     }
 
     [Fact]
+    public void ACalculatorStringKeepsTheSignOfANegativeNumber()
+        => Assert.Equal(-2.0, Rpn.Eval("3 -5 +", new SimBus()));
+
+    [Fact]
     public void WhileOverriddenTheSimulatorNoLongerMovesTheValue()
     {
         var bus = new SimBus();
@@ -215,6 +219,7 @@ public class AircraftPanelTests
         var on = Panel(temp, "On", null, new PanelMatch { Sim = "xpl" });
 
         Assert.Null(PanelSuggest.Pick(Skyhawk, [off]));
+        Assert.Equal(on.Item1, PanelSuggest.Pick(Skyhawk, [off, on])!.Path);
         Assert.Null(PanelSuggest.Pick(Skyhawk, [on], currentPath: on.Item1));
         Assert.Null(PanelSuggest.Pick(Skyhawk, [on], current: on.Item2));
         Assert.Equal(PanelAutoMode.Suggest, PanelSuggest.Pick(Skyhawk, [on])!.Mode);

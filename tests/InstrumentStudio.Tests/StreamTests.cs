@@ -1,5 +1,7 @@
 using System.Net.Sockets;
+using InstrumentStudio.Core;
 using InstrumentStudio.Core.Panel;
+using InstrumentStudio.Core.PanelStream;
 using Veltevik.Stream;
 
 namespace InstrumentStudio.Tests;
@@ -49,5 +51,25 @@ public class StreamTests
         Assert.Contains("could not create a peer connection", refused.Message);
         Assert.True(stopped);
         Assert.Equal(0, WebRtcPeer.OpenCount);
+    }
+
+    [Fact]
+    public void AFrameScaledForA1080DecoderFitsIt()
+    {
+        var fit = StreamFrame.Of(2048, 1536, "max-fps", 1920, 1080);
+        Assert.Equal((1440, 1072), (fit.Width, fit.Height));
+    }
+
+    [Fact]
+    public void AClickOnALetterboxedStreamLandsWhereThePilotSawIt()
+    {
+        var doc = new PanelDocument();
+        doc.Display.Width = 200; doc.Display.Height = 200;
+        using var panel = new OffscreenPanel(doc, new SimBus(), 400, 200);
+        var log = new List<string>();
+        panel.TouchLog = log.Add;
+        panel.TickOnce();
+        panel.PostCommand(new StreamCommand { Kind = "pointer", X = 150, Y = 50, Down = true });
+        Assert.Contains("x=50 y=50", log.Single());
     }
 }
