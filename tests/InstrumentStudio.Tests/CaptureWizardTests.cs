@@ -11,7 +11,7 @@ using SimulationPanel.Desktop.Views;
 
 namespace InstrumentStudio.Tests;
 
-/// <summary>Job 29: screen captures of pop-out windows. This machine has no window capture, so the wizard
+/// <summary>Screen captures of pop-out windows. This machine has no window capture, so the wizard
 /// opens from the Captures pane, says so, and adds nothing.</summary>
 [Collection("process-wide")]
 public class CaptureWizardTests

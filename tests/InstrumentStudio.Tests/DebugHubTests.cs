@@ -18,7 +18,7 @@ public class DebugHubTests
         }
     }
 
-    // Job 20: VS Code's adapter connects, sets a breakpoint, and the instrument's Lua stops there.
+    // VS Code's adapter connects, sets a breakpoint, and the instrument's Lua stops there.
     [Fact]
     public async Task TheDebuggerStopsAtABreakpointAnswersEvalAndContinues()
     {

@@ -75,7 +75,7 @@ public class DesktopStartTests
         finally { VeltevikSettings.FileOverride = null; }
     }
 
-    // Job 59: Settings > Folders... moves the folder card into its own window, filled in, and back on close.
+    // Settings > Folders... moves the folder card into its own window, filled in, and back on close.
     [AvaloniaFact]
     public void Settings_folders_opens_the_folder_card_in_its_window_and_takes_it_back()
     {

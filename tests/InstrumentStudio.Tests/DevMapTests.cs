@@ -7,7 +7,7 @@ public class DevMapTests
 {
     const double Aspect = 800.0 / 420.0;   // the map raster MainViewModel passes
 
-    // Job 32: the dev map places the aircraft where the map is clicked, pans, zooms about the cursor
+    // The dev map places the aircraft where the map is clicked, pans, zooms about the cursor
     // without moving the point under it, and picks the sectional chart covering a position.
     [Fact]
     public void TheDevMapPlacesPansAndZoomsAboutTheCursorAndPicksTheChart()

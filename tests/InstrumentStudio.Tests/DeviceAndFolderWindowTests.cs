@@ -93,7 +93,7 @@ public class DeviceAndFolderWindowTests
         Assert.True(Pump(() => Live.Hardware.UsbControllerPorts().ContainsKey(bench.Port)), "the board was not taken back");
     }
 
-    // Job 48: Add controller on the Wiring tab offers the board's port; Flash without esptool says
+    // Add controller on the Wiring tab offers the board's port; Flash without esptool says
     // why and adds nothing; Save device without flashing records the controller.
     [AvaloniaFact]
     public void AddControllerRefusesToFlashWithoutEsptoolAndSavesTheControllerWithoutFlashing()
@@ -141,7 +141,7 @@ public class DeviceAndFolderWindowTests
         Assert.DoesNotContain("Done in", log.Text);
     }
 
-    // Job 54: a tablet's pairing asks for a panel in the choice window; the panel picked there is
+    // A tablet's pairing asks for a panel in the choice window; the panel picked there is
     // the answer the pairing gets, and Cancel answers none.
     [AvaloniaFact]
     public void ThePanelChosenForATabletIsTheAnswerAndCancelIsNone()

@@ -71,7 +71,7 @@ public class HardwareTabTests
         }
     }
 
-    // Job 45: the tab lists the script's hw_* functions; a controller pin chosen for one is saved
+    // The tab lists the script's hw_* functions; a controller pin chosen for one is saved
     // under the instrument's UUID, and Save wiring asks for a controller name before sending.
     [AvaloniaFact]
     public void WiringAFunctionToAControllerPinIsSavedForTheInstrument()
@@ -103,7 +103,7 @@ public class HardwareTabTests
         Assert.EndsWith("Sent 1 pin lines to ESP32:\nDIAL 4 5", s.Find<TextBox>("HwLog").Text);
     }
 
-    // Job 46: a new controller profile takes the pins wired to it and File > Save As keeps it
+    // A new controller profile takes the pins wired to it and File > Save As keeps it
     // with its firmware lines; a saved profile holding a pin the firmware cannot take is refused.
     [AvaloniaFact]
     public void AControllerProfileKeepsThePinLinesWiredToIt()
@@ -125,7 +125,7 @@ public class HardwareTabTests
         Assert.EndsWith("BTN 4", s.Find<TextBox>("HwLog").Text);
     }
 
-    // Job 51: the window builds the pin lines a controller takes, and a double tap removes one.
+    // The window builds the pin lines a controller takes, and a double tap removes one.
     [AvaloniaFact]
     public void TheHardwareWindowBuildsButtonSwitchAndEncoderLines()
     {

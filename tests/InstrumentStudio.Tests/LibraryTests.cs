@@ -15,7 +15,7 @@ public class LibraryTests
 
     static List<string> Names(IEnumerable<CatalogItem> items) => items.Select(i => i.Name).ToList();
 
-    // Job 8: the list MainWindow.FillLibrary shows, through the filter the picker fills in.
+    // The list MainWindow.FillLibrary shows, through the filter the picker fills in.
     [Fact]
     public void LibraryFiltersByNameAuthorPriceAndSourceAndTucksAwaySupersededRows()
     {
@@ -45,7 +45,7 @@ public class LibraryTests
         finally { VeltevikSettings.FileOverride = null; }
     }
 
-    // Job 8, the item menu's "Hide from the list": the row leaves, the file stays, and it comes back.
+    // The item menu's "Hide from the list": the row leaves, the file stays, and it comes back.
     [Fact]
     public void HidingARowKeepsItOutOfTheListUntilShownAgain()
     {
@@ -72,7 +72,7 @@ public class LibraryTests
         finally { VeltevikSettings.FileOverride = null; }
     }
 
-    // Job 8: the Instrument tab's list and the Panels tab's list each call ThumbRenderer.Attach when their scan ends.
+    // The Instrument tab's list and the Panels tab's list each call ThumbRenderer.Attach when their scan ends.
     [Fact]
     public void BothLibraryListsGetTheRenderedThumbnailOfAPackageWithoutAPicture()
     {
@@ -93,7 +93,7 @@ public class LibraryTests
         finally { LocalCache.RootOverride = null; }
     }
 
-    // Job 9: New instrument as MainWindow.OnNewInstrument makes it; its own logic runs cleanly.
+    // New instrument as MainWindow.OnNewInstrument makes it; its own logic runs cleanly.
     [Fact]
     public void NewInstrumentFromTheTemplateLoadsAndRunsWithItsOwnResources()
     {
@@ -121,7 +121,7 @@ public class LibraryTests
         Assert.Equal((16, 8192), (tiny.PrefWidth, tiny.PrefHeight));
     }
 
-    // Job 9 without a saving tier: the new instrument is a draft until "Save to library".
+    // Without a saving tier: the new instrument is a draft until "Save to library".
     [Fact]
     public void ADraftKeepsItsUuidWhenSavedToTheLibraryAndLeavesTheScratchFolder()
     {
@@ -183,7 +183,7 @@ public class LibraryTests
     static string Info(string uuid, string type) =>
         $"<instrument><uuid>{uuid}</uuid><type>{type}</type><version>2</version></instrument>";
 
-    // Job 10: opening a .siff from elsewhere places it in the install folder, then it opens and runs.
+    // Opening a .siff from elsewhere places it in the install folder, then it opens and runs.
     [Fact]
     public void OpeningAPackedInstrumentPlacesItInTheLibraryAndOpensItsNestedRoot()
     {
@@ -233,7 +233,7 @@ public class LibraryTests
         Assert.Throws<FileNotFoundException>(() => PackageLoader.Open(Path.Combine(temp.Path, "notes.txt")));
     }
 
-    // Job 13: Save As copies the loaded folder to a new folder with a new uuid; the source stays.
+    // Save As copies the loaded folder to a new folder with a new uuid; the source stays.
     [Fact]
     public void SaveAsMakesADistinctCopyWithANewUuidAndLeavesTheSourceAlone()
     {
@@ -272,7 +272,7 @@ public class LibraryTests
         Assert.Equal(NewId, PackageLoader.ReadInfo(copy).Uuid);
     }
 
-    // Job 15: unpack a packed instrument into the library as MainWindow's Unpack does.
+    // Unpack a packed instrument into the library as MainWindow's Unpack does.
     [Fact]
     public void UnpackInstallsThePackageRootAndKeepBothStampsANewUuid()
     {
@@ -315,7 +315,7 @@ public class LibraryTests
         Assert.Empty(Directory.GetFileSystemEntries(library));
     }
 
-    // Job 59: the first-run screen's choice becomes the library's install folder and is shown once.
+    // The first-run screen's choice becomes the library's install folder and is shown once.
     [Fact]
     public void FirstRunRecordsTheChosenFolderInTheSharedLibraryAndIsNotShownAgain()
     {

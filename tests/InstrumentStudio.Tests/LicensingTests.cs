@@ -84,7 +84,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
 
     static bool Empty(string folder) => !Directory.Exists(folder) || !Directory.EnumerateFileSystemEntries(folder).Any();
 
-    // Job 2: --activate. The store stand-in answers unpaid; nothing lands in the licences folder.
+    // --activate. The store stand-in answers unpaid; nothing lands in the licences folder.
     [Fact]
     public async Task ActivateIsRefusedByTheStoreAndSavesNothing()
     {
@@ -105,7 +105,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.True(Empty(licences));
     }
 
-    // Job 43: activate a sealed pack with an order code; the licence server refuses, the pack stays shut.
+    // Activate a sealed pack with an order code; the licence server refuses, the pack stays shut.
     [Fact]
     public async Task AnOrderCodeTheServerRefusesLeavesThePackLocked()
     {
@@ -121,7 +121,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.True(Empty(licences));
         Assert.Throws<InvalidDataException>(() => SealedOpen.Decrypt(sisx, null, Machine, storeFolder: licences));
     }
-    // Job 43: a forged, unsigned or other computer's .sislic is refused and not kept.
+    // A forged, unsigned or other computer's .sislic is refused and not kept.
     [Fact]
     public void AForgedUnsignedOrForeignLicenceFileIsRefused()
     {
@@ -152,7 +152,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.True(Empty(store));
     }
 
-    // Job 44: the weekly purchase check against the licence server, which does not know the purchase.
+    // The weekly purchase check against the licence server, which does not know the purchase.
     [Fact]
     public async Task TheWeeklyCheckKeepsALicenceTheStoreDoesNotKnowAndWaitsAWeek()
     {
@@ -177,7 +177,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.StartsWith("Couldn't reach the store; still on this computer (last successful check", LicenseCheck.StatusLine(entry));
     }
 
-    // Job 44: removing a pack from this computer: the local licence goes only once the store frees the seat.
+    // Removing a pack from this computer: the local licence goes only once the store frees the seat.
     [Fact]
     public async Task RemovingAPackTheStoreWillNotFreeKeepsItsLicence()
     {
@@ -194,7 +194,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.True(File.Exists(licence));
     }
 
-    // Job 44: Demo Flight: a sealed pack nobody bought runs its demo on a panel for 15 minutes, then stops.
+    // Demo Flight: a sealed pack nobody bought runs its demo on a panel for 15 minutes, then stops.
     [Fact]
     public void DemoFlightOfAnUnboughtPackEndsAfterFifteenMinutes()
     {
@@ -230,7 +230,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         }
     }
 
-    // Job 42: Studio tier sign-in against the store stand-in: refused, nothing kept, the tier stays Basic.
+    // Studio tier sign-in against the store stand-in: refused, nothing kept, the tier stays Basic.
     [Fact]
     public async Task StudioSignInIsRefusedAndTheTierStaysBasic()
     {
@@ -253,7 +253,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.False(StudioLicense.CanSaveInstrument(tier));
     }
 
-    // Job 42: a tier the store kept for another computer is Basic here, and the status check forgets it
+    // A tier the store kept for another computer is Basic here, and the status check forgets it
     // when the store says it is not active.
     [Fact]
     public async Task ATierKeptForAnotherComputerIsBasicHereAndForgottenWhenTheStoreDoesNotConfirmIt()
@@ -268,7 +268,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.Null(StudioLicense.Load(temp.Path));
     }
 
-    // Job 19: the instrument's data check against the store stand-in: nothing published, nothing installed.
+    // The instrument's data check against the store stand-in: nothing published, nothing installed.
     [Fact]
     public async Task TheDataCheckFindsNothingToGetAndInstallsNothing()
     {
@@ -319,7 +319,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Assert.False(DataWizard.DownloadUnlocked(temp.Path));
     }
 
-    // Job 38: a computer on the LAN without a subscription shares nothing; the asking computer keeps nothing.
+    // A computer on the LAN without a subscription shares nothing; the asking computer keeps nothing.
     [Fact]
     public async Task AComputerWithoutASubscriptionSharesNothingOnTheLan()
     {
@@ -353,7 +353,7 @@ public class LicensingTests : IClassFixture<StoreStandIn>
         Pending = new PendingPublish(Path.Combine(temp.Path, "pending-publish.json")),
         PacksFolder = Path.Combine(temp.Path, "packs"),
     };
-    // Job 40: a publisher file the trust root did not sign, an output inside the instrument, and a
+    // A publisher file the trust root did not sign, an output inside the instrument, and a
     // pack of another publisher are refused.
     [Fact]
     public void PublishingRefusesAForgedPublisherFileAndBadPlaces()

@@ -84,7 +84,7 @@ public class MoreWindowJobTests
 
     static Button ButtonOf(Window w, string text) => w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
 
-    // Job 9 (and 10/13's menu): on the Instrument tab the File menu carries New/Open/Save As; New on the
+    // On the Instrument tab the File menu carries New/Open/Save As; New on the
     // Basic tier makes a temporary draft through the New instrument window and opens it.
     [AvaloniaFact]
     public void File_New_on_the_Instrument_tab_creates_and_opens_a_draft_instrument()
@@ -105,7 +105,7 @@ public class MoreWindowJobTests
         Assert.Empty(Directory.EnumerateFileSystemEntries(s.Instruments));   // a draft, not saved into the library
     }
 
-    // Job 26: packages dropped on the Panels tab's instrument list are copied into the install folder,
+    // Packages dropped on the Panels tab's instrument list are copied into the install folder,
     // a name already there gets a numbered copy, and a file that is not a package is left out.
     [AvaloniaFact]
     public void Packages_dropped_on_the_instrument_list_are_installed_into_the_library()
@@ -131,7 +131,7 @@ public class MoreWindowJobTests
         s.Until(() => list.ItemCount == 2);
     }
 
-    // Job 15: Unpack to Instruments folder on a packed instrument of the library: its own uuid is no clash,
+    // Unpack to Instruments folder on a packed instrument of the library: its own uuid is no clash,
     // so it unpacks beside the package under the same name and uuid.
     [AvaloniaFact]
     public void A_packed_instrument_unpacks_into_the_library_without_a_clash_with_itself()
@@ -157,7 +157,7 @@ public class MoreWindowJobTests
         Directory.Delete(dest, true);
     }
 
-    // Job 28: Panel > Auto-launch... adds the aircraft loaded in the X-Plane stand-in as a rule, saves the
+    // Panel > Auto-launch... adds the aircraft loaded in the X-Plane stand-in as a rule, saves the
     // panel with it and lists it for the --tray helper; a later panel sees the suggestion bar when that
     // aircraft loads.
     [AvaloniaFact]
@@ -204,7 +204,7 @@ public class MoreWindowJobTests
         }
     }
 
-    // Job 49: Hardware > Bluetooth... opens on a machine without a BLE host, says so and offers no scan.
+    // Hardware > Bluetooth... opens on a machine without a BLE host, says so and offers no scan.
     [AvaloniaFact]
     public void Bluetooth_window_says_bluetooth_is_not_available_here()
     {

@@ -13,7 +13,7 @@ public class PanelTests
         Instruments = [new PanelInstrument { PackagePath = "/lib/asi", X = 10, Y = 20, Width = 300, Properties = { ["units"] = "kt" } }],
     };
 
-    // Job 21: New, Save, Open, then Save As to another file (PanelsView.SaveAsync).
+    // New, Save, Open, then Save As to another file (PanelsView.SaveAsync).
     [Fact]
     public void APanelSavesOpensAndSavesAsACopyWithItsOwnIdentity()
     {
@@ -51,7 +51,7 @@ public class PanelTests
         Assert.False(PanelDocumentIO.IsPanelFile(temp.Write("six.json", """{"name":"x","instruments":[]}""")));
     }
 
-    // Job 25: the panel library lists the panels folder and filters by text, sim and aircraft.
+    // The panel library lists the panels folder and filters by text, sim and aircraft.
     [Fact]
     public void PanelLibraryListsReadablePanelsAndFiltersBySimAndAircraft()
     {
@@ -72,7 +72,7 @@ public class PanelTests
         Assert.Equal(["X-Plane · */Cessna 172*/*.acf (Cessna 172)"], entries[0].UsedOn);
     }
 
-    // Job 25, "find panels on this computer", then import one into the panels folder.
+    // "Find panels on this computer", then import one into the panels folder.
     [Fact]
     public void FindingPanelsSkipsInstrumentAndHiddenFoldersAndImportKeepsBothNames()
     {
@@ -122,7 +122,7 @@ public class PanelTests
             """{"format":"veltevik-panel/1","uuid":"bbbbbbbb-0000-4000-8000-000000000002","version":1,"name":"Six","instruments":[{"packagePath":"samples/instruments/asi"}]}""");
     }
 
-    // Job 59: first run installs the shipped samples into the user's folders.
+    // First run installs the shipped samples into the user's folders.
     [Fact]
     public void SamplesInstallIntoTheUsersFoldersWithPanelsPointingAtTheInstalledInstruments()
     {
@@ -144,7 +144,7 @@ public class PanelTests
         Assert.Equal(2, again.Unchanged.Count);
     }
 
-    // Job 59, "Samples differ": an edited copy is never overwritten without a backup and a choice.
+    // "Samples differ": an edited copy is never overwritten without a backup and a choice.
     [Fact]
     public void ANewerShippedSampleOverAnEditedCopyIsAConflictAndReplaceBacksUpFirst()
     {

@@ -90,7 +90,7 @@ public class PanelsViewTests
     }
 
 
-    // Job 22: an instrument dragged in lands centred on the drop, is selected, moves with the
+    // An instrument dragged in lands centred on the drop, is selected, moves with the
     // mouse (snapping to the panel edge), and undo/redo put it back and forth.
     [AvaloniaFact]
     public void An_instrument_dropped_on_the_canvas_moves_with_the_mouse_and_undo_puts_it_back()
@@ -148,7 +148,7 @@ public class PanelsViewTests
         Assert.Equal(1, list.ItemCount);
     }
 
-    // Job 23: the selected instrument's own properties, its exact size (the aspect link keeps its
+    // The selected instrument's own properties, its exact size (the aspect link keeps its
     // shape) and its NICE choice are written to this copy on the panel.
     [AvaloniaFact]
     public void The_selected_instruments_properties_size_and_nice_choice_are_kept_on_the_panel()
@@ -174,7 +174,7 @@ public class PanelsViewTests
         Assert.False(s.Only.NiceKnob);
     }
 
-    // Job 24: launch opens the panel in its own window on the chosen display, on top as set;
+    // Launch opens the panel in its own window on the chosen display, on top as set;
     // the same button then closes it.
     [AvaloniaFact]
     public void Launch_opens_the_panel_on_its_display_and_the_button_then_closes_it()
@@ -306,7 +306,7 @@ public class PanelsViewTests
         }
     }
 
-    // Job 27: File > Create desktop shortcut saves the panel under its name, then writes a
+    // File > Create desktop shortcut saves the panel under its name, then writes a
     // Linux .desktop entry that runs it without the designer.
     [AvaloniaFact]
     public void A_desktop_shortcut_saves_the_panel_and_runs_it_with_run()

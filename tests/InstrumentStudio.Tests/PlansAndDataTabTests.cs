@@ -98,7 +98,7 @@ public class PlansAndDataTabTests : IClassFixture<StoreStandIn>
         Assert.Equal(["KSEA-KPDX.pln"], Directory.GetFiles(In("msfs")).Select(Path.GetFileName));
     }
 
-    // Job 37: the wizard from the Licenses menu asks the store for a sign-in code; the store stand-in answers
+    // The wizard from the Licenses menu asks the store for a sign-in code; the store stand-in answers
     // unpaid, the wizard says so and download stays locked.
     [AvaloniaFact]
     public void The_data_wizard_shows_the_stores_refusal_and_keeps_download_locked()
@@ -117,7 +117,7 @@ public class PlansAndDataTabTests : IClassFixture<StoreStandIn>
         Assert.False(DataWizard.DownloadUnlocked());
     }
 
-    // Job 44: "Check now" in the library menu's purchase window asks the licence server again even when the
+    // "Check now" in the library menu's purchase window asks the licence server again even when the
     // weekly check ran yesterday; the server does not know the purchase and the licence stays.
     [AvaloniaFact]
     public void Check_now_asks_the_store_again_and_keeps_a_purchase_it_does_not_know()

@@ -45,7 +45,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         }
     }
 
-    // Job 40: the Publish tab keeps Package & protect shut without Publisher; asking for Publisher
+    // The Publish tab keeps Package & protect shut without Publisher; asking for Publisher
     // goes to the store, which refuses, and the tab stays shut.
     [AvaloniaFact]
     public void ThePublishTabStaysShutWhenTheStoreRefusesPublisher() => WithMainWindow(window =>
@@ -69,7 +69,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         Assert.True(window.FindControl<Border>("PublisherInvite")!.IsVisible);
     });
 
-    // Job 42: Licenses > Studio tier: a sign-in code the store does not know activates nothing.
+    // Licenses > Studio tier: a sign-in code the store does not know activates nothing.
     [AvaloniaFact]
     public void TheStudioTierWindowShowsTheStoreRefusingACode() => WithMainWindow(window =>
     {
@@ -87,7 +87,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "This computer: Basic");
     });
 
-    // Job 43: activating a sealed pack with a code goes to the licence server at the configured store,
+    // Activating a sealed pack with a code goes to the licence server at the configured store,
     // which refuses; the window says so and stays open. A file that is not sealed cannot be activated.
     [AvaloniaFact]
     public void TheActivationCodeWindowShowsTheRefusalAndUnlocksNothing()
@@ -120,7 +120,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         finally { owner.Close(); Dispatcher.UIThread.RunJobs(); }
     }
 
-    // Job 40's first step: a publisher file the trust root did not sign is refused, and Next stays put.
+    // A publisher file the trust root did not sign is refused, and Next stays put.
     [AvaloniaFact]
     public void ThePublishWizardRefusesAForgedPublisherFile()
     {
@@ -153,7 +153,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         finally { window.Close(); Dispatcher.UIThread.RunJobs(); }
     }
 
-    // Job 41: Package & Protect Catalog finds the catalog's instruments, then will not go on to
+    // Package & Protect Catalog finds the catalog's instruments, then will not go on to
     // seal without a publisher file.
     [AvaloniaFact]
     public void TheCatalogWindowFindsInstrumentsAndStopsWithoutAPublisherFile()
@@ -181,7 +181,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         finally { window.Close(); Dispatcher.UIThread.RunJobs(); }
     }
 
-    // Job 53: the stream the program registers (DesktopTabletStream) starts on a loopback port with a
+    // The stream the program registers (DesktopTabletStream) starts on a loopback port with a
     // pair code, repoints a running stream instead of restarting it, and stops.
     [AvaloniaFact]
     public void TheDesktopStreamListensRepointsAndStops()
@@ -203,7 +203,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         Assert.Throws<SocketException>(() => new TcpClient().Connect("127.0.0.1", port));
     }
 
-    // Job 57: Tools > Simulator Plugins opens the plugins window with its rows.
+    // Tools > Simulator Plugins opens the plugins window with its rows.
     [AvaloniaFact]
     public void TheSimulatorPluginsWindowOpensFromTheToolsMenu() => WithMainWindow(window =>
     {
@@ -213,7 +213,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         Assert.Contains(plugins.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("MSFS 2024") == true);
     });
 
-    // Job 58: Tools > Simulator Computer (mended: nothing opened it): another computer needs an
+    // Tools > Simulator Computer (mended: nothing opened it): another computer needs an
     // address; a typed one is saved for the simulator link, and This computer clears it again.
     [AvaloniaFact]
     public void TheSimulatorComputerWindowSavesATypedComputer() => WithMainWindow(window =>

@@ -13,7 +13,7 @@ public class RuntimeRuleTests
         return host;
     }
 
-    // Job 11: a timer and a button press reach the script's callbacks; the release goes to the pressed button.
+    // A timer and a button press reach the script's callbacks; the release goes to the pressed button.
     [Fact]
     public void TimersAndButtonPressesReachTheScriptsCallbacks()
     {
@@ -65,7 +65,7 @@ public class RuntimeRuleTests
         Assert.Contains("logic.lua:2", LuaDebugHub.Describe(ex));
     }
 
-    // Job 12: edit a user property, reset to the declared defaults, undo and redo it,
+    // Edit a user property, reset to the declared defaults, undo and redo it,
     // the way MainViewModel.WriteUserProp / ResetPropsToDefaults / StepPropUndo drive them.
     [Fact]
     public void PropertyEditsResetToTheDeclaredDefaultsAndUndoRedoAsOneBatch()

@@ -25,7 +25,7 @@ public class SetupTests
         Assert.True(flow.TryNext(out var problem), problem);
     }
 
-    // Job 14: SetupUi.ShowWizard walks the published list; MainWindow writes the values to the folder.
+    // SetupUi.ShowWizard walks the published list; MainWindow writes the values to the folder.
     [Fact]
     public void SetupWalksSimulatorAircraftAndChoiceAndWritesTheReadyValuesBesideTheOthers()
     {
@@ -111,7 +111,7 @@ public class SetupTests
         Assert.Equal("source is \"tested\" or \"community\".", error);
     }
 
-    // Job 14, "share a setup" (SetupUi.ShowShare): the values at work go for review, nothing is written.
+    // "Share a setup" (SetupUi.ShowShare): the values at work go for review, nothing is written.
     [Fact]
     public void SharingASetupNeedsRealValuesAndSendsThemWithTheTypedAircraft()
     {

@@ -68,7 +68,7 @@ public class StartModeTests
         Assert.Equal(["", "f"], run.Rest);
     }
 
-    // Job 6: a second `--datarefs <folder>` launch hands its command to the running Studio, which opens
+    // A second `--datarefs <folder>` launch hands its command to the running Studio, which opens
     // the instrument on the Instrument tab with its DataRefs window.
     [AvaloniaFact]
     public void A_second_launch_hands_its_instrument_to_the_running_studio()
@@ -103,7 +103,7 @@ public class StartModeTests
         }
     }
 
-    // Job 7: `--run <set.sisset>` runs each panel of the set in its own window, no designer;
+    // `--run <set.sisset>` runs each panel of the set in its own window, no designer;
     // a run with nothing to open ends the process with 1.
     [AvaloniaFact]
     public void Run_opens_each_panel_of_a_set_and_a_run_of_nothing_exits_with_one()
@@ -171,7 +171,7 @@ public class StartModeTests
         finally { PanelShell.OpenDesigner = designer; Clean(); }
     }
 
-    // Job 56: start auto-launch with the system writes the `--tray` autostart entry and removes it
+    // Start auto-launch with the system writes the `--tray` autostart entry and removes it
     // (and a legacy-named one) when turned off; the Studio's start check then starts the helper.
     [Fact]
     public void Start_with_the_system_writes_the_tray_autostart_and_the_start_check_launches_it()
@@ -211,7 +211,7 @@ public class StartModeTests
         }
     }
 
-    // Job 56: the Studio's tray keeps the process while the designer or a panel is open, hides and
+    // The Studio's tray keeps the process while the designer or a panel is open, hides and
     // shows the running panels together, and ends the process once nothing is open.
     [AvaloniaFact]
     public void App_tray_keeps_the_process_until_the_last_window_closes()

@@ -20,7 +20,7 @@ public class TabletConnectTests
     static PanelDocument PanelsViewDocument(MainWindow window) => ((SimulationPanel.Desktop.ViewModels.PanelViewModel)typeof(SimulationPanel.Desktop.Views.PanelsView)
         .GetField("_vm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window.Panels)!).Document;
 
-    // Job 52: Connect Device from the Panels tab; a typed address is asked directly on the viewer
+    // Connect Device from the Panels tab; a typed address is asked directly on the viewer
     // port, and the viewer that answers is listed by its name to pick; the picked row stays marked,
     // and Connect makes it the panel's tablet with the picture size chosen. Back leaves Next to go on.
     [AvaloniaFact]

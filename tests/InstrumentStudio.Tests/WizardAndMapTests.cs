@@ -6,7 +6,7 @@ namespace InstrumentStudio.Tests;
 
 public class WizardAndMapTests
 {
-    // Job 17: the MSFS variables window lists input events and L: variables (SimVariablePicker.Live
+    // The MSFS variables window lists input events and L: variables (SimVariablePicker.Live
     // builds from the sim's names), filters by every typed word, and Inc/Dec use the _INC/_DEC partner.
     [Fact]
     public void MsfsVariablesAreListedFilteredAndSteppedThroughTheirPartners()
@@ -25,7 +25,7 @@ public class WizardAndMapTests
         Assert.Null(MsfsInputEvents.StepTarget(null, 1));
     }
 
-    // Job 30: a controller added twice keeps one tray entry (PanelsView), a fixed encoder gets its setup
+    // A controller added twice keeps one tray entry (PanelsView), a fixed encoder gets its setup
     // lines and learns its pins (DeviceConfigWindow), and the router only obeys its own controller.
     [Fact]
     public void AFixedEncoderIsSetUpLearnedAndRoutedOnlyFromItsOwnController()
@@ -53,7 +53,7 @@ public class WizardAndMapTests
         Assert.Empty(router.Input("ARDUINO_UNO_A", "ENC 2 1"));
     }
 
-    // Job 48: the add-controller wizard picks a board from the catalog and flashes it with this avrdude
+    // The add-controller wizard picks a board from the catalog and flashes it with this avrdude
     // command line (WriteHexAsync joins AvrdudeArgs with Quote); shipped firmware is found per channel.
     [Fact]
     public void TheWizardBuildsTheAvrdudeCommandForEachBoardAndFindsShippedFirmware()

@@ -4,7 +4,7 @@ namespace InstrumentStudio.Core.Sealing;
 
 /// <summary>
 /// Whether a protected package (.sisx) is open on this computer, and what
-/// its listing should say (issue #243, 0.94.0).
+/// its listing should say.
 ///
 /// A .sisx is usable only with a .sislic, and the catalog used to hang a
 /// padlock and a "Purchase needed" tooltip on every sealed package — so a

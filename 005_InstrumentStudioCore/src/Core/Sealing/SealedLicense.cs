@@ -8,7 +8,7 @@ using Org.BouncyCastle.Crypto.Signers;
 namespace InstrumentStudio.Core.Sealing;
 
 /// <summary>
-/// A .sislic: an Ed25519-signed file (issue #243, 0.94.0) that unseals
+/// A .sislic: an Ed25519-signed file that unseals
 /// one package slot on the seats it lists.
 ///
 /// The signed record states who bought what. Each seat's copy of the slot
@@ -38,7 +38,7 @@ public static class SealedLicense
 
     public static string LicensesFolder => Path.Combine(DataRoot, "licenses");
 
-    /// <summary>Per-user app data root (issue #93, D5).</summary>
+    /// <summary>Per-user app data root.</summary>
     public static string DataRoot => DataRootFor(CurrentPlatform(),
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

@@ -5,7 +5,7 @@ namespace InstrumentStudio.Core.Panel;
 /// <summary>
 /// How the tray traces each turn of its own work. The tray is where every
 /// stream stalled, so a delay there has to be *named* in the record rather
-/// than guessed at (#453). Nothing here records until the host installs it.
+/// than guessed at. Nothing here records until the host installs it.
 /// </summary>
 public static class PeriodicTrace
 {

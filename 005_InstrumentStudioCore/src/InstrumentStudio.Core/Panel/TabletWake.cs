@@ -9,7 +9,7 @@ using System.Threading;
 namespace InstrumentStudio.Core.Panel;
 
 /// <summary>
-/// Nudge a tablet toward pairing the moment the tray knows its address (#261).
+/// Nudge a tablet toward pairing the moment the tray knows its address.
 ///
 /// This is a beat on 9743 toward a tablet that has answered a query on 9741.
 /// The datagram carries only the computer's name and stream port; a stranger
@@ -58,8 +58,8 @@ public static class TabletWake
     public static string Answer() => Protocol + " OK";
 
     /// <summary>
-    /// A wake is a request, so a stranger firing datagrams must not be one
-    /// (#451). This is the membership test against the host's trusted names.
+    /// A wake is a request, so a stranger firing datagrams must not be one.
+    /// This is the membership test against the host's trusted names.
     /// </summary>
     public static bool IsTrusted(string name, IEnumerable<string> trusted)
         => !string.IsNullOrWhiteSpace(name)
@@ -67,7 +67,7 @@ public static class TabletWake
            && trusted.Any(t => string.Equals(t, name, StringComparison.Ordinal));
 
     /// <summary>
-    /// What the tray shows while it waits for the tablet to open its panel (#456).
+    /// What the tray shows while it waits for the tablet to open its panel.
     /// </summary>
     public static string OpenPanel(string? tabletName)
     {

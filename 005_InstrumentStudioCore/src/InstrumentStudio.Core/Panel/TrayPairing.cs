@@ -7,7 +7,7 @@ using InstrumentStudio.Core.PanelStream;
 namespace InstrumentStudio.Core.Panel;
 
 /// <summary>
-/// The pairing offer from the end that holds the panel (#358): a tablet asks
+/// The pairing offer from the end that holds the panel: a tablet asks
 /// the computer to open a panel on it, over the same streams (VELTEVIK-STREAM/1).
 /// </summary>
 public static class TrayPairing
@@ -57,7 +57,7 @@ public static class TrayPairing
     /// <summary>
     /// The offer a tablet sends:
     /// <c>VELTEVIK-STREAM/1 PAIR &lt;viewer-id&gt; &lt;name&gt; [k=v …]</c>, with the
-    /// viewer's screen aperture riding along as key=value fields (#537).
+    /// viewer's screen aperture riding along as key=value fields.
     /// </summary>
     public static string RequestLine(string viewerId, string name, bool resume = false,
         TabletScreenReport? screen = null)
@@ -121,7 +121,7 @@ public static class TrayPairing
         return true;
     }
 
-    /// <summary>What the tablet is told when the host says no (#218).</summary>
+    /// <summary>What the tablet is told when the host says no.</summary>
     public static string ReplyLine(string word) => Protocol + " DENY " + word;
 
     /// <summary>
@@ -144,7 +144,7 @@ public static class TrayPairing
     }
 
     /// <summary>
-    /// How long the host waits on a code nobody answers (#222).
+    /// How long the host waits on a code nobody answers.
     /// </summary>
     public static readonly TimeSpan AskFor = TimeSpan.FromMinutes(2);
 }

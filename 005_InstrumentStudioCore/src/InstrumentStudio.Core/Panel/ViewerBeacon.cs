@@ -23,7 +23,7 @@ public static class ViewerBeacon
             + " rot=" + sight.Rotation
             + " density=" + sight.Density.ToString(System.Globalization.CultureInfo.InvariantCulture)
             + " insets=" + sight.InsetLeft + "," + sight.InsetTop + "," + sight.InsetRight + "," + sight.InsetBottom;
-        // The decoder ceiling rides along only once the viewer knows it (#542).
+        // The decoder ceiling rides along only once the viewer knows it.
         if (sight.DecoderLong > 0 && sight.DecoderShort > 0)
             text += " dec=" + sight.DecoderLong + "x" + sight.DecoderShort + " fps=" + sight.DecoderFps;
         return text;
