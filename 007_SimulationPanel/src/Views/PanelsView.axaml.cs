@@ -30,7 +30,7 @@ public partial class PanelsView : UserControl
     {
         internal void RefreshSizeChoice()
         {
-            ViewerSight sight = axy._chosenSight;
+            ViewerSight sight = view._chosenSight;
             if (sight == null)
             {
                 sizeFor = null;
@@ -41,14 +41,14 @@ public partial class PanelsView : UserControl
             int height = Math.Max(1, sight.UsableHeight);
             if (sizeFor == null || !SameTablet(sizeFor, sight))
             {
-                sizeMode = sizePicked.TryGetValue(sight.Id ?? "", out string picked) ? picked : TabletStreamSize.ForViewer(axy._vm.Document.Tablets, sight.Id);
+                sizeMode = sizePicked.TryGetValue(sight.Id ?? "", out string picked) ? picked : TabletStreamSize.ForViewer(view._vm.Document.Tablets, sight.Id);
             }
             sizeFor = sight;
             int decoderLong = sight.DecoderLong;
             int decoderShort = sight.DecoderShort;
             if (decoderLong < 1)
             {
-                List<TabletTarget> tablets = axy._vm.Document.Tablets;
+                List<TabletTarget> tablets = view._vm.Document.Tablets;
                 TabletTarget saved = tablets?.LastOrDefault(t => t.ViewerId == sight.Id);
                 if (saved != null && saved.DecoderLong > 0)
                 {
@@ -78,7 +78,7 @@ public partial class PanelsView : UserControl
             {
                 found[string.IsNullOrEmpty(seen.Id) ? ("ip:" + seen.Address) : seen.Id] = seen;
             }
-            foreach (ViewerSight seen in axy._finder?.Snapshot() ?? Array.Empty<ViewerSight>())
+            foreach (ViewerSight seen in view._finder?.Snapshot() ?? Array.Empty<ViewerSight>())
             {
                 found[string.IsNullOrEmpty(seen.Id) ? ("ip:" + seen.Address) : seen.Id] = seen;
             }
@@ -101,34 +101,34 @@ public partial class PanelsView : UserControl
                 }
                 else
                 {
-                    button = (Button)axy.SightRow(sight, RefreshSizeChoice);
+                    button = (Button)view.SightRow(sight, RefreshSizeChoice);
                 }
                 kept.Add(new ValueTuple<ViewerSight, Button>(sight, button));
-                ViewerSight chosen = axy._chosenSight;
+                ViewerSight chosen = view._chosenSight;
                 if (chosen != null && SameTablet(chosen, sight))
                 {
-                    axy._chosenSight = sight;
+                    view._chosenSight = sight;
                 }
             }
             foreach (ValueTuple<ViewerSight, Button> stale in sightRows)
             {
-                if (stale.Item2 != axy._chosenRow)
+                if (stale.Item2 != view._chosenRow)
                 {
-                    ViewerSight chosen = axy._chosenSight;
+                    ViewerSight chosen = view._chosenSight;
                     if (chosen == null || !SameTablet(chosen, stale.Item1))
                     {
                         continue;
                     }
                 }
-                axy._chosenSight = null;
-                axy._chosenRow = null;
-                axy._chosenInk = null;
+                view._chosenSight = null;
+                view._chosenRow = null;
+                view._chosenInk = null;
             }
             sightRows.Clear();
             sightRows.AddRange(kept);
-            if (axy._tabletNext != null)
+            if (view._tabletNext != null)
             {
-                axy._tabletNext.IsEnabled = axy._chosenSight != null;
+                view._tabletNext.IsEnabled = view._chosenSight != null;
             }
             List<Control> shown = new List<Control>();
             if (sights.Count == 0)
@@ -149,7 +149,7 @@ public partial class PanelsView : UserControl
             }
             HashSet<string> currentIds = new HashSet<string>(kept.Select(r => r.Item1.Id ?? ""), StringComparer.Ordinal);
             HashSet<string> savedIds = new HashSet<string>(StringComparer.Ordinal);
-            foreach (TabletTarget tablet in axy._vm.Document.Tablets)
+            foreach (TabletTarget tablet in view._vm.Document.Tablets)
             {
                 string viewerId = tablet.ViewerId ?? "";
                 if (viewerId.Length > 0 && (currentIds.Contains(viewerId) || !savedIds.Add(viewerId)))
@@ -159,7 +159,7 @@ public partial class PanelsView : UserControl
                 string key = SavedKey(tablet);
                 if (!savedRows.TryGetValue(tablet, out var saved) || saved.Item1 != key)
                 {
-                    saved = new ValueTuple<string, Control>(key, axy.SavedRow(tablet, RefreshSizeChoice));
+                    saved = new ValueTuple<string, Control>(key, view.SavedRow(tablet, RefreshSizeChoice));
                     savedRows[tablet] = saved;
                 }
                 shown.Add(saved.Item2);
@@ -172,7 +172,7 @@ public partial class PanelsView : UserControl
         {
             using (AbovePanels.Hold())
             {
-                await dialog.ShowDialog(AbovePanels.OwnerFor(axy.HostWindow));
+                await dialog.ShowDialog(AbovePanels.OwnerFor(view.HostWindow));
             }
         }
 
@@ -183,11 +183,11 @@ public partial class PanelsView : UserControl
                 string address = (string.IsNullOrWhiteSpace(manual.Text) ? null : manual.Text.Trim());
                 if (address == null)
                 {
-                    axy._finder?.QueryInterfaces();
+                    view._finder?.QueryInterfaces();
                 }
                 else
                 {
-                    axy._finder?.Query(address, 9741);
+                    view._finder?.Query(address, 9741);
                 }
                 status.Text = PairingCopy.Asked(address);
             }
@@ -212,7 +212,7 @@ public partial class PanelsView : UserControl
 
         internal void OnUseDevice(object sender, RoutedEventArgs e)
         {
-            ViewerSight chosen = axy._chosenSight;
+            ViewerSight chosen = view._chosenSight;
             if (chosen == null)
             {
                 status.Text = "Choose a device.";
@@ -221,20 +221,20 @@ public partial class PanelsView : UserControl
             TabletTarget target = TabletLayout.FromSight(chosen);
             target.StreamSize = (StreamFrame.MaxFpsDiffers(target.Width, target.Height) ? sizeMode : "max-resolution");
             TabletStreamSizeMemory.Set(chosen.Id, target.StreamSize);
-            int index = axy._vm.Document.Tablets.FindIndex(t => !string.IsNullOrEmpty(t.ViewerId) && t.ViewerId == target.ViewerId);
+            int index = view._vm.Document.Tablets.FindIndex(t => !string.IsNullOrEmpty(t.ViewerId) && t.ViewerId == target.ViewerId);
             if (index >= 0)
             {
-                axy._vm.Document.Tablets[index] = target;
+                view._vm.Document.Tablets[index] = target;
             }
             else
             {
-                axy._vm.Document.Tablets.Add(target);
+                view._vm.Document.Tablets.Add(target);
             }
-            axy._vm.Document.ActiveTabletId = target.Id;
-            axy._vm.Document.Display.Placement = "tablet";
-            axy._vm.Document.Display.Width = target.Width;
-            axy._vm.Document.Display.Height = target.Height;
-            axy.RebuildCanvas();
+            view._vm.Document.ActiveTabletId = target.Id;
+            view._vm.Document.Display.Placement = "tablet";
+            view._vm.Document.Display.Width = target.Width;
+            view._vm.Document.Display.Height = target.Height;
+            view.RebuildCanvas();
             applied = true;
             connectAfter = true;
             dialog.Close();
@@ -242,11 +242,11 @@ public partial class PanelsView : UserControl
 
         internal void RestoreSnapshot()
         {
-            axy._vm.Document.Tablets = snapTablets;
-            axy._vm.Document.ActiveTabletId = snapId;
-            axy._vm.Document.Display.Placement = snapPlacement;
-            axy._vm.Document.Display.Width = snapW;
-            axy._vm.Document.Display.Height = snapH;
+            view._vm.Document.Tablets = snapTablets;
+            view._vm.Document.ActiveTabletId = snapId;
+            view._vm.Document.Display.Placement = snapPlacement;
+            view._vm.Document.Display.Width = snapW;
+            view._vm.Document.Display.Height = snapH;
         }
 
         internal void OnBack(object sender, RoutedEventArgs e)
@@ -280,7 +280,7 @@ public partial class PanelsView : UserControl
         {
             try
             {
-                axy._finder?.QueryInterfaces();
+                view._finder?.QueryInterfaces();
             }
             catch
             {
