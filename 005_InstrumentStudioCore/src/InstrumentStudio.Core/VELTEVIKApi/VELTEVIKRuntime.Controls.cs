@@ -1,7 +1,6 @@
 using InstrumentStudio.Core.Hardware;
 using InstrumentStudio.Core.Scripting;
 using SkiaSharp;
-using NicheLive = InstrumentStudio.Core.Live;
 
 namespace InstrumentStudio.Core.VELTEVIKApi;
 
@@ -389,7 +388,7 @@ public sealed partial class VELTEVIKRuntime
 
     private void ReleaseEvents()
     {
-        foreach (var cb in _eventSubs) NicheLive.Sim.Unhook(cb);
+        foreach (var cb in _eventSubs) Live.Sim.Unhook(cb);
         _eventSubs.Clear();
     }
 
@@ -416,12 +415,12 @@ public sealed partial class VELTEVIKRuntime
             if (!_disposed) _host.Bus.Write(key, v);
         };
         _localSubs.Add(event_cb);
-        NicheLive.Sim.WatchLocal(key, event_cb);
+        Live.Sim.WatchLocal(key, event_cb);
     }
 
     private void ReleaseOwnedLocals()
     {
-        foreach (var cb in _localSubs) NicheLive.Sim.UnwatchLocal(cb);
+        foreach (var cb in _localSubs) Live.Sim.UnwatchLocal(cb);
         _localSubs.Clear();
     }
 
