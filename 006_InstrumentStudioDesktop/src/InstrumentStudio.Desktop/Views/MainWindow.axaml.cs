@@ -482,7 +482,7 @@ public partial class MainWindow : Window
             : "Could not open the web browser. The store is at " + url;
     }
 
-    private void SetupT338()
+    private void SetupTabs()
     {
         BridgeAppLink.Content = FlightPlanBridgeLinks.LinkText;
         BridgeAppLink.IsVisible = FlightPlanBridgeLinks.HasLink;

@@ -434,7 +434,7 @@ public partial class MainWindow : Window
             }
         };
         SetupLibrary();
-        SetupT338();
+        SetupTabs();
         SetupUiRework();
         StatusText.Text = _vm.Status;
         RefreshSimLink();
