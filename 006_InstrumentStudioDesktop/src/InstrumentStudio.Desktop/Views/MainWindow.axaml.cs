@@ -1,593 +1,630 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
-using System.Diagnostics;
+using System.Net.Sockets;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
+using Avalonia.Styling;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using InstrumentStudio.Core;
 using InstrumentStudio.Core.App;
+using InstrumentStudio.Core.Aviation;
+using InstrumentStudio.Core.Hardware;
 using InstrumentStudio.Core.Library;
 using InstrumentStudio.Core.Panel;
-using InstrumentStudio.Core.FlightPlans;
-using InstrumentStudio.Core.Publishing;
-using InstrumentStudio.Core.Sealing;
-using InstrumentStudio.Core.Setup;
-using Veltevik.Stream;
+using InstrumentStudio.Desktop.ViewModels;
 using InstrumentStudio.Ui;
-using InstrumentStudio.BleHost;
+using SimulationPanel.Desktop;
+using SimulationPanel.Desktop.Views;
+using Veltevik.Stream;
 
 namespace InstrumentStudio.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    private void BuildRoutedMenus(MenuItem file, MenuItem edit)
+    private readonly Dictionary<AdvancedFeature, bool> _featureChecked = [];
+    private readonly Dictionary<AdvancedFeature, MenuItem> _featureItems = [];
+
+    // Advanced menu feature set: built once, menu items kept so refreshes can mirror changes made in the
+    // Advanced tab.
+    private void EnsureFeatureItems()
     {
-        AddHandler(KeyDownEvent, OnPropUndoKey, RoutingStrategies.Tunnel);
-
-        // The Panels tab's own File entries are kept and shown only on that tab.
-        _panelFileItems.Clear();
-        _panelFileItems.AddRange(file.Items.OfType<MenuItem>()
-            .Where(i => i.Name is "RunningMenu" or "CloseThisMenu" or "CloseMenu"));
-        file.Items.Clear();
-        file.Items.Add(Routed("_New…", "new", "Ctrl+N"));
-        file.Items.Add(Routed("_Open…", "open", "Ctrl+O"));
-        var openPackage = Routed("Open _package (.siff / .sisx / .zip)…", "openpackage", "Ctrl+Shift+O");
-        ToolTip.SetTip(openPackage,
-            "Instrument tab: open a packed instrument. A packaged and protected pack that is not on this computer yet can be activated with its purchase code.");
-        file.Items.Add(openPackage);
-        var activate = new MenuItem
+        if (_featureItems.Count > 0)
         {
-            Header = "Activate with _code…",
-            Name = "ActivateWithCodeItem",
-        };
-        ToolTip.SetTip(activate,
-            "Unlock a packaged and protected instrument (.sisx) with the code from your purchase (VELTEVIK-XXXX-XXXX-XXXX).");
-        activate.Click += async (_, _) => await ActivateWithCodeFromMenu();
-        file.Items.Add(activate);
-        var close = Routed("_Close instrument", "close", "Ctrl+W");
-        file.Items.Add(close);
-        _instrumentFileItems.Clear();
-        _instrumentFileItems.Add(openPackage);
-        _instrumentFileItems.Add(close);
-        file.Items.Add(Routed("_Save", "save", "Ctrl+S"));
-        file.Items.Add(Routed("Save _As…", "saveas", "Ctrl+Shift+S"));
-        file.Items.Add(new Separator());
-        file.Items.Add(Routed("Create _desktop shortcut…", "desktopshortcut", null));
-        file.Items.Add(Routed("Add to S_tart menu…", "startshortcut", null));
-        if (_panelFileItems.Count > 0)
-        {
-            var panelSeparator = new Separator();
-            file.Items.Add(panelSeparator);
-            foreach (var item in _panelFileItems)
-                file.Items.Add(item);
-            _panelFileSeparator = panelSeparator;
+            return;
         }
-        file.Items.Add(new Separator());
-        var exit = new MenuItem { Header = "E_xit" };
-        exit.Click += (_, _) => Close();
-        file.Items.Add(exit);
-
-        edit.Items.Clear();
-        edit.Items.Add(Routed("_Undo", "undo", "Ctrl+Z"));
-        edit.Items.Add(Routed("_Redo", "redo", "Ctrl+Y"));
-        edit.Items.Add(new Separator());
-        edit.Items.Add(Routed("Cu_t", "cut", "Ctrl+X"));
-        edit.Items.Add(Routed("_Copy", "copy", "Ctrl+C"));
-        edit.Items.Add(Routed("_Paste", "paste", "Ctrl+V"));
-        edit.Items.Add(Routed("_Delete", "delete", "Delete"));
-        edit.Items.Add(new Separator());
-        edit.Items.Add(Routed("Select _all", "selectall", "Ctrl+A"));
-        edit.SubmenuOpened += (_, _) => UpdateMenuScope();
-        file.SubmenuOpened += (_, _) => UpdateMenuScope();
-
-        // Remember the last text box that had focus; a menu taking focus
-        // does not clear it.
-        AddHandler(GotFocusEvent, (_, e) =>
+        foreach (var f in AdvancedControls.Features)
         {
-            if (e.Source is TextBox box)
+            var item = new MenuItem
             {
-                _textFocus = box;
+                Header = f.Name,
+                ToggleType = MenuItemToggleType.CheckBox,
+                Tag = f,
+            };
+            ToolTip.SetTip(item, f.Tip);
+            item.Click += (_, _) =>
+            {
+                var on = !FeatureChecked(f);
+                AdvancedControls.SetChecked(f, on);
+                ApplyAdvancedFeature(f, on);
+            };
+            AdvancedMenu.Items.Add(item);
+            _featureItems[f] = item;
+        }
+    }
+
+    private void InitAdvancedFeatures()
+    {
+        EnsureFeatureItems();
+        foreach (var (f, item) in _featureItems)
+        {
+            item.IsChecked = FeatureChecked(f);
+        }
+        SyncMockFlight();
+    }
+
+    /// <summary>Toggle one feature from the home window (and the Advanced tab checkbox).</summary>
+    public void ApplyAdvancedFeature(AdvancedFeature f, bool on)
+    {
+        EnsureFeatureItems();
+        _featureChecked[f] = on;
+        if (_featureItems.TryGetValue(f, out var item))
+        {
+            item.IsChecked = on;
+        }
+        SyncMockFlight();
+    }
+
+    private void SyncMockFlight()
+    {
+        var gated = MockGated;
+        if (gated && OverrideBox.IsChecked == true)
+        {
+            _gateReverting = true;
+            OverrideBox.IsChecked = false;
+            _gateReverting = false;
+            ApplyOverride();
+        }
+        OverrideBox.IsEnabled = true;
+        OverrideBox.Opacity = gated ? 0.4 : 1.0;
+        OverrideBox.Classes.Set("gated", gated);
+        SyncOverrideTip();
+    }
+
+    private void SyncOverrideTip()
+    {
+        var f = AdvancedControls.MockFlight;
+        var gatedTip = AdvancedControls.GatedTip(f, FeatureChecked(f)) ?? OverrideTip;
+        ToolTip.SetTip(OverrideBox, _narrow ? "Mock Flight on. " + gatedTip : gatedTip);
+        ToolTip.SetShowOnDisabled(OverrideBox, true); // visible even while the checkbox is gated off
+    }
+
+    /// <summary>When gated, refuse a manual Mock Flight toggle: revert it and show the status message.
+    /// Returns true when the click was refused.</summary>
+    private bool RefuseGatedMockFlight()
+    {
+        if (!MockGated || _gateReverting || OverrideBox.IsChecked != true)
+        {
+            return false;
+        }
+        _gateReverting = true;
+        OverrideBox.IsChecked = false;
+        _gateReverting = false;
+        var f = AdvancedControls.MockFlight;
+        StatusText.Text = AdvancedControls.GatedMessage(f, FeatureChecked(f));
+        ToolTip.SetIsOpen(OverrideBox, true); // the popup may not auto-show on a gated control
+        return true;
+    }
+
+    /// <summary>Hook invoked when Start-with-Windows is turned off while the tray helper is running: asks
+    /// whether to stop it too. Null falls back to the dialog in SetStartAutoLaunchAsync.</summary>
+    public Func<Task<bool>>? AskStopHelperOverride { get; set; }
+
+    // Start auto-launch with Windows, plus its exit message in the log: "exit" only when Studio really quit.
+    // A silent Start-with-Windows flip or a closed Auto-launch window is a bug, so it must leave a trace.
+    private void SetupAutoLaunchStartup()
+    {
+        StartAutoLaunchItem.IsChecked = SafeStartWithWindows();
+        PanelLauncher.StartWithWindowsChanged += OnStartWithWindowsChanged;
+        Closed += (_, _) =>
+        {
+            PanelLauncher.StartWithWindowsChanged -= OnStartWithWindowsChanged;
+            var open = PanelLauncher.RunningLabels();
+            var list = open.Count == 0 ? "none" : string.Join(", ", open);
+            LaunchTimer.Log(AppTray.Exiting ? "Studio exit, open panels: " + list : "Studio hidden to the tray, open panels: " + list);
+        };
+        PanelLauncher.StartupCheck(false);
+        // A panel that opens its instruments through Sim Link asks the Studio for its own connection over a
+        // pipe. The test host process must not create that pipe.
+        if (Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "")
+            .StartsWith("testhost", StringComparison.OrdinalIgnoreCase) == false)
+        {
+            StudioPanelPipe.StartServer();
+            Closed += (_, _) => StudioPanelPipe.StopServer();
+        }
+    }
+
+    // "Start Auto-Launch with Windows…" under Advanced (next to Mock Flight): turns Start-with-Windows on/off.
+    // Turning it off asks whether to stop the running tray too. Checked = on.
+    // Reading the setting can fail on a managed Windows, and this must report off instead of dying silently.
+    private static bool SafeStartWithWindows()
+    {
+        try { return PanelLauncher.StartWithWindows; }
+        catch { return false; }
+    }
+
+    private async void OnStartAutoLaunch(object? sender, RoutedEventArgs e)
+    {
+        await SetStartAutoLaunchAsync(!SafeStartWithWindows());
+    }
+
+    /// <summary>Turn Start-with-Windows on or off — the Advanced item and the auto-launch tray menu both
+    /// use this, so the check state and the prompt to stop a running tray stay in one place.</summary>
+    public async Task SetStartAutoLaunchAsync(bool on)
+    {
+        try
+        {
+            // Turning it on registers the autorun setting, then starts the tray right away so
+            // launchers work this session without an extra click.
+            PanelLauncher.SetStartWithWindows(on);
+            StartAutoLaunchItem.IsChecked = on;
+            if (on)
+            {
+                PanelLauncher.StartTrayIfNeeded();
                 return;
             }
-            if (e.Source is Control control
-                && control.FindAncestorOfType<Menu>() == null
-                && control is not MenuItem)
-                _textFocus = null;
-        }, RoutingStrategies.Bubble, true);
-    }
-
-    private void SwapFileItems(bool panelsTab)
-    {
-        foreach (var item in _panelFileItems)
-            item.IsVisible = panelsTab;
-        if (_panelFileSeparator != null)
-            _panelFileSeparator.IsVisible = panelsTab;
-        foreach (var item in _instrumentFileItems)
-            item.IsVisible = !panelsTab;
-    }
-
-    internal IReadOnlyList<string> VisibleFileHeaders(MenuItem file) =>
-        file.Items.OfType<MenuItem>()
-            .Where(i => i.IsVisible)
-            .Select(i => (i.Header as string ?? "").Replace("_", ""))
-            .ToList();
-
-    // The focused text box, while it can still take the edit commands.
-    private TextBox? LiveText
-    {
-        get
-        {
-            var box = _textFocus;
-            if (box == null || !box.IsEffectivelyVisible || !box.IsEffectivelyEnabled)
-                return null;
-            return box;
-        }
-    }
-
-    private string RoutedTarget(string action) =>
-        MenuScope.Target(action, CurrentTabName, LiveText != null, _vm.HasInstrument);
-
-    private void OnPropUndoKey(object sender, KeyEventArgs e)
-    {
-        var mods = e.KeyModifiers;
-        if ((mods & (KeyModifiers.Control | KeyModifiers.Meta)) == 0 || (mods & KeyModifiers.Alt) != 0)
-            return;
-        bool shift = (mods & KeyModifiers.Shift) != 0;
-        // Ctrl+Z undoes, Ctrl+Shift+Z and Ctrl+Y redo.
-        bool? redo = e.Key switch
-        {
-            Key.Z => shift,
-            Key.Y when !shift => true,
-            _ => null,
-        };
-        if (redo == null)
-            return;
-        var focused = FocusManager?.GetFocusedElement() as TextBox;
-        if (!PropUndoApplies(focused))
-            return;
-        DoPropUndo(redo.Value);
-        e.Handled = true;
-    }
-
-    private void UpdateRoutedItems()
-    {
-        foreach (var (item, action) in _routed)
-        {
-            item.IsEnabled = action == "undo" && PropUndoApplies(LiveText)
-                ? _vm.PropUndo.CanUndo
-                : action == "redo" && PropUndoApplies(LiveText)
-                    ? _vm.PropUndo.CanRedo
-                    : RoutedTarget(action) != "";
-        }
-    }
-
-    private bool RunRouted(string action)
-    {
-        if ((action == "undo" || action == "redo") && PropUndoApplies(LiveText))
-            return DoPropUndo(action == "redo");
-        var args = new RoutedEventArgs();
-        switch (RoutedTarget(action))
-        {
-            case "panels":
-                if (_panels == null)
-                    return false;
-                _panels.HostCommand(action);
-                return true;
-            case "text":
-                var box = LiveText;
-                if (box == null)
-                    return false;
-                switch (action)
-                {
-                    case "undo": box.Undo(); break;
-                    case "redo": box.Redo(); break;
-                    case "cut": box.Cut(); break;
-                    case "copy": box.Copy(); break;
-                    case "paste": box.Paste(); break;
-                    case "selectall": box.SelectAll(); break;
-                    case "delete":
-                        if (box.SelectionEnd != box.SelectionStart)
-                            box.SelectedText = "";
-                        break;
-                }
-                box.Focus();
-                return true;
-            case "instrument":
-                if (action == "new")
-                    OnNewInstrument();
-                else if (action == "open")
-                    OnOpenInstrument(this, args);
-                else if (action == "openpackage")
-                    OnOpenSiff(this, args);
-                else if (action == "close")
-                    CloseInstrument();
-                else if (action == "saveas")
-                    SaveInstrumentAs();
-                return true;
-            case "hardware":
-                if (action == "save")
-                    OnHwSaveAssign(this, args);
-                else if (action == "saveas")
-                    OnHwSave(this, args);
-                return true;
-            default:
-                return false;
-        }
-    }
-
-    private async void OnRoutedShortcuts(object sender, RoutedEventArgs e)
-    {
-        if (OnPanelsTab && _panels != null)
-            _panels.HostCommand("help");
-        else
-            await KeyboardShortcutsWindow.Show(this, CurrentTabName);
-    }
-
-    private void CloseInstrument()
-    {
-        if (!_vm.HasInstrument)
-            return;
-        CloseInstrumentOnStop();
-        _instrument = null;
-        _placedKey = null;
-        _vm.Unload();
-        Picker.List.SelectedItem = null;
-        StatusText.Text = _vm.Status;
-        LoadedText.Text = _vm.LoadedName;
-        UpdateLoadedHeader();
-        _propSig = "\u0001";
-        RefreshProps();
-        UpdateMenuScope();
-    }
-
-    private async void SaveInstrumentAs()
-    {
-        var loaded = _vm.LoadedPath;
-        if (string.IsNullOrWhiteSpace(loaded))
-            return;
-        if (!InstrumentSaveAs.CanSaveAs(loaded))
-        {
-            StatusText.Text = "Packaged and protected instruments can't be copied. Open the source folder to use Save As.";
-            return;
-        }
-        if (!await EnsureCreatorForInstrumentSave())
-        {
-            StatusText.Text = "Not saved. Saving needs Builder ($4/month or $39/year).";
-            return;
-        }
-        if (DraftInstruments.IsDraft(loaded))
-        {
-            SaveDraftToLibrary();
-            return;
-        }
-        string source;
-        try
-        {
-            source = _vm.LoadedRootPath ?? loaded;
-        }
-        catch (Exception ex)
-        {
-            StatusText.Text = "Save As: " + ex.Message;
-            return;
-        }
-        var roots = LibraryRoots.All();
-        var startPath = roots.FirstOrDefault(Directory.Exists) ?? LibraryRoots.DefaultRoot;
-        IStorageFolder? startFolder = null;
-        try
-        {
-            startFolder = await StorageProvider.TryGetFolderFromPathAsync(startPath);
-        }
-        catch { }
-        var picked = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
-        {
-            Title = "Save instrument as: choose the folder for the copy",
-            AllowMultiple = false,
-            SuggestedStartLocation = startFolder,
-        });
-        if (picked.Count == 0)
-            return;
-        var folder = picked[0].TryGetLocalPath();
-        if (string.IsNullOrWhiteSpace(folder))
-            return;
-        string target;
-        try
-        {
-            target = InstrumentSaveAs.Copy(source, folder, null);
-        }
-        catch (Exception ex)
-        {
-            StatusText.Text = "Save As failed: " + ex.Message;
-            return;
-        }
-        _highlightAfterScan = target;
-        OpenFromLibrary(target);
-        ScanLibrary();
-        bool inLibrary = roots.Any(r => target.StartsWith(
-            Path.GetFullPath(r).TrimEnd('\\', '/') + Path.DirectorySeparatorChar,
-            StringComparison.OrdinalIgnoreCase));
-        StatusText.Text = "Saved a copy as " + target
-            + (inLibrary ? "" : ". That folder is not a library folder; add it in Settings > Library folders… to list it.");
-    }
-
-    private async void OnShareInstrument(object sender, RoutedEventArgs e)
-    {
-        if (Picker.List.SelectedItem is CatalogItem item)
-            await OpenShareForItem(item);
-    }
-
-    private void AddSetupMenu(CatalogItem item, ContextMenu menu)
-    {
-        if (string.IsNullOrWhiteSpace(item.Uuid))
-            return;
-        var setup = new MenuItem
-        {
-            Header = "Set up…",
-            Name = "SetupInstrumentItem",
-        };
-        ToolTip.SetTip(setup,
-            "Connect this instrument to your simulator and aircraft. You can change the settings by hand afterward.");
-        setup.Click += async (_, _) => await OpenSetupForItem(item);
-        var share = new MenuItem
-        {
-            Header = "Share this setup…",
-            Name = "ShareSetupItem",
-        };
-        ToolTip.SetTip(share,
-            "Send your settings, aircraft, and simulator for review. Other people will not see them until Contoso Labs approves them.");
-        share.Click += async (_, _) => await OpenShareForItem(item);
-        menu.Items.Add(setup);
-        menu.Items.Add(share);
-    }
-
-    private async void OnSetupInstrument(object sender, RoutedEventArgs e)
-    {
-        // Button "Set up...": set up the highlighted library item, else the
-        // loaded instrument. The Picker context menu's entry reaches
-        // OpenSetupForItem directly.
-        if (Picker.List.SelectedItem is CatalogItem picked)
-        {
-            await OpenSetupForItem(picked);
-            return;
-        }
-        if (_vm.LoadedPath != null)
-        {
-            var loaded = _libItems.FirstOrDefault(i =>
-                InstrumentDetails.SamePath(i.LocalPath, _vm.LoadedPath));
-            if (loaded != null)
-                await OpenSetupForItem(loaded);
-        }
-    }
-
-    private async System.Threading.Tasks.Task OpenSetupForItem(CatalogItem item)
-    {
-        if (string.IsNullOrWhiteSpace(item.Uuid))
-            return;
-        // This instrument's user_properties, from the open host while it is open, else from
-        // its source file, so the wizard can offer Configure…
-        var wizard = await SetupUi.ShowWizard(
-            this, item.Uuid, item.Name, SettingsFor(item), item.Author);
-        if (wizard.Outcome == SetupOutcome.Finished && wizard.Values.Count > 0)
-        {
-            // The values go to the open copy when the instrument is open,
-            // else to its folder's settings file, keyed by the setup UUID.
-            var folder = item.LocalPath;
-            if (folder != null)
+            // Turning it off while the tray is running asks whether to stop it or keep it running on its own.
+            if (!PanelLauncher.IsTrayRunning())
             {
-                if (InstrumentDetails.SamePath(_vm.LoadedPath, folder))
-                    _vm.ApplyUserProps(wizard.Values);
-                else
-                    SetupListSource.WriteProps(folder, item.Uuid, wizard.Values);
-                StatusText.Text = "Settings saved for " + item.Name + ".";
+                return;
+            }
+            var stop = AskStopHelperOverride != null
+                ? await AskStopHelperOverride()
+                : await AskButtons("Auto-launch", StopHelperQuestion, "Stop it now", "Keep running");
+            if (stop)
+            {
+                PanelLauncher.StopTray();
             }
         }
-        // The wizard's closing notice goes on the status line.
-        if (!string.IsNullOrWhiteSpace(wizard.Notice))
-            StatusText.Text = wizard.Notice;
+        catch (Exception e)
+        {
+            // A failed autorun write must not close the Auto-launch window:
+            // say what happened and leave the checkbox showing the state actually stored.
+            StartAutoLaunchItem.IsChecked = SafeStartWithWindows();
+            await ShowNotice("Auto-launch", "Could not change Start auto-launch with Windows: " + e.Message);
+        }
     }
 
-    private async System.Threading.Tasks.Task OpenShareForItem(CatalogItem item)
+    public bool TickQueued => Volatile.Read(ref _tickQueued) == 1;
+
+    private readonly MainViewModel _vm = new();
+    private bool _ignoreAlt = true;
+    private readonly List<CatalogItem> _libItems = [];
+    private readonly CatalogFilter _libFilter = new();
+    private object _detailsItem = new();     // last shown Details target
+    private string _detailsLoaded = "\u0001"; // instrument whose metadata is on screen
+    private string _propSig = "";            // datarefs the About-loaded line was built from
+    private readonly HashSet<string> _dataAutoChecked = new(StringComparer.OrdinalIgnoreCase);
+    private readonly InputLineLog _inputsLog = new(500);
+    private GridLength _outputHeight = new(140);
+    // Top-menu panel entries; each panel adds a submenu (open / options / Pop Out)
+    private readonly List<MenuItem> _panelMenus = [];
+    // Panel-menu entries toggled by scope, and an entry per open pop-out window (set in RefreshPanelMenu)
+    private readonly List<(MenuItem item, string scope)> _routed = [];
+    private readonly List<MenuItem> _panelFileItems = [];
+    private readonly List<MenuItem> _instrumentFileItems = [];
+    // Mock Flight sliders: avionics panel key -> (slider, readout)
+    private readonly Dictionary<string, (Slider slider, TextBlock readout)> _mockSliders = [];
+    private readonly Dictionary<string, CheckBox> _comBoxes = [];
+
+    private HardwareProfile _hw = new();
+    private HwAssignmentSet _assign = new();
+    private List<HwDeclaration> _decls = [];
+    private List<HwDirectId> _directIds = [];
+    private string _baseTitle = $"Simulation Instruments Studio {BuildInfo.Short}";
+    public MainWindow()
     {
-        if (string.IsNullOrWhiteSpace(item.Uuid))
+        InitializeComponent(true);
+        DataContext = _vm;
+        _vm.MapDataRequired += ShowMapDataRequired;
+        _vm.MapReady += bmp => { if (MapImage != null) MapImage.Source = bmp; };
+        _vm.ForeFlight.FileArrived += path => Avalonia.Threading.Dispatcher.UIThread.Post(() => ImportForeFlight(path));
+        BindChrome();
+        InitAdvancedFeatures();
+        // Mock Flight feeds every open panel window live until the override turns off (then each clears back
+        // to the simulator), so a panel opened before OR after a manual override change both pick it up.
+        _vm.PublishToPanels = batch =>
+        {
+            foreach (var w in PanelRunWindow.Panels.All)
+            {
+                w.FeedMock(batch);
+            }
+            // Tablets Stream is this window's own panel (it lives in Studio, not PanelRunWindow.Panels)
+            TabletStreams.Current?.FeedMock(batch);
+        };
+        // Mock Flight off clears the mock layer only: the simulator keeps feeding.
+        _vm.ClearExtraOverrides = () =>
+        {
+            foreach (var w in PanelRunWindow.Panels.All)
+            {
+                w.ClearMock();
+            }
+            TabletStreams.Current?.ClearMock();
+        };
+        // A panel restored at launch exists only once the launcher has fed it its instruments, which can be
+        // after Mock Flight switched on (the saved override state wins at start): push the mock into it then.
+        PanelRunWindow.InstrumentsReady += () =>
+        {
+            if (_vm.TestFlightOverride) _vm.RepublishMock();
+        };
+        // Same race on the other side: Mock Flight switched on before the Tablets Stream host existed would
+        // leave it streaming simulator values for good.
+        TabletStreams.HostReady += () =>
+        {
+            if (_vm.TestFlightOverride) _vm.RepublishMock();
+        };
+        SetupAutoLaunchStartup();
+        SetupPanelsTab();
+        // Start the LAN data service once the window is open, so a firewall question has a window to own it.
+        // With a parent seat saved and listening refused, the service only refreshes.
+        Opened += async (_, _) =>
+        {
+            try
+            {
+                if (ParentSeat.Load(null) != null && !await LanFirewallWindow.AllowListenAsync(this)) LanDataService.Refresh(false);
+                else LanDataService.Start();
+            }
+            catch { }
+        };
+        _ignoreAlt = false;
+        _timer = new System.Timers.Timer(50);
+        _timer.Elapsed += (_, _) =>
+        {
+            // The timer ticks at 20 Hz off the UI thread: post ONE update to the UI thread at a time,
+            // not one per tick.
+            if (Interlocked.Exchange(ref _tickQueued, 1) == 1) return;
+            Dispatcher.UIThread.Post(() =>
+        {
+            Volatile.Write(ref _tickQueued, 0);
+            ShowOutput();
+            _vm.Tick();
+            RefreshSimLink();
+            RefreshPlanStatus();
+            RefreshProps();
+            UpdateInstrumentDetails();
+            UpdateMenuScope();
+            _instrument?.Refresh();
+            // Read once: Restart's Stop and Run change it on another thread.
+            var running = _vm.IsRunning;
+            if (_wasRunning && !running)
+            {
+                CloseInstrumentOnStop();
+            }
+            else if (!_wasRunning && running && (_instrument == null || !_instrument.IsVisible))
+            {
+                ShowInstrument();        // run starts: instrument opens and takes focus
+            }
+            _wasRunning = running;
+            if (_vm.MapFrame != null) MapImage.Source = _vm.MapFrame;
+            ShowOutput();
+        });
+        };
+        _timer.Start();
+        WireHandoff();
+        WireInputsHeard();
+        // Remember where the visible Instrument window sits when Studio closes.
+        Closing += (_, _) =>
+        {
+            var inst = _instrument;
+            if (inst != null && inst.IsVisible) SaveInstrumentPosition(inst);
+        };
+        Closed += (_, _) =>
+        {
+            _libWatch?.Dispose();
+            _timer.Dispose();
+            StopDataCycleWatch();
+            _vm.Bridge.Dispose();
+        };
+        Opened += (_, _) =>
+        {
+            StartDataCycleWatch();
+        };
+        Activated += (_, _) =>
+        {
+            // The Studio window has the user's attention: canned / Mock Flight values take over the connection.
+            if (!OnPanelsTab) _vm.ClaimNice();
+        };
+        Opened += (_, _) =>
+        {
+            // Size the window to its content, shrunk a little so it is clearly smaller than the screen
+            FitDefaultSize();
+        };
+        Opened += (_, _) =>
+        {
+            // Opening an instrument from outside (Explorer, a shortcut) picks it up here
+            OpenFromLaunch();
+        };
+        Opened += async (_, _) =>
+        {
+            // An unfinished publish comes back as an offer to finish it. A failure here must never take
+            // Studio with it.
+            try { await PublishWizardWindow.OfferPendingAsync(this); }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Could not check for unfinished publishing: " + ex.Message;
+                // Also record the failure in a log file in the temp folder.
+                try
+                {
+                    File.AppendAllText(Path.Combine(Path.GetTempPath(), "veltevik-studio-errors.log"),
+                        DateTime.Now.ToString("s") + " pending-publish\n" + ex + "\n\n");
+                }
+                catch { }
+            }
+        };
+    }
+
+    private void OpenFromLaunch()
+    {
+        if (string.IsNullOrWhiteSpace(LaunchOptions.Instrument))
+        {
             return;
-        // The current values, as the instrument shows them, ride along with
-        // the request.
-        var values = ValuesFor(item);
-        var result = await SetupUi.ShowShare(
-            this, item.Uuid, item.Name, values);
-        if (!string.IsNullOrWhiteSpace(result.Notice))
-            StatusText.Text = result.Notice;
-    }
-
-    // The names the instrument declares as user_properties, from the open instrument when
-    // it is this one, else read out of its file. Empty when nothing can be read.
-    private List<InstrumentSetting> SettingsFor(CatalogItem item)
-    {
-        var list = new List<InstrumentSetting>();
-        if (_vm.LoadedPath != null
-            && InstrumentDetails.SamePath(_vm.LoadedPath, item.LocalPath))
-        {
-            foreach (var spec in _vm.UserProperties)
-                list.Add(new InstrumentSetting(spec.Name, spec.Description));
-            return list;
         }
-        var folder = item.LocalPath;
-        if (folder == null) return list;
         try
         {
-            foreach (var spec in LuaInstrumentHost.ReadUserProperties(folder))
-                list.Add(new InstrumentSetting(spec.Name, spec.Description));
-        }
-        catch { }
-        return list;
-    }
-
-    // The current values: from the open instrument when it is this one,
-    // else from this folder's own settings file.
-    private Dictionary<string, string> ValuesFor(CatalogItem item)
-    {
-        var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (_vm.LoadedPath != null
-            && InstrumentDetails.SamePath(_vm.LoadedPath, item.LocalPath))
-        {
-            foreach (var spec in _vm.UserProperties) dict[spec.Name] = spec.Value;
-            return dict;
-        }
-        var folder = item.LocalPath;
-        if (folder == null) return dict;
-        foreach (var kv in SetupListSource.ReadProps(folder, item.Uuid))
-            dict[kv.Key] = kv.Value;
-        return dict;
-    }
-
-    private void FitDefaultSize()
-    {
-        try
-        {
-            var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
-            if (screen == null || WindowState != WindowState.Normal) return;
-            double scale = screen.Scaling <= 0 ? 1.0 : screen.Scaling;
-            var wa = screen.WorkingArea;
-            double waW = wa.Width / scale, waH = wa.Height / scale;
-            double w = Math.Max(MinWidth, waW - 16), h = Math.Max(MinHeight, waH - 40);
-            Width = w;
-            Height = h;
-            int px = (int)(wa.X + (wa.Width - (w + 16) * scale) / 2);
-            int py = (int)(wa.Y + Math.Max(0, (wa.Height - (h + 40) * scale) / 2));
-            Position = new PixelPoint(Math.Max(wa.X, px), Math.Max(wa.Y, py));
-        }
-        catch { }
-    }
-
-    private void OnStoreLink(object sender, RoutedEventArgs e) => OpenStore(StoreUrl);
-
-    // The locked data purchase's checkout when one is set, else the
-    // data-cycle checkout.
-    private void OnBuyData(object sender, RoutedEventArgs e) =>
-        OpenStore(StoreLinks.CheckoutOr(_lockedDataBuy, StoreLinks.DataCycleCheckout));
-    private void OpenStore(string url)
-    {
-        // Opens the link in the person's own web browser.
-        StatusText.Text = StoreLinks.Open(url)
-            ? "Opened the store in your web browser."
-            : "Could not open the web browser. The store is at " + url;
-    }
-
-    private void SetupTabs()
-    {
-        BridgeAppLink.Content = FlightPlanBridgeLinks.LinkText;
-        BridgeAppLink.IsVisible = FlightPlanBridgeLinks.HasLink;
-        BridgeComingSoon.IsVisible = !BridgeAppLink.IsVisible;
-        if (BridgeAppLink.IsVisible)
-            ToolTip.SetTip(BridgeAppLink, FlightPlanBridgeLinks.Url);
-
-        HwLog.PropertyChanged += (_, e) =>
-        {
-            if (e.Property == TextBox.TextProperty) HwTone(HwLog, HwLog.Text);
-        };
-
-        BuildMockSliders();
-        UpdateDriveText();
-        UpdatePublisherGate();
-
-        // Refresh the live list when the Hardware tab is shown.
-        MainTabs.SelectionChanged += (_, e) =>
-        {
-            if (e.Source == MainTabs && MainTabs.SelectedItem == HardwareTab) HwRefresh();
-        };
-    }
-
-    private async void OnLibraryFolders(object sender, RoutedEventArgs e)
-    {
-        if (await LibraryFoldersWindow.Show(this, true))
-        {
-            ScanLibrary();
-            EnsureLibraryWatch();
-            _panels?.ReloadLibraries();
-        }
-    }
-
-    // The keyboard shortcuts, as one list.
-    private async void OnKeyboardShortcuts(object sender, RoutedEventArgs e)
-    {
-        await KeyboardShortcutsWindow.Show(this);
-    }
-
-    private void OnOpenStore(object sender, RoutedEventArgs e) => OpenUrl(StoreUrl);
-
-    // Help > Report a Bug / Request a Feature: the site's form, with this build and OS filled in.
-    private void OnReportBug(object sender, RoutedEventArgs e) => OpenUrl(FeedbackLink.ForThisComputer(FeedbackLink.Kind.Bug));
-
-    private void OnRequestFeature(object sender, RoutedEventArgs e) => OpenUrl(FeedbackLink.ForThisComputer(FeedbackLink.Kind.Feature));
-
-    private static void OpenUrl(string url)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-        }
-        catch { }
-    }
-
-    /// <summary>
-    /// What this machine can seal with: its stored Publisher identity, and its state
-    /// as text. Public and static so the state is testable.
-    /// </summary>
-    public static (bool Ready, string Text) PublisherState()
-    {
-        var path = SealAndPublish.DefaultLicensePath;
-        if (!File.Exists(path))
-            return (false, "No Publisher file installed (" + path + ").");
-        try
-        {
-            var id = SealAndPublish.LoadPublisher(path);
-            return (true, "Publisher: " + id.PublisherId + ".");
+            _vm.LoadInstrument(LaunchOptions.Instrument, LaunchOptions.DebugHold);
+            ShowOutput();
+            ShowInstrument();
+            StatusText.Text = _vm.Status;
+            LoadedText.Text = _vm.LoadedName;
+            UpdateLoadedHeader();
+            // The instrument author's own doorway: straight to its datarefs window for debugging
+            if (LaunchOptions.OpenDatarefs)
+            {
+                OpenDatarefsFor(LaunchOptions.Instrument);
+            }
         }
         catch (Exception ex)
         {
-            return (false, "Publisher file found but not usable here: " + ex.Message);
+            ShowOpenError(LaunchOptions.Instrument, ex);
         }
     }
 
-    /// <summary>
-    /// The gate on sealing: sealing and publishing need the stored Publisher
-    /// identity, and the Publisher part on the subscription.
-    /// </summary>
-    private void UpdatePublisherGate()
+    private async void OnAbout(object? sender, RoutedEventArgs e)
     {
-        var (ready, text) = PublisherState();
-        // the subscription gate: the Publisher part owns sealing
-        var tier = StudioLicense.Current();
-        if (ready && !StudioLicense.CanSeal(tier))
+        await AboutWindow.Show(this, "Simulation Instruments Studio",
+            "Edition: " + _vm.License.Edition + "\n" + _vm.License.Message);
+    }
+
+    // Top-left of the window: the loaded instrument (its type, else the folder name)
+    // and the Simulation Instruments Studio label
+    private void UpdateLoadedHeader()
+    {
+        RefreshNiceKnob();
+        var path = _vm.LoadedPath;
+        var name = path == null ? null : _vm.LoadedType ?? Path.GetFileName(path.TrimEnd('\\', '/'));
+        Title = (name == null ? "" : name + " — ") + "Simulation Instruments Studio" + PublishWizardWindow.DevTag;
+        LoadedHeader.Text = name ?? "No instrument loaded";
+        LoadedPathText.Text = path ?? "Pick one from the library on the Instrument tab.";
+        ToolTip.SetTip(LoadedPathText, path);
+    }
+
+    private void BindChrome()
+    {
+        StartRunStateWatch();
+        UpdateLoadedHeader();
+        LoadedText.PropertyChanged += (_, e) =>
         {
-            ready = false;
-            text = "Packaging and protecting needs Publisher ($29/month or $199/year). "
-                 + "Publisher lets you package and protect your instruments and sell them. "
-                 + "Activate Publisher with your purchase email and store code, or get it from the store.";
-        }
-        SealButton.IsEnabled = BulkSealButton.IsEnabled = PendingButton.IsEnabled = ready;
-        PublisherInvite.IsVisible = !ready;
-        PublisherStateText.Text = text;
-        // each seal control says why it is off
-        string? why = ready
-            ? null
-            : "Packaging and protecting needs Publisher ($29/month or $199/year). "
-              + "Publisher lets you package and protect instruments and sell them.";
-        foreach (Control seal in new Control[] { SealButton, BulkSealButton, PendingButton })
+            if (e.Property == TextBlock.TextProperty)
+            {
+                UpdateLoadedHeader();
+            }
+        };
+        SetupLibrary();
+        SetupTabs();
+        SetupUiRework();
+        StatusText.Text = _vm.Status;
+        RefreshSimLink();
+        LoadedText.Text = _vm.LoadedName;
+        UpdateLoadedHeader();
+        AltSlider.Value = _vm.Altitude;
+        AltValue.Text = ((int)_vm.Altitude) + " ft";
+        _vm.ZoomMap(1);
+        MapImage.Source = _vm.MapFrame;
+    }
+
+    private void OnHardware(object? sender, RoutedEventArgs e)
+    {
+        new HardwareWindow().Show(this);
+    }
+
+    private async void OnOpenInstrument(object? sender, RoutedEventArgs e)
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
-            ToolTip.SetTip(seal, why);
-            ToolTip.SetShowOnDisabled(seal, true);
+            Title = "Open instrument folder",
+            AllowMultiple = false,
+        });
+        if (folders.Count == 0)
+        {
+            return;
         }
-        // drop what sealed access was worked out under the old state
-        SealedAccess.Forget();
+        var path = folders[0].TryGetLocalPath();
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return;
+        }
+        try
+        {
+            _vm.LoadInstrument(path, false);
+            ShowOutput();
+            ShowInstrument();
+            StatusText.Text = _vm.Status;
+            LoadedText.Text = _vm.LoadedName;
+            UpdateLoadedHeader();
+        }
+        catch (Exception ex)
+        {
+            ShowOpenError(path, ex);
+        }
+    }
+
+    private async void OnDatarefs(object? sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(_vm.LoadedPath))
+        {
+            var notice = new Window
+            {
+                Title = "X-Plane datarefs",
+                Width = 360,
+                Height = 140,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = new TextBlock
+                {
+                    Text = "Open an instrument first.",
+                    Margin = new Thickness(16),
+                    TextWrapping = TextWrapping.Wrap,
+                },
+            };
+            await notice.ShowDialog(this);
+            return;
+        }
+        var root = PackageLoader.Open(_vm.LoadedPath);
+        OpenDatarefsWindow(root, _vm.LoadedId, _vm.LoadedPath);
+    }
+
+    private void OpenDatarefsWindow(string root, string uuid, string loadedPath)
+    {
+        new DatarefsWindow(root, uuid, loadedPath, _vm.SubscribedDatarefs(root), text =>
+        {
+            _vm.SetStatus(text);
+            StatusText.Text = text;
+        }, RefreshCustomDatarefBadges, _vm.PluginBus).Show(this);
+    }
+
+    private static string LibraryRoot => NewInstrumentFolder.Current(LibraryRoots.All(), LibraryRoots.DefaultRoot);
+
+    private void SetupLibrary()
+    {
+        Picker.ShowStoreFilters = false;
+        Picker.ShowNewButton = true;
+        Picker.NewRequested += (_, _) => OnNewInstrument();
+        Picker.FilterChanged += (_, _) => FillLibrary();
+        LibraryHide.Changed += () => Dispatcher.UIThread.Post(FillLibrary);
+        Picker.OpenItem = item =>
+        {
+            var path = item.LocalPath;
+            if (path != null)
+            {
+                OpenFromLibrary(path);
+            }
+        };
+        Picker.ItemMenu = item =>
+        {
+            var menu = new ContextMenu();
+            var panelItem = PanelsView.MenuItemFor(item.LocalPath, item.Name, () => this, s => StatusText.Text = s);
+            if (panelItem != null)
+            {
+                menu.Items.Add(panelItem);
+            }
+            AddStudioItems(item, menu);
+            menu.Items.Add(new Separator());
+            foreach (var common in Picker.CommonMenuItems(item, s => StatusText.Text = s))
+            {
+                menu.Items.Add(common);
+            }
+            menu.Items.Add(new Separator());
+            var folders = new MenuItem { Header = "Select folders containing instruments…" };
+            ToolTip.SetTip(folders, "Settings > Folders… > Library folders… — choose which folders Studio lists instruments from.");
+            folders.Click += OnLibraryFolders;
+            menu.Items.Add(folders);
+            return menu;
+        };
+        Picker.List.DoubleTapped += (_, _) => OpenSelectedLibraryItem();
+        Picker.List.SelectionChanged += (_, _) => UpdateInstrumentDetails();
+        Picker.List.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter)
+            {
+                OpenSelectedLibraryItem();
+                e.Handled = true;
+            }
+        };
+        ScanLibrary();
+        EnsureLibraryWatch();
+    }
+
+    // A row click always opens.
+    private void OpenSelectedLibraryItem()
+    {
+        if (Picker.List.SelectedItem is CatalogItem { LocalPath: { } p })
+            OpenFromLibrary(p);
+    }
+
+    /// <summary>
+    /// Puts the notice in the status line and shows it in a small modal
+    /// "Map data required" box with a single Close button.
+    /// </summary>
+    private async void ShowMapDataRequired(string notice)
+    {
+        StatusText.Text = notice;
+
+        var close = new Button
+        {
+            Content = "Close",
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Margin = new Thickness(0, 16, 0, 0),
+        };
+        var panel = new StackPanel { Margin = new Thickness(20) };
+        panel.Children.Add(new TextBlock { Text = notice, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(close);
+
+        var box = new Window
+        {
+            Title = "Map data required",
+            Width = 480,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = panel,
+        };
+        close.Click += (_, _) => box.Close();
+        await box.ShowDialog(this);
+    }
+
+    private async void ScanLibrary()
+    {
+        var roots = LibraryRoots.All();
+        var scan = ++_libScan;
+        LibraryNoteText.Text = "Loading your library folders…";
+        await LibraryLoader.Run(Picker, roots, found =>
+        {
+            _libItems.Clear();
+            _libItems.AddRange(found);
+            ThumbRenderer.Attach(_libItems, (item, png) => Dispatcher.UIThread.Post(() => item.PreviewPath = png));
+            FillLibrary();
+        }, () => scan == _libScan);
+    }
+
+    private void EnsureLibraryWatch()
+    {
+        _libWatch ??= new LibraryFolderWatcher();
+        _libWatch.Start(LibraryRoots.All(), () => Dispatcher.UIThread.Post(() =>
+        {
+            ScanLibrary();
+            _panels?.ReloadLibraries();
+        }));
     }
 }
