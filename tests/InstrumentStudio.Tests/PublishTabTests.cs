@@ -213,7 +213,7 @@ public class PublishTabTests : IClassFixture<StoreStandIn>
         Assert.Contains(plugins.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("MSFS 2024") == true);
     });
 
-    // Tools > Simulator Computer (mended: nothing opened it): another computer needs an
+    // Tools > Simulator Computer: another computer needs an
     // address; a typed one is saved for the simulator link, and This computer clears it again.
     [AvaloniaFact]
     public void TheSimulatorComputerWindowSavesATypedComputer() => WithMainWindow(window =>
