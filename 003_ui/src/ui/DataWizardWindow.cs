@@ -555,17 +555,8 @@ public static class DataWizardWindow
             Children = { disclaimer, stepper, useSubStepper, scopeBox, heading, info, body, msg, foot } };
         dlg.Content = outer;
 
-        if (owner != null)
-        {
-            await dlg.ShowDialog(owner);
-        }
-        else
-        {
-            var closed = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            dlg.Closed += (_, _) => closed.TrySetResult(true);
-            dlg.Show();
-            await closed.Task;
-        }
+        if (owner != null) await dlg.ShowDialog(owner);
+        else { var closed = new TaskCompletionSource(); dlg.Closed += (_, _) => closed.TrySetResult(); dlg.Show(); await closed.Task; }
         return result;
     }
 

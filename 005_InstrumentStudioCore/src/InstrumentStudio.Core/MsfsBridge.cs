@@ -530,7 +530,7 @@ namespace InstrumentStudio.Core
             if (row.Unmapped || string.IsNullOrWhiteSpace(row.Other)) return false;
             if (value is not IConvertible cv || value is string) return false;
             double raw = MsfsRows.ApplyToMsfs(row, Convert.ToDouble(cv, CultureInfo.InvariantCulture));
-            if (row.WriteEvent is { Length: > 0 } ev) { Live.Sim.Transmit(ev, unchecked((uint)(long)Math.Round(raw))); return true; }
+            if (row.WriteEvent is { Length: > 0 } ev) { Live.Sim.Transmit(ev, VELTEVIKApi.MsfsKeyEvent.Data(raw)); return true; }
             // Local variables are written in the cockpit's own namespace.
             if (SimConnectLink.IsLocal(row.Other)) Live.Sim.SetLocal(row.Other, raw);
             else if (SimConnectLink.IsHtml(row.Other)) Live.Sim.Html(row.Other, raw);
@@ -560,7 +560,7 @@ namespace InstrumentStudio.Core
             double raw = MsfsXPlaneMap.ToMsfs(m, Convert.ToDouble(cv, CultureInfo.InvariantCulture));
             if (m.WriteEvent is { Length: > 0 } ev)
             {
-                Live.Sim.Transmit(ev, unchecked((uint)(long)Math.Round(raw)));
+                Live.Sim.Transmit(ev, VELTEVIKApi.MsfsKeyEvent.Data(raw));
                 return true;
             }
             if (m.NeedsAddon)

@@ -67,10 +67,8 @@ public static class MsfsRows
 
     public static List<SavedRow> Load(string uuid)
     {
-        var path = FileFor(uuid);
-        if (path == null || !File.Exists(path)) return new List<SavedRow>();
-        try { return JsonSerializer.Deserialize<FileDto>(File.ReadAllText(path), JsonOpts)?.Rows ?? new List<SavedRow>(); }
-        catch { return new List<SavedRow>(); }
+        TryLoad(uuid, out var rows);
+        return rows;
     }
 
     private static bool TryLoad(string uuid, out List<SavedRow> rows)

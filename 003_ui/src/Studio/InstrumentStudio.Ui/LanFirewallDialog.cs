@@ -82,17 +82,8 @@ public static class LanFirewallWindow
                 },
             },
         };
-        if (owner != null)
-        {
-            await dlg.ShowDialog(owner);
-        }
-        else
-        {
-            var closed = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            dlg.Closed += (_, _) => closed.TrySetResult(true);
-            dlg.Show();
-            await closed.Task;
-        }
+        if (owner != null) await dlg.ShowDialog(owner);
+        else { var closed = new TaskCompletionSource(); dlg.Closed += (_, _) => closed.TrySetResult(); dlg.Show(); await closed.Task; }
         return go;
     }
 }
