@@ -201,10 +201,7 @@ internal sealed class MfD3D11Input : IDisposable
             mapped = _context.Map(staging, 0, Vortice.Direct3D11.MapMode.Write);
             int pitch = (int)mapped.RowPitch;
             if (pitch < width || mapped.DataPointer == nint.Zero) return false;
-            int depthPitch = (int)mapped.DepthPitch;
-            var layout = Nv12Map.Plan(width, height, pitch, depthPitch);
-            int depth = checked(layout.ChromaOffset + pitch * layout.ChromaRows);
-            Nv12Map.Copy(nv12, width, height, new Span<byte>((void*)mapped.DataPointer, depth), pitch, depthPitch);
+            EncoderDxgi.CopyNv12(nv12, width, height, mapped);
             return true;
         }
         catch { return false; }

@@ -307,7 +307,7 @@ internal sealed class EncoderDxgi : IDisposable
         MiscFlags = ResourceOptionFlags.None,
     };
 
-    private static unsafe void CopyNv12(ReadOnlySpan<byte> src, int width, int height, MappedSubresource mapped)
+    internal static unsafe void CopyNv12(ReadOnlySpan<byte> src, int width, int height, MappedSubresource mapped)
     {
         int rowPitch = (int)mapped.RowPitch;
         int depthPitch = (int)mapped.DepthPitch;
