@@ -63,4 +63,42 @@ public class InstrumentRuntimeTests
 
         Assert.Equal(2, host.Script.Globals.Get("rows").Number);
     }
+
+    // A looping sound that the host's own player takes, as it takes a 24-bit wav, stops again on sound_stop.
+    [Fact]
+    public void ALoopingSoundTheHostsPlayerTakesStopsOnSoundStop()
+    {
+        using var temp = new TempFolder();
+        var pidFile = Path.Combine(temp.Path, "player.pid");
+        var player = temp.Write("bin/paplay", $"#!/bin/sh\necho $$ > '{pidFile}'\nexec sleep 60\n");
+        File.SetUnixFileMode(player, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var root = TempFolder.Instrument(temp, "horn", """
+            s = sound_add("horn.wav")
+            sound_loop(s)
+            button_add(nil, nil, 0, 0, 50, 50, function() sound_stop(s) end)
+            """);
+        var wav = new MemoryStream();
+        using (var w = new BinaryWriter(wav))
+        {
+            w.Write("RIFF"u8); w.Write(36 + 300); w.Write("WAVEfmt "u8); w.Write(16);
+            w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(24000); w.Write((short)3); w.Write((short)24);
+            w.Write("data"u8); w.Write(300); w.Write(new byte[300]);
+        }
+        File.WriteAllBytes(temp.Write("horn/resources/horn.wav", ""), wav.ToArray());
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(player) + ":" + path);
+        try
+        {
+            using var host = new LuaInstrumentHost(PackageLoader.ReadInfo(PackageLoader.Open(root)), new SimBus());
+            host.Load();
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(pidFile) && File.ReadAllText(pidFile).Trim().Length > 0, 5000), "the host's player never started");
+            var pid = File.ReadAllText(pidFile).Trim();
+
+            host.Pointer(10, 10, true);
+            host.Pointer(10, 10, false);
+            host.Pump();
+            Assert.True(SpinWait.SpinUntil(() => !Directory.Exists("/proc/" + pid), 5000), "the sound still plays");
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }

@@ -314,14 +314,18 @@ public class PanelsViewTests
         using var s = new Studio();
         s.DropInstrument(300, 300);
         Directory.CreateDirectory(Path.Combine(s.Temp.Path, "Desktop"));   // GetFolderPath names only a folder that exists
+        var saved = Path.Combine(PanelsFolder.Current(), "Six pack.sispanel");
+        Directory.CreateDirectory(saved);                                   // a save that fails says why
         PanelsView.NamePromptOverride = _ => "Six pack";
         try
         {
             s.View.HostCommand("desktopshortcut");
+            Studio.Pump(() => s.Get<TextBlock>("StatusText").Text?.Contains(saved) == true);
+            Directory.Delete(saved);
+            s.View.HostCommand("desktopshortcut");
             Studio.Pump(() => File.Exists(Path.Combine(s.Temp.Path, "Desktop", "Six pack.desktop")));
         }
         finally { PanelsView.NamePromptOverride = null; }
-        var saved = Path.Combine(PanelsFolder.Current(), "Six pack.sispanel");
         Assert.Equal("Six pack", PanelDocumentIO.Load(saved).Name);
         var entry = File.ReadAllText(Path.Combine(s.Temp.Path, "Desktop", "Six pack.desktop"));
         Assert.Contains("\nName=Six pack\n", entry);

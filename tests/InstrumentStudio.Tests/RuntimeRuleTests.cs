@@ -136,4 +136,21 @@ public class RuntimeRuleTests
         Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the runaway coroutine was never stopped");
         run.GetAwaiter().GetResult();
     }
+
+    [Fact]
+    public void FunctionsAScriptHandsToTheHostAreFreedOnceTheHostDropsThem()
+    {
+        using var script = new InstrumentStudio.Core.Scripting.Script();
+        script.Globals["take"] = InstrumentStudio.Core.Scripting.DynValue.NewCallback((_, args) => args[0].Type == InstrumentStudio.Core.Scripting.DataType.Function ? InstrumentStudio.Core.Scripting.DynValue.Nil : null);
+        double LuaKilobytes()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return script.DoString("collectgarbage() collectgarbage() return collectgarbage('count')").Number;
+        }
+        script.DoString("for i = 1, 20000 do take(function() return i end) end");
+        var before = LuaKilobytes();
+        script.DoString("for i = 1, 20000 do take(function() return i end) end");
+        Assert.InRange(LuaKilobytes() - before, -1000, 200);
+    }
 }

@@ -72,4 +72,23 @@ public class StreamTests
         panel.PostCommand(new StreamCommand { Kind = "pointer", X = 150, Y = 50, Down = true });
         Assert.Contains("x=50 y=50", log.Single());
     }
+
+    [Fact]
+    public void AWindowPressedThroughTheStreamGetsItsReleaseAfterADragOffIt()
+    {
+        var doc = new PanelDocument();
+        doc.Display.Width = 200; doc.Display.Height = 200;
+        doc.Captures = [new WindowCaptureLayer { Width = 100, Height = 100, SourceWidth = 100, SourceHeight = 100, LiveHandle = 7 }];
+        using var panel = new OffscreenPanel(doc, new SimBus(), 200, 200);
+        var sent = new List<bool>();
+        CapturePointer.Send = (_, _, _, down) => sent.Add(down);
+        try
+        {
+            panel.PostCommand(new StreamCommand { Kind = "pointer", X = 50, Y = 50, Down = true });
+            panel.PostCommand(new StreamCommand { Kind = "pointer", X = 150, Y = 50, Down = true });
+            panel.PostCommand(new StreamCommand { Kind = "pointer", X = 150, Y = 50, Down = false });
+        }
+        finally { CapturePointer.Send = null; }
+        Assert.Equal([true, false], sent);
+    }
 }

@@ -15,12 +15,14 @@ namespace InstrumentStudio.Core;
 public sealed class AudioOut
 {
     private readonly Dictionary<string, uint> _sources = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Process> _players = new(StringComparer.OrdinalIgnoreCase);
+    private string? _systemClip;
     private nint _device;
     private nint _context;
     private bool _openAl;
 
     [DllImport("winmm", EntryPoint = "PlaySound", CharSet = CharSet.Unicode)]
-    private static extern bool PlaySound(string file, nint module, uint flags);
+    private static extern bool PlaySound(string? file, nint module, uint flags);
 
     [DllImport("OpenAL32", EntryPoint="alcOpenDevice", CallingConvention=CallingConvention.Cdecl)] static extern nint alcOpenDevice(string name);
     [DllImport("OpenAL32", EntryPoint="alcCreateContext", CallingConvention=CallingConvention.Cdecl)] static extern nint alcCreateContext(nint device, nint attr);
@@ -44,6 +46,8 @@ public sealed class AudioOut
     public void Stop(string path)
     {
         if (_openAl && _sources.TryGetValue(path, out uint s)) alSourceStop(s);
+        else if (_players.Remove(path, out var player)) player.Kill();
+        else if (OperatingSystem.IsWindows() && string.Equals(_systemClip, path, StringComparison.OrdinalIgnoreCase)) PlaySound(null, nint.Zero, 0);
     }
 
     public void Volume(string path, float volume)
@@ -84,16 +88,17 @@ public sealed class AudioOut
         catch { return false; }
     }
 
-    static void PlayProcess(string path, bool loop)
+    void PlayProcess(string path, bool loop)
     {
         string? player = OperatingSystem.IsWindows() ? null
             : OperatingSystem.IsMacOS() ? "afplay" : "paplay";
         if (player is null)
         {   // SND_FILENAME | SND_ASYNC | SND_LOOP
             PlaySound(path, nint.Zero, 0x00020001 | (loop ? 0x0008u : 0));
+            _systemClip = path;
             return;
         }
-        try { Process.Start(new ProcessStartInfo(player) { ArgumentList = { path }, UseShellExecute = false, CreateNoWindow = true }); }
+        try { _players[path] = Process.Start(new ProcessStartInfo(player) { ArgumentList = { path }, UseShellExecute = false, CreateNoWindow = true })!; }
         catch { /* no player on this host */ }
     }
 
@@ -104,7 +109,7 @@ public sealed class AudioOut
 /// <summary>Just enough of a RIFF wav: the fmt chunk's channels, rate and bit depth, and the data.
 /// Any other chunk - LIST INFO, cue, bext - is skipped by its own declared length, so the walk
 /// never stops at one it does not know. 8-bit unsigned PCM is widened to the 16-bit signed the
-/// OpenAL path is hardcoded to.</summary>
+/// OpenAL path is hardcoded to; any other depth is refused, so the host's player takes it.</summary>
 internal static class Wav
 {
     public static (byte[] pcm, int rate, bool stereo) Load(string path)
@@ -130,6 +135,7 @@ internal static class Wav
             else if (id == "data") { pcm = r.ReadBytes(len); break; }
             else r.ReadBytes(len);
         }
+        if (bits is not (8 or 16)) throw new NotSupportedException($"{bits}-bit wav");
         if (bits == 8)
         {
             var wide = new byte[pcm.Length * 2];

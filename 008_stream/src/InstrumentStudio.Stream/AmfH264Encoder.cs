@@ -35,6 +35,7 @@ public sealed class AmfH264Encoder : IPanelEncoder
     private const int SlotSetPts = 19;
     private const int SlotInit = 17;
     private const int SlotTerminate = 19;
+    private const int SlotContextTerminate = 13;
     private const int SlotDrain = 20;
     private const int SlotFlush = 21;
     private const int SlotSubmit = 22;
@@ -310,7 +311,7 @@ public sealed class AmfH264Encoder : IPanelEncoder
         {
             if (_context != IntPtr.Zero)
             {
-                Fn<TermFn>(_context, SlotTerminate)(_context);
+                Fn<TermFn>(_context, SlotContextTerminate)(_context);
             }
         }
         catch

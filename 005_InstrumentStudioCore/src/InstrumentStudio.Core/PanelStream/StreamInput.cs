@@ -10,8 +10,8 @@ public sealed class StreamInput
     public bool Down => _down;
 
     /// <summary>Apply a command for this panel. A press over a captured window is sent to that window, and the
-    /// matching release goes back to it; any other pointer event goes to the panel. Knob and release keep
-    /// their own meanings.</summary>
+    /// matching release goes back to it wherever the drag has gone; any other pointer event goes to the panel.
+    /// Knob and release keep their own meanings.</summary>
     public bool Apply(PanelRuntime runtime, StreamCommand command, StreamDiagnostics diagnostics)
     {
         switch (command.Kind)
@@ -35,6 +35,10 @@ public sealed class StreamInput
                     bool sent = CapturePointer.TrySend(_captureHandle, _windowX, _windowY, false);
                     _capture = false;
                     return sent || _captureHandle != IntPtr.Zero;
+                }
+                else if (command.Down && _capture)
+                {
+                    return _captureHandle != IntPtr.Zero;
                 }
                 else
                 {

@@ -63,7 +63,7 @@ public sealed unsafe class Script : IDisposable
 
     readonly List<object> _objects = new();
     readonly Dictionary<object, int> _objectIds = new(ReferenceEqualityComparer.Instance);
-    readonly Dictionary<IntPtr, DynValue> _luaFunctions = new();
+    readonly Dictionary<IntPtr, WeakReference<DynValue>> _luaFunctions = new();
     readonly ConcurrentQueue<int> _unref = new();
     readonly List<SourceCode> _sources = new();
     readonly Dictionary<string, int> _sourceIdx = new(StringComparer.Ordinal);
@@ -662,11 +662,11 @@ return wrap, fnid, { __name = 'userdata', __metatable = false }
         }
         l.Pop(2);
         var ptr = l.ToPointer(idx);                 // the closure's address, while a copy is on the stack
-        if (_luaFunctions.TryGetValue(ptr, out var existing)) return existing;
+        if (_luaFunctions.TryGetValue(ptr, out var existing) && existing.TryGetTarget(out var live)) return live;
         l.PushCopy(idx);
         int r = l.Ref(LuaRegistry.Index);
         var dv = DynValue.NewClosure(new Closure(this, r), ptr);
-        _luaFunctions[ptr] = dv;
+        _luaFunctions[ptr] = new(dv);
         return dv;
     }
     #endregion

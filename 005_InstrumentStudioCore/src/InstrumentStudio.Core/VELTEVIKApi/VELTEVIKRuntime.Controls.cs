@@ -8,8 +8,8 @@ public sealed partial class VELTEVIKRuntime
 {
     private DynValue HardwareOrVisualStub(string name, CallbackArguments args)
     {
-        if (name.EndsWith("_add", StringComparison.Ordinal) || name.EndsWith("_create", StringComparison.Ordinal)
-            || (!name.EndsWith("_list", StringComparison.Ordinal) && name.Contains("_add")))
+        if (!name.StartsWith("running_") && (name.EndsWith("_add", StringComparison.Ordinal) || name.EndsWith("_create", StringComparison.Ordinal)
+            || (!name.EndsWith("_list", StringComparison.Ordinal) && name.Contains("_add"))))
         {
             return Num(++_hwSeq);
         }

@@ -63,10 +63,10 @@ namespace SimulationPanel.Desktop.Views
 
         private async Task MakeShortcutAsync(string folder, string where)
         {
-            var saved = await EnsureSavedAsync();
-            if (saved == null) return;
             try
             {
+                var saved = await EnsureSavedAsync();
+                if (saved == null) return;
                 PanelLauncher.CreateShortcut(folder, _vm.Document.Name, "--run " + PanelLauncher.Quote(saved));
                 StatusText.Text = $"Added \"{_vm.Document.Name}\" to the {where}. It opens the panel without the designer.";
                 await FirewallNoticeOnceAsync();

@@ -367,7 +367,7 @@ public sealed partial class VELTEVIKRuntime
             }
             else
             {
-                Live.Audio.Stop(s.File);
+                Live.Audio.Stop(Resolve(s.File));
             }
         }
         return DynValue.Nil;
@@ -379,7 +379,7 @@ public sealed partial class VELTEVIKRuntime
         if (args.Count > 1)
         {
             s.Volume = (float)D(args, 1);
-            Live.Audio.Volume(s.File, s.Volume);
+            Live.Audio.Volume(Resolve(s.File), s.Volume);
         }
         return Num(s.Volume);
     }
