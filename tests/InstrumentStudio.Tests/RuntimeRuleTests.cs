@@ -141,7 +141,7 @@ public class RuntimeRuleTests
     public void FunctionsAScriptHandsToTheHostAreFreedOnceTheHostDropsThem()
     {
         using var script = new InstrumentStudio.Core.Scripting.Script();
-        script.Globals["take"] = InstrumentStudio.Core.Scripting.DynValue.NewCallback((_, args) => args[0].Type == InstrumentStudio.Core.Scripting.DataType.Function ? InstrumentStudio.Core.Scripting.DynValue.Nil : null);
+        script.Globals["take"] = InstrumentStudio.Core.Scripting.DynValue.NewCallback((_, args) => args[0]);
         double LuaKilobytes()
         {
             GC.Collect();
